@@ -1,0 +1,115 @@
+// Stand-in for Unity's Resources: assets are files in the Resources/ folders beside the assemblies
+// (Host.ResourceFolders), found by path without extension and imported by the asked type. A missing path
+// gives null, as in Unity. Loaded assets are cached, so a path gives the same object each time.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using UnityEngine.StandIn;
+
+namespace UnityEngine
+{
+    public class TextAsset : Object
+    {
+        readonly byte[] m_bytes;
+        public TextAsset(string text) { m_bytes = System.Text.Encoding.UTF8.GetBytes(text ?? ""); }
+        internal TextAsset(byte[] bytes) { m_bytes = bytes; }
+        public string text => System.Text.Encoding.UTF8.GetString(m_bytes);
+        public byte[] bytes => m_bytes;
+    }
+
+    public class ResourceRequest : AsyncOperation
+    {
+        internal Object m_asset;
+        public Object asset => m_asset;
+    }
+
+    public static class Resources
+    {
+        static readonly Dictionary<(string, Type), Object> s_cache = new Dictionary<(string, Type), Object>();
+        static Resources() { Host.Resetting += () => s_cache.Clear(); }
+
+        public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
+        public static Object Load(string path) => Load(path, typeof(Object));
+        public static Object Load(string path, Type type)
+        {
+            foreach (var file in Files(path))
+            {
+                var key = (file, type);
+                if (s_cache.TryGetValue(key, out var hit) && hit) return hit;
+                var o = Assets.Import(file, type);
+                if (o == null) continue;
+                s_cache[key] = o;
+                return o;
+            }
+            return null;
+        }
+
+        public static T[] LoadAll<T>(string path) where T : Object
+        {
+            var seen = new HashSet<string>();
+            var list = new List<T>();
+            foreach (var root in Host.ResourceFolders)
+            {
+                var dir = Path.Combine(root, path);
+                if (!Directory.Exists(dir)) continue;
+                foreach (var f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
+                {
+                    var rel = Path.GetRelativePath(root, f);
+                    rel = Path.ChangeExtension(rel, null).Replace('\\', '/');
+                    if (!seen.Add(rel)) continue;
+                    if (Load(rel, typeof(T)) is T t) list.Add(t);
+                }
+            }
+            return list.ToArray();
+        }
+
+        public static ResourceRequest LoadAsync<T>(string path) where T : Object
+        {
+            var r = new ResourceRequest { m_asset = Load(path, typeof(T)) };
+            r.Finish();
+            return r;
+        }
+
+        static IEnumerable<string> Files(string path)
+        {
+            foreach (var root in Host.ResourceFolders)
+            {
+                var full = Path.Combine(root, path);
+                var dir = Path.GetDirectoryName(full);
+                if (!Directory.Exists(dir)) continue;
+                var stem = Path.GetFileName(full);
+                foreach (var f in Directory.GetFiles(dir).OrderBy(f => f, StringComparer.Ordinal))
+                    if (Path.GetFileNameWithoutExtension(f) == stem) yield return f;
+            }
+        }
+    }
+}
+
+namespace UnityEngine.StandIn
+{
+    /// <summary>Turns a file into the asset type asked for; each part of the stand-in adds its types here.</summary>
+    internal static class Assets
+    {
+        internal static Object Import(string file, Type type)
+        {
+            string ext = Path.GetExtension(file).ToLowerInvariant();
+            string name = Path.GetFileNameWithoutExtension(file);
+            Object o = null;
+            if (type == typeof(GameObject) && ext == ".prefab") o = Prefab(name);
+            else if (type == typeof(TextAsset) && ext != ".prefab" && ext != ".meta") o = new TextAsset(File.ReadAllBytes(file));
+            if (o != null) o.name = name;
+            return o;
+        }
+
+        /// <summary>A blank placeholder prefab: an empty object named after its file.</summary>
+        static GameObject Prefab(string name)
+        {
+            CreatingAssets = true;
+            try { return new GameObject(name); }
+            finally { CreatingAssets = false; }
+        }
+
+        static bool CreatingAssets { set => Host.CreatingAssets = value; }
+    }
+}
