@@ -518,7 +518,7 @@ namespace Ixmero
                     LiveChannel = cur.live ?? "";
                     // The stage changes only when the on-air state flips, not on every poll.
                     if (OnAir != wasOnAir)
-                        _face.SetStage(OnAir ? IxmeroFace.Stage.Dance : IxmeroFace.Stage.Default);
+                        _face.SetStage(OnAir ? IxmeroFace.Stage.Show : IxmeroFace.Stage.Voice);
                     PlayEffects(cur.effects);
                     ApplyStreamMusic(cur.music ?? "", cur.dance_music ?? "");
                     ApplyOrb(cur.orb);

@@ -306,7 +306,7 @@ namespace Ixmero
             public RectTransform rt;
             public Office o;
             public Vector3 pos;
-            public Transform dots;
+            public RectTransform dots;
             public UnityEngine.UI.Text text;
         }
         class Walker

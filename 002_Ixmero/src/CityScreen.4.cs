@@ -82,7 +82,7 @@ namespace Ixmero
                 if (r1 - r0 < 0.8f) return;
                 Mk(CityGeo.Ring(r0, r1, 128, 3), GrassMat(), parent: g, pos: new Vector3(0, 0.14f, 0));
                 foreach (float r in new float[] { r0, r1 })
-                    Mk(CityGeo.Torus(r, 0.13f, 128, 6, smooth: true), Mat(H(0xE3D3C2), 0.08f),
+                    Mk(CityGeo.Torus(r, 0.13f, 128, 6), Mat(H(0xE3D3C2), 0.08f),
                         parent: g, pos: new Vector3(0, 0.10f, 0));
             }
 
@@ -92,7 +92,7 @@ namespace Ixmero
                 float mid = (from + to) / 2;
                 Mk(CityGeo.Slab(2.4f, to - from, 0.2f, 4), PaveMat(), parent: g,
                    pos: new Vector3(Mathf.Cos(ang) * mid, 0.1f, Mathf.Sin(ang) * mid),
-                   rot: new Vector3(0, (-ang + Mathf.PI / 2) * Deg, 0));
+                   euler: new Vector3(0, (-ang + Mathf.PI / 2) * Deg, 0));
             }
 
             Mk(CityGeo.Disc(R, 96, tile: 4f), PaveMat(), parent: g, pos: new Vector3(0, 0.02f, 0));
@@ -151,7 +151,7 @@ namespace Ixmero
                 Rnd();
                 Mk(CityGeo.Card(2.6f, 16f), FallMat(), parent: g,
                    pos: new Vector3(Mathf.Cos(fa) * (R + 0.6f), -7.8f, Mathf.Sin(fa) * (R + 0.6f)),
-                   rot: new Vector3(0, (Mathf.PI / 2 - fa) * Deg, 0));
+                   euler: new Vector3(0, (Mathf.PI / 2 - fa) * Deg, 0));
             }
 
             // площадь в центре с кольцом воды
@@ -159,7 +159,7 @@ namespace Ixmero
             Mk(CityGeo.Disc(8f, 64, tile: 3f), PaveMat(), parent: g, pos: new Vector3(0, 0.205f, 0));
             // The shore radii match the ring's own 5.2–6.6.
             Shore(Mk(CityGeo.Ring(5.2f, 6.6f, 64, 3), WaterMat(), parent: g, pos: new Vector3(0, 0.23f, 0)), 5.2f, 6.6f);
-            Mk(CityGeo.Torus(6.6f, 0.18f, 64, 6, smooth: true), Mat(Curb, 0.1f), parent: g, pos: new Vector3(0, 0.24f, 0));
+            Mk(CityGeo.Torus(6.6f, 0.18f, 64, 6), Mat(Curb, 0.1f), parent: g, pos: new Vector3(0, 0.24f, 0));
             // Grass fills the band from the plaza rim to just inside the first path ring. Bands
             // under 0.8 wide are skipped.
             Lawn(9.6f, PathR(1) - TRz);
@@ -258,7 +258,7 @@ namespace Ixmero
             // Other placement is kept 1.6 clear of the pond edge.
             _keepOut.Add((g, c, r + 1.6f));
             Shore(Mk(CityGeo.Disc(r, 48, tile: 3), WaterMat(), pos: c + new Vector3(0, 0.17f, 0), parent: g), 0, r);
-            Mk(CityGeo.Torus(r, 0.24f, 48, 6, smooth: true), Mat(H(0xD2C6B8), 0.06f),
+            Mk(CityGeo.Torus(r, 0.24f, 48, 6), Mat(H(0xD2C6B8), 0.06f),
                 g, c + new Vector3(0, 0.16f, 0), null, null, true);
             for (int t = 0; t < 11; t++)
             {
@@ -336,7 +336,7 @@ namespace Ixmero
             // don't z-fight.
             float bgY = 0.12f + (k % 7) * 0.004f;
             Mk(CityGeo.Disc(r, 32, tile: 3), GrassMat(), pos: new Vector3(x, bgY, z), parent: g);
-            Mk(CityGeo.Torus(r, 0.14f, 32, 6, smooth: true), Mat(H(0xE3D3C2), 0.08f),
+            Mk(CityGeo.Torus(r, 0.14f, 32, 6), Mat(H(0xE3D3C2), 0.08f),
                 pos: new Vector3(x, 0.10f, z), parent: g);
         }
 

@@ -170,7 +170,7 @@ public partial class CityScreen : MonoBehaviour {
     return (go.transform,an);
   }
 
-  (Transform t,Animation an) Agent(string kind,string state,string carry) {
+  (Transform root,Animation an) Agent(string kind,string state,string carry) {
     // Kinds without a look entry become robots with a null Animation. Callers must accept a null.
     string[] looks;if(!Look.TryGetValue(kind,out looks))return (Robot(state,carry),null);
     var p=Person(looks[_rng.Next(0,looks.Length)],state=="wait"?"emote-yes":"idle",1.75f);
@@ -213,7 +213,7 @@ public partial class CityScreen : MonoBehaviour {
     var data=NavMeshBuilder.BuildNavMeshData(s,_nav,bounds,Vector3.zero,Quaternion.identity);
     if(data!=null)_navInst=NavMesh.AddNavMeshData(data);
   }
-  void NavBlock(Transform t,Vector3 localPos,Vector3 size,float yawDeg) {
+  void NavBlock(Transform t,Vector3 localPos,Vector3 size,float yawDeg = 0) {
     var m=WorldMatrix(t)*Matrix4x4.TRS(localPos,Quaternion.Euler(0,yawDeg,0),Vector3.one);
     _nav.Add(new NavMeshBuildSource{shape=NavMeshBuildSourceShape.Box,size=size,transform=m,area=1}); // area 1 = non-walkable
   }

@@ -453,7 +453,7 @@ namespace Ixmero {
             return o;
         }
 
-        static GameObject Box(Vector3 size, Material mat, Transform parent, Vector3 pos, Vector3? euler = null, bool cast = true) {
+        static GameObject Box(Vector3 size, Material mat, Transform parent, Vector3 pos = default, Vector3? euler = null, bool cast = true) {
             return Mk(CityGeo.Cube, mat, parent, pos, size, euler, cast);
         }
 
@@ -496,7 +496,7 @@ namespace Ixmero {
             return m;
         }
 
-        static Material Mat(Color c, float smooth, float metal = 0, Color? emission = null, bool both = false) {
+        static Material Mat(Color c, float smooth = 0.4f, float metal = 0, Color? emission = null, bool both = false) {
             // The key is built from the printed parameters, so colours that print alike share one
             // material.
             string key = "m" + c + smooth + metal + emission + both;

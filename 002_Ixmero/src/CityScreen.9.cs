@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AgentClient;
+using static Ixmero.AgentClient;
 using UnityEngine;
 using UnityEngine.UI;
 using UIText = UnityEngine.UI.Text;
@@ -41,9 +41,9 @@ namespace Ixmero
                         // -2, so only exact multiples of 3 become discs. Example: n=1, row=0,
                         // rz=-4.8 gives -3 % 3 = 0, a disc.
                         if ((n + row + (int)rz) % 3 == 0)          // «книга в закладке»: кружок торцом перёд
-                            Mk(CityGeo.Cyl(0.22f, 0.22f, 0.07f, 20), wood, _in, p + new Vector3(0, 0.22f, 0), rz: new Vector3(90, 0, 0));
+                            Mk(CityGeo.Cyl(0.22f, 0.22f, 0.07f, 20), wood, _in, p + new Vector3(0, 0.22f, 0), euler: new Vector3(90, 0, 0));
                         else
-                            Box(new Vector3(0.14f, 0.36f, 0.5f), paper, _in, p + new Vector3(0, 0.18f, 0), rz: new Vector3(0, 0, (n % 2) * 4));
+                            Box(new Vector3(0.14f, 0.36f, 0.5f), paper, _in, p + new Vector3(0, 0.18f, 0), euler: new Vector3(0, 0, (n % 2) * 4));
                     }
                 Block(origin + new Vector3(0, 1, 0), new Vector3(5.8f, 2, 0.9f));
             }
@@ -95,7 +95,7 @@ namespace Ixmero
             // --- пульт с подсвеченными клавишами
             var desk = new Vector3(4.6f, 0, -0.4f);
             Box(new Vector3(2.6f, 0.8f, 0.9f), Mat(H(0x2F3A4C), 0.4f), _in, desk + new Vector3(0, 0.4f, 0));
-            Box(new Vector3(2.5f, 0.06f, 0.85f), Mat(H(0x1D1626), 0.5f), _in, desk + new Vector3(0, 0.83f, 0), rz: new Vector3(-8, 0, 0));
+            Box(new Vector3(2.5f, 0.06f, 0.85f), Mat(H(0x1D1626), 0.5f), _in, desk + new Vector3(0, 0.83f, 0), euler: new Vector3(-8, 0, 0));
             for (int i = 0; i < 12; ++i)
                 Box(new Vector3(0.06f, 0.05f, 0.14f), Glow(i % 4 == 0 ? H(0xFF8A2A) : H(0x46E0FF), 2), _in,
                     desk + new Vector3(-1.1f + i * 0.2f, 0.9f, (i * 37 % 5 - 2) * 0.06f), null, false);
@@ -169,7 +169,7 @@ namespace Ixmero
             Mk(CityGeo.Cyl(0.06f, 0.06f, 1.1f, 8), Mat(Dark, 0.4f), dolly, new Vector3(0, 0.85f, 0));            // штанга
             Box(new Vector3(0.4f, 0.4f, 0.8f), Mat(H(0x22262E), 0.5f), dolly, new Vector3(0, 1.55f, -0.1f));       // корпус камеры
             Mk(CityGeo.Cyl(0.12f, 0.12f, 0.3f, 16), Mat(H(0x111318), 0.8f), dolly,
-                new Vector3(0, 1.55f, -0.62f), rz: new Vector3(90, 0, 0));                                         // объектив
+                new Vector3(0, 1.55f, -0.62f), euler: new Vector3(90, 0, 0));                                         // объектив
             _inAnim.Add((t, dt) =>
             {
                 // Sin swings ±2.4 around the rail center with a period of about 18 s (2π/0.35).
@@ -200,7 +200,7 @@ namespace Ixmero
             // --- приставной столик, на нём плоская дощечка под наклоном ---
             var side = new Vector3(3.6f, 0, 1.8f);
             Box(new Vector3(1.2f, 0.75f, 0.8f), Mat(H(0xF3EEF7), 0.4f), _in, side + new Vector3(0, 0.38f, 0));
-            Box(new Vector3(0.34f, 0.26f, 0.03f), Mat(H(0x1B1B1B), 0.3f), _in, side + new Vector3(0, 0.9f, 0), rz: new Vector3(-60, 20, 0));
+            Box(new Vector3(0.34f, 0.26f, 0.03f), Mat(H(0x1B1B1B), 0.3f), _in, side + new Vector3(0, 0.9f, 0), euler: new Vector3(-60, 20, 0));
             Block(side + new Vector3(0, 0.5f, 0), new Vector3(1.3f, 1, 0.9f));
             spots["film_director"] = (desk2 + new Vector3(0.9f, 0, 0), 200f, false); // рядом с режиссёрским стулом
         }

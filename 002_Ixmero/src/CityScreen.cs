@@ -73,7 +73,6 @@ namespace Ixmero
         RectTransform _stickBase, _stickKnob;
         Image _btn3d;
         bool _overview;
-        static Sprite _dot;
         static Material _lit, _both, _glow, _glass, _fade;
         RectTransform _floorUi;
 

@@ -333,7 +333,7 @@ namespace Ixmero
             var m = Resources.Load<AudioClip>("Audio/Break/" + br);
             if (m != null) _showMusic?.PlayNumber(m, len);
             // сцена под номер
-            BreakStage.Ensure(this).Play(BodyModel, m != null ? _showMusic?.Source : null, len + 0.5f, keepVoice: true);
+            BreakStage.Ensure(this).Play(BodyModel, m != null ? _showMusic?.Source : null, len + 0.5f, lasers: true);
             DanceLightOn();
             return true;
         }

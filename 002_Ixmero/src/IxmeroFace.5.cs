@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;
+using Random = UnityEngine.Random;
 namespace Ixmero
 {
     public partial class IxmeroFace:MonoBehaviour 

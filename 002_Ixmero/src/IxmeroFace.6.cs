@@ -50,13 +50,8 @@ namespace Ixmero
         /// Plain static fields, not readonly. They are shared by every IxmeroFace instance and are
         /// written at runtime, unlike the readonly tables around them.
         /// </summary>
-        static string BodyWant = "", VrmNote = ""; static float BodyWantAt = -99f;
+        public static string BodyWant = "", VrmNote = ""; public static float BodyWantAt = -99f;
 
-        /// <summary>
-        /// Маппинг суставов v1- и v2-скелета.
-        /// </summary>
-        static readonly int[] FromV1 = {0,1,2,3,4,5,6,11,7,8,9,10,11},
-                              FromV2 = {0,-1,1,2,-1,3,4,5,6,7,8,9,10,11};
         /// <summary>
         /// Static and not readonly, like the palette below, so an assignment changes the tone for
         /// every instance at once.

@@ -41,7 +41,7 @@ public partial class IxmeroFace : MonoBehaviour
         { resource = null; this.label = label; fullBody = true; this.vrm = vrm; looks = new[] { Look.Original }; this.female = female; this.dances = dances; animationSet = null; frameLift = 0.06f; frameScale = 1f; }
     }
 
-    struct Expr { public string name; public (string id, float w)[] parts; public Expr(string n, (string, float)[] p) { name = n; parts = p; } }
+    public struct Expr { public string name; public (string id, float w)[] parts; public Expr(string n, params (string, float)[] p) { name = n; parts = p; } }
     readonly struct Pose
     {
         public readonly float jaw, speed;

@@ -18,10 +18,6 @@ public partial class IxmeroFace : MonoBehaviour
 
     const string EyeKey = "argus_eye";
 
-    static readonly string[] Solo;
-    static readonly string[] Male;
-    static readonly string[] Anime;
-    static readonly string[] GirlHD;
 
     public bool FullBodyAvatar => Cur.fullBody;
 
@@ -53,12 +49,8 @@ public partial class IxmeroFace : MonoBehaviour
     public float VoiceLevel01 => MouthNow(out int _, out float level) ? level : 0f;
 
 
-    public static readonly AvatarDef[] Avatars;
 
-    public static string BodyWant;
-    public static float BodyWantAt;
 
-    public static string VrmNote;
 
     // Стоп-лист танцев — в PlayerPrefs, между запусками играет только то,
     // что не выключено. Стэм = имя ролика (например "combo1_2").
@@ -184,16 +176,6 @@ public partial class IxmeroFace : MonoBehaviour
     };
 
     static string LookKey(int avatar) => "argus_look2_" + avatar;
-
-    public enum Look
-    {
-        Original,
-        NeonGrid,
-        WhiteGlow,
-        MetalPart,
-        CyberpunkBlue,
-        Code,
-    }
 
     public Look[] LooksAvailable => Cur.looks;
 
@@ -378,7 +360,6 @@ public partial class IxmeroFace : MonoBehaviour
 
     static string BodyTintKey(int avatar) => "argus_body_tint_" + avatar;
 
-    public static readonly Color BodyOwn;
 
     public Color BodyTint
     {
@@ -648,23 +629,12 @@ public partial class IxmeroFace : MonoBehaviour
     [Range(-60f, 60f)]
     public float neckTilt;
 
-    static readonly Color HoloTint;
-    static readonly Color RimCol;
     const float WireGlowHead = 0.6f;
     const float WireGlowBody = 0.16f;
     const float RimDimHead = 1f;
     const float RimDimBody = 0.3f;
     const float BloomThreshHead = 0.5f;
     const float BloomThreshBody = 1.05f;
-    static readonly Color EyeTint;
-    static readonly Color TeethTint;
-    public static readonly Color BgCol;
-    static readonly Color CodeDot;
-    static readonly Color CodeSkin;
-    static readonly Color CodeRim;
-    static readonly Color CodeEye;
-    static readonly Color CodeTeeth;
-    static readonly Color CodeGlow;
     const float DotGlowHead = 1.6f;
     const float DotGlowBody = 0.8f;
 
@@ -713,7 +683,6 @@ public partial class IxmeroFace : MonoBehaviour
     bool _hasEyes;
     string[] _accKeys;
 
-    static readonly Expr[] Exprs;
     float[] _exprW;
     int _exprIdx;
     float _exprTimer;
@@ -722,7 +691,6 @@ public partial class IxmeroFace : MonoBehaviour
     float _emoteLeft;
     const float EmoteTail = 2f;
     bool _emoteMomentary;
-    static readonly (string, float)[] MomentaryExprs;
     const float LidHoldS = 1.2f;
     const float LidEaseS = 0.8f;
     const float LidCapLong = 0.25f;
@@ -752,29 +720,9 @@ public partial class IxmeroFace : MonoBehaviour
     Vector2 _lookT;
     float _lookTimer;
 
-    static readonly string[] BlinkKeys;
-    static readonly string[] JawKeys;
-    static readonly string[] SideSuffix;
-    static readonly Dictionary<string, string[]> MorphAlias;
-    static readonly Pose[] Poses;
     const float Overlap = 0.07f;
     const float OverlapMax = 0.45f;
     const int OverlapFrames = 6;
-    static readonly int[] DemoPoses;
-    static readonly string[] BrowRaiseKeys;
-    static readonly string[] LookLeft;
-    static readonly string[] LookRight;
-    static readonly string[] LookUp;
-    static readonly string[] LookDown;
-    static readonly string[] LookKeys;
-    static readonly string[] BreathKeys;
-    static readonly string[] ThroatIn;
-    static readonly string[] ThroatOut;
-    static readonly string[] SwallowKeys;
-    static readonly string[] SwallowLift;
-    static readonly string[] HideKeys;
-    static readonly string[] DarkKeys;
-    static readonly string[] KeepKeys;
 
     float _blinkW;
     float _jawW;
@@ -795,16 +743,9 @@ public partial class IxmeroFace : MonoBehaviour
     float _edgeGlow;
     ParticleSystem _dust;
 
-    static readonly Vector3 FrameVoice;
-    static readonly Vector3 FrameTyping;
-    static readonly Vector3 FrameChat;
-    static readonly Vector3 FrameShow;
-    static readonly Vector3 FramePic;
-    static readonly Vector3 FramePicBody;
     const float SearchBlend = 0.42f;
     float _presentW;
     Texture2D[] _pack;
-    static readonly Dictionary<string, string[]> Cc3ToCc4;
     const int ClosurePose = 21;
     bool _voicePaused;
     const float LoopHold = 3600f;
