@@ -331,6 +331,8 @@ namespace Ixmero
             var wall = Mat(H(0xF3EFE8), .1f);
             var trim = Mat(H(0x2F3A4C), .3f);
             var glass = Glass(H(0xDFF3FF), .16f);
+            // Wall segment: a pillar-style base, with glass band and trim when tall, plus its nav block.
+            void kr(Vector3 c, Vector3 s, bool tall) => Pillar(c, s, wall, glass, trim, tall);
             const float tH = 4.8f;
             Box(new Vector3(InW + 0.4f, tH, 0.4f), wall, _in, new Vector3(0, tH / 2, -dz), null, true);
             Box(new Vector3(InW + 0.4f, 0.18f, 0.5f), trim, _in, new Vector3(0, tH + 0.05f, -dz), null, true);
