@@ -1,10 +1,9 @@
-// Stand-in for Unity's Bounds, Ray, Rect, RectOffset and Space: real math, only the members the scripts use.
+// Stand-in for Unity's Bounds, Ray, Rect and RectOffset: real math, only the members the scripts use.
 using System;
 using System.Globalization;
 
 namespace UnityEngine
 {
-    public enum Space { World = 0, Self = 1 }
 
     // Axis-aligned box.
     public struct Bounds : IEquatable<Bounds>
