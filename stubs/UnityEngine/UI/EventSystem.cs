@@ -1,6 +1,6 @@
 // Stand-in for Unity's EventSystems: EventSystem, pointer event data, raycast results, handler interfaces and the
-// Input System UI module, which turns Mouse / Touchscreen state into down, up, click, drag, scroll, enter and exit
-// events sent up the hierarchy to the nearest handler, as Unity's pointer module does.
+// Input System UI module, which turns Mouse / Touchscreen state into down, click, drag and scroll events sent up
+// the hierarchy to the nearest handler, as Unity's pointer module does.
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem;
@@ -18,10 +18,7 @@ namespace UnityEngine.EventSystems
 
     public interface IEventSystemHandler { }
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
-    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
     public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
     public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
     public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
@@ -49,14 +46,12 @@ namespace UnityEngine.EventSystems
         public bool eligibleForClick { get; set; }
         public bool dragging { get; set; }
         public bool useDragThreshold { get; set; } = true;
-        public GameObject pointerEnter { get; set; }
         public GameObject pointerPress { get; set; }
         public GameObject rawPointerPress { get; set; }
         public GameObject pointerDrag { get; set; }
         public GameObject pointerClick { get; set; }
         public RaycastResult pointerCurrentRaycast { get; set; }
         public RaycastResult pointerPressRaycast { get; set; }
-        public List<GameObject> hovered { get; } = new List<GameObject>();
         public Camera enterEventCamera => pointerCurrentRaycast.module == null ? null : pointerCurrentRaycast.module.eventCamera;
         public Camera pressEventCamera => pointerPressRaycast.module == null ? null : pointerPressRaycast.module.eventCamera;
         internal GameObject m_lastPress;
@@ -101,10 +96,7 @@ namespace UnityEngine.EventSystems
             set { if (value == null) return; s_systems.Remove(value); s_systems.Insert(0, value); }
         }
         public int pixelDragThreshold { get; set; } = 10;
-        public GameObject currentSelectedGameObject { get; private set; }
         public BaseInputModule currentInputModule { get; private set; }
-
-        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
 
         protected override void OnEnable() { if (!s_systems.Contains(this)) s_systems.Add(this); }
         protected override void OnDisable() => s_systems.Remove(this);
@@ -203,10 +195,8 @@ namespace UnityEngine.InputSystem.UI
                     d.delta = pos - d.position;
                     if (down) d.delta = Vector2.zero;
                     d.position = pos;
-                    var go = Hit(es, d);
-                    Hover(d, go);
-                    Step(es, d, go, down, up);
-                    if (up) { Hover(d, null); m_touches.Remove(id); }
+                    Step(es, d, Hit(es, d), down, up);
+                    if (up) m_touches.Remove(id);
                 }
             var m = Mouse.current;
             if (m == null) return;
@@ -221,7 +211,6 @@ namespace UnityEngine.InputSystem.UI
                 if (b == 0)
                 {
                     over = Hit(es, d);
-                    Hover(d, over);
                     var sc = m.scroll.ReadValue();
                     if (sc.sqrMagnitude > 0f)
                     {
@@ -281,7 +270,6 @@ namespace UnityEngine.InputSystem.UI
             }
             if (d.pointerPress != d.pointerDrag)
             {
-                ExecuteEvents.Execute<IPointerUpHandler>(d.pointerPress, d, (h, e) => h.OnPointerUp(e));
                 d.eligibleForClick = false;
                 d.pointerPress = d.rawPointerPress = null;
             }
@@ -290,34 +278,12 @@ namespace UnityEngine.InputSystem.UI
 
         static void Release(PointerEventData d, GameObject go)
         {
-            ExecuteEvents.Execute<IPointerUpHandler>(d.pointerPress, d, (h, e) => h.OnPointerUp(e));
             var click = ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
             if (d.eligibleForClick && d.pointerClick != null && d.pointerClick == click)
                 ExecuteEvents.Execute<IPointerClickHandler>(d.pointerClick, d, (h, e) => h.OnPointerClick(e));
             if (d.pointerDrag != null && d.dragging) ExecuteEvents.Execute<IEndDragHandler>(d.pointerDrag, d, (h, e) => h.OnEndDrag(e));
             d.eligibleForClick = d.dragging = false;
             d.pointerPress = d.rawPointerPress = d.pointerDrag = d.pointerClick = null;
-        }
-
-        /// <summary>Exit to the objects the pointer left, enter to those it came over (each with a handler up the chain).</summary>
-        static void Hover(PointerEventData d, GameObject go)
-        {
-            if (go == d.pointerEnter) return;
-            var now = new List<GameObject>();
-            for (var t = go == null ? null : go.transform; t != null; t = t.parent) now.Add(t.gameObject);
-            foreach (var old in d.hovered.ToArray())
-                if (old == null || !now.Contains(old))
-                {
-                    ExecuteEvents.Execute<IPointerExitHandler>(old, d, (h, e) => h.OnPointerExit(e));
-                    d.hovered.Remove(old);
-                }
-            d.pointerEnter = go;
-            foreach (var g in now)
-                if (!d.hovered.Contains(g))
-                {
-                    d.hovered.Add(g);
-                    ExecuteEvents.Execute<IPointerEnterHandler>(g, d, (h, e) => h.OnPointerEnter(e));
-                }
         }
     }
 }

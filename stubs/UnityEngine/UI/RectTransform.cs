@@ -31,21 +31,21 @@ namespace UnityEngine
         }
         public Vector2 offsetMin
         {
-            get { Sync(); return m_pos - Vector2.Scale(m_size, m_pivot); }
+            get { Sync(); return m_pos - m_size * m_pivot; }
             set
             {
                 var d = value - offsetMin;
-                m_size -= d; m_pos += Vector2.Scale(d, Vector2.one - m_pivot);
+                m_size -= d; m_pos += d * (Vector2.one - m_pivot);
                 Apply();
             }
         }
         public Vector2 offsetMax
         {
-            get { Sync(); return m_pos + Vector2.Scale(m_size, Vector2.one - m_pivot); }
+            get { Sync(); return m_pos + m_size * (Vector2.one - m_pivot); }
             set
             {
                 var d = value - offsetMax;
-                m_size += d; m_pos += Vector2.Scale(d, m_pivot);
+                m_size += d; m_pos += d * m_pivot;
                 Apply();
             }
         }
@@ -57,7 +57,7 @@ namespace UnityEngine
             {
                 Canvas.Flush();
                 if (m_canvas != null) m_canvas.Drive();
-                var size = Vector2.Scale(ParentRect().size, m_aMax - m_aMin) + m_size;
+                var size = ParentRect().size * (m_aMax - m_aMin) + m_size;
                 return new Rect(-m_pivot.x * size.x, -m_pivot.y * size.y, size.x, size.y);
             }
         }
@@ -66,8 +66,8 @@ namespace UnityEngine
         Vector2 AnchorRef()
         {
             var pr = ParentRect();
-            var a = m_aMin + Vector2.Scale(m_aMax - m_aMin, m_pivot);
-            return pr.position + Vector2.Scale(pr.size, a);
+            var a = m_aMin + (m_aMax - m_aMin) * m_pivot;
+            return pr.position + pr.size * a;
         }
 
         /// <summary>A local position set from outside (position, localPosition, SetParent keeping the world place) moves the anchored position.</summary>
