@@ -98,6 +98,8 @@ namespace UnityEngine.StandIn
             Object o = null;
             if (type == typeof(GameObject) && ext == ".prefab") o = Prefab(name);
             else if (type == typeof(TextAsset) && ext != ".prefab" && ext != ".meta") o = new TextAsset(File.ReadAllBytes(file));
+            else if ((type == typeof(AudioClip) || type == typeof(Object)) && (ext == ".wav" || ext == ".mp3" || ext == ".ogg")) o = AudioClip.Import(file);
+            else if ((type == typeof(Texture2D) || type == typeof(Texture) || type == typeof(Object)) && (ext == ".png" || ext == ".jpg" || ext == ".jpeg")) o = Texture2D.Import(file);
             if (o != null) o.name = name;
             return o;
         }
