@@ -295,7 +295,8 @@ namespace UnityEngine.Networking
                     if (m_responseCode >= 400)
                     {
                         handler?.Received(false);
-                        Fail(Result.ProtocolError, "HTTP/1.1 " + m_responseCode + " " + resp.ReasonPhrase);
+                        string phrase = new HttpResponseMessage(resp.StatusCode).ReasonPhrase ?? resp.ReasonPhrase;   // the standard phrase, as Unity gives
+                        Fail(Result.ProtocolError, "HTTP/1.1 " + m_responseCode + " " + phrase);
                         return;
                     }
                 }
