@@ -98,6 +98,8 @@ namespace UnityEngine.StandIn
             Object o = null;
             if (type == typeof(GameObject) && ext == ".prefab") o = Prefab(name);
             else if (type == typeof(TextAsset) && ext != ".prefab" && ext != ".meta") o = new TextAsset(File.ReadAllBytes(file));
+            else if (type.IsAssignableFrom(typeof(GameObject)) && (ext == ".glb" || ext == ".gltf")) o = Gltf.Import(file);
+            else if (type.IsAssignableFrom(typeof(Material)) && ext == ".mat") o = Material.Import(file);
             if (o != null) o.name = name;
             return o;
         }
