@@ -135,14 +135,15 @@ namespace UnityEngine
 
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0)
         {
-            if (submesh >= subMeshCount) subMeshCount = submesh + 1;
             var idx = Copy(indices);
             for (int i = 0; i < idx.Length; i++)
-            {
-                idx[i] += baseVertex;
-                if (idx[i] < 0 || idx[i] >= m_vertices.Length)
-                    throw new ArgumentException("Mesh.SetIndices: index " + idx[i] + " is out of bounds (vertex count " + m_vertices.Length + ").");
-            }
+                if ((idx[i] += baseVertex) < 0 || idx[i] >= m_vertices.Length)
+                {
+                    // Unity logs this and leaves the mesh as it was.
+                    Debug.LogError("Failed setting triangles. Some indices are referencing out of bounds vertices. IndexCount: " + idx.Length + ", VertexCount: " + m_vertices.Length);
+                    return;
+                }
+            if (submesh >= subMeshCount) subMeshCount = submesh + 1;
             m_subMeshes[submesh] = new SubMesh { indices = idx, topology = topology };
             if (calculateBounds) RecalculateBounds();
         }
