@@ -98,6 +98,7 @@ namespace UnityEngine.StandIn
             Object o = null;
             if (type == typeof(GameObject) && ext == ".prefab") o = Prefab(name);
             else if (type == typeof(TextAsset) && ext != ".prefab" && ext != ".meta") o = new TextAsset(File.ReadAllBytes(file));
+            else if ((type == typeof(AnimationClip) || type == typeof(Object)) && ext == ".anim") o = AnimationClip.Import(file);
             if (o != null) o.name = name;
             return o;
         }
