@@ -96,9 +96,8 @@ namespace UnityEngine.AI
             if (n.sqrMagnitude < 1e-12f) return;
             // either winding counts; the surface must face up within the slope limit
             if (Mathf.Abs(n.normalized.y) < minUp) return;
-            var tb = new Bounds(a, Vector3.zero);
-            tb.Encapsulate(b); tb.Encapsulate(c);
-            if (!tb.Intersects(bounds)) return;
+            Vector3 lo = Vector3.Min(a, Vector3.Min(b, c)), hi = Vector3.Max(a, Vector3.Max(b, c)), bl = bounds.min, bh = bounds.max;
+            if (hi.x < bl.x || hi.y < bl.y || hi.z < bl.z || lo.x > bh.x || lo.y > bh.y || lo.z > bh.z) return;
             d.m_tris.Add((a, b, c, area));
         }
     }

@@ -368,7 +368,7 @@ namespace UnityEngine
                 }
                 else if (wrap) { m_time = m_duration; m_emitting = false; }
                 else m_time = t1;
-                int n = (int)m_rateCarry;
+                int n = (int)(m_rateCarry + 1e-4f);
                 m_rateCarry -= n;
                 Emit(n);
             }
