@@ -96,12 +96,13 @@ namespace UnityEngine.StandIn
             string ext = Path.GetExtension(file).ToLowerInvariant();
             string name = Path.GetFileNameWithoutExtension(file);
             Object o = null;
-            if (type == typeof(GameObject) && ext == ".prefab") o = Prefab(name);
+            if (type.IsAssignableFrom(typeof(GameObject)) && ext == ".prefab") o = Prefab(name);
             else if (type == typeof(TextAsset) && ext != ".prefab" && ext != ".meta") o = new TextAsset(File.ReadAllBytes(file));
             else if ((type == typeof(AudioClip) || type == typeof(Object)) && (ext == ".wav" || ext == ".mp3" || ext == ".ogg")) o = AudioClip.Import(file);
             else if ((type == typeof(Texture2D) || type == typeof(Texture) || type == typeof(Object)) && (ext == ".png" || ext == ".jpg" || ext == ".jpeg")) o = Texture2D.Import(file);
             else if (type.IsAssignableFrom(typeof(GameObject)) && (ext == ".glb" || ext == ".gltf")) o = Gltf.Import(file);
             else if (type.IsAssignableFrom(typeof(Material)) && ext == ".mat") o = Material.Import(file);
+            else if ((type == typeof(AnimationClip) || type == typeof(Object)) && ext == ".anim") o = AnimationClip.Import(file);
             if (o != null) o.name = name;
             return o;
         }
