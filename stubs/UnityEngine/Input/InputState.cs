@@ -29,12 +29,12 @@ namespace UnityEngine.StandIn
             m.delta.m_live += screen - m.position.m_live;
             m.position.m_live = screen;
         }
-        /// <summary>0 = left, 1 = right, 2 = middle.</summary>
+        /// <summary>0 = left, 1 = right.</summary>
         public static void PressMouse(int button = 0) => Button(button).Set(true);
         public static void ReleaseMouse(int button = 0) => Button(button).Set(false);
         /// <summary>Wheel movement; one notch is 120 (y up = away from the user).</summary>
         public static void Scroll(Vector2 delta) => Mouse.current.scroll.m_live += delta;
-        static ButtonControl Button(int b) => b == 1 ? Mouse.current.rightButton : b == 2 ? Mouse.current.middleButton : Mouse.current.leftButton;
+        static ButtonControl Button(int b) => b == 1 ? Mouse.current.rightButton : Mouse.current.leftButton;
 
         /// <summary>Puts finger <paramref name="id"/> down at a screen point, or moves it there.</summary>
         public static void Touch(int id, Vector2 screen)

@@ -18,11 +18,7 @@ namespace UnityEngine.InputSystem
         Home = 68, End = 69, Delete = 71, NumpadEnter = 77,
     }
 
-    public enum TouchPhase { None, Began, Moved, Ended, Canceled, Stationary }
-
-    public abstract class InputDevice : InputControl { }
-
-    public class Keyboard : InputDevice
+    public class Keyboard
     {
         internal readonly Dictionary<Key, KeyControl> m_keys = new Dictionary<Key, KeyControl>();
         internal readonly ButtonControl m_ctrl = new ButtonControl(), m_shift = new ButtonControl();
@@ -34,13 +30,12 @@ namespace UnityEngine.InputSystem
         {
             get
             {
-                if (!m_keys.TryGetValue(key, out var k)) m_keys[key] = k = new KeyControl { keyCode = key };
+                if (!m_keys.TryGetValue(key, out var k)) m_keys[key] = k = new KeyControl();
                 return k;
             }
         }
         public ButtonControl ctrlKey => m_ctrl;
         public ButtonControl shiftKey => m_shift;
-        public KeyControl leftCtrlKey => this[Key.LeftCtrl];
         public KeyControl leftCommandKey => this[Key.LeftCommand];
         public KeyControl rightCommandKey => this[Key.RightCommand];
         public KeyControl aKey => this[Key.A];
@@ -60,7 +55,6 @@ namespace UnityEngine.InputSystem
         public KeyControl endKey => this[Key.End];
         public KeyControl escapeKey => this[Key.Escape];
         public KeyControl spaceKey => this[Key.Space];
-        public KeyControl enterKey => this[Key.Enter];
 
         /// <summary>Characters typed since the last frame, raised at the start of the frame.</summary>
         public event Action<char> onTextInput;
@@ -77,7 +71,7 @@ namespace UnityEngine.InputSystem
         }
     }
 
-    public class Mouse : InputDevice
+    public class Mouse
     {
         public static Mouse current => Devices.mouse;
         public Vector2Control position { get; } = new Vector2Control();
@@ -85,16 +79,15 @@ namespace UnityEngine.InputSystem
         public Vector2Control scroll { get; } = new Vector2Control { m_accumulate = true };
         public ButtonControl leftButton { get; } = new ButtonControl();
         public ButtonControl rightButton { get; } = new ButtonControl();
-        public ButtonControl middleButton { get; } = new ButtonControl();
 
         internal void Roll()
         {
             position.Roll(); delta.Roll(); scroll.Roll();
-            leftButton.Roll(); rightButton.Roll(); middleButton.Roll();
+            leftButton.Roll(); rightButton.Roll();
         }
     }
 
-    public class Touchscreen : InputDevice
+    public class Touchscreen
     {
         public static Touchscreen current => Devices.touchscreen;
         readonly TouchControl[] m_touches = new TouchControl[10];
@@ -174,10 +167,7 @@ namespace UnityEngine.InputSystem.Controls
         }
     }
 
-    public class KeyControl : ButtonControl
-    {
-        public Key keyCode { get; internal set; }
-    }
+    public class KeyControl : ButtonControl { }
 
     public class Vector2Control : InputControl<Vector2>
     {
@@ -193,12 +183,6 @@ namespace UnityEngine.InputSystem.Controls
         public override int ReadValue() => m_value;
     }
 
-    public class TouchPhaseControl : InputControl<TouchPhase>
-    {
-        internal TouchPhase m_value;
-        public override TouchPhase ReadValue() => m_value;
-    }
-
     public class TouchControl : InputControl
     {
         internal int m_id;
@@ -207,17 +191,11 @@ namespace UnityEngine.InputSystem.Controls
         public Vector2Control position { get; } = new Vector2Control();
         public Vector2Control delta { get; } = new Vector2Control { m_accumulate = true };
         public IntegerControl touchId { get; } = new IntegerControl();
-        public TouchPhaseControl phase { get; } = new TouchPhaseControl();
-        public bool isInProgress { get { var p = phase.m_value; return p == TouchPhase.Began || p == TouchPhase.Moved || p == TouchPhase.Stationary; } }
 
         internal void Roll()
         {
             press.Roll(); position.Roll(); delta.Roll();
             touchId.m_value = m_id;
-            phase.m_value = press.wasPressedThisFrame && press.isPressed ? TouchPhase.Began
-                : press.wasReleasedThisFrame || (press.wasPressedThisFrame && !press.isPressed) ? TouchPhase.Ended
-                : !press.isPressed ? TouchPhase.None
-                : delta.m_value != Vector2.zero ? TouchPhase.Moved : TouchPhase.Stationary;
         }
         internal void CopyFrom(TouchControl o)
         {
@@ -225,17 +203,13 @@ namespace UnityEngine.InputSystem.Controls
             position.m_value = o == null ? Vector2.zero : o.position.m_value;
             delta.m_value = o == null ? Vector2.zero : o.delta.m_value;
             touchId.m_value = o == null ? 0 : o.touchId.m_value;
-            phase.m_value = o == null ? TouchPhase.None : o.phase.m_value;
         }
     }
 }
 
 namespace UnityEngine.InputSystem
 {
-    public abstract class InputControl
-    {
-        public string name { get; internal set; } = "";
-    }
+    public abstract class InputControl { }
 
     public abstract class InputControl<TValue> : InputControl
     {

@@ -91,36 +91,32 @@ namespace TMPro
     {
         public char character;
         public int index, stringLength, lineNumber;
-        public float origin, xAdvance, ascender, descender, baseLine;
+        public float origin, xAdvance;
         public Vector3 bottomLeft, topRight;
-        public bool isVisible;
     }
 
     public struct TMP_LineInfo
     {
-        public int characterCount, firstCharacterIndex, lastCharacterIndex;
-        public float ascender, descender, baseline, lineHeight, width;
+        public int firstCharacterIndex, lastCharacterIndex;
+        public float ascender, descender;
     }
 
     public struct TMP_LinkInfo
     {
-        public TMP_Text textComponent;
-        public int linkIdFirstCharacterIndex, linkIdLength, linkTextfirstCharacterIndex, linkTextLength;
-        internal string m_id, m_text;
+        public int linkTextfirstCharacterIndex, linkTextLength;
+        internal string m_id;
         public string GetLinkID() => m_id ?? "";
-        public string GetLinkText() => m_text ?? "";
     }
 
     public class TMP_TextInfo
     {
-        public TMP_Text textComponent;
         public int characterCount, lineCount, linkCount;
         public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[0];
         public TMP_LineInfo[] lineInfo = new TMP_LineInfo[0];
         public TMP_LinkInfo[] linkInfo = new TMP_LinkInfo[0];
     }
 
-    public abstract class TMP_Text : MaskableGraphic, ILayoutSource
+    public abstract class TMP_Text : MaskableGraphic
     {
         string m_text = "";
         readonly TMP_TextInfo m_info = new TMP_TextInfo();
@@ -141,18 +137,15 @@ namespace TMPro
         public TMP_TextInfo textInfo { get { Build(false); return m_info; } }
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false) => Build(true);
 
-        public float preferredWidth { get { var r = rectTransform.rect; Layout(r, false); return TextLayout.Width(m_l); } }
-        public float preferredHeight { get { var r = rectTransform.rect; Layout(r, Wraps); return m_l.Count * fontSize * TextLayout.LineHeight; } }
-
         bool Wraps => textWrappingMode == TextWrappingModes.Normal || textWrappingMode == TextWrappingModes.PreserveWhitespace;
 
         /// <summary>Turns the source text into glyphs (tags stripped, escapes parsed) and collects the links; returns them by glyph range.</summary>
-        List<(string id, int idAt, int first, int count)> Parse()
+        List<(string id, int first, int count)> Parse()
         {
             m_g.Clear();
-            var links = new List<(string, int, int, int)>();
+            var links = new List<(string, int, int)>();
             string s = m_text, id = null;
-            int linkStart = 0, idAt = 0;
+            int linkStart = 0;
             bool noparse = false;
             float cw = fontSize * TextLayout.CharWidth;
             for (int i = 0; i < s.Length;)
@@ -171,8 +164,8 @@ namespace TMPro
                             var tag = s.Substring(i + 1, n - 2);
                             var low = tag.ToLowerInvariant();
                             if (low == "noparse") noparse = true;
-                            else if (low.StartsWith("link=")) { id = tag.Substring(5).Trim('"', '\''); idAt = s.IndexOf(id, i, StringComparison.Ordinal); linkStart = m_g.Count; }
-                            else if (low == "/link" && id != null) { links.Add((id, idAt, linkStart, m_g.Count - linkStart)); id = null; }
+                            else if (low.StartsWith("link=")) { id = tag.Substring(5).Trim('"', '\''); linkStart = m_g.Count; }
+                            else if (low == "/link" && id != null) { links.Add((id, linkStart, m_g.Count - linkStart)); id = null; }
                             else if (low == "br") m_g.Add(new Glyph { ch = '\n', src = i, len = n });
                             i += n;
                             continue;
@@ -189,11 +182,11 @@ namespace TMPro
                 m_g.Add(new Glyph { ch = s[i], src = i, len = 1, w = s[i] == '\n' ? 0f : cw });
                 i++;
             }
-            if (id != null) links.Add((id, idAt, linkStart, m_g.Count - linkStart));
+            if (id != null) links.Add((id, linkStart, m_g.Count - linkStart));
             return links;
         }
 
-        List<(string id, int idAt, int first, int count)> Layout(Rect r, bool wrap)
+        List<(string id, int first, int count)> Layout(Rect r, bool wrap)
         {
             var links = Parse();
             TextLayout.Lines(m_g, wrap ? r.width : 0f, m_l);
@@ -212,7 +205,6 @@ namespace TMPro
             var links = Layout(r, Wraps);
             float lh = fontSize * TextLayout.LineHeight;
             var info = m_info;
-            info.textComponent = this;
             info.characterCount = m_g.Count;
             info.characterInfo = new TMP_CharacterInfo[m_g.Count];
             info.lineCount = m_l.Count;
@@ -222,8 +214,7 @@ namespace TMPro
                 var l = m_l[li];
                 info.lineInfo[li] = new TMP_LineInfo
                 {
-                    firstCharacterIndex = l.first, lastCharacterIndex = l.last, characterCount = l.last - l.first + 1,
-                    ascender = l.top, descender = l.top - lh, baseline = l.top - fontSize, lineHeight = lh, width = l.width,
+                    firstCharacterIndex = l.first, lastCharacterIndex = l.last, ascender = l.top, descender = l.top - lh,
                 };
             }
             for (int i = 0; i < m_g.Count; i++)
@@ -233,23 +224,16 @@ namespace TMPro
                 info.characterInfo[i] = new TMP_CharacterInfo
                 {
                     character = g.ch, index = g.src, stringLength = g.len, lineNumber = g.line,
-                    origin = g.x, xAdvance = g.x + g.w, ascender = line.ascender, descender = line.descender, baseLine = line.baseline,
+                    origin = g.x, xAdvance = g.x + g.w,
                     bottomLeft = new Vector3(g.x, line.descender, 0f), topRight = new Vector3(g.x + g.w, line.ascender, 0f),
-                    isVisible = !char.IsWhiteSpace(g.ch),
                 };
             }
             info.linkCount = links.Count;
             info.linkInfo = new TMP_LinkInfo[links.Count];
             for (int k = 0; k < links.Count; k++)
             {
-                var (id, idAt, first, count) = links[k];
-                var txt = new char[count];
-                for (int i = 0; i < count; i++) txt[i] = m_g[first + i].ch;
-                info.linkInfo[k] = new TMP_LinkInfo
-                {
-                    textComponent = this, m_id = id, m_text = new string(txt), linkIdLength = id.Length,
-                    linkIdFirstCharacterIndex = idAt, linkTextfirstCharacterIndex = first, linkTextLength = count,
-                };
+                var (id, first, count) = links[k];
+                info.linkInfo[k] = new TMP_LinkInfo { m_id = id, linkTextfirstCharacterIndex = first, linkTextLength = count };
             }
         }
     }

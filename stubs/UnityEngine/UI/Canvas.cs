@@ -16,7 +16,6 @@ namespace UnityEngine
         static readonly List<Canvas> s_new = new List<Canvas>();
         static int s_order;
         RenderMode m_mode;
-        float m_scale = 1f;
         bool m_driving;
         internal int m_renderOrder = ++s_order;
 
@@ -39,7 +38,6 @@ namespace UnityEngine
 
         public RenderMode renderMode { get => m_mode; set { m_mode = value; Flush(); Drive(); } }
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
         public Camera worldCamera { get; set; }
 
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>(true) == null;
@@ -60,9 +58,8 @@ namespace UnityEngine
             {
                 if (!isRootCanvas) return rootCanvas.scaleFactor;
                 var sc = GetComponent<CanvasScaler>();
-                return sc != null && sc.enabled ? sc.Factor(this) : m_scale;
+                return sc != null && sc.enabled ? sc.Factor(this) : 1f;
             }
-            set { m_scale = value; Drive(); }
         }
 
         /// <summary>Sizes a root screen canvas: the screen in canvas units, centred on the screen, scaled by scaleFactor.</summary>
@@ -92,7 +89,6 @@ namespace UnityEngine
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 }
 
@@ -102,37 +98,26 @@ namespace UnityEngine.UI
     public class CanvasScaler : UIBehaviour
     {
         public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
-        public enum ScreenMatchMode { MatchWidthOrHeight = 0, Expand = 1, Shrink = 2 }
 
         ScaleMode m_mode;
         Vector2 m_ref = new Vector2(800f, 600f);
-        ScreenMatchMode m_match;
-        float m_weight, m_factor = 1f;
+        float m_weight;
 
         public ScaleMode uiScaleMode { get => m_mode; set { m_mode = value; Redrive(); } }
         public Vector2 referenceResolution { get => m_ref; set { m_ref = value; Redrive(); } }
-        public ScreenMatchMode screenMatchMode { get => m_match; set { m_match = value; Redrive(); } }
         public float matchWidthOrHeight { get => m_weight; set { m_weight = value; Redrive(); } }
-        public float scaleFactor { get => m_factor; set { m_factor = value; Redrive(); } }
         public float dynamicPixelsPerUnit { get; set; } = 1f;
 
         void Redrive() => GetComponent<Canvas>()?.Drive();
 
-        /// <summary>The canvas scale factor, computed as Unity's scaler does (ScaleWithScreenSize: a log-space blend of width and height).</summary>
+        /// <summary>The canvas scale factor as Unity's scaler computes it: ScaleWithScreenSize blends the width and height
+        /// ratios in log space (match width or height); a world canvas takes dynamicPixelsPerUnit; otherwise 1.</summary>
         internal float Factor(Canvas c)
         {
             if (c.renderMode == RenderMode.WorldSpace) return dynamicPixelsPerUnit;
-            if (m_mode == ScaleMode.ConstantPixelSize) return m_factor;
-            if (m_mode == ScaleMode.ConstantPhysicalSize) return 1f;
-            float w = Screen.width, h = Screen.height;
-            switch (m_match)
-            {
-                case ScreenMatchMode.Expand: return Mathf.Min(w / m_ref.x, h / m_ref.y);
-                case ScreenMatchMode.Shrink: return Mathf.Max(w / m_ref.x, h / m_ref.y);
-                default:
-                    float lw = (float)System.Math.Log(w / m_ref.x, 2), lh = (float)System.Math.Log(h / m_ref.y, 2);
-                    return Mathf.Pow(2f, Mathf.Lerp(lw, lh, m_weight));
-            }
+            if (m_mode != ScaleMode.ScaleWithScreenSize) return 1f;
+            float lw = (float)System.Math.Log(Screen.width / m_ref.x, 2), lh = (float)System.Math.Log(Screen.height / m_ref.y, 2);
+            return Mathf.Pow(2f, Mathf.Lerp(lw, lh, m_weight));
         }
     }
 
@@ -163,8 +148,7 @@ namespace UnityEngine.UI
                 if (!g.Raycast(eventData.position, cam)) continue;
                 resultAppendList.Add(new RaycastResult
                 {
-                    gameObject = g.gameObject, module = this, depth = i, sortingOrder = c.sortingOrder,
-                    screenPosition = eventData.position, worldPosition = g.rectTransform.position, index = resultAppendList.Count,
+                    gameObject = g.gameObject, module = this, depth = i, sortingOrder = c.sortingOrder, index = resultAppendList.Count,
                 });
             }
         }

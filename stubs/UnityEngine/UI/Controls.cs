@@ -9,19 +9,14 @@ namespace UnityEngine.UI
     {
         public enum Transition { None, ColorTint, SpriteSwap, Animation }
         public Transition transition { get; set; } = Transition.ColorTint;
-        public Graphic targetGraphic { get; set; }
-        public bool interactable { get; set; } = true;
 
         /// <summary>Interactable unless a CanvasGroup up the hierarchy says otherwise.</summary>
         public virtual bool IsInteractable()
         {
-            if (!interactable) return false;
             for (var t = transform; t != null; t = t.parent)
             {
                 var g = t.GetComponent<CanvasGroup>();
-                if (g == null || !g.enabled) continue;
-                if (!g.interactable) return false;
-                if (g.ignoreParentGroups) break;
+                if (g != null && g.enabled && !g.interactable) return false;
             }
             return true;
         }
@@ -39,19 +34,8 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Toggle : Selectable, IPointerClickHandler
-    {
-        public class ToggleEvent : UnityEvent<bool> { }
-        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
-        bool m_isOn;
-        public bool isOn { get => m_isOn; set { if (m_isOn == value) return; m_isOn = value; onValueChanged.Invoke(value); } }
-
-        public virtual void OnPointerClick(PointerEventData eventData)
-        {
-            if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || !IsInteractable()) return;
-            isOn = !isOn;
-        }
-    }
+    /// <summary>Only named by the scripts.</summary>
+    public class Toggle : Selectable { }
 
     [RequireComponent(typeof(RectTransform))]
     public class ScrollRect : UIBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler, IScrollHandler
@@ -60,7 +44,6 @@ namespace UnityEngine.UI
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
-        public bool vertical { get; set; } = true;
         public MovementType movementType { get; set; } = MovementType.Elastic;
         public float scrollSensitivity { get; set; } = 1f;
 
@@ -103,7 +86,6 @@ namespace UnityEngine.UI
         void Move(Vector2 d)
         {
             if (!horizontal) d.x = 0f;
-            if (!vertical) d.y = 0f;
             var p = content.anchoredPosition + d;
             content.anchoredPosition = p;
             if (movementType != MovementType.Clamped) return;
@@ -124,7 +106,7 @@ namespace UnityEngine.UI
             if (content == null || !IsActive()) return;
             var d = data.scrollDelta;
             d.y *= -1f;
-            if (vertical && !horizontal) { if (Mathf.Abs(d.x) > Mathf.Abs(d.y)) d.y = d.x; d.x = 0f; }
+            if (!horizontal) { if (Mathf.Abs(d.x) > Mathf.Abs(d.y)) d.y = d.x; d.x = 0f; }
             Move(d * scrollSensitivity);
         }
 

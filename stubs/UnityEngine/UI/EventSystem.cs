@@ -35,7 +35,6 @@ namespace UnityEngine.EventSystems
 
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
 
-        public int pointerId { get; set; }
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
         public Vector2 pressPosition { get; set; }
@@ -47,12 +46,10 @@ namespace UnityEngine.EventSystems
         public bool dragging { get; set; }
         public bool useDragThreshold { get; set; } = true;
         public GameObject pointerPress { get; set; }
-        public GameObject rawPointerPress { get; set; }
         public GameObject pointerDrag { get; set; }
         public GameObject pointerClick { get; set; }
         public RaycastResult pointerCurrentRaycast { get; set; }
         public RaycastResult pointerPressRaycast { get; set; }
-        public Camera enterEventCamera => pointerCurrentRaycast.module == null ? null : pointerCurrentRaycast.module.eventCamera;
         public Camera pressEventCamera => pointerPressRaycast.module == null ? null : pointerPressRaycast.module.eventCamera;
         internal GameObject m_lastPress;
     }
@@ -61,14 +58,9 @@ namespace UnityEngine.EventSystems
     {
         public GameObject gameObject;
         public BaseRaycaster module;
-        public float distance;
         public float index;
         public int depth;
-        public int sortingLayer;
         public int sortingOrder;
-        public Vector3 worldPosition;
-        public Vector2 screenPosition;
-        public bool isValid => module != null && gameObject != null;
     }
 
     public abstract class BaseRaycaster : UIBehaviour
@@ -90,11 +82,7 @@ namespace UnityEngine.EventSystems
             Host.Resetting += () => { s_systems.Clear(); BaseRaycaster.s_all.Clear(); };
         }
 
-        public static EventSystem current
-        {
-            get => s_systems.Count > 0 ? s_systems[0] : null;
-            set { if (value == null) return; s_systems.Remove(value); s_systems.Insert(0, value); }
-        }
+        public static EventSystem current => s_systems.Count > 0 ? s_systems[0] : null;
         public int pixelDragThreshold { get; set; } = 10;
         public BaseInputModule currentInputModule { get; private set; }
 
@@ -172,10 +160,10 @@ namespace UnityEngine.InputSystem.UI
 {
     using UnityEngine.EventSystems;
 
-    /// <summary>The pointer part of the Input System UI module: one pointer for the mouse (three buttons), one per touch.</summary>
+    /// <summary>The pointer part of the Input System UI module: one pointer for the mouse (left and right button), one per touch.</summary>
     public class InputSystemUIInputModule : BaseInputModule
     {
-        readonly PointerEventData[] m_mouse = new PointerEventData[3];
+        readonly PointerEventData[] m_mouse = new PointerEventData[2];
         readonly Dictionary<int, PointerEventData> m_touches = new Dictionary<int, PointerEventData>();
         readonly List<RaycastResult> m_hits = new List<RaycastResult>();
 
@@ -190,7 +178,7 @@ namespace UnityEngine.InputSystem.UI
                     bool down = t.press.wasPressedThisFrame, up = t.press.wasReleasedThisFrame;
                     if (!t.press.isPressed && !up && !down) continue;
                     int id = t.touchId.ReadValue();
-                    if (!m_touches.TryGetValue(id, out var d)) m_touches[id] = d = new PointerEventData(es) { pointerId = id };
+                    if (!m_touches.TryGetValue(id, out var d)) m_touches[id] = d = new PointerEventData(es);
                     var pos = t.position.ReadValue();
                     d.delta = pos - d.position;
                     if (down) d.delta = Vector2.zero;
@@ -200,12 +188,12 @@ namespace UnityEngine.InputSystem.UI
                 }
             var m = Mouse.current;
             if (m == null) return;
-            var buttons = new[] { m.leftButton, m.rightButton, m.middleButton };
+            var buttons = new[] { m.leftButton, m.rightButton };
             var mp = m.position.ReadValue();
             GameObject over = null;
-            for (int b = 0; b < 3; b++)
+            for (int b = 0; b < 2; b++)
             {
-                var d = m_mouse[b] ?? (m_mouse[b] = new PointerEventData(es) { pointerId = -1 - b, button = (PointerEventData.InputButton)b });
+                var d = m_mouse[b] ?? (m_mouse[b] = new PointerEventData(es) { button = (PointerEventData.InputButton)b });
                 d.delta = mp - d.position;
                 d.position = mp;
                 if (b == 0)
@@ -253,7 +241,6 @@ namespace UnityEngine.InputSystem.UI
             d.clickCount = pressed == d.m_lastPress && now - d.clickTime < 0.3f ? d.clickCount + 1 : 1;
             d.clickTime = now;
             d.pointerPress = d.m_lastPress = pressed;
-            d.rawPointerPress = go;
             d.pointerClick = ExecuteEvents.GetEventHandler<IPointerClickHandler>(go);
             d.pointerDrag = ExecuteEvents.GetEventHandler<IDragHandler>(go);
         }
@@ -271,7 +258,7 @@ namespace UnityEngine.InputSystem.UI
             if (d.pointerPress != d.pointerDrag)
             {
                 d.eligibleForClick = false;
-                d.pointerPress = d.rawPointerPress = null;
+                d.pointerPress = null;
             }
             ExecuteEvents.Execute<IDragHandler>(d.pointerDrag, d, (h, e) => h.OnDrag(e));
         }
@@ -283,7 +270,7 @@ namespace UnityEngine.InputSystem.UI
                 ExecuteEvents.Execute<IPointerClickHandler>(d.pointerClick, d, (h, e) => h.OnPointerClick(e));
             if (d.pointerDrag != null && d.dragging) ExecuteEvents.Execute<IEndDragHandler>(d.pointerDrag, d, (h, e) => h.OnEndDrag(e));
             d.eligibleForClick = d.dragging = false;
-            d.pointerPress = d.rawPointerPress = d.pointerDrag = d.pointerClick = null;
+            d.pointerPress = d.pointerDrag = d.pointerClick = null;
         }
     }
 }

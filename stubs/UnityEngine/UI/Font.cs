@@ -13,36 +13,24 @@ namespace UnityEngine
     /// <summary>A font by name only; there are no glyphs.</summary>
     public sealed class Font : Object
     {
-        public Font() { }
-        public Font(string name) { this.name = name; fontNames = new[] { name }; }
-        public string[] fontNames { get; set; } = new string[0];
-        public bool dynamic => true;
-
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname);
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size)
-            => new Font(fontnames != null && fontnames.Length > 0 ? fontnames[0] : "") { fontNames = fontnames ?? new string[0] };
+            => new Font { name = fontnames != null && fontnames.Length > 0 ? fontnames[0] : "" };
     }
 
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
-            => new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
     }
 
     public struct TextGenerationSettings
     {
-        public Font font;
-        public Color color;
         public int fontSize;
         public float lineSpacing;
         public bool richText;
         public float scaleFactor;
-        public FontStyle fontStyle;
         public TextAnchor textAnchor;
         public VerticalWrapMode verticalOverflow;
         public HorizontalWrapMode horizontalOverflow;
@@ -51,7 +39,7 @@ namespace UnityEngine
     }
 
     public struct UICharInfo { public Vector2 cursorPos; public float charWidth; }
-    public struct UILineInfo { public int startCharIdx; public int height; public float topY; public float leading; }
+    public struct UILineInfo { public int startCharIdx; public int height; public float topY; }
 
     /// <summary>Every character of the string is laid out (rich-text tags as zero-width ones), so indices are string indices.</summary>
     public sealed class TextGenerator
@@ -63,7 +51,6 @@ namespace UnityEngine
 
         public IList<UICharInfo> characters => m_chars;
         public IList<UILineInfo> lines => m_lines;
-        public int characterCount => m_chars.Count;
         public int characterCountVisible { get; private set; }
         public int lineCount => m_lines.Count;
 

@@ -34,20 +34,13 @@ namespace UnityEngine.UI
         /// <summary>False when a CanvasGroup up the hierarchy blocks no raycasts or a RectMask2D clips the point away.</summary>
         public virtual bool Raycast(Vector2 sp, Camera eventCamera)
         {
-            bool groups = true;
             for (var t = transform; t != null; t = t.parent)
             {
                 var mask = t.GetComponent<RectMask2D>();
                 if (mask != null && mask.isActiveAndEnabled && t != transform
                     && !RectTransformUtility.RectangleContainsScreenPoint((RectTransform)t, sp, eventCamera)) return false;
-                var g = groups ? t.GetComponent<CanvasGroup>() : null;
-                if (g != null && g.enabled)
-                {
-                    if (!g.blocksRaycasts) return false;
-                    if (g.ignoreParentGroups) groups = false;
-                }
-                var c = t.GetComponent<Canvas>();
-                if (c != null && c.overrideSorting) break;
+                var g = t.GetComponent<CanvasGroup>();
+                if (g != null && g.enabled && !g.blocksRaycasts) return false;
             }
             return true;
         }
@@ -83,7 +76,6 @@ namespace UnityEngine.UI
         public HorizontalWrapMode horizontalOverflow { get; set; }
         public VerticalWrapMode verticalOverflow { get; set; }
         public float lineSpacing { get; set; } = 1f;
-        public bool resizeTextForBestFit { get; set; }
 
         public TextGenerator cachedTextGenerator => m_gen;
 
@@ -92,8 +84,8 @@ namespace UnityEngine.UI
 
         public TextGenerationSettings GetGenerationSettings(Vector2 extents) => new TextGenerationSettings
         {
-            font = font, color = color, fontSize = fontSize, lineSpacing = lineSpacing, richText = supportRichText,
-            scaleFactor = pixelsPerUnit, fontStyle = fontStyle, textAnchor = alignment, verticalOverflow = verticalOverflow,
+            fontSize = fontSize, lineSpacing = lineSpacing, richText = supportRichText,
+            scaleFactor = pixelsPerUnit, textAnchor = alignment, verticalOverflow = verticalOverflow,
             horizontalOverflow = horizontalOverflow, generationExtents = extents, pivot = rectTransform.pivot,
         };
 

@@ -1,6 +1,6 @@
-// Stand-in for uGUI's auto layout: LayoutElement, Vertical/HorizontalLayoutGroup, ContentSizeFitter, AspectRatioFitter
-// and LayoutRebuilder. Groups stack their children (padding, spacing, alignment, control and force-expand), fitters
-// take the preferred size; done by ForceRebuildLayoutImmediate and once per frame.
+// Stand-in for uGUI's auto layout: LayoutElement, VerticalLayoutGroup, ContentSizeFitter, AspectRatioFitter and
+// LayoutRebuilder. The group stacks its children from the top left (padding, spacing, control and force-expand), the
+// fitter takes the preferred height; done by ForceRebuildLayoutImmediate and once per frame.
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 using UnityEngine.StandIn;
@@ -10,7 +10,6 @@ namespace UnityEngine.UI
     public class LayoutElement : UIBehaviour
     {
         public bool ignoreLayout { get; set; }
-        public float preferredWidth { get; set; } = -1f;
         public float preferredHeight { get; set; } = -1f;
     }
 
@@ -20,7 +19,6 @@ namespace UnityEngine.UI
         protected override void OnEnable() => UiLayout.s_live.Add(this);
         protected override void OnDisable() => UiLayout.s_live.Remove(this);
         public RectOffset padding { get; set; } = new RectOffset();
-        public TextAnchor childAlignment { get; set; }
         internal abstract int MainAxis { get; }
     }
 
@@ -68,14 +66,13 @@ namespace UnityEngine.UI
             if (kids.Count == 0) return;
             float start = axis == 0 ? padding.left : padding.top;
             float inner = rt.rect.size[axis] - Pad(axis);
-            float align = TextLayout.Factors(childAlignment)[axis];
             var edge = axis == 0 ? RectTransform.Edge.Left : RectTransform.Edge.Top;
             if (axis != MainAxis)
             {
                 foreach (var c in kids)
                 {
                     float size = Control(axis) ? (Expand(axis) ? inner : Mathf.Min(UiLayout.Preferred(c, axis), inner)) : c.rect.size[axis];
-                    c.SetInsetAndSizeFromParentEdge(edge, start + (inner - size) * align, size);
+                    c.SetInsetAndSizeFromParentEdge(edge, start, size);
                 }
                 return;
             }
@@ -83,19 +80,18 @@ namespace UnityEngine.UI
             float total = spacing * (kids.Count - 1);
             for (int i = 0; i < kids.Count; i++) total += slots[i] = Size(kids[i], axis);
             float extra = inner - total;
-            if (extra > 0f && Expand(axis)) { for (int i = 0; i < slots.Length; i++) slots[i] += extra / kids.Count; extra = 0f; }
-            float pos = start + Mathf.Max(0f, extra) * align;
+            if (extra > 0f && Expand(axis)) { for (int i = 0; i < slots.Length; i++) slots[i] += extra / kids.Count; }
+            float pos = start;
             for (int i = 0; i < kids.Count; i++)
             {
                 float size = Control(axis) ? slots[i] : kids[i].rect.size[axis];
-                kids[i].SetInsetAndSizeFromParentEdge(edge, pos + (slots[i] - size) * align, size);
+                kids[i].SetInsetAndSizeFromParentEdge(edge, pos, size);
                 pos += slots[i] + spacing;
             }
         }
     }
 
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { internal override int MainAxis => 1; }
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { internal override int MainAxis => 0; }
 
     [RequireComponent(typeof(RectTransform))]
     public class ContentSizeFitter : UIBehaviour
@@ -103,7 +99,6 @@ namespace UnityEngine.UI
         protected override void OnEnable() => UiLayout.s_live.Add(this);
         protected override void OnDisable() => UiLayout.s_live.Remove(this);
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
     }
 
@@ -167,8 +162,6 @@ namespace UnityEngine.UI
             var fit = Get<ContentSizeFitter>(rt);
             var grp = Get<HorizontalOrVerticalLayoutGroup>(rt);
             Get<AspectRatioFitter>(rt)?.Apply();
-            if (fit != null && fit.horizontalFit == ContentSizeFitter.FitMode.PreferredSize)
-                rt.SetSizeWithCurrentAnchors(RectTransform.Axis.Horizontal, Preferred(rt, 0));
             grp?.Arrange(0);
             for (int i = 0; i < rt.childCount; i++) if (rt.GetChild(i) is RectTransform c) Layout(c);
             if (fit != null && fit.verticalFit == ContentSizeFitter.FitMode.PreferredSize)
@@ -186,7 +179,7 @@ namespace UnityEngine.UI
         internal static float Preferred(RectTransform rt, int axis)
         {
             var le = Get<LayoutElement>(rt);
-            if (le != null && (axis == 0 ? le.preferredWidth : le.preferredHeight) >= 0f) return axis == 0 ? le.preferredWidth : le.preferredHeight;
+            if (le != null && axis == 1 && le.preferredHeight >= 0f) return le.preferredHeight;
             float v = 0f;
             var grp = Get<HorizontalOrVerticalLayoutGroup>(rt);
             if (grp != null) v = grp.Preferred(axis);
