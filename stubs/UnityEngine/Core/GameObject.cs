@@ -84,6 +84,7 @@ namespace UnityEngine
                 else m_components.Insert(0, nt);
             }
             else m_components.Add(c);
+            c.OnAdded();
             return c;
         }
 
@@ -155,6 +156,8 @@ namespace UnityEngine
 
         /// <summary>Clears the lifecycle state a copy must not inherit (Instantiate).</summary>
         internal virtual void ResetLifecycle() { }
+        /// <summary>Called when the component is added to its object (not for Instantiate copies).</summary>
+        internal virtual void OnAdded() { }
         /// <summary>Called on a copy after its references were remapped; deep state is copied here.</summary>
         internal virtual void OnCloned() { }
         /// <summary>Called by the host when the component leaves the world (destroyed).</summary>

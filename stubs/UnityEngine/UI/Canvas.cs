@@ -13,7 +13,6 @@ namespace UnityEngine
     public sealed class Canvas : Behaviour
     {
         static readonly List<Canvas> s_all = new List<Canvas>();
-        static readonly List<Canvas> s_new = new List<Canvas>();
         static int s_order;
         RenderMode m_mode;
         bool m_driving;
@@ -21,22 +20,15 @@ namespace UnityEngine
 
         static Canvas()
         {
-            Host.BeginFrame += () => { Flush(); foreach (var c in s_all.ToArray()) if (c.m_go != null && !c.m_go.m_asset) c.Drive(); };
-            Host.Resetting += () => { s_all.Clear(); s_new.Clear(); };
+            Host.BeginFrame += () => { foreach (var c in s_all.ToArray()) if (c.m_go != null && !c.m_go.m_asset) c.Drive(); };
+            Host.Resetting += () => s_all.Clear();
         }
-        Canvas() { s_new.Add(this); }
+        internal override void OnAdded() => Bind();
+        internal override void OnCloned() { m_renderOrder = ++s_order; Bind(); }
+        void Bind() { if (transform is RectTransform rt) { rt.m_canvas = this; s_all.Add(this); } }
+        internal override void OnRemoved() { s_all.Remove(this); if (transform is RectTransform rt && rt.m_canvas == this) rt.m_canvas = null; }
 
-        /// <summary>Binds canvases added since the last call to their RectTransforms.</summary>
-        internal static void Flush()
-        {
-            if (s_new.Count == 0) return;
-            foreach (var c in s_new.ToArray())
-                if (c.m_go != null && !c.m_destroyed && c.transform is RectTransform rt) { rt.m_canvas = c; s_all.Add(c); s_new.Remove(c); }
-        }
-        internal override void OnCloned() { m_renderOrder = ++s_order; s_new.Add(this); }
-        internal override void OnRemoved() { s_all.Remove(this); s_new.Remove(this); if (transform is RectTransform rt && rt.m_canvas == this) rt.m_canvas = null; }
-
-        public RenderMode renderMode { get => m_mode; set { m_mode = value; Flush(); Drive(); } }
+        public RenderMode renderMode { get => m_mode; set { m_mode = value; Drive(); } }
         public int sortingOrder { get; set; }
         public Camera worldCamera { get; set; }
 
@@ -77,7 +69,6 @@ namespace UnityEngine
 
         public static void ForceUpdateCanvases()
         {
-            Flush();
             foreach (var c in s_all.ToArray()) c.Drive();
             UiLayout.Pass();
         }

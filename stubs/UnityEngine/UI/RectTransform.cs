@@ -55,7 +55,6 @@ namespace UnityEngine
         {
             get
             {
-                Canvas.Flush();
                 if (m_canvas != null) m_canvas.Drive();
                 var size = ParentRect().size * (m_aMax - m_aMin) + m_size;
                 return new Rect(-m_pivot.x * size.x, -m_pivot.y * size.y, size.x, size.y);
