@@ -135,6 +135,7 @@ namespace UnityEngine
             c.OnCloned();
         }
 
+        public static T[] FindObjectsByType<T>() where T : Object => Host.Find<T>(false).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Host.Find<T>(false).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object
             => Host.Find<T>(inactive == FindObjectsInactive.Include).ToArray();
