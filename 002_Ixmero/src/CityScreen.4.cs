@@ -308,7 +308,7 @@ namespace Ixmero
                     // The last post has no next post to link a rail to.
                     if (i + 2 > 14) continue;
                     float u4 = (i + 2) / Step, x4 = -span / 2 + u4 * span;
-                    var pA = new Vector3(x, Yat(u3) + 0.62f, side), pB = new Vector3(x4, Yat(u4) + 0.62f, side);
+                    Vector3 pA = new Vector3(x, Yat(u3) + 0.62f, side), pB = new Vector3(x4, Yat(u4) + 0.62f, side);
                     Box(new Vector3((pB - pA).magnitude, 0.07f, 0.07f), railP, pondG.transform,
                         (pA + pB) / 2, new Vector3(0, 0, Mathf.Atan2(pB.y - pA.y, pB.x - pA.x) * Deg));
                 }

@@ -36,9 +36,9 @@ namespace Ixmero
         /// <summary>One mic block while she speaks; true once a human voice is heard over her echo.</summary>
         public bool Feed(float rms, float dt, float noiseFloor)
         {
-            float db = 20f * Mathf.Log10(Mathf.Max(rms, 1e-5f));
+            float db = 20f * (float)System.Math.Log10(Mathf.Max(rms, 1e-5f));
             _last = db;
-            float floorDb = 20f * Mathf.Log10(Mathf.Max(noiseFloor * 2f, 1e-5f));
+            float floorDb = 20f * (float)System.Math.Log10(Mathf.Max(noiseFloor * 2f, 1e-5f));
             if (_learnt < Learn)
             {
                 // Her first words teach the model; nothing is judged yet.

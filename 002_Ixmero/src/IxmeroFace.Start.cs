@@ -10,5 +10,9 @@ namespace Ixmero
             _net = GetComponent<AgentClient>();
             _showMusic = GetComponent<ShowMusic>();
         }
+
+        // Builds the current avatar. Declared here so its callers compile; the set-up that
+        // implements it is not written yet, and until then the calls do nothing.
+        partial void Rebuild();
     }
 }
