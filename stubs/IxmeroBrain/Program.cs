@@ -28,6 +28,8 @@ namespace IxmeroBrain
             Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
         };
 
+        const int MaxText = 4000;
+
         static IResult J(object o) => Results.Text(JsonSerializer.Serialize(o, Opts), "application/json; charset=utf-8");
         static IResult Ok() => J(new { ok = true });
 
@@ -152,10 +154,13 @@ namespace IxmeroBrain
                     foreign = src != "" && src != "desktop";
                 }
                 if (string.IsNullOrWhiteSpace(uid) || string.IsNullOrWhiteSpace(text)) return Results.Json(new { detail = "нужны user_id и text" }, statusCode: 400);
+                if (text.Length > MaxText) return Results.Json(new { detail = $"сообщение слишком длинное: {text.Length} символов, можно до {MaxText}" }, statusCode: 413);
                 var (reply, turn) = L(() => Brain.Talk(Brain.U(uid), text, ui, cid, voice, foreign, heard));
                 // a typed answer comes after the think time, while /status shows the plan
                 if (!voice && !foreign)
                     while (Brain.Now < turn.Start + turn.Think && !turn.Stopped) await Task.Delay(50);
+                // a turn stopped while she thought says nothing
+                if (turn.Stopped) return J(new { silence = true, text = "", heard = "", turn = turn.Id });
                 return J(reply);
             });
             app.MapPost("/talk/new/{uid}", (string uid) => J(new { stopped = L(() => { Brain.Remember(Brain.U(uid), "session", "новый разговор"); return false; }) }));

@@ -1,0 +1,221 @@
+using System;
+using Object = UnityEngine.Object;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace Ixmero.Tests
+{
+    /// <summary>The brain link: AgentClient's jobs against the brain stand-in, each run from its start.</summary>
+    public class LinkTests
+    {
+        // --- helpers ---
+
+        /// <summary>AgentClient's statics as a new process has them; port 8100 is shared on this machine, so a free one stands in.</summary>
+        static void FreshProcess()
+        {
+            const BindingFlags S = BindingFlags.Static | BindingFlags.NonPublic;
+            var t = typeof(AgentClient);
+            t.GetField("_brainLaunched", S).SetValue(null, false);
+            t.GetField("_brain", S).SetValue(null, null);
+            t.GetField("_sittingSent", S).SetValue(null, false);
+            t.GetField("_brainPort", S).SetValue(null, Brain.FreePort());
+        }
+
+        /// <summary>A fresh process, the saved address (if any) and the program booted; its AgentClient from the face object.</summary>
+        static AgentClient Boot(World w, string saved = null)
+        {
+            FreshProcess();
+            // the update server's hosts point at the brain stand-in (or at nothing)
+            string local = saved ?? "http://127.0.0.1:" + Brain.FreePort();
+            Environment.SetEnvironmentVariable("STANDIN_HOSTS", "ixmero.com=" + local + ";download.ixmero.com=" + local);
+            if (saved != null) PlayerPrefs.SetString(AgentClient.BrainUrlKey, saved);
+            w.Boot();
+            return Object.FindFirstObjectByType<IxmeroFace>().GetComponent<AgentClient>();
+        }
+
+        static AgentClient Linked(World w, Brain b)
+        {
+            var c = Boot(w, b.Url);
+            Assert.True(w.RunUntil(() => c.Brain != ""), c.ConnectionStatus);
+            return c;
+        }
+
+        /// <summary>Runs frames until the call's callback comes and returns what it got.</summary>
+        static T Call<T>(World w, Action<Action<T>> call)
+        {
+            bool done = false; T got = default;
+            call(x => { got = x; done = true; });
+            Assert.True(w.RunUntil(() => done), "no answer");
+            return got;
+        }
+
+        /// <summary>The brain as a user installs it: an executable IxmeroBrain.exe beside the data folder (here a script running the built brain).</summary>
+        static string InstallBrain()
+        {
+            string app = Path.GetDirectoryName(Application.dataPath);
+            Directory.CreateDirectory(app);
+            string exe = Path.Combine(app, "IxmeroBrain.exe");
+            File.WriteAllText(exe, "#!/bin/sh\nexec \"" + Path.Combine(AppContext.BaseDirectory, "IxmeroBrain") + "\" \"$@\"\n");
+            File.SetUnixFileMode(exe, File.GetUnixFileMode(exe) | UnixFileMode.UserExecute);
+            return app;
+        }
+
+        /// <summary>Starts the installed brain on a port, as the user (or an earlier start) left it running.</summary>
+        static Process RunBrain(string app, int port)
+        {
+            var psi = new ProcessStartInfo(Path.Combine(app, "IxmeroBrain.exe")) { WorkingDirectory = app, UseShellExecute = false, RedirectStandardOutput = true };
+            psi.Environment["PORT"] = port.ToString();
+            var p = Process.Start(psi);
+            p.BeginOutputReadLine();
+            string file = Path.Combine(app, "data", "brain.port");
+            var clock = Stopwatch.StartNew();
+            while (!(File.Exists(file) && File.ReadAllText(file).StartsWith(port + " ")) && clock.Elapsed.TotalSeconds < 15) System.Threading.Thread.Sleep(50);
+            return p;
+        }
+
+        static void Kill(Process p) { try { if (!p.HasExited) p.Kill(); p.WaitForExit(3000); } catch (InvalidOperationException) { } }
+
+        // --- find the brain ---
+
+        [Fact]
+        public void StartsTheBrainBesideTheAppSaysSoMeanwhileAndStopsItOnQuit()
+        {
+            using var w = new World();
+            string app = InstallBrain();
+            var c = Boot(w);
+            var face = c.GetComponent<IxmeroFace>();
+            Assert.True(w.RunUntil(() => c.ConnectionStatus.Contains("НЕТ BRAIN")), c.ConnectionStatus);
+            Assert.True(face.Warming);
+            Assert.True(w.RunUntil(() => c.Brain != "", 30), c.ConnectionStatus);
+            w.Step(0.1f);
+            Assert.False(face.Warming);
+            var port = File.ReadAllText(Path.Combine(app, "data", "brain.port")).Split(' ');
+            Assert.Equal("http://127.0.0.1:" + port[0], c.Brain);
+            var brain = Process.GetProcessById(int.Parse(port[1]));
+            var talk = Call<AgentClient.MemoryView>(w, d => c.LoadConversation(d));
+            Assert.Single(talk.events, e => e.kind == "session");
+            Host.Quit();
+            Assert.True(brain.WaitForExit(5000));
+        }
+
+        [Fact]
+        public void AdoptsARunningBrainAndKeepsItWhenItAsksToStay()
+        {
+            using var w = new World();
+            string app = InstallBrain();
+            int port = Brain.FreePort();
+            var running = RunBrain(app, port);
+            try
+            {
+                var c = Boot(w);
+                Assert.True(w.RunUntil(() => c.Brain != ""), c.ConnectionStatus);
+                Assert.Equal("http://127.0.0.1:" + port, c.Brain);
+                Assert.True(w.Logged("мозг уже работает"));
+                Assert.True(Call<bool>(w, d => c.SendCue("начинаем эфир @link", d)));
+                Host.Quit();
+                System.Threading.Thread.Sleep(1000);
+                Assert.False(running.HasExited);
+            }
+            finally { Kill(running); }
+        }
+
+        // --- typed turn ---
+
+        [Fact]
+        public void TypedTurnRepliesWithEmotionVoiceAndActions()
+        {
+            using var b = new Brain();
+            using var w = new World();
+            var c = Linked(w, b);
+            var face = c.GetComponent<IxmeroFace>();
+            AgentClient.Reply reply = null;
+            string state = null;
+            var acts = new List<string>();
+            c.OnAction += a => acts.Add(a.name + " " + a.phase);
+            c.OnReply += r => { reply = r; state = face.ActionState; };
+            c.SendText("Ура, станцуй связку!");
+            Assert.True(face.Thinking);
+            Assert.True(w.RunUntil(() => reply != null), c.ConnectionStatus);
+            Assert.Contains("связку", reply.text);
+            Assert.Equal("восторг", reply.emotion);
+            Assert.Equal("восторг", face.EmoteName);
+            Assert.Equal(new[] { "dance_combo started" }, acts);
+            Assert.Equal("dance_combo", state);
+            Assert.True(w.RunUntil(() => !c.Busy));
+        }
+
+        [Fact]
+        public void ATypedMessageStopsTheRunningTurnAndIsAnsweredAsANewOne()
+        {
+            using var b = new Brain();
+            using var w = new World();
+            var c = Linked(w, b);
+            var said = new List<string>();
+            c.OnReplyChunk += t => said.Add(t);
+            c.SendText("Расскажи, почему небо синее?");
+            Assert.True(w.RunUntil(() => c.StepsText != ""));
+            c.SendText("Стоп, лучше станцуй брейк");
+            Assert.True(w.RunUntil(() => said.Any(s => s.Contains("брейк"))), string.Join("\n", w.Log));
+            Assert.False(w.Logged("почему небо синее"));
+        }
+
+        [Fact]
+        public void ABrainErrorIsShownAndTheLinkKept()
+        {
+            using var b = new Brain();
+            using var w = new World();
+            var c = Linked(w, b);
+            string error = null;
+            c.OnError += e => error = e;
+            c.SendText(new string('а', 5000));
+            Assert.True(w.RunUntil(() => error != null));
+            Assert.Contains("слишком длинное", error);
+            Assert.False(c.Busy);
+            Assert.Equal(b.Url, c.Brain);
+        }
+
+        [Fact]
+        public void WhenTheBrainGoesAwayMidTurnTheNextMessageWaitsAndGoesOutOnceOneAnswers()
+        {
+            using var w = new World();
+            string app = InstallBrain();
+            int port = Brain.FreePort();
+            var first = RunBrain(app, port);
+            var c = Boot(w, "http://127.0.0.1:" + port);
+            var face = c.GetComponent<IxmeroFace>();
+            var status = new List<string>();
+            string error = null;
+            AgentClient.Reply reply = null;
+            c.OnStatus += s => status.Add(s);
+            c.OnError += e => error = e;
+            c.OnReply += r => reply = r;
+            Assert.True(w.RunUntil(() => c.Brain != ""), c.ConnectionStatus);
+            c.SendText("Расскажи что-нибудь");
+            Kill(first);
+            c.SendText("Меня зовут Ника");
+            Assert.True(w.RunUntil(() => error != null && c.ConnectionStatus.Contains("НЕТ BRAIN")), c.ConnectionStatus);
+            Assert.Contains("мозг не ответил", error);
+            Assert.Contains("сообщение ждёт окончания текущего ответа", status);
+            Assert.True(face.Warming);
+            c.SendText("А это уже не сохранится");
+            Assert.Contains("первое сообщение уже ждёт связи с Brain", status);
+            var second = RunBrain(app, port);
+            try
+            {
+                Assert.True(w.RunUntil(() => reply != null, 30), c.ConnectionStatus);
+                Assert.Contains("связь найдена · отправляю…", status);
+                Assert.Contains("Ника", reply.text);
+                var talk = Call<AgentClient.MemoryView>(w, d => c.LoadConversation(d));
+                Assert.DoesNotContain(talk.events, e => e.kind == "session");
+                Assert.DoesNotContain(talk.events, e => e.text.Contains("не сохранится"));
+            }
+            finally { Kill(second); }
+        }
+    }
+}
