@@ -123,7 +123,15 @@ namespace IxmeroBrain
                 if (!stay) _ = Task.Run(async () => { await Task.Delay(300); app.Lifetime.StopApplication(); });
                 return J(new { stay });
             });
-            app.MapPost("/problems/ship", async (HttpRequest r) => { var b = Brain.Parse(await Body(r)); Console.WriteLine($"  problems from {Brain.Str(b, "i")} v{Brain.Str(b, "v")} {Brain.Str(b, "os")}"); return Ok(); });
+            app.MapPost("/problems/ship", async (HttpRequest r) =>
+            {
+                // reports are kept, one line each, in problems.log of the data folder
+                var b = Brain.Parse(await Body(r));
+                string line = $"{DateTime.UtcNow:s} {Brain.Str(b, "i")} v{Brain.Str(b, "v")} {Brain.Str(b, "os")} {Brain.Str(b, "lang")} {Brain.Str(b, "tz")}";
+                lock (Opts) { Directory.CreateDirectory(data); System.IO.File.AppendAllText(Path.Combine(data, "problems.log"), line + "\n"); }
+                Console.WriteLine("  problems: " + line);
+                return Ok();
+            });
 
             // --- talk ---
             app.MapPost("/talk", async (HttpRequest r) =>

@@ -417,6 +417,7 @@ namespace IxmeroBrain
         public static (object reply, Turn turn) Talk(User u, string text, string ui, string contextId, bool voice, bool foreign, string heard)
         {
             var a = Think(u, text, ui, contextId, voice ? "voice" : "text");
+            u.Held = false;   // the user's turn came: the hold for their voice is over
             // one-shot wishes the client takes from /talk/current
             if (!voice && !foreign) u.Effects.AddRange(a.Effects);
             if (a.Orb != null) u.Orb = a.Orb;
@@ -472,7 +473,8 @@ namespace IxmeroBrain
             bool fresh = u.Foreign > 0 && Now - u.ForeignAt < 120;
             return new {
                 turn = fresh ? u.Foreign : 0, working = Working(u), doing = Doing(u),
-                live = u.Live, music = u.Live != "" ? "builtin" : "", dance_music = u.Live != "" ? "builtin" : "",
+                live = u.Live, music = u.Live == "" ? "" : Values(u, "music").GetValueOrDefault("folder", "") is string f && f != "" ? f : "builtin",
+                dance_music = u.Live != "" ? "builtin" : "",
                 effects = fx, orb, show_card = card
             };
         }

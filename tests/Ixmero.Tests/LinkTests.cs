@@ -79,6 +79,60 @@ namespace Ixmero.Tests
             return p;
         }
 
+        /// <summary>Runs frames at real pace, as the Player does (the microphone fills by the frame clock).</summary>
+        static bool Live(Func<bool> done, float seconds = 20f)
+        {
+            var clock = Stopwatch.StartNew();
+            double last = 0;
+            while (clock.Elapsed.TotalSeconds < seconds)
+            {
+                if (done()) return true;
+                System.Threading.Thread.Sleep(10);
+                double now = clock.Elapsed.TotalSeconds;
+                Host.Frame((float)(now - last));
+                last = now;
+            }
+            return done();
+        }
+
+        /// <summary>The microphone stand-in's WAV, written by the test.</summary>
+        static void MicWav(World w, params (float sec, float level)[] parts)
+        {
+            string file = Path.Combine(w.Home, "mic.wav");
+            Wav(file, parts);
+            Environment.SetEnvironmentVariable("STANDIN_MIC_WAV", file);
+        }
+
+        /// <summary>A 16 kHz WAV of parts (seconds, level); a level above 0.05 is a voiced buzz, below it hiss.</summary>
+        static void Wav(string file, params (float sec, float level)[] parts)
+        {
+            const int rate = 16000;
+            var rnd = new System.Random(5);
+            var pcm = new List<short>();
+            foreach (var (sec, level) in parts)
+                for (int i = 0; i < (int)(sec * rate); i++)
+                {
+                    double t = i / (double)rate, v;
+                    if (level > 0.05f) v = level * (0.6 * Math.Sin(2 * Math.PI * 190 * t) + 0.3 * Math.Sin(2 * Math.PI * 380 * t)) * (0.6 + 0.4 * Math.Sin(2 * Math.PI * 4 * t));
+                    else v = level * (rnd.NextDouble() * 2 - 1);
+                    pcm.Add((short)(v * 32767));
+                }
+            var ms = new MemoryStream();
+            var bw = new BinaryWriter(ms);
+            bw.Write("RIFF".ToCharArray()); bw.Write(36 + pcm.Count * 2); bw.Write("WAVEfmt ".ToCharArray()); bw.Write(16);
+            bw.Write((short)1); bw.Write((short)1); bw.Write(rate); bw.Write(rate * 2); bw.Write((short)2); bw.Write((short)16);
+            bw.Write("data".ToCharArray()); bw.Write(pcm.Count * 2);
+            foreach (var x in pcm) bw.Write(x);
+            File.WriteAllBytes(file, ms.ToArray());
+        }
+
+        /// <summary>The subtitle line ChatUI shows at the bottom of the screen ("" while hidden).</summary>
+        static string Subtitle()
+        {
+            var t = Object.FindObjectsByType<UnityEngine.UI.Text>(FindObjectsSortMode.None).FirstOrDefault(x => x.name == "Subtitle");
+            return t != null && t.gameObject.activeInHierarchy ? t.text : "";
+        }
+
         static void Kill(Process p) { try { if (!p.HasExited) p.Kill(); p.WaitForExit(3000); } catch (InvalidOperationException) { } }
 
         // --- find the brain ---
@@ -216,6 +270,147 @@ namespace Ixmero.Tests
                 Assert.DoesNotContain(talk.events, e => e.text.Contains("не сохранится"));
             }
             finally { Kill(second); }
+        }
+
+        // --- voice ---
+
+        [Fact]
+        public void APhraseFromTheMicrophoneEndsOnTheTurnCheckAndGoesAsAVoiceTurn()
+        {
+            using var b = new Brain();
+            using var w = new World();
+            MicWav(w, (1f, 0.002f), (1.2f, 0.3f));
+            var c = Linked(w, b);
+            string heard = null;
+            AgentClient.Reply reply = null;
+            c.OnHeard += h => heard = h;
+            c.OnReply += r => reply = r;
+            Assert.True(Live(() => reply != null), string.Join("\n", w.Log));
+            Assert.True(w.Logged("договорил (p="));
+            Assert.StartsWith("[голос 1,", heard);
+            Assert.Contains("Слов не разберу", reply.text);
+        }
+
+        [Fact]
+        public void AVoiceAnswerStreamsChunkByChunkWithSubtitles()
+        {
+            using var b = new Brain();
+            using var w = new World();
+            MicWav(w, (1f, 0.002f), (1.2f, 0.3f));
+            var c = Linked(w, b);
+            var chunks = new List<string>();
+            var subtitles = new List<string>();
+            AgentClient.Reply reply = null;
+            c.OnReplyChunk += t => chunks.Add(t);
+            c.OnReply += r => reply = r;
+            Assert.True(Live(() =>
+            {
+                string s = Subtitle();
+                if (s != "" && !subtitles.Contains(s)) subtitles.Add(s);
+                return reply != null && !c.Busy;
+            }), string.Join("\n", w.Log));
+            Assert.True(chunks.Count > 1);
+            Assert.Equal(reply.text, string.Join(" ", chunks));
+            Assert.Equal(chunks, subtitles);
+            Assert.Equal("", Subtitle());
+        }
+
+        // --- turns started elsewhere, on air ---
+
+        [Fact]
+        public void ReplaysATurnStartedElsewhereAndGoesOnAirWithItsMusic()
+        {
+            using var b = new Brain();
+            using var w = new World();
+            string songs = Path.Combine(w.Home, "songs");
+            Directory.CreateDirectory(songs);
+            Wav(Path.Combine(songs, "song.wav"), (3f, 0.3f));
+            var c = Linked(w, b);
+            var face = c.GetComponent<IxmeroFace>();
+            var music = c.GetComponent<ShowMusic>();
+            var said = new List<string>();
+            var status = new List<string>();
+            c.OnReplyChunk += t => said.Add(t);
+            c.OnStatus += t => status.Add(t);
+            using (var phone = new System.Net.Http.HttpClient())
+                phone.PostAsync(b.Url + "/talk", new System.Net.Http.StringContent("{\"user_id\":\"" + c.Id + "\",\"text\":\"Привет с телефона\",\"source\":\"phone\"}")).Result.EnsureSuccessStatusCode();
+            Assert.True(w.RunUntil(() => said.Any(t => t.Contains("Привет с телефона"))));
+            Assert.True(w.Logged("[ChatUI] новое сообщение аватара"));
+
+            Assert.NotNull(Call<AgentClient.SkillInfo>(w, d => c.ConnectSkill("music", "folder", songs, d)));
+            Assert.True(Call<bool>(w, d => c.SendCue("Привет всем, начинаем @link", d)));
+            Assert.True(w.RunUntil(() => c.OnAir && music.BedPlaying && said.Any(t => t.Contains("Привет всем"))));
+            Assert.Equal("link", c.LiveChannel);
+            Assert.Equal(IxmeroFace.Stage.Show, face.stage);
+            c.SendText("Ты тут?");
+            Assert.Contains("идёт эфир @link — договорим после", status);
+            Assert.True(Call<bool>(w, d => c.SendCue("Заканчиваем эфир", d)));
+            Assert.True(w.RunUntil(() => !c.OnAir && !music.BedPlaying));
+            Assert.Equal(IxmeroFace.Stage.Voice, face.stage);
+        }
+
+        // --- live work status ---
+
+        [Fact]
+        public void LiveStatusShowsStepsTeamAndAppThenTheTeamsCardComes()
+        {
+            using var b = new Brain();
+            using var w = new World();
+            var c = Linked(w, b);
+            var face = c.GetComponent<IxmeroFace>();
+            AgentClient.Reply reply = null;
+            AgentClient.Card card = null;
+            AgentClient.TeamView team = null;
+            var apps = new List<string>();
+            c.OnReply += r => reply = r;
+            c.OnShowCard += x => card = x;
+            c.OnTeam += t => team = t ?? team;
+            c.OnAction += a => apps.Add(a.name + ":" + a.screen);
+            c.SendText("Поручи команде: собрать сайт и написать тесты");
+            Assert.True(w.RunUntil(() => reply != null && !c.Busy));
+            reply = null;
+            c.SendText("Найди в браузере погоду");
+            string steps = "", action = "";
+            bool aside = false;
+            Assert.True(w.RunUntil(() =>
+            {
+                if (c.StepsText != "") steps = c.StepsText;
+                if (face.ActionState == "searching") action = face.ActionLabel;
+                aside |= DesktopWindow.Aside;
+                return reply != null && !c.Busy;
+            }));
+            Assert.Contains("Читаю: «Найди в браузере погоду»", steps);
+            Assert.Equal("Ищу", action);
+            Assert.True(aside);
+            Assert.False(DesktopWindow.Aside);
+            Assert.Contains("browser:tabs", apps);
+            Assert.Equal("team", team.mode);
+            Assert.True(w.RunUntil(() => c.BackgroundWork && c.BackgroundLabel.Contains("собрать сайт")));
+            Assert.True(w.RunUntil(() => card != null, 30));
+            Assert.True(File.Exists(card.path));
+            Assert.Contains("собрать сайт", File.ReadAllText(card.path));
+        }
+
+        // --- problem reports ---
+
+        [Fact]
+        public void ProblemReportsGoOutAfterHalfAMinuteThenEveryFiveWhileSharingIsOn()
+        {
+            using var b = new Brain();
+            using var w = new World();
+            var c = Linked(w, b);
+            string log = Path.Combine(b.Data, "problems.log");
+            int Reports() => File.Exists(log) ? File.ReadAllLines(log).Length : 0;
+            w.Step(31f, 0.5f);
+            Assert.True(w.RunUntil(() => Reports() == 1));
+            Assert.Contains(Updater.Id, File.ReadAllText(log));
+            AgentClient.ShareProblems = false;
+            w.Step(300f, 0.5f);
+            w.RunUntil(() => false, 1f);
+            Assert.Equal(1, Reports());
+            AgentClient.ShareProblems = true;
+            w.Step(300f, 0.5f);
+            Assert.True(w.RunUntil(() => Reports() == 2));
         }
     }
 }
