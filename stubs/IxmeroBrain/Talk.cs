@@ -125,7 +125,8 @@ namespace IxmeroBrain
             string raw = (text ?? "").Trim();
             string t = raw.ToLowerInvariant().Replace('ё', 'е');
             var w = Words(t);
-            bool en = !Regex.IsMatch(raw, @"\p{IsCyrillic}") && Regex.IsMatch(raw, @"[A-Za-z]");
+            // the UI language the user chose, else the text's own
+            bool en = u.Lang == "en" || (u.Lang != "ru" && !Regex.IsMatch(raw, @"\p{IsCyrillic}") && Regex.IsMatch(raw, @"[A-Za-z]"));
             var parts = new List<string>();
             string who = !string.IsNullOrEmpty(u.Address) ? u.Address : u.Name;
             Match m;

@@ -25,6 +25,7 @@ namespace Ixmero.Tests
             t.GetField("_brain", S).SetValue(null, null);
             t.GetField("_sittingSent", S).SetValue(null, false);
             t.GetField("_brainPort", S).SetValue(null, Brain.FreePort());
+            Orbs.Reload();
         }
 
         /// <summary>A fresh process, the saved address (if any) and the program booted; its AgentClient from the face object.</summary>
@@ -39,10 +40,12 @@ namespace Ixmero.Tests
             return Object.FindFirstObjectByType<IxmeroFace>().GetComponent<AgentClient>();
         }
 
+        /// <summary>Booted and linked to the brain; with a microphone WAV the frames run at real pace from the start.</summary>
         static AgentClient Linked(World w, Brain b)
         {
             var c = Boot(w, b.Url);
-            Assert.True(w.RunUntil(() => c.Brain != ""), c.ConnectionStatus);
+            bool mic = Environment.GetEnvironmentVariable("STANDIN_MIC_WAV") != null;
+            Assert.True(mic ? Live(() => c.Brain != "") : w.RunUntil(() => c.Brain != ""), c.ConnectionStatus);
             return c;
         }
 
@@ -77,6 +80,18 @@ namespace Ixmero.Tests
             var clock = Stopwatch.StartNew();
             while (!(File.Exists(file) && File.ReadAllText(file).StartsWith(port + " ")) && clock.Elapsed.TotalSeconds < 15) System.Threading.Thread.Sleep(50);
             return p;
+        }
+
+        /// <summary>Types a line and runs frames at real pace until her answer is over.</summary>
+        static AgentClient.Reply Say(World w, AgentClient c, string text)
+        {
+            AgentClient.Reply got = null;
+            Action<AgentClient.Reply> on = r => got = r;
+            c.OnReply += on;
+            c.SendText(text);
+            Assert.True(Live(() => got != null && !c.Busy), text);
+            c.OnReply -= on;
+            return got;
         }
 
         /// <summary>Runs frames at real pace, as the Player does (the microphone fills by the frame clock).</summary>
@@ -279,7 +294,7 @@ namespace Ixmero.Tests
         {
             using var b = new Brain();
             using var w = new World();
-            MicWav(w, (1f, 0.002f), (1.2f, 0.3f));
+            MicWav(w, (2f, 0.002f), (1.2f, 0.3f));
             var c = Linked(w, b);
             string heard = null;
             AgentClient.Reply reply = null;
@@ -296,7 +311,7 @@ namespace Ixmero.Tests
         {
             using var b = new Brain();
             using var w = new World();
-            MicWav(w, (1f, 0.002f), (1.2f, 0.3f));
+            MicWav(w, (2f, 0.002f), (1.2f, 0.3f));
             var c = Linked(w, b);
             var chunks = new List<string>();
             var subtitles = new List<string>();
@@ -411,6 +426,224 @@ namespace Ixmero.Tests
             AgentClient.ShareProblems = true;
             w.Step(300f, 0.5f);
             Assert.True(w.RunUntil(() => Reports() == 2));
+        }
+
+        // --- screen effects and pictures ---
+
+        [Fact]
+        public void EffectsAndPicturesTheBrainSendsArePlayedAndHidden()
+        {
+            using var b = new Brain();
+            using var w = new World();
+            Directory.CreateDirectory(Path.Combine(b.Data, "pics"));
+            var png = new Texture2D(4, 2);
+            File.WriteAllBytes(Path.Combine(b.Data, "pics", "cat.png"), png.EncodeToPNG());
+            var c = Linked(w, b);
+            var face = c.GetComponent<IxmeroFace>();
+            Say(w, c, "Салют из 20 и монеты!");
+            Assert.True(w.RunUntil(() => w.Logged("[Эффект] 3:") && w.Logged("[Эффект] 4:")));
+            Assert.Equal(2, Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None).Count(p => p.isPlaying));
+            Assert.Contains(face.EmoteName, new[] { "восторг", "радость" });
+            Say(w, c, "Покажи картинку cat.png");
+            Assert.True(Live(() => ShowPicture.Instance != null && ShowPicture.Instance.GetComponent<CanvasGroup>().alpha == 1f));
+            Assert.Equal(4, ShowPicture.Instance.GetComponentInChildren<UnityEngine.UI.RawImage>().texture.width);
+            Assert.True(face.PictureUp);
+            Say(w, c, "Убери картинку");
+            Assert.True(Live(() => !face.PictureUp));
+            Assert.True(Live(() => ShowPicture.Instance.GetComponent<CanvasGroup>().alpha == 0f));
+            Assert.False(face.PictureUp, string.Join("\n", w.Log));
+        }
+
+        // --- orb and avatar wishes ---
+
+        [Fact]
+        public void OrbAndAvatarWishesAreWornAndTold()
+        {
+            using var b = new Brain();
+            using var w = new World();
+            var c = Linked(w, b);
+            var notices = new List<string>();
+            c.OnNotice += (t, pay) => notices.Add(t);
+            Say(w, c, "Сделай шар Лава, красный и быстрый");
+            Assert.True(w.RunUntil(() => Orbs.Worn != null));
+            Assert.Equal("Лава", Orbs.Worn.name);
+            Assert.Equal(1.6f, Orbs.Worn.speed);
+            string lava = Orbs.WornId;
+            Say(w, c, "Стань Ixmero");
+            Assert.True(w.RunUntil(() => Orbs.WornId == ""));
+            Say(w, c, "Надень Лава");
+            Assert.True(w.RunUntil(() => Orbs.WornId == lava));
+            Assert.True(w.RunUntil(() => Call<AgentClient.Profile>(w, d => c.LoadProfile(d)).avatar == "Лава"));
+            Say(w, c, "Сними шар");
+            Assert.True(w.RunUntil(() => Orbs.WornId == ""));
+            Say(w, c, "Надень Зонтик");
+            Assert.True(w.RunUntil(() => notices.Count > 0));
+            Assert.Equal("Вида «Зонтик» у тебя нет — скажи, какой сделать.", notices[0]);
+        }
+
+        // --- data and settings ---
+
+        [Fact]
+        public void ProfileMemoryAndFeedComeFromWhatWasSaidAndGoAwayOnErase()
+        {
+            using var b = new Brain();
+            using var w = new World();
+            var c = Linked(w, b);
+            var user = new AgentClient.UserProfile { name = "Ника", address = "Ника", about = "пишу музыку", formal = true };
+            var profile = Call<AgentClient.Profile>(w, d => c.SaveProfile(user, "Луна", d));
+            Assert.True(profile.known && profile.user.formal);
+            Assert.Equal("Луна", Call<AgentClient.Profile>(w, d => c.LoadProfile(d)).avatar);
+            Say(w, c, "Я люблю джаз");
+            Assert.Equal(new[] { "Любит: джаз" }, Call<AgentClient.MemoryView>(w, d => c.LoadMemory("джаз", d)).facts);
+            Assert.Contains(Call<AgentClient.MemoryView>(w, d => c.LoadConversation(d)).events, e => e.kind == "user" && e.text == "Я люблю джаз");
+            Assert.Equal("Джаз", Call<AgentClient.FeedView>(w, d => c.LoadFeed(d)).items.Single().title);
+            var prefs = new AgentClient.FeedPreferences { specialists = new[] { "music" }, topics = new[] { "космос" }, frequency = "weekly" };
+            Assert.Equal("weekly", Call<AgentClient.FeedPreferences>(w, d => c.SaveFeedPreferences(prefs, d)).frequency);
+            var feed = Call<AgentClient.FeedView>(w, d => c.RefreshFeed(d));
+            Assert.Equal(new[] { "Космос · music", "Джаз · music" }, feed.items.Select(i => i.title));
+            c.SetFeedContext(feed.items[0]);
+            Assert.Contains("«Космос · music»: Тема «космос»", Say(w, c, "Что там?").text);
+            Assert.NotEqual("", Call<AgentClient.FeedView>(w, d => c.LoadFeed(d)).items[0].read_at);
+            Assert.True(Call<bool>(w, d => c.EraseEverything(d)));
+            Assert.False(Call<AgentClient.Profile>(w, d => c.LoadProfile(d)).known);
+        }
+
+        [Fact]
+        public void SkillsOfficeCityAndPermitsFollowTheirSettings()
+        {
+            using var b = new Brain();
+            using var w = new World();
+            var c = Linked(w, b);
+            Assert.Contains(Call<AgentClient.Health>(w, d => c.LoadSkills(d)).capabilities, s => s.name == "mail" && !s.connected);
+            Assert.False(Call<AgentClient.SkillInfo>(w, d => c.ConnectSkill("mail", "address", "nika@example.org", d)).connected);
+            Assert.True(Call<AgentClient.SkillInfo>(w, d => c.ConnectSkill("mail", "password", "secret", d)).connected);
+            var mail = Call<AgentClient.SkillInfo>(w, d => c.PressSkill("mail", "start", d));
+            Assert.True(mail.busy);
+            Assert.Equal("stop", mail.action_do);
+            Assert.Equal(4, Call<AgentClient.OfficeView>(w, d => c.LoadOffice(d)).team.Length);
+            var options = Call<AgentClient.OfficeOptions>(w, d => c.LoadOfficeOptions("claude", d));
+            Assert.Equal(new[] { "anthropic/claude-sonnet-4" }, options.models.Select(m => m.id));
+            var set = Call<AgentClient.OfficeSet>(w, d => c.SetOfficeModel("claude", "anthropic/claude-sonnet-4", "high", d));
+            Assert.Equal("anthropic/claude-sonnet-4 · high", set.label);
+            Assert.Equal("Мой сайт", Call<AgentClient.OfficeView>(w, d => c.OfficeDo("project", "project", "Мой сайт", d)).project);
+            Assert.Contains(Call<AgentClient.CityView>(w, d => c.LoadCity(d)).buildings, x => x.title == "Мой сайт");
+            Say(w, c, "Разрешаю доступ к папке /home/nika/music");
+            Assert.Equal(new[] { "/home/nika/music" }, Call<AgentClient.PermitList>(w, d => c.LoadPermits(d)).folders);
+            Assert.True(Call<bool>(w, d => c.ForgetPermit("/home/nika/music", d)));
+            Assert.Empty(Call<AgentClient.PermitList>(w, d => c.LoadPermits(d)).folders);
+        }
+
+        [Fact]
+        public void EngineKeysModelsAndVoicesAreSetAndChecked()
+        {
+            using var b = new Brain();
+            using var w = new World();
+            var c = Linked(w, b);
+            var face = c.GetComponent<IxmeroFace>();
+            Assert.Equal("local", Call<AgentClient.EngineInfo>(w, d => c.LoadEngine(d)).provider);
+            var engine = Call<AgentClient.EngineInfo>(w, d => c.SaveKey("openrouter", "sk-or-v1-0123456789abcdef", d));
+            Assert.Equal("sk-o…cdef", engine.providers.Single(p => p.id == "openrouter").key);
+            engine = Call<AgentClient.EngineInfo>(w, d => c.SaveModel("openrouter", "openai/gpt-4o-mini", d));
+            Assert.True(engine.using_own_key);
+            Assert.Equal("openai/gpt-4o-mini", engine.model);
+            var check = Call<AgentClient.KeyCheck>(w, d => c.CheckKeys(d));
+            Assert.Equal("ok", check.verdict);
+            Assert.True(Call<bool>(w, d => c.DropKeys(d)));
+            Assert.True(Say(w, c, "Привет").needs_key);
+            Assert.All(Call<AgentClient.ModelList>(w, d => c.LoadProviderModels("openai", d)).models, m => Assert.StartsWith("openai/", m.id));
+            Assert.All(Call<AgentClient.ModelList>(w, d => c.LoadModels(true, d)).models, m => Assert.True(m.free));
+            c.SaveAvatarSex(false);
+            Assert.True(w.RunUntil(() => Call<AgentClient.EngineInfo>(w, d => c.LoadEngine(d)).voice == "sol"));
+            Assert.Equal("sol", Call<AgentClient.EngineInfo>(w, d => c.SaveVoice("lev", d)).voice);
+            var voices = Call<AgentClient.VoiceList>(w, d => c.LoadVoices(d));
+            Assert.Equal("lev", voices.current);
+            Assert.Equal("key:openai", voices.needs);
+            Call<AgentClient.EngineInfo>(w, d => c.SaveVoiceStyle("calm", d));
+            Assert.Equal("calm", Call<AgentClient.VoiceList>(w, d => c.LoadVoices(d)).styles.current);
+            Assert.True(Call<bool>(w, d => c.PreviewVoice("mira", d, "lively")));
+            c.SaveUiLang("en");
+            Assert.True(w.RunUntil(() => Say(w, c, "Привет").text.StartsWith("You wrote")));
+        }
+
+        [Fact]
+        public void ModelsComeFromThePublicCatalogueWithoutALink()
+        {
+            using var b = new Brain();
+            using var w = new World();
+            var c = Boot(w, "http://127.0.0.1:" + Brain.FreePort());
+            Environment.SetEnvironmentVariable("STANDIN_HOSTS", "openrouter.ai=" + b.Url);
+            Assert.Null(Call<AgentClient.ModelList>(w, d => c.LoadProviderModels("openai", d)));
+            var all = Call<AgentClient.ModelList>(w, d => c.LoadModels(false, d)).models;
+            Assert.True(all.Length > 2);
+            Assert.True(all.TakeWhile(m => m.free).Count() >= 2);
+            var mini = all.Single(m => m.id == "openai/gpt-4o-mini");
+            Assert.Equal(0.15f, mini.@in);
+            Assert.Equal(0.6f, mini.@out);
+            Assert.All(Call<AgentClient.ModelList>(w, d => c.LoadModels(true, d)).models, m => Assert.True(m.free));
+        }
+
+        [Fact]
+        public void TheSubscriptionStaysUnpaidAndACodeIsRefused()
+        {
+            using var b = new Brain();
+            using var w = new World();
+            var c = Linked(w, b);
+            Assert.False(Call<AgentClient.SubInfo>(w, d => c.LoadSub(d)).active);
+            var sub = Call<AgentClient.SubInfo>(w, d => c.SaveSub("IXM-2025-PAID", d));
+            Assert.False(sub.active);
+            Assert.Equal("код не принят", sub.error);
+            var checkout = Call<AgentClient.CheckoutInfo>(w, d => c.StartCheckout(d));
+            Assert.False(checkout.ok);
+            Assert.Equal("", checkout.url);
+            Assert.False(Call<AgentClient.SubInfo>(w, d => c.PickupSub(d)).active);
+        }
+
+        [Fact]
+        public void ShowsArePickedUpAndDeletedAndPicturesSaved()
+        {
+            using var b = new Brain();
+            using var w = new World();
+            Directory.CreateDirectory(Path.Combine(b.Data, "pics"));
+            File.WriteAllBytes(Path.Combine(b.Data, "pics", "cat.png"), new Texture2D(2, 2).EncodeToPNG());
+            var c = Linked(w, b);
+            Assert.True(Call<bool>(w, d => c.SendCue("Начинаем @link", d)));
+            Assert.True(Call<bool>(w, d => c.SendCue("Заканчиваем эфир", d)));
+            var show = Call<AgentClient.ShowList>(w, d => c.LoadShows(d)).shows.Single();
+            Assert.Equal("link", show.channel);
+            string day = DateTimeOffset.FromUnixTimeSeconds((long)show.started_at).ToLocalTime().ToString("yyyy-MM-dd");
+            Assert.True(Call<bool>(w, d => c.DeleteShowsDay(day, d)));
+            Assert.Empty(Call<AgentClient.ShowList>(w, d => c.LoadShows(d)).shows);
+            var saved = Call<AgentClient.PicSaved>(w, d => c.SavePicture(b.Url + "/pics/cat.png", d));
+            Assert.True(File.Exists(saved.saved));
+            Assert.Equal(Path.Combine(b.Data, "pics"), Call<AgentClient.PicSaved>(w, d => c.CopyPicture("/pics/cat.png/", d)).folder);
+            Assert.Null(Call<AgentClient.PicSaved>(w, d => c.SavePicture("/", d)));
+        }
+
+        [Fact]
+        public void TheMicSwitchDropsAPhraseAndHushCutsHerOff()
+        {
+            using var b = new Brain();
+            using var w = new World();
+            MicWav(w, (2f, 0.002f), (1.2f, 0.3f));
+            var c = Linked(w, b);
+            string heard = null;
+            var chunks = new List<string>();
+            c.OnHeard += h => heard = h;
+            c.OnReplyChunk += t => chunks.Add(t);
+            Assert.True(Live(() => c.UserTalking));
+            c.SetMic(false);
+            Assert.False(c.Listening || c.UserTalking || c.MicOn);
+            Assert.Equal(0, PlayerPrefs.GetInt("argus_mic_on", 1));
+            Live(() => false, 2f);
+            Assert.Null(heard);
+            c.SetMic(true);
+            Assert.True(Live(() => chunks.Count > 0));
+            c.Hush();
+            Assert.False(c.Busy);
+            Live(() => false, 2f);
+            Assert.Single(chunks);
+            var talk = Call<AgentClient.MemoryView>(w, d => c.LoadConversation(d));
+            Assert.EndsWith("(перебили)", talk.events.Last(e => e.kind == "assistant").text);
         }
     }
 }
