@@ -171,8 +171,11 @@ namespace Ixmero
             // Position is read while the current player still exists, before Stage clears it.
             CapturePlayhead();
             var target = _current;
+            var resume = _resumeTime;
             _pip = false;
             Stage(target, _kind);
+            // Stage's Clear drops the captured position, so it is handed back for the new player.
+            _resumeTime = resume;
         }
 
         void Collapse()
@@ -180,8 +183,10 @@ namespace Ixmero
             if (_pip) return;
             CapturePlayhead();
             var target = _current;
+            var resume = _resumeTime;
             _pip = true;
             Stage(target, _kind);
+            _resumeTime = resume;
         }
 
         void CapturePlayhead()
