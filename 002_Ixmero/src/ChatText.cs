@@ -21,10 +21,10 @@ namespace Ixmero
         /// </summary>
         static readonly Regex Bold = new Regex(@"\*\*(\S(?:.*?\S)?)\*\*");
         /// <summary>
-        /// The lookarounds reject a star next to a word character or another star, so a*b*c and the
-        /// ends of **bold** are left alone.
+        /// The lookarounds and the starless ends reject a star next to a word character or another
+        /// star, so a*b*c, "** x **" and the ends of **bold** are left alone.
         /// </summary>
-        static readonly Regex Italic = new Regex(@"(?<![\w*])\*(\S(?:.*?\S)?)\*(?![\w*])");
+        static readonly Regex Italic = new Regex(@"(?<![\w*])\*([^\s*](?:.*?[^\s*])?)\*(?![\w*])");
         static readonly Regex Code = new Regex(@"`([^`\n]+)`");
         static readonly Regex Link = new Regex(@"\[([^\]\n]+)\]\([^)\s]+\)");
         // голая или в скобках — в шаг чтобы "(https://…)" не унёс ")" в URL

@@ -460,11 +460,11 @@ namespace Ixmero
             if (ctrl && k.xKey.wasPressedThisFrame) { Copy(); changed = DeleteSelection(); if (changed) Changed(); return changed; }
             if (ctrl && k.vKey.wasPressedThisFrame)
             {
-                int before = _value.Length;
+                string before = _value;
                 Paste();
-                // Paste runs Insert, which already calls Changed, so only the length comparison is
-                // reported here.
-                return _value.Length != before;       // das Einfügen meldet die Änderung selbst
+                // Paste runs Insert, which already calls Changed, so only whether the value changed
+                // is reported here.
+                return _value != before;              // das Einfügen meldet die Änderung selbst
             }
             bool backspace = k.backspaceKey.wasPressedThisFrame;
             // The first press acts at once and schedules a repeat 0.45 s later. While held it

@@ -142,7 +142,7 @@ namespace UnityEngine
                     Stop();
                     break;
                 }
-                if (!moved) { m_stack.Pop(); continue; }
+                if (!moved) { if (!m_done) m_stack.Pop(); continue; }   // done: it stopped itself on the way
                 object y = top.Current;
                 if (y is IEnumerator nested && !(y is CustomYieldInstruction)) { m_stack.Push(nested); continue; }
                 m_wait = y;
