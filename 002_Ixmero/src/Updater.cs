@@ -162,6 +162,8 @@ namespace Ixmero
             {
                 // агент останавливается до запуска установщика
                 AgentClient.StopBrain();
+                // вне Windows скачанный файл не исполняемый, пока его так не пометить
+                if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(_setup, File.GetUnixFileMode(_setup) | UnixFileMode.UserExecute);
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(_setup)
                 {
                     Arguments = "/SILENT /NOCANCEL /NORESTART /SP-",
@@ -197,7 +199,7 @@ namespace Ixmero
                 Debug.LogWarning("[Updater] чужой адрес обновления: " + url);
                 yield break;
             }
-            var path = Path.Combine(Application.temporaryCachePath, Path.GetFileName(latest.file));
+            var path = Path.Combine(Application.temporaryCachePath, Path.GetFileName(!string.IsNullOrEmpty(latest.file) ? latest.file : new Uri(url).AbsolutePath));
             if (File.Exists(path) && Good(path, latest.size))
             {
                 // уже скачано раньше — поставится при выходе
