@@ -105,7 +105,7 @@ namespace IxmeroBrain
         }
 
         static string Cap(string s) => string.IsNullOrEmpty(s) ? s : char.ToUpper(s[0]) + s.Substring(1);
-        static string Clean(string s) => (s ?? "").Trim().Trim('«', '»', '"', '\'', '.', '!', '?', ',', ' ');
+        static string Clean(string s) => (s ?? "").Trim().Trim('«', '»', '"', '\'', '.', '!', '?', ',', ':', ' ');
         static string Short(string s, int n) => s.Length <= n ? s : s.Substring(0, n - 1) + "…";
         static string Y(User u, string ty, string vy) => u.Formal ? vy : ty;
 
