@@ -213,7 +213,11 @@ namespace Ixmero.Vrm
             }
             catch (Exception e) { Debug.LogError("[VRM] разбор файла сорвался: " + e); return false; }   // бывают сбои, которые глотаются внутри импортёра — так мы их видим
 
-            // правило VRM: модель смотрит в сторону +Z — разворачиваем корни на 180° вокруг Y.
+            // правило VRM: модель смотрит в сторону +Z. VRM 0.0 лежит в файле лицом к -Z — её корни разворачиваем
+            // на 180° вокруг Y; VRM 1.0 уже смотрит в +Z.
+            var json = GlbJson(bytes);
+            var ext = json != null ? JObject.Parse(json)["extensions"] : null;
+            if (ext?["VRM"] != null || ext?["VRMC_vrm"] == null)
             foreach (Transform c in transform)
             {
                 var p = c.localPosition;
@@ -227,7 +231,6 @@ namespace Ixmero.Vrm
             Rest();
 
             var skins = GetComponentsInChildren<SkinnedMeshRenderer>(true);
-            var json = GlbJson(bytes);
             if (json != null) ReadVrm(JObject.Parse(json), skins);
             // This must come after ReadVrm, because Target grows _target while the bindings are
             // read and LateUpdate indexes _acc by target slot.

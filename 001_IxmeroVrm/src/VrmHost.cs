@@ -105,7 +105,7 @@ namespace Ixmero.Vrm
                 AnimationClip body = NextDance(IxmeroFace.BodyWant, out string stem);
                 if (body != null)
                 {
-                    if (_show != null) StopCoroutine(_show);
+                    if (_show != null) { StopCoroutine(_show); Ball(false); }
                     _show = StartCoroutine(Number(body, stem));
                 }
             }
@@ -292,9 +292,9 @@ namespace Ixmero.Vrm
             {
                 IxmeroFace.VrmNote = "файл не читается — качаю заново при следующем выборе";
                 try { File.Delete(local); } catch (IOException) { }
-                // Clear empties _have, so while the same file stays chosen, Update starts another
-                // switch, which downloads the deleted file again.
+                // Clear empties _have; it is set back so the same choice is not downloaded again until it changes.
                 Clear();
+                _have = file;
                 _busy = false;
                 yield break;
             }
@@ -345,7 +345,7 @@ namespace Ixmero.Vrm
         void Clear()
         {
             if (_life != null) { StopCoroutine(_life); _life = null; }
-            if (_show != null) { StopCoroutine(_show); _show = null; }
+            if (_show != null) { StopCoroutine(_show); _show = null; Ball(false); }
             if (_graph.IsValid()) _graph.Destroy();
             if (_vrm != null) Destroy(_vrm.gameObject);
             _vrm = null; _animator = null;

@@ -33,7 +33,7 @@ namespace Ixmero.Tests
         void OnLog(string text, string stack, LogType type) { lock (Log) Log.Add(type + ": " + text); }
 
         /// <summary>Boots the program's assemblies, as the Player does.</summary>
-        public void Boot() => Host.Boot(typeof(AgentClient).Assembly);
+        public void Boot() => Host.Boot(typeof(AgentClient).Assembly, typeof(Ixmero.Vrm.VrmHost).Assembly);
 
         /// <summary>Runs frames of dt for the given game seconds.</summary>
         public void Step(float seconds, float dt = 1f / 30f)
