@@ -244,6 +244,7 @@ namespace Ixmero.Tests
             PlayerPrefs.SetString(AgentClient.BrainUrlKey, b.Url);
             IxmeroFace.BodyWant = ""; IxmeroFace.BodyWantAt = -99f; IxmeroFace.VrmNote = "";
             w.Boot();
+            w.Step(0.1f);   // the face starts before the user picks an avatar
             return Object.FindFirstObjectByType<IxmeroFace>();
         }
 
