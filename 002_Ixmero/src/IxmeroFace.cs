@@ -224,7 +224,7 @@ public partial class IxmeroFace : MonoBehaviour
     {
         bool wasOriginal = CurrentLook == Look.Original;
         CurrentLook = look;
-        futuristic = look != Look.Original && look != Look.Original;
+        futuristic = look != Look.Original && look != Look.White;
         showWire = HasWire(look);
         // Saved per avatar index, so each avatar remembers its own look.
         PlayerPrefs.SetInt(LookKey(AvatarIndex), (int) look);
@@ -543,7 +543,7 @@ public partial class IxmeroFace : MonoBehaviour
         PlayerPrefs.SetInt(AvatarKey, index);
         PlayerPrefs.Save();
         CurrentLook = StoredLook(index);
-        futuristic = CurrentLook != Look.Original && CurrentLook != Look.Original;
+        futuristic = CurrentLook != Look.Original && CurrentLook != Look.White;
         showWire = HasWire(CurrentLook);
         Rebuild();
         return true;

@@ -38,6 +38,8 @@ namespace UnityEngine.StandIn
             {
                 var root = new GameObject(Path.GetFileNameWithoutExtension(file));
                 Build(model, root.transform, true);
+                // Unity's model importer (Generic rig by default) gives the model an Animator at its root.
+                root.AddComponent<Animator>();
                 return root;
             }
             finally { Host.CreatingAssets = was; }

@@ -1,0 +1,192 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text.Json.Nodes;
+using SharpGLTF.Memory;
+using SharpGLTF.Schema2;
+using UnityEngine;
+using UnityEngine.StandIn;
+using Xunit;
+using N = System.Numerics;
+using Object = UnityEngine.Object;
+
+namespace Ixmero.Tests
+{
+    /// <summary>
+    /// A face model the way a user adds one: face_source.glb (a head on a CC skeleton, CC4 morph names)
+    /// in a temp Resources folder put first in Host.ResourceFolders.
+    /// </summary>
+    sealed class Art : IDisposable
+    {
+        public static readonly string[] Morphs =
+        {
+            "eye_blink_l", "eye_blink_r", "eye_squint_inner_l", "eye_squint_inner_r", "eye_widen_l", "eye_widen_r",
+            "eye_look_left_l", "eye_look_left_r", "eye_look_right_l", "eye_look_right_r", "eye_look_up_l", "eye_look_up_r",
+            "eye_look_down_l", "eye_look_down_r", "eye_cheek_raise_l", "eye_cheek_raise_r", "brow_raise_in_l", "brow_raise_in_r",
+            "brow_raise_outer_l", "brow_raise_outer_r", "brow_down_l", "brow_down_r", "jaw_open", "mouth_corner_pull_l",
+            "mouth_corner_pull_r", "mouth_corner_up_l", "mouth_corner_up_r", "mouth_stretch_l", "mouth_stretch_r",
+            "mouth_lips_purse_ul", "mouth_lips_purse_ur", "mouth_lips_purse_dl", "mouth_lips_purse_dr", "mouth_lips_press_l",
+            "mouth_lips_press_r", "nose_nostril_dilate_l", "nose_nostril_dilate_r", "neck_throat_inhale", "neck_throat_exhale",
+            "Mouth_Frown_L", "Mouth_Frown_R",
+        };
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "ixmero-art-" + Guid.NewGuid().ToString("N"));
+
+        public Art(string resource = "face_source")
+        {
+            var file = Path.Combine(Dir, resource + ".glb");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllBytes(file, Glb());
+            Host.ResourceFolders.Insert(0, Dir);
+        }
+
+        public void Dispose()
+        {
+            Host.ResourceFolders.Remove(Dir);
+            try { Directory.Delete(Dir, true); } catch (IOException) { }
+        }
+
+        static byte[] Glb()
+        {
+            var model = ModelRoot.CreateModel();
+            var scene = model.UseScene("Scene");
+            Node At(Node parent, string name, float x, float y, float z)
+            {
+                var n = parent.CreateNode(name);
+                n.LocalMatrix = N.Matrix4x4.CreateTranslation(x, y, z);
+                return n;
+            }
+            var root = scene.CreateNode("RL_BoneRoot");
+            var hip = At(root, "CC_Base_Hip", 0, 1f, 0);
+            var spine = At(At(At(hip, "CC_Base_Waist", 0, 0.1f, 0), "CC_Base_Spine01", 0, 0.1f, 0), "CC_Base_Spine02", 0, 0.15f, 0);
+            var head = At(At(spine, "CC_Base_NeckTwist01", 0, 0.15f, 0), "CC_Base_Head", 0, 0.1f, 0);
+            At(head, "CC_Base_JawRoot", 0, 0.02f, 0.02f);
+            foreach (var (s, x) in new[] { ("L", 1f), ("R", -1f) })
+            {
+                At(head, $"CC_Base_{s}_Eye", 0.032f * x, 0.07f, 0.085f);
+                var hand = At(At(At(At(spine, $"CC_Base_{s}_Clavicle", 0.08f * x, 0.12f, 0), $"CC_Base_{s}_Upperarm", 0.1f * x, 0, 0),
+                    $"CC_Base_{s}_Forearm", 0.26f * x, 0, 0), $"CC_Base_{s}_Hand", 0.25f * x, 0, 0);
+                foreach (var f in new[] { "Mid1", "Index1", "Pinky1" }) At(hand, $"CC_Base_{s}_{f}", 0.08f * x, 0, 0);
+                At(At(hip, $"CC_Base_{s}_Thigh", 0.1f * x, -0.05f, 0), $"CC_Base_{s}_Foot", 0, -0.87f, 0);
+            }
+
+            // The head: a small sphere round (0, 1.66, 0), all of it skinned to the head bone.
+            var pos = new System.Collections.Generic.List<N.Vector3>();
+            var idx = new System.Collections.Generic.List<int>();
+            const int rings = 6, segs = 8;
+            for (int r = 0; r <= rings; r++)
+                for (int g = 0; g < segs; g++)
+                {
+                    double th = Math.PI * r / rings, ph = 2 * Math.PI * g / segs;
+                    pos.Add(new N.Vector3((float)(0.1 * Math.Sin(th) * Math.Sin(ph)), 1.66f + (float)(0.12 * Math.Cos(th)), (float)(0.1 * Math.Sin(th) * Math.Cos(ph))));
+                }
+            for (int r = 0; r < rings; r++)
+                for (int g = 0; g < segs; g++)
+                {
+                    int a = r * segs + g, b = r * segs + (g + 1) % segs;
+                    idx.AddRange(new[] { a, a + segs, b, b, a + segs, b + segs });
+                }
+            var mesh = model.CreateMesh("CC_Base_Body");
+            var prim = mesh.CreatePrimitive();
+            prim.DrawPrimitiveType = SharpGLTF.Schema2.PrimitiveType.TRIANGLES;
+            prim.SetVertexAccessor("POSITION", Vectors(model, pos.ToArray()));
+            prim.SetVertexAccessor("JOINTS_0", Vectors(model, pos.Select(_ => N.Vector4.Zero).ToArray(), EncodingType.UNSIGNED_SHORT));
+            prim.SetVertexAccessor("WEIGHTS_0", Vectors(model, pos.Select(_ => N.Vector4.UnitX).ToArray()));
+            var ia = model.CreateAccessor();
+            ia.SetIndexData(model.UseBufferView(MemoryMarshal.AsBytes(idx.ToArray().AsSpan()).ToArray()), 0, idx.Count, IndexEncodingType.UNSIGNED_INT);
+            prim.SetIndexAccessor(ia);
+            for (int m = 0; m < Morphs.Length; m++)
+            {
+                var d = pos.Select((p, i) => new N.Vector3(0, 0.001f * (1 + i % 3), 0.0005f * (m % 5))).ToArray();
+                prim.SetMorphTargetAccessors(m, new System.Collections.Generic.Dictionary<string, Accessor> { ["POSITION"] = Vectors(model, d) });
+            }
+            mesh.Extras = new JsonObject { ["targetNames"] = new JsonArray(Morphs.Select(x => (JsonNode)JsonValue.Create(x)).ToArray()) };
+            var skin = model.CreateSkin("Body");
+            skin.BindJoints(N.Matrix4x4.Identity, head);
+            var body = scene.CreateNode("CC_Base_Body");
+            body.Mesh = mesh;
+            body.Skin = skin;
+
+            // A mesh the hologram looks hide (an eye occlusion shell).
+            var occ = model.CreateMesh("CC_Base_EyeOcclusion");
+            var op = occ.CreatePrimitive();
+            op.SetVertexAccessor("POSITION", Vectors(model, new[] { new N.Vector3(0, 1.7f, 0.09f), new N.Vector3(0.05f, 1.7f, 0.09f), new N.Vector3(0, 1.75f, 0.09f) }));
+            scene.CreateNode("CC_Base_EyeOcclusion").Mesh = occ;
+            return model.WriteGLB(new WriteSettings { Validation = SharpGLTF.Validation.ValidationMode.Skip }).ToArray();
+        }
+
+        static Accessor Vectors<T>(ModelRoot model, T[] items, EncodingType enc = EncodingType.FLOAT) where T : unmanaged
+        {
+            var bytes = MemoryMarshal.AsBytes(items.AsSpan()).ToArray();
+            var a = model.CreateAccessor();
+            int size = Marshal.SizeOf<T>();
+            var dim = size / 4 == 3 || size == 12 ? DimensionType.VEC3 : DimensionType.VEC4;
+            if (enc == EncodingType.UNSIGNED_SHORT)
+            {
+                bytes = new byte[items.Length * 8];
+                a.SetVertexData(model.UseBufferView(bytes), 0, items.Length, new AttributeFormat(DimensionType.VEC4, enc, false));
+                return a;
+            }
+            a.SetVertexData(model.UseBufferView(bytes), 0, items.Length, new AttributeFormat(dim, enc, false));
+            return a;
+        }
+    }
+
+    public class FaceTests
+    {
+        static IxmeroFace Face() => Object.FindFirstObjectByType<IxmeroFace>();
+
+        static SkinnedMeshRenderer Skin(IxmeroFace f)
+            => f.BodyModel.GetComponentsInChildren<SkinnedMeshRenderer>().First(s => s.name == "CC_Base_Body");
+
+        /// <summary>A face morph's weight now, 0..100.</summary>
+        static float W(IxmeroFace f, string morph)
+        {
+            var s = Skin(f);
+            return s.GetBlendShapeWeight(s.sharedMesh.GetBlendShapeIndex(morph));
+        }
+
+        [Fact]
+        public void AvatarSwitchAndLooksAreSavedAndRebuildTheModelAndWire()
+        {
+            using var art = new Art();
+            using var w = new World();
+            w.Boot();
+            w.Step(0.2f);
+            var face = Face();
+            Assert.Equal(IxmeroFace.Look.NeonGrid, face.CurrentLook);
+            Assert.Equal("face_source(Clone)", face.BodyModel.name);
+            var wire = face.BodyModel.GetComponentsInChildren<SkinnedMeshRenderer>().Single(s => s.name == "IxmeroWire");
+            Assert.Equal(Skin(face).sharedMesh.triangles.Length, wire.sharedMesh.vertexCount);
+            Assert.True(wire.sharedMesh.blendShapeCount > 30);
+            Assert.False(face.BodyModel.GetComponentsInChildren<Renderer>(true).Single(r => r.name == "CC_Base_EyeOcclusion").enabled);
+
+            face.SetLook(IxmeroFace.Look.Code);
+            Assert.Equal("Ixmero/Dots", wire.sharedMaterial.shader.name);
+            face.SetLook(IxmeroFace.Look.White);
+            w.Step(0.1f);
+            Assert.False(wire.enabled);
+            Assert.Equal((int)IxmeroFace.Look.White, PlayerPrefs.GetInt("argus_look2_0"));
+
+            bool done = false;
+            face.SwitchAvatar(9, () => done = true);
+            w.Step(0.2f);
+            Assert.True(done);
+            Assert.Equal("katya(Clone)", face.BodyModel.name);
+            Assert.Equal(IxmeroFace.Look.Original, face.CurrentLook);
+            face.SwitchAvatar(1);
+            w.Step(0.2f);
+            Assert.Null(face.BodyModel);
+            Assert.Equal("girl_sunny.vrm", face.VrmFile);
+
+            // Started again: the saved avatar comes back, and the face's own look with it.
+            face.SetAvatar(0);
+            Host.Reset();
+            w.Boot();
+            w.Step(0.2f);
+            Assert.Equal(0, Face().AvatarIndex);
+            Assert.Equal(IxmeroFace.Look.White, Face().CurrentLook);
+            Assert.NotNull(Face().BodyModel);
+        }
+    }
+}
