@@ -480,6 +480,9 @@ public partial class IxmeroFace : MonoBehaviour
             // Only kinds still empty after the saved items are filled. These picks are worn but
             // not saved.
             if (!string.IsNullOrEmpty(_wardrobe.Worn(kind))) continue;
+            // Cloth and top/bottom take each other off, so a slot whose counterpart is worn is not empty.
+            if (kind == Wardrobe.Cloth ? (_wardrobe.Worn(Wardrobe.Top) + _wardrobe.Worn(Wardrobe.Bottom)).Length > 0
+                : (kind == Wardrobe.Top || kind == Wardrobe.Bottom) && _wardrobe.Worn(Wardrobe.Cloth).Length > 0) continue;
 
             Garment starter = null;
             foreach (var g in all)

@@ -188,5 +188,169 @@ namespace Ixmero.Tests
             Assert.Equal(IxmeroFace.Look.White, Face().CurrentLook);
             Assert.NotNull(Face().BodyModel);
         }
+
+        static IxmeroFace Boot(World w)
+        {
+            w.Boot();
+            w.Step(0.2f);
+            return Face();
+        }
+
+        static float Peak(World w, float seconds, Func<float> f)
+        {
+            float max = 0f;
+            for (float t = 0; t < seconds; t += 1f / 30f) { w.Step(1f / 30f); max = Math.Max(max, f()); }
+            return max;
+        }
+
+        [Fact]
+        public void EmotesHoldThenEndAndIdleLifeMovesTheFace()
+        {
+            using var art = new Art();
+            using var w = new World();
+            var face = Boot(w);
+            Assert.True(Peak(w, 8f, () => W(face, "eye_blink_r")) > 50f);
+            Assert.True(Peak(w, 1f, () => W(face, "eye_look_left_l") + W(face, "eye_look_right_l") + W(face, "eye_look_up_l") + W(face, "eye_look_down_l")) > 5f);
+            Assert.True(W(face, "nose_nostril_dilate_l") > 1f);
+
+            face.Emote("грусть");
+            w.Step(1f);
+            Assert.Equal("грусть", face.EmoteName);
+            Assert.True(W(face, "Mouth_Frown_L") > 50f);      // a CC3 name, driven under its CC4 key
+            w.Step(3f);
+            Assert.True(W(face, "Mouth_Frown_L") < 1f);
+            face.Emote("подмигивание");
+            w.Step(0.5f);
+            Assert.True(W(face, "eye_blink_l") > 50f);
+            w.Step(1.5f);
+            Assert.True(W(face, "eye_blink_l") < 1f);
+            face.Emote("нет такого");
+            Assert.True(w.Logged("нет такого выражения: нет такого"));
+        }
+
+        [Fact]
+        public void TheBrainsVoiceMovesTheMouthAndCanPauseAndHush()
+        {
+            using var art = new Art();
+            using var brain = new Brain();
+            using var w = new World();
+            PlayerPrefs.SetString(AgentClient.BrainUrlKey, brain.Url);
+            var face = Boot(w);
+            var client = face.GetComponent<AgentClient>();
+            Assert.True(w.RunUntil(() => client.Brain != ""), client.ConnectionStatus);
+            client.SendText("Расскажи, пожалуйста, что-нибудь весёлое про море и про мамины пироги");
+            Assert.True(w.RunUntil(() => face.IsSpeaking, 20f));
+            float jaw = Peak(w, 1f, () => W(face, "jaw_open"));
+            Assert.True(jaw > 5f);
+            Assert.True(face.MouthNow(out int pose, out float loud) && pose >= 0 && pose <= 21 && loud >= 0f);
+            float p = face.SpeechProgress01;
+            Assert.True(p > 0f && p < 1f);
+            face.PauseVoice();
+            w.Step(0.3f);
+            Assert.True(face.IsSpeaking);
+            Assert.False(face.MouthNow(out _, out _));
+            Assert.Equal(p, face.SpeechProgress01, 2);
+            face.ResumeVoice();
+            w.Step(0.3f);
+            Assert.True(face.SpeechProgress01 > p);
+            face.Hush();
+            Assert.False(face.IsSpeaking);
+            w.Step(1f);
+            Assert.True(W(face, "jaw_open") < 1f);
+        }
+
+        static AudioClip Voice(float seconds)
+        {
+            var clip = AudioClip.Create("voice", (int)(16000 * seconds), 1, 16000, false);
+            var data = new float[clip.samples];
+            for (int i = 0; i < data.Length; i++) data[i] = 0.3f * Mathf.Sin(i * 0.07f);
+            clip.SetData(data, 0);
+            return clip;
+        }
+
+        [Fact]
+        public void ActionsStartDancesNumbersAndStagesWithTheirMusic()
+        {
+            using var art = new Art();
+            using var w = new World();
+            var face = Boot(w);
+            var music = face.GetComponent<ShowMusic>();
+
+            face.SetAction("groove", "started", "gangnam");
+            w.Step(0.5f);
+            Assert.Equal("dance_plain", face.ActionState);
+            Assert.Contains("сейчас танцуешь: Gangnam Style", face.DanceContext());
+            face.SetAction("groove", "started", "all");
+            w.Step(0.5f);
+            string first = face.DanceContext();
+            Assert.Contains("(все по очереди)", first);
+            w.Step(9f);
+            Assert.NotEqual(first, face.DanceContext());
+            face.SetAction("groove_stop");
+            Assert.False(IxmeroFace.DanceLoop);
+            Assert.Equal("idle", face.ActionState);
+
+            // Her own dance_combo: the cue sheet with lasers, clones and feet under its music, ducked under her voice.
+            face.SetAction("dance_combo", "started");
+            w.Step(9f);
+            var stage = face.GetComponent<DanceStage>();
+            Assert.True(stage.Running);
+            Assert.True(face.GetComponent<DanceClones>().Visible);
+            Assert.True(face.GetComponent<DanceLasers>().Lit);
+            Assert.Equal("DanceCombo", music.Source.clip.name);
+            Assert.True(music.IsPlaying);
+            face.Speak(Voice(2f));
+            w.Step(0.5f);
+            Assert.Equal(0.14f, music.Source.volume, 2);
+            face.Hush();
+            w.Step(0.2f);
+            Assert.False(stage.Running);
+            Assert.False(music.IsPlaying);
+
+            // The next one in turn is a break number: podium, disco ball, its own music.
+            face.SetAction("idle");
+            face.SetAction("dance_combo", "started");
+            w.Step(1f);
+            Assert.True(face.IsShowNumberPlaying);
+            Assert.Equal("Bboy 1", music.Source.clip.name);
+            Assert.True(face.GetComponent<DiscoBall>().transform.Find("DiscoBall").gameObject.activeSelf);
+            w.Step(7f);
+            Assert.False(face.GetComponent<DiscoBall>().transform.Find("DiscoBall").gameObject.activeSelf);
+
+            // The on/off list: a dance switched off is left out, and the last one stays on.
+            face.SetDanceOn("bboy2", false);
+            Assert.DoesNotContain("bboy2", face.DancesOn);
+            Assert.Equal("bboy2", PlayerPrefs.GetString("argus_dance_off"));
+            face.SetDanceOn("bboy2", true);
+        }
+
+        [Fact]
+        public void WardrobeDressesUnclashesTintsAndComesBackOnRestart()
+        {
+            using var kevin = new Art("kevin/kevin");
+            using var w = new World();
+            var face = Boot(w);
+            Assert.True(face.SetAvatar(9));                        // Ася: the female room
+            Assert.Equal("dress", face.Outfit("cloth"));           // the starter of an empty slot
+            Assert.True(face.SetOutfit("bottom", "skirt"));
+            Assert.Equal("", face.Outfit("cloth"));
+            Assert.True(face.SetOutfit("top", "tee"));             // the skirt clashes with the tee
+            Assert.Equal("jeans", face.Outfit("bottom"));
+            Assert.Equal("jeans", PlayerPrefs.GetString("argus_outfit_9_bottom"));
+            Assert.False(face.SetOutfit("top", "nothing"));
+            face.SetOutfitTint("top", new Color(1f, 0f, 0f));
+            Assert.Equal(new Color(1f, 0f, 0f), face.OutfitTint("tee"));
+
+            Assert.True(face.SetAvatar(11));                       // Кевин: the body takes a tint
+            face.SetBodyTint(new Color(0f, 1f, 0f));
+            var body = face.BodyModel.GetComponentsInChildren<SkinnedMeshRenderer>().Single(r => r.name == "CC_Base_Body");
+            Assert.Equal(new Color(0f, 1f, 0f), body.sharedMaterial.GetColor("_BaseColor"));
+
+            face.SetAvatar(9);
+            Host.Reset();
+            face = Boot(w);
+            Assert.Equal("tee", face.Outfit("top"));
+            Assert.Equal("jeans", face.Outfit("bottom"));
+        }
     }
 }

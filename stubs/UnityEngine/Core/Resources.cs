@@ -96,7 +96,7 @@ namespace UnityEngine.StandIn
             string ext = Path.GetExtension(file).ToLowerInvariant();
             string name = Path.GetFileNameWithoutExtension(file);
             Object o = null;
-            if (type.IsAssignableFrom(typeof(GameObject)) && ext == ".prefab") o = Prefab(name);
+            if (type.IsAssignableFrom(typeof(GameObject)) && ext == ".prefab") o = Prefab(file, name);
             else if (type == typeof(TextAsset) && ext != ".prefab" && ext != ".meta") o = new TextAsset(File.ReadAllBytes(file));
             else if ((type == typeof(AudioClip) || type == typeof(Object)) && (ext == ".wav" || ext == ".mp3" || ext == ".ogg")) o = AudioClip.Import(file);
             else if ((type == typeof(Texture2D) || type == typeof(Texture) || type == typeof(Object)) && (ext == ".png" || ext == ".jpg" || ext == ".jpeg")) o = Texture2D.Import(file);
@@ -107,12 +107,40 @@ namespace UnityEngine.StandIn
             return o;
         }
 
-        /// <summary>A blank placeholder prefab: an empty object named after its file.</summary>
-        static GameObject Prefab(string name)
+        /// <summary>
+        /// A placeholder prefab: an empty object named after its file. A file holding JSON such as
+        /// {"components":{"Ns.Type":{serialized fields}},"children":[{"name":"…","components":{…},"children":[…]}]}
+        /// gets those components, their field values (JsonUtility's rules) and those children.
+        /// </summary>
+        static GameObject Prefab(string file, string name)
         {
             CreatingAssets = true;
-            try { return new GameObject(name); }
+            try
+            {
+                var go = new GameObject(name);
+                string text = File.ReadAllText(file).Trim();
+                if (text.StartsWith("{")) Fill(go, Newtonsoft.Json.Linq.JObject.Parse(text));
+                return go;
+            }
             finally { CreatingAssets = false; }
+        }
+
+        static void Fill(GameObject go, Newtonsoft.Json.Linq.JObject j)
+        {
+            if (j["components"] is Newtonsoft.Json.Linq.JObject comps)
+                foreach (var p in comps.Properties())
+                {
+                    var type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(p.Name)).FirstOrDefault(t => t != null);
+                    if (type == null) { Debug.LogWarning("[Resources] prefab " + go.name + ": no component type " + p.Name); continue; }
+                    JsonUtility.FromJsonOverwrite(p.Value.ToString(), go.GetComponent(type) ?? go.AddComponent(type));
+                }
+            if (j["children"] is Newtonsoft.Json.Linq.JArray kids)
+                foreach (var k in kids.OfType<Newtonsoft.Json.Linq.JObject>())
+                {
+                    var child = new GameObject((string)k["name"] ?? "GameObject");
+                    child.transform.SetParent(go.transform, false);
+                    Fill(child, k);
+                }
         }
 
         static bool CreatingAssets { set => Host.CreatingAssets = value; }
