@@ -10,6 +10,7 @@ using UnityEngine.StandIn;
 using Xunit;
 using N = System.Numerics;
 using Object = UnityEngine.Object;
+using Camera = UnityEngine.Camera;
 
 namespace Ixmero.Tests
 {
@@ -66,11 +67,12 @@ namespace Ixmero.Tests
                 At(head, $"CC_Base_{s}_Eye", 0.032f * x, 0.07f, 0.085f);
                 var hand = At(At(At(At(spine, $"CC_Base_{s}_Clavicle", 0.08f * x, 0.12f, 0), $"CC_Base_{s}_Upperarm", 0.1f * x, 0, 0),
                     $"CC_Base_{s}_Forearm", 0.26f * x, 0, 0), $"CC_Base_{s}_Hand", 0.25f * x, 0, 0);
-                foreach (var f in new[] { "Mid1", "Index1", "Pinky1" }) At(hand, $"CC_Base_{s}_{f}", 0.08f * x, 0, 0);
+                foreach (var (f, z) in new[] { ("Index1", 0.025f), ("Mid1", 0f), ("Pinky1", -0.03f) }) At(hand, $"CC_Base_{s}_{f}", 0.08f * x, 0, z);
                 At(At(hip, $"CC_Base_{s}_Thigh", 0.1f * x, -0.05f, 0), $"CC_Base_{s}_Foot", 0, -0.87f, 0);
             }
 
-            // The head: a small sphere round (0, 1.66, 0), all of it skinned to the head bone.
+            // The head: a small sphere round (0, 1.66, 0) over a box of a body from the floor up, all
+            // of it skinned to the head bone.
             var pos = new System.Collections.Generic.List<N.Vector3>();
             var idx = new System.Collections.Generic.List<int>();
             const int rings = 6, segs = 8;
@@ -86,6 +88,13 @@ namespace Ixmero.Tests
                     int a = r * segs + g, b = r * segs + (g + 1) % segs;
                     idx.AddRange(new[] { a, a + segs, b, b, a + segs, b + segs });
                 }
+            int box = pos.Count;
+            for (int k = 0; k < 8; k++) pos.Add(new N.Vector3((k & 1) == 0 ? -0.15f : 0.15f, (k & 2) == 0 ? 0f : 1.5f, (k & 4) == 0 ? -0.1f : 0.1f));
+            foreach (var q in new[] { 0, 1, 3, 2, 4, 6, 7, 5, 0, 4, 5, 1, 2, 3, 7, 6, 0, 2, 6, 4, 1, 5, 7, 3 }.Select((v, k) => (v, k)).GroupBy(t => t.k / 4))
+            {
+                var f = q.Select(t => box + t.v).ToArray();
+                idx.AddRange(new[] { f[0], f[1], f[2], f[0], f[2], f[3] });
+            }
             var mesh = model.CreateMesh("CC_Base_Body");
             var prim = mesh.CreatePrimitive();
             prim.DrawPrimitiveType = SharpGLTF.Schema2.PrimitiveType.TRIANGLES;
@@ -351,6 +360,134 @@ namespace Ixmero.Tests
             face = Boot(w);
             Assert.Equal("tee", face.Outfit("top"));
             Assert.Equal("jeans", face.Outfit("bottom"));
+        }
+
+        [Fact]
+        public void EmblemsNeonLightStageFramingAndWarmingFlicker()
+        {
+            using var art = new Art();
+            using var w = new World();
+            var face = Boot(w);
+            bool dark = false;
+            Peak(w, 2f, () => { dark |= face.Dark; return 0f; });   // no brain yet: she warms up
+            Assert.True(dark);
+            face.Warming = false;
+
+            face.SetLook(IxmeroFace.Look.WhiteGlow);
+            face.SetMedicalCross(true);
+            face.SetThirdEye(true);
+            w.Step(0.1f);
+            var cross = face.BodyModel.transform.Find("IxmeroMedicalCrossPreview").gameObject;
+            var eye = face.BodyModel.transform.Find("IxmeroThirdEyePreview").gameObject;
+            Assert.True(cross.activeSelf);
+            Assert.False(eye.activeSelf);
+            face.SetLook(IxmeroFace.Look.NeonGrid);
+            w.Step(0.1f);
+            Assert.False(cross.activeSelf);
+            Assert.True(eye.activeSelf);
+
+            var cam = Camera.main.transform;
+            w.Step(2f);
+            var head = face.BodyModel.GetComponentsInChildren<Transform>().First(t => t.name == "CC_Base_Head");
+            float voice = (cam.position - head.position).magnitude;
+            face.SetStage(IxmeroFace.Stage.Chat);
+            w.Step(2f);
+            Assert.True(face.DockTop && face.InTextMode);
+            Assert.True((cam.position - head.position).magnitude > 2f * voice);
+
+            Assert.True(face.SetAvatar(9));                         // the Original look has the studio
+            face.SetNeonLight(true);
+            var key = face.transform.Find("IxmeroStudio/Key").GetComponent<Light>();
+            Assert.True(key.color.r > 0.9f && key.color.g < 0.3f);
+            Assert.Equal(1, PlayerPrefs.GetInt("argus_neon_light_9"));
+            Host.Reset();
+            face = Boot(w);
+            Assert.True(face.MedicalCrossOn && face.ThirdEyeOn && face.NeonLight);
+        }
+
+        [Fact]
+        public void OrbPresetsAreWornStoredAndDrawnInsteadOfHerModel()
+        {
+            using var art = new Art();
+            using var w = new World();
+            Orbs.Reload();
+            var face = Boot(w);
+            face.SetOrb("b3");
+            w.Step(0.5f);
+            Assert.Null(face.BodyModel);
+            Assert.Equal("b3", PlayerPrefs.GetString("argus_orb"));
+            var quad = Camera.main.transform.Find("IxmeroOrb").GetComponent<MeshRenderer>();
+            Assert.IsAssignableFrom<RenderTexture>(quad.sharedMaterial.mainTexture);
+
+            string id = Orbs.Add(new OrbPreset { name = "Мой огонь", form = 11 });
+            Assert.Equal(id, Orbs.Find("мой огонь").id);
+            face.SetOrb(id);
+            Orbs.Reload();
+            Assert.Equal("Мой огонь", Orbs.Worn.name);
+            Orbs.Remove(id);
+            Assert.Null(Orbs.ById(id));
+            Assert.Equal("", Orbs.WornId);
+            face.SetOrb("b1");
+            face.SetOrb("");
+            w.Step(0.2f);
+            Assert.NotNull(face.BodyModel);
+
+            var patch = new GameObject("patch", typeof(RectTransform));
+            ((RectTransform)patch.transform).sizeDelta = new Vector2(200, 100);
+            var raw = patch.AddComponent<UnityEngine.UI.RawImage>();
+            patch.AddComponent<OrbPatch>().Dress(Orbs.Builtin[4]);
+            w.Step(0.1f);
+            Assert.Equal(320, raw.texture.width);
+            Assert.Equal(160, raw.texture.height);
+        }
+
+        [Fact]
+        public void TheOrbTourWritesItsFiles()
+        {
+            var home = Path.Combine(Path.GetTempPath(), "ixmero-tour-" + Guid.NewGuid().ToString("N"));
+            var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true };
+            foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "Player.dll"), "-orbtour", "--seconds", "4" }) psi.ArgumentList.Add(a);
+            psi.Environment["STANDIN_HOME"] = home;
+            using var p = System.Diagnostics.Process.Start(psi);
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            var data = Directory.GetFiles(home, "orbtour.txt", SearchOption.AllDirectories).Single();
+            Assert.Equal("b1", File.ReadAllText(data));
+            Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(data), "orbtour", "b1-quiet.png")));
+            Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(data), "orbtour", "b1-voice.png")));
+            Assert.Contains("[Orbs] обход: b1", output);
+            Directory.Delete(home, true);
+        }
+
+        [Fact]
+        public void TheSearchGlobeShowsFadesAndTheHandsHoldIt()
+        {
+            using var art = new Art();
+            using var w = new World();
+            var face = Boot(w);
+            Transform B(string n) => face.BodyModel.GetComponentsInChildren<Transform>().First(t => t.name == n);
+            var globe = new SearchGlobe();
+            globe.Build(face.transform, 0.12f);
+            Assert.True(globe.Ready);
+            var hand = B("CC_Base_L_Hand");
+            for (int i = 0; i < 15; i++) globe.Tick(1f / 30f, true, hand.position, 0.12f, true);
+            Assert.Equal(1f, globe.Visible);
+            for (int i = 0; i < 15; i++) globe.Tick(1f / 30f, false, hand.position, 0.12f, true);
+            Assert.Equal(0f, globe.Visible);
+
+            float before = hand.position.z;
+            var side = (B("CC_Base_L_Upperarm").position - B("CC_Base_R_Upperarm").position).normalized;
+            var at = SearchGlobe.PoseHand(B("CC_Base_L_Upperarm"), B("CC_Base_L_Forearm"), hand, B("CC_Base_R_Upperarm"), Vector3.forward, side, 1f);
+            Assert.Equal(at, hand.position);
+            Assert.True(hand.position.z > before + 0.1f);          // held out in front
+            SearchGlobe.PalmUp(hand, B("CC_Base_L_Mid1"), B("CC_Base_L_Index1"), B("CC_Base_L_Pinky1"), 1f);
+            var palm = Vector3.Cross(B("CC_Base_L_Mid1").position - hand.position, B("CC_Base_L_Pinky1").position - B("CC_Base_L_Index1").position);
+            Assert.True(Mathf.Abs(palm.normalized.y) > 0.99f);
+            var rest = B("CC_Base_R_Hand");
+            SearchGlobe.RestHand(B("CC_Base_R_Upperarm"), B("CC_Base_R_Forearm"), rest, B("CC_Base_L_Upperarm"), Vector3.forward, -side, 1f);
+            Assert.True(rest.position.y < B("CC_Base_R_Upperarm").position.y - 0.3f);
+            globe.Dispose();
+            Assert.False(globe.Ready);
         }
     }
 }
