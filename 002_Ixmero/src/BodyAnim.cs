@@ -233,7 +233,7 @@ namespace Ixmero
                 return;
             }
 
-            _lifeWalking = true;
+            _lifeWalking = !_lifeWalking;
             if (_lifeWalking)
             {
                 _lifeClip = _walks[_walkIdx++ % _walks.Length];

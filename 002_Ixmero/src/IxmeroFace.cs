@@ -272,23 +272,23 @@ public partial class IxmeroFace : MonoBehaviour
     }
 
     /// <summary>
-    /// Всё, что привязано к НОМЕРУ. from[новая] = старая; обратный обход заодно
-    /// затирает пустотой новые модели, которых прежний каталог не знал, —
-    /// иначе они взяли бы чужое.
+    /// Всё, что привязано к НОМЕРУ. map[старая] = новая; все источники читаются
+    /// до записи, иначе цепочка сдвигов (2→3, 3→4, …) читала бы свои же копии.
     /// </summary>
     static void MovePerAvatarKeys(int[] map)
     {
         // A missing source key deletes the target, so an absent setting moves as absent instead of
-        // leaving the target's previous value behind.
+        // leaving the target's previous value behind. Writes wait until every source is read.
+        var writes = new List<Action>();
         void MoveStr(string from, string to)
         {
-            if (PlayerPrefs.HasKey(from)) PlayerPrefs.SetString(to, PlayerPrefs.GetString(from));
-            else PlayerPrefs.DeleteKey(to);
+            bool has = PlayerPrefs.HasKey(from); string v = PlayerPrefs.GetString(from);
+            writes.Add(() => { if (has) PlayerPrefs.SetString(to, v); else PlayerPrefs.DeleteKey(to); });
         }
         void MoveInt(string from, string to)
         {
-            if (PlayerPrefs.HasKey(from)) PlayerPrefs.SetInt(to, PlayerPrefs.GetInt(from));
-            else PlayerPrefs.DeleteKey(to);
+            bool has = PlayerPrefs.HasKey(from); int v = PlayerPrefs.GetInt(from);
+            writes.Add(() => { if (has) PlayerPrefs.SetInt(to, v); else PlayerPrefs.DeleteKey(to); });
         }
 
         // The map is indexed by old slot and holds the new slot, as MigrateCatalog reads it. Each
@@ -309,6 +309,7 @@ public partial class IxmeroFace : MonoBehaviour
             MoveStr(BodyTintKey(i), BodyTintKey(s));
             MoveInt(LightKey(i), LightKey(s));
         }
+        foreach (var write in writes) write();
         // Slots at or past the current catalog length are cleared. This loop only runs when the
         // map is longer than Avatars.
         for (int i = Avatars.Length; i < map.Length; i++)

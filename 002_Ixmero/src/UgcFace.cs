@@ -51,8 +51,9 @@ namespace Ixmero
             float ex = eyeSpacing * 0.5f;
             _eyeL = Ball("ГлазЛ", white, new Vector3(-ex, 0f, Sink(ex, 0f)), 0.30f);
             _eyeR = Ball("ГлазП", white, new Vector3(ex, 0f, Sink(ex, 0f)), 0.30f);
-            _pupL = Ball("ЗрачокЛ", ink, new Vector3(0, 0, -0.11f), 0.44f, _eyeL);
-            _pupR = Ball("ЗрачокП", ink, new Vector3(0, 0, -0.11f), 0.44f, _eyeR);
+            // The offset is in face units, the pupils hang in the eye (0.30): it is scaled to eye units.
+            _pupL = Ball("ЗрачокЛ", ink, new Vector3(0, 0, -0.11f / 0.30f), 0.44f, _eyeL);
+            _pupR = Ball("ЗрачокП", ink, new Vector3(0, 0, -0.11f / 0.30f), 0.44f, _eyeR);
             _browL = Bar("БровьЛ", ink, new Vector3(-ex, 0.26f, -0.04f + Sink(ex, 0.26f)));
             _browR = Bar("БровьП", ink, new Vector3(ex, 0.26f, -0.04f + Sink(ex, 0.26f)));
 
@@ -116,8 +117,9 @@ namespace Ixmero
             for (int i = 0; i < MouthSegs - 1; i++)
             {
                 int a0 = i, a1 = i + 1, b0 = MouthSegs + i, b1 = MouthSegs + i + 1;
-                tris[t++] = a0; tris[t++] = b0; tris[t++] = a1;
-                tris[t++] = a1; tris[t++] = b0; tris[t++] = b1;
+                // Clockwise seen from the face's front (-Z), which Unity draws.
+                tris[t++] = a0; tris[t++] = a1; tris[t++] = b0;
+                tris[t++] = a1; tris[t++] = b1; tris[t++] = b0;
             }
             _mouthMesh.vertices = _mouthV;
             _mouthMesh.triangles = tris;

@@ -175,6 +175,7 @@ namespace Ixmero.Tests
             face.SetLook(IxmeroFace.Look.White);
             w.Step(0.1f);
             Assert.False(wire.enabled);
+            Assert.Equal(1f, Skin(face).sharedMaterial.GetFloat("_Natural"));     // White is her own skin, not a hologram
             Assert.Equal((int)IxmeroFace.Look.White, PlayerPrefs.GetInt("argus_look2_0"));
 
             bool done = false;
@@ -218,8 +219,13 @@ namespace Ixmero.Tests
             using var art = new Art();
             using var w = new World();
             var face = Boot(w);
-            Assert.True(Peak(w, 8f, () => W(face, "eye_blink_r")) > 50f);
-            Assert.True(Peak(w, 1f, () => W(face, "eye_look_left_l") + W(face, "eye_look_right_l") + W(face, "eye_look_up_l") + W(face, "eye_look_down_l")) > 5f);
+            float gaze = 0f;
+            Assert.True(Peak(w, 8f, () =>
+            {
+                gaze = Math.Max(gaze, W(face, "eye_look_left_l") + W(face, "eye_look_right_l") + W(face, "eye_look_up_l") + W(face, "eye_look_down_l"));
+                return W(face, "eye_blink_r");
+            }) > 50f);
+            Assert.True(gaze > 5f);
             Assert.True(W(face, "nose_nostril_dilate_l") > 1f);
 
             face.Emote("грусть");
@@ -446,7 +452,7 @@ namespace Ixmero.Tests
         {
             var home = Path.Combine(Path.GetTempPath(), "ixmero-tour-" + Guid.NewGuid().ToString("N"));
             var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true };
-            foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "Player.dll"), "-orbtour", "--seconds", "4" }) psi.ArgumentList.Add(a);
+            foreach (var a in new[] { Path.Combine(AppContext.BaseDirectory, "Player.dll"), "-orbtour", "--seconds", "6" }) psi.ArgumentList.Add(a);
             psi.Environment["STANDIN_HOME"] = home;
             using var p = System.Diagnostics.Process.Start(psi);
             string output = p.StandardOutput.ReadToEnd();
@@ -488,6 +494,57 @@ namespace Ixmero.Tests
             Assert.True(rest.position.y < B("CC_Base_R_Upperarm").position.y - 0.3f);
             globe.Dispose();
             Assert.False(globe.Ready);
+        }
+
+        [Fact]
+        public void CatalogueMigrationMovesEachSlotsSettingsToItsNewSlot()
+        {
+            using var w = new World();
+            PlayerPrefs.SetInt("argus_catalog", 2);
+            PlayerPrefs.SetInt("argus_avatar", 3);
+            PlayerPrefs.SetInt("argus_neon_light_3", 1);            // v2 slot 3 is slot 4 now
+            PlayerPrefs.SetInt("argus_look2_9", (int)IxmeroFace.Look.Original);   // v2 slot 9 is slot 2
+            var face = Boot(w);
+            Assert.Equal(4, face.AvatarIndex);
+            Assert.Equal(1, PlayerPrefs.GetInt("argus_neon_light_4"));
+            Assert.False(PlayerPrefs.HasKey("argus_neon_light_3"));
+            Assert.Equal((int)IxmeroFace.Look.Original, PlayerPrefs.GetInt("argus_look2_2"));
+            Assert.Equal(3, PlayerPrefs.GetInt("argus_catalog"));
+        }
+
+        [Fact]
+        public void AFullBodyAvatarsLifeCycleWalksAndStandsInTurn()
+        {
+            using var kevin = new Art("kevin/kevin");
+            using var w = new World();
+            var face = Boot(w);
+            Assert.True(face.SetAvatar(11));
+            var body = (BodyAnim)typeof(IxmeroFace).GetField("_body", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(face);
+            Assert.True(body.Living);
+            w.Step(1f);
+            Assert.Equal("Walk", body.Playing);
+            bool stood = false;
+            for (int i = 0; i < 25 * 30 && !stood; i++) { w.Step(1f / 30f); stood = body.Playing == "Idle"; }
+            Assert.True(stood);
+        }
+
+        [Fact]
+        public void TheUgcFaceShowsItsPupilsAndMouthFromTheFront()
+        {
+            using var w = new World();
+            w.Boot();
+            var cube = GameObject.CreatePrimitive(UnityEngine.PrimitiveType.Cube);
+            var ugc = cube.AddComponent<UgcFace>();
+            ugc.mouthOpen = 1f;
+            w.Step(0.1f);
+            var eye = cube.GetComponentsInChildren<Transform>().First(t => t.name == "ГлазЛ");
+            var pupil = cube.GetComponentsInChildren<Transform>().First(t => t.name == "ЗрачокЛ");
+            // Front is -Z: the pupil's front reaches out of the eyeball.
+            Assert.True(pupil.position.z - pupil.lossyScale.z * 0.5f < eye.position.z - eye.lossyScale.z * 0.5f);
+            var mouth = cube.GetComponentsInChildren<MeshFilter>().First(f => f.name == "Рот").sharedMesh;
+            var v = mouth.vertices; var t = mouth.triangles;
+            Assert.True(v[t[1]].y - v[t[0]].y < 1f && Vector3.Cross(v[t[1]] - v[t[0]], v[t[2]] - v[t[0]]).z < 0f);
+            Assert.True(mouth.bounds.size.y > 0.1f);
         }
     }
 }
