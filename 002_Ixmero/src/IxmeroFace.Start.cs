@@ -91,7 +91,7 @@ namespace Ixmero
                 return;
             }
             if (_head != null || _faceSmr != null) ComputeFaceForward();
-            BuildDust();
+            if (_boundsRef != null) BuildDust();
             BuildMedicalCrossPreview();
             WearStored();
             _body = new BodyAnim();
