@@ -60,10 +60,21 @@ namespace UnityEngine
         internal static AudioClip FromPcm(string name, Pcm p)
             => new AudioClip { name = name ?? "", m_data = p.data, m_channels = p.channels, m_frequency = p.frequency };
 
-        /// <summary>A Resources file as a clip; null when it cannot be decoded.</summary>
+        /// <summary>
+        /// A Resources file as a clip; null when it cannot be decoded. A blank placeholder (an empty file, or
+        /// text such as {"length":27.6}) is a silent clip of that length, 1 s by default.
+        /// </summary>
         internal static AudioClip Import(string file)
         {
-            var p = Decode(File.ReadAllBytes(file));
+            var bytes = File.ReadAllBytes(file);
+            var p = Decode(bytes);
+            if (p == null && (bytes.Length == 0 || bytes[0] == (byte)'{'))
+            {
+                float len = 1f;
+                if (bytes.Length > 0) len = (float?)Newtonsoft.Json.Linq.JObject.Parse(System.Text.Encoding.UTF8.GetString(bytes))["length"] ?? 1f;
+                const int rate = 8000;
+                p = new Pcm { data = new float[Mathf.Max(1, (int)(len * rate))], channels = 1, frequency = rate };
+            }
             if (p == null) { Debug.LogError("Could not decode audio file " + file); return null; }
             return FromPcm(Path.GetFileNameWithoutExtension(file), p);
         }
