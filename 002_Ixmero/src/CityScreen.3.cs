@@ -478,7 +478,7 @@ namespace Ixmero
             {
                 // An equal signature means the same ids in the same order, so copying by index
                 // matches each office to itself.
-                for (int k = 0; k < offs.Count; k++) { _offices[k].rooms = offs[k].rooms; _offices[k].work = offs[k].work; _offices[k].wait = offs[k].wait; _offices[k].b = offs[k].b; }
+                for (int k = 0; k < offs.Count; k++) { _offices[k].name = offs[k].name; _offices[k].agents = offs[k].agents; _offices[k].rooms = offs[k].rooms; _offices[k].work = offs[k].work; _offices[k].wait = offs[k].wait; _offices[k].b = offs[k].b; }
                 // If the view has no hq, the existing one is kept.
                 if (hqn != null) _hq.rooms = hqn.rooms;
                 foreach (Label L in _labels) Paint(L);

@@ -329,8 +329,8 @@ namespace Ixmero
                 if (dd < oR + 0.2f) return;
                 r = Mathf.Min(r, dd - oR - 0.35f);
             }
-            // Any radius under 1.1 ends up at exactly 0.9.
-            if (r < 1.1f) r = 0.9f;
+            // A bed squeezed under 1.1 is dropped, so it never overlaps its neighbour.
+            if (r < 1.1f) return;
             _beds.Add((g, x, z, r));
             // Each bed gets a slight lift (k % 7 × 0.004, up to 0.024) so overlapping grass discs
             // don't z-fight.

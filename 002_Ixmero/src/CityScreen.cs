@@ -238,7 +238,7 @@ namespace Ixmero
             // there do not rebuild the room.
             if (v == null) return "";
             return string.Join("|", (v.team ?? new AgentClient.OfficeMember[0]).Select(m => $"{m.name}:{m.connected}:{m.working}:{m.state}:{m.task}"))
-                 + $"#{v.project}#{v.cards?.Length}#{string.Join(";", v.tasks ?? new string[0])}#{v.stage}#{v.answers}#{v.plan}#{v.busy}#{v.usd:0.00}"
+                 + $"#{v.project}#{v.goal}#{v.cards?.Length}#{string.Join(";", v.tasks ?? new string[0])}#{v.stage}#{v.answers}#{v.plan}#{v.busy}#{v.usd:0.00}"
                  + $"#{v.chat?.Length}#{v.plan_state}#{v.planning}";
         }
 

@@ -166,9 +166,10 @@ namespace IxmeroBrain
                 steps = steps, team = Team(u) };
         }
 
+        /// <summary>GET /office: Codex works through its own CLI on the user's subscription (a bench in the office), the rest on API keys.</summary>
         public static object OfficeView(User u) => new {
             team = Crew(u).Select(m => new { m.name, state = m.state == "" ? (Connected(u, m) ? "свободен" : "нужно войти") : m.state, task = m.working ? u.Tasks.ElementAtOrDefault(u.Cards.Count) ?? "" : "",
-                m.id, model = m.model + (m.effort != "" ? " · " + m.effort : ""), connected = Connected(u, m), subscription = false, m.working, m.usd, log = m.log.ToArray() }).ToArray(),
+                m.id, model = m.model + (m.effort != "" ? " · " + m.effort : ""), connected = Connected(u, m), subscription = m.id == "codex", m.working, m.usd, log = m.log.ToArray() }).ToArray(),
             cards = u.Cards.Select(c => new { c.title, c.failed }).ToArray(),
             chat = u.Chat.ToArray(),
             plan_state = u.PlanState, planning = u.Planning, tasks = u.Tasks.ToArray(),
