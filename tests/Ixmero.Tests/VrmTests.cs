@@ -190,7 +190,7 @@ namespace Ixmero.Tests
         }
 
         [Fact]
-        public void FaceFollowsBlinksAndEmotions()
+        public void FaceFollowsBlinksEmotionsAndSpeech()
         {
             using var w = new World();
             using var b = Cdn(w, ("girl_luna.vrm", MakeVrm(true)));
@@ -209,6 +209,17 @@ namespace Ixmero.Tests
             Assert.Equal(0f, Shape("angry"));
             w.Step(3f);
             Assert.Equal(0f, Shape("joy"));
+
+            var client = face.GetComponent<AgentClient>();
+            Assert.True(w.RunUntil(() => client.Brain != ""));
+            client.SendText("Расскажи, как прошёл твой день");
+            Assert.True(w.RunUntil(() => face.IsSpeaking));
+            var vowels = new[] { "mouth_a", "mouth_i", "mouth_u", "mouth_e", "mouth_o" };
+            float most = 0f;
+            Assert.True(w.RunUntil(() => { most = Mathf.Max(most, vowels.Max(Shape)); return !face.IsSpeaking; }, 30f));
+            Assert.InRange(most, 10f, 100f);
+            w.Step(0.5f);
+            Assert.All(vowels, v => Assert.Equal(0f, Shape(v)));
         }
 
         [Fact]
