@@ -618,6 +618,7 @@ namespace Ixmero
                                 string speech = string.IsNullOrEmpty(chunk.speech) ? chunk.text : chunk.speech;
                                 if (!string.IsNullOrEmpty(chunk.subtitle)) ChatUI.ShowSubtitle(chunk.subtitle);
                                 yield return PlayVoice(_backend + chunk.audioUrl, speech);
+                                while (_face.IsSpeaking && !Busy) yield return null;
                                 ChatUI.HideSubtitle();
                             }
                         }
@@ -1727,6 +1728,8 @@ namespace Ixmero
                             string speech = string.IsNullOrEmpty(chunk.speech) ? chunk.text : chunk.speech;
                             if (!string.IsNullOrEmpty(chunk.subtitle)) ChatUI.ShowSubtitle(chunk.subtitle);
                             yield return PlayVoice(_backend + chunk.audioUrl, speech);
+                            // The subtitle stays while she says the chunk.
+                            while (_face.IsSpeaking && token == _talkToken) yield return null;
                             ChatUI.HideSubtitle();
                             if (token != _talkToken)
                             {

@@ -59,7 +59,7 @@ namespace IxmeroBrain
                     items.Add(new FeedItem {
                         id = id, external_id = $"{spec}:{topic}:{id}", specialist = spec, kind = "note",
                         title = Cap(topic) + (spec == "general" ? "" : " · " + spec),
-                        summary = said != null ? $"Из разговора: {said}. Подборка по теме «{topic}»." : $"Тема «{topic}» из твоих настроек.",
+                        summary = said != null ? $"Из разговора: {said}. Подборка по теме «{topic}»." : $"Тема «{topic}» из {Y(u, "твоих", "ваших")} настроек.",
                         source = "память", url = "", image = "", published_at = Iso(now), created_at = now, read_at = "",
                         source_type = "memory", evidence_level = "from_talk", source_label = "из разговора", verified_at = Iso(now),
                         context_id = "feed:" + id, actions = new[] { "read", "ask" } });

@@ -216,7 +216,25 @@ namespace Ixmero.Tests
             Assert.Equal("восторг", face.EmoteName);
             Assert.Equal(new[] { "dance_combo started" }, acts);
             Assert.Equal("dance_combo", state);
-            Assert.True(w.RunUntil(() => !c.Busy));
+            // her voice: the clip the brain made, the mouth on its X-Mouth track
+            using var http = new System.Net.Http.HttpClient();
+            var voice = http.GetAsync(b.Url + reply.audioUrl).Result;
+            var marks = voice.Headers.GetValues("X-Mouth").Single().Split(',').Select(m => m.Split(':')).Select(m => (ms: int.Parse(m[0]), pose: int.Parse(m[1]))).ToList();
+            float length = (voice.Content.ReadAsByteArrayAsync().Result.Length - 44) / 2f / 22050f;
+            int seen = 0, same = 0;
+            bool spoke = false;
+            Assert.True(Live(() =>
+            {
+                spoke |= face.IsSpeaking;
+                if (face.MouthNow(out int pose, out _))
+                {
+                    float ms = face.SpeechProgress01 * length * 1000f;
+                    seen++;
+                    if (marks.Last(m => m.ms <= ms).pose == pose) same++;
+                }
+                return spoke && !face.IsSpeaking && !c.Busy;
+            }));
+            Assert.True(seen > 20 && same >= seen * 0.9, same + " of " + seen);
         }
 
         [Fact]
@@ -313,6 +331,7 @@ namespace Ixmero.Tests
             using var w = new World();
             MicWav(w, (2f, 0.002f), (1.2f, 0.3f));
             var c = Linked(w, b);
+            var face = c.GetComponent<IxmeroFace>();
             var chunks = new List<string>();
             var subtitles = new List<string>();
             AgentClient.Reply reply = null;
@@ -320,7 +339,8 @@ namespace Ixmero.Tests
             c.OnReply += r => reply = r;
             Assert.True(Live(() =>
             {
-                string s = Subtitle();
+                // the subtitle up while she says the chunk, half way through
+                string s = face.SpeechProgress01 > 0.5f ? Subtitle() : "";
                 if (s != "" && !subtitles.Contains(s)) subtitles.Add(s);
                 return reply != null && !c.Busy;
             }), string.Join("\n", w.Log));
@@ -451,7 +471,19 @@ namespace Ixmero.Tests
             Say(w, c, "Убери картинку");
             Assert.True(Live(() => !face.PictureUp));
             Assert.True(Live(() => ShowPicture.Instance.GetComponent<CanvasGroup>().alpha == 0f));
-            Assert.False(face.PictureUp, string.Join("\n", w.Log));
+            // anchored to a word: in a turn from her phone the coins fly at «монеты» of "Лови монеты!"
+            string coins = null;
+            Application.LogCallback on = (t, st, ty) => { if (t.StartsWith("[Эффект] 4:")) coins = Subtitle() + "|" + face.SpeechProgress01; };
+            Application.logMessageReceived += on;
+            try
+            {
+                using (var phone = new System.Net.Http.HttpClient())
+                    phone.PostAsync(b.Url + "/talk", new System.Net.Http.StringContent("{\"user_id\":\"" + c.Id + "\",\"text\":\"Лепестки и монеты\",\"source\":\"phone\"}")).Result.EnsureSuccessStatusCode();
+                Assert.True(Live(() => coins != null));
+            }
+            finally { Application.logMessageReceived -= on; }
+            Assert.True(coins.StartsWith("Лови монеты!|"), coins + "\n" + string.Join("\n", w.Log));
+            Assert.InRange(float.Parse(coins.Split('|')[1]), 5 / 12f, 0.6f);
         }
 
         // --- orb and avatar wishes ---
