@@ -350,6 +350,35 @@ namespace Ixmero.Tests
             Assert.Equal("", Subtitle());
         }
 
+        [Fact]
+        public void SpeakingOverHerPausesHerAndTheTurnIsCutWhereSheWas()
+        {
+            using var b = new Brain();
+            using var w = new World();
+            // a phrase, then (while she answers it) the user speaks over her for 2 s
+            MicWav(w, (2f, 0.002f), (1.2f, 0.3f), (4.4f, 0f), (2f, 0.3f));
+            var c = Linked(w, b);
+            var face = c.GetComponent<IxmeroFace>();
+            var heard = new List<string>();
+            var chunks = new List<string>();
+            string before = null;
+            bool paused = false;
+            c.OnReplyChunk += t => chunks.Add(t);
+            c.OnHeard += h => { heard.Add(h); if (heard.Count == 2) before = string.Concat(chunks); };
+            Assert.True(Live(() =>
+            {
+                paused |= face.IsSpeaking && !face.MouthNow(out _, out _);
+                return heard.Count == 2;
+            }, 30f), string.Join("\n", w.Log));
+            Assert.True(w.Logged("перебили голосом ("));
+            Assert.True(paused);
+            Assert.True(w.Logged("перебили словами: [голос 2"));
+            Assert.StartsWith("[голос 2", heard[1]);
+            var cut = Call<AgentClient.MemoryView>(w, d => c.LoadConversation(d)).events.Single(e => e.text.EndsWith("… (перебили)")).text;
+            string said = cut.Substring(0, cut.Length - "… (перебили)".Length);
+            Assert.True(said.Length > 5 && before.StartsWith(said), said + " | " + before);
+        }
+
         // --- turns started elsewhere, on air ---
 
         [Fact]
