@@ -1,5 +1,4 @@
 using System;
-using Object = UnityEngine.Object;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -8,6 +7,7 @@ using System.Reflection;
 using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace Ixmero.Tests
 {
@@ -167,8 +167,9 @@ namespace Ixmero.Tests
             var port = File.ReadAllText(Path.Combine(app, "data", "brain.port")).Split(' ');
             Assert.Equal("http://127.0.0.1:" + port[0], c.Brain);
             var brain = Process.GetProcessById(int.Parse(port[1]));
-            var talk = Call<AgentClient.MemoryView>(w, d => c.LoadConversation(d));
-            Assert.Single(talk.events, e => e.kind == "session");
+            Assert.True(w.RunUntil(() => Call<AgentClient.MemoryView>(w, d => c.LoadConversation(d)).events.Any(e => e.kind == "session")));
+            w.Step(2f);
+            Assert.Single(Call<AgentClient.MemoryView>(w, d => c.LoadConversation(d)).events, e => e.kind == "session");
             Host.Quit();
             Assert.True(brain.WaitForExit(5000));
         }
