@@ -110,6 +110,9 @@ namespace Ixmero.Tests
             return done();
         }
 
+        /// <summary>Quiet before a phrase: long enough for the link to come up first, even when its first probe times out.</summary>
+        const float Lead = 5f;
+
         /// <summary>The microphone stand-in's WAV, written by the test.</summary>
         static void MicWav(World w, params (float sec, float level)[] parts)
         {
@@ -313,7 +316,7 @@ namespace Ixmero.Tests
         {
             using var b = new Brain();
             using var w = new World();
-            MicWav(w, (2f, 0.002f), (1.2f, 0.3f));
+            MicWav(w, (Lead, 0.002f), (1.2f, 0.3f));
             var c = Linked(w, b);
             string heard = null;
             AgentClient.Reply reply = null;
@@ -330,7 +333,7 @@ namespace Ixmero.Tests
         {
             using var b = new Brain();
             using var w = new World();
-            MicWav(w, (2f, 0.002f), (1.2f, 0.3f));
+            MicWav(w, (Lead, 0.002f), (1.2f, 0.3f));
             var c = Linked(w, b);
             var face = c.GetComponent<IxmeroFace>();
             var chunks = new List<string>();
@@ -357,7 +360,7 @@ namespace Ixmero.Tests
             using var b = new Brain();
             using var w = new World();
             // a phrase, then (while she answers it) the user speaks over her for 2 s
-            MicWav(w, (2f, 0.002f), (1.2f, 0.3f), (4.4f, 0f), (2f, 0.3f));
+            MicWav(w, (Lead, 0.002f), (1.2f, 0.3f), (4.4f, 0f), (2f, 0.3f));
             var c = Linked(w, b);
             var face = c.GetComponent<IxmeroFace>();
             var heard = new List<string>();
@@ -686,7 +689,7 @@ namespace Ixmero.Tests
         {
             using var b = new Brain();
             using var w = new World();
-            MicWav(w, (2f, 0.002f), (1.2f, 0.3f));
+            MicWav(w, (Lead, 0.002f), (1.2f, 0.3f));
             var c = Linked(w, b);
             string heard = null;
             var chunks = new List<string>();
