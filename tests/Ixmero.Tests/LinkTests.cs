@@ -135,13 +135,7 @@ namespace Ixmero.Tests
                     else v = level * (rnd.NextDouble() * 2 - 1);
                     pcm.Add((short)(v * 32767));
                 }
-            var ms = new MemoryStream();
-            var bw = new BinaryWriter(ms);
-            bw.Write("RIFF".ToCharArray()); bw.Write(36 + pcm.Count * 2); bw.Write("WAVEfmt ".ToCharArray()); bw.Write(16);
-            bw.Write((short)1); bw.Write((short)1); bw.Write(rate); bw.Write(rate * 2); bw.Write((short)2); bw.Write((short)16);
-            bw.Write("data".ToCharArray()); bw.Write(pcm.Count * 2);
-            foreach (var x in pcm) bw.Write(x);
-            File.WriteAllBytes(file, ms.ToArray());
+            World.Wav(file, pcm, rate);
         }
 
         /// <summary>The subtitle line ChatUI shows at the bottom of the screen ("" while hidden).</summary>

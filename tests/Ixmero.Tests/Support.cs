@@ -54,6 +54,17 @@ namespace Ixmero.Tests
             return done();
         }
 
+        /// <summary>Writes 16-bit mono PCM samples as a WAV file (a microphone phrase, a song) and gives its path.</summary>
+        public static string Wav(string path, IList<short> pcm, int rate)
+        {
+            using var bw = new BinaryWriter(File.Create(path));
+            bw.Write("RIFF".ToCharArray()); bw.Write(36 + pcm.Count * 2); bw.Write("WAVEfmt ".ToCharArray()); bw.Write(16);
+            bw.Write((short)1); bw.Write((short)1); bw.Write(rate); bw.Write(rate * 2); bw.Write((short)2); bw.Write((short)16);
+            bw.Write("data".ToCharArray()); bw.Write(pcm.Count * 2);
+            foreach (var x in pcm) bw.Write(x);
+            return path;
+        }
+
         public bool Logged(string part) { lock (Log) return Log.Exists(l => l.Contains(part)); }
 
         public void Dispose()

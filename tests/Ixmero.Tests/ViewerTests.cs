@@ -159,13 +159,9 @@ namespace Ixmero.Tests
         /// <summary>A 16-bit mono WAV: a tone of the given loudness for the given seconds.</summary>
         static string Wav(string path, float seconds, int rate = 16000, float loud = 0.3f)
         {
-            int n = (int)(seconds * rate);
-            using var bw = new BinaryWriter(File.Create(path));
-            bw.Write(System.Text.Encoding.ASCII.GetBytes("RIFF")); bw.Write(36 + n * 2); bw.Write(System.Text.Encoding.ASCII.GetBytes("WAVEfmt "));
-            bw.Write(16); bw.Write((short)1); bw.Write((short)1); bw.Write(rate); bw.Write(rate * 2); bw.Write((short)2); bw.Write((short)16);
-            bw.Write(System.Text.Encoding.ASCII.GetBytes("data")); bw.Write(n * 2);
-            for (int i = 0; i < n; i++) bw.Write((short)(loud * 32767 * Math.Sin(2 * Math.PI * 220 * i / rate)));
-            return path;
+            var pcm = new short[(int)(seconds * rate)];
+            for (int i = 0; i < pcm.Length; i++) pcm[i] = (short)(loud * 32767 * Math.Sin(2 * Math.PI * 220 * i / rate));
+            return World.Wav(path, pcm, rate);
         }
 
         static string Png(string path, int width, int height)
