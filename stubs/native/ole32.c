@@ -7,6 +7,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <time.h>
+#include "standin.h"
 
 typedef int HRESULT;
 typedef struct { unsigned int a; unsigned short b, c; unsigned char d[8]; } GUID;
@@ -65,15 +66,10 @@ static unsigned U32(const unsigned char *p) { return p[0] | p[1] << 8 | p[2] << 
 /* The file as mono 16-bit samples at rate; NULL when it is no 16-bit PCM WAV. */
 static short *Load(const char *path, int rate, long long *count)
 {
-    FILE *f = fopen(path, "rb");
-    if (!f) return NULL;
-    fseek(f, 0, SEEK_END);
-    long n = ftell(f);
-    fseek(f, 0, SEEK_SET);
-    unsigned char *b = n > 12 ? malloc(n) : NULL;
-    if (b && fread(b, 1, n, f) != (size_t)n) { free(b); b = NULL; }
-    fclose(f);
-    if (!b || memcmp(b, "RIFF", 4) || memcmp(b + 8, "WAVE", 4)) { free(b); return NULL; }
+    size_t got;
+    unsigned char *b = ReadAll(path, &got);
+    long n = (long)got;
+    if (!b || n <= 12 || memcmp(b, "RIFF", 4) || memcmp(b + 8, "WAVE", 4)) { free(b); return NULL; }
     int channels = 0, from = 0, bits = 0;
     const unsigned char *data = NULL;
     unsigned size = 0;

@@ -13,20 +13,6 @@
 
 enum { CF_DIB = 8, CF_HDROP = 15, CF_DIBV5 = 17 };
 
-static unsigned char *ReadAll(const char *path, size_t *n)
-{
-    FILE *f = fopen(path, "rb");
-    if (!f) return NULL;
-    fseek(f, 0, SEEK_END);
-    long len = ftell(f);
-    fseek(f, 0, SEEK_SET);
-    unsigned char *b = len > 0 ? malloc(len) : NULL;
-    if (b && fread(b, 1, len, f) != (size_t)len) { free(b); b = NULL; }
-    fclose(f);
-    *n = b ? (size_t)len : 0;
-    return b;
-}
-
 /* UTF-8 to UTF-16; with out NULL it only counts. */
 static size_t Utf16(const char *s, size_t n, uint16_t *out)
 {
