@@ -117,18 +117,17 @@ namespace Ixmero
         {
             _faceSmr = FindFaceSmr();
             Transform Bone(string key, ref Quaternion rest) { var b = FindBone(key); if (b != null) rest = b.localRotation; return b; }
-            Quaternion none = Quaternion.identity;
             _head = Bone("cc_base_head", ref _headBaseRot);
             _jawBone = Bone("cc_base_jawroot", ref _jawBaseRot);
             _lUpperArm = Bone("cc_base_l_upperarm", ref _lArmBase);
             _rUpperArm = Bone("cc_base_r_upperarm", ref _rArmBase);
             _lForearm = Bone("cc_base_l_forearm", ref _lForeBase);
             _rForearm = Bone("cc_base_r_forearm", ref _rForeBase);
-            _lHand = Bone("cc_base_l_hand", ref none); _rHand = Bone("cc_base_r_hand", ref none);
-            _lMid = Bone("cc_base_l_mid1", ref none); _rMid = Bone("cc_base_r_mid1", ref none);
-            _lIndex = Bone("cc_base_l_index1", ref none); _rIndex = Bone("cc_base_r_index1", ref none);
-            _lPinky = Bone("cc_base_l_pinky1", ref none); _rPinky = Bone("cc_base_r_pinky1", ref none);
-            _lFoot = Bone("cc_base_l_foot", ref none); _rFoot = Bone("cc_base_r_foot", ref none);
+            _lHand = FindBone("cc_base_l_hand"); _rHand = FindBone("cc_base_r_hand");
+            _lMid = FindBone("cc_base_l_mid1"); _rMid = FindBone("cc_base_r_mid1");
+            _lIndex = FindBone("cc_base_l_index1"); _rIndex = FindBone("cc_base_r_index1");
+            _lPinky = FindBone("cc_base_l_pinky1"); _rPinky = FindBone("cc_base_r_pinky1");
+            _lFoot = FindBone("cc_base_l_foot"); _rFoot = FindBone("cc_base_r_foot");
 
             // Морфы по имени в нижнем регистре; старые имена CC3 — ещё и под новыми.
             foreach (var smr in _model.GetComponentsInChildren<SkinnedMeshRenderer>(true))
