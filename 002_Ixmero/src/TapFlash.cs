@@ -8,6 +8,7 @@ namespace Ixmero
     public class TapFlash : MonoBehaviour, IPointerDownHandler
     {
         const float Fade = 0.18f;
+        static readonly Color Flash = new Color(ChatUI.Neon.r, ChatUI.Neon.g, ChatUI.Neon.b, 0.28f);
         Image _img;
         Color _rest;
         float _left;
@@ -16,15 +17,14 @@ namespace Ixmero
         {
             if (_img == null) { _img = GetComponent<Image>(); if (_img == null) return; _rest = _img.color; }
             _left = Fade;
-            _img.color = new Color(ChatUI.Neon.r, ChatUI.Neon.g, ChatUI.Neon.b, 0.28f);
+            _img.color = Flash;
         }
 
         void Update()
         {
             if (_left <= 0f || _img == null) return;
             _left -= Time.unscaledDeltaTime;
-            var flash = new Color(ChatUI.Neon.r, ChatUI.Neon.g, ChatUI.Neon.b, 0.28f);
-            _img.color = Color.Lerp(_rest, flash, Mathf.Clamp01(_left / Fade));
+            _img.color = Color.Lerp(_rest, Flash, Mathf.Clamp01(_left / Fade));
         }
     }
 }
