@@ -82,6 +82,8 @@ namespace IxmeroBrain
 
         static readonly string[] AirOff = { "закончи", "заканчива", "заверш", "останови", "выключи", "стоп", "хватит", "конец" };
 
+        /// <summary>Lower case with ё as е, as the keywords are written.</summary>
+        static string Norm(string s) => (s ?? "").ToLowerInvariant().Replace('ё', 'е');
         static string[] Words(string t) => Regex.Split(t, @"[^\p{L}\p{N}\-]+").Where(w => w.Length > 0).ToArray();
 
         static bool Has(string t, string[] words, params string[] keys)
@@ -97,10 +99,10 @@ namespace IxmeroBrain
 
         public static string Mood(string text, string fallback = "нейтраль")
         {
-            string t = (text ?? "").ToLowerInvariant().Replace('ё', 'е');
+            string t = Norm(text);
             var w = Words(t);
             foreach (var (emo, keys) in Moods)
-                if (Has(t, w, keys.Select(k => k.Replace('ё', 'е')).ToArray())) return emo;
+                if (Has(t, w, keys)) return emo;
             return t.Contains('?') ? "интерес" : fallback;
         }
 
@@ -123,7 +125,7 @@ namespace IxmeroBrain
         {
             var a = new Answer();
             string raw = (text ?? "").Trim();
-            string t = raw.ToLowerInvariant().Replace('ё', 'е');
+            string t = Norm(raw);
             var w = Words(t);
             // the UI language the user chose, else the text's own
             bool en = u.Lang == "en" || (u.Lang != "ru" && !Regex.IsMatch(raw, @"\p{IsCyrillic}") && Regex.IsMatch(raw, @"[A-Za-z]"));
@@ -350,7 +352,7 @@ namespace IxmeroBrain
             if (list.Success)
                 foreach (var name in list.Groups[1].Value.Split(','))
                 {
-                    string n = name.Trim().ToLowerInvariant().Replace('ё', 'е');
+                    string n = Norm(name.Trim());
                     if (n.Length > 2 && t.Contains(n)) return name.Trim();
                 }
             return "";
@@ -577,7 +579,7 @@ namespace IxmeroBrain
         /// <summary>POST /live/{uid}/cue: a word into the show; she answers it on air.</summary>
         public static bool Cue(User u, string text)
         {
-            string t = (text ?? "").ToLowerInvariant().Replace('ё', 'е');
+            string t = Norm(text);
             var w = Words(t);
             if (Has(t, w, "эфир", "стрим") && Has(t, w, AirOff))
             {
