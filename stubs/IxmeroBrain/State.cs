@@ -54,7 +54,7 @@ namespace IxmeroBrain
     class Turn
     {
         public int Id, Delivered;
-        public bool Foreign, Stopped;
+        public bool Stopped;
         public double Start, Think, SpeakUntil;
         public string Text = "", Emotion = "", Said, VoiceNote = "";
         public Answer A;

@@ -375,7 +375,7 @@ namespace IxmeroBrain
 
         static Turn NewTurn(User u, Answer a, bool foreign, bool streamed, double think)
         {
-            var tn = new Turn { Id = ++u.TurnSeq, Foreign = foreign, Start = Now, Think = think, A = a, Text = a.Text, Emotion = a.Emotion };
+            var tn = new Turn { Id = ++u.TurnSeq, Start = Now, Think = think, A = a, Text = a.Text, Emotion = a.Emotion };
             u.Turns[tn.Id] = tn;
             foreach (var old in u.Turns.Keys.Where(k => k < tn.Id - 50).ToList()) u.Turns.Remove(old);
             if (foreign) { u.Foreign = tn.Id; u.ForeignAt = Now; }
