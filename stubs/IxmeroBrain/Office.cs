@@ -162,7 +162,7 @@ namespace IxmeroBrain
         {
             var job = u.Job;
             var steps = u.Tasks.Select((x, i) => new Row { text = x, what = "", state = i < u.Cards.Count ? "done" : i == u.Cards.Count && job.Phase == "work" ? "run" : "wait" }).ToArray();
-            return new Act { name = "executing", phase = "started", label = Doing(u), progress = (float)Math.Clamp((Now - job.Start) / Math.Max(1, job.End), 0, 1),
+            return new Act { name = "executing", phase = "started", label = Doing(u), progress = job.Progress(Now),
                 steps = steps, team = Team(u) };
         }
 
@@ -225,7 +225,7 @@ namespace IxmeroBrain
             bool busy = Working(u);
             var talk = u.Events.LastOrDefault(e => e.kind == "assistant");
             var job = u.Job;
-            float jp = job != null && job.Running ? (float)Math.Clamp((Now - job.Start) / Math.Max(1, job.End), 0, 1) : 0f;
+            float jp = job != null && job.Running ? job.Progress(Now) : 0f;
             double showAt = u.Shows.Count > 0 ? u.Shows[u.Shows.Count - 1].finished_at : 0;
             var list = new List<object> {
                 Building("hq", "Ixmero", "hq", Running(u) != null ? "разговор" : "", 0, u.Events.Skip(Math.Max(0, u.Events.Count - 5)).Select(e => e.kind + ": " + Short(e.text, 60)).ToArray(),

@@ -75,6 +75,7 @@ namespace IxmeroBrain
         public List<(double at, Action<User> act)> Plan = new List<(double, Action<User>)>();
         public double End => Plan.Count > 0 ? Plan[Plan.Count - 1].at : 0;
         public bool Running => !Done && !Stopped;
+        public float Progress(double now) => (float)Math.Clamp((now - Start) / Math.Max(1, End), 0, 1);
     }
 
     class Member
