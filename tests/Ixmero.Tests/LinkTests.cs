@@ -306,33 +306,18 @@ namespace Ixmero.Tests
         // --- voice ---
 
         [Fact]
-        public void APhraseFromTheMicrophoneEndsOnTheTurnCheckAndGoesAsAVoiceTurn()
-        {
-            using var b = new Brain();
-            using var w = new World();
-            MicWav(w, (Lead, 0.002f), (1.2f, 0.3f));
-            var c = Linked(w, b);
-            string heard = null;
-            AgentClient.Reply reply = null;
-            c.OnHeard += h => heard = h;
-            c.OnReply += r => reply = r;
-            Assert.True(Live(() => reply != null), string.Join("\n", w.Log));
-            Assert.True(w.Logged("договорил (p="));
-            Assert.StartsWith("[голос 1,", heard);
-            Assert.Contains("Слов не разберу", reply.text);
-        }
-
-        [Fact]
-        public void AVoiceAnswerStreamsChunkByChunkWithSubtitles()
+        public void APhraseFromTheMicrophoneEndsOnTheTurnCheckAndIsAnsweredChunkByChunkWithSubtitles()
         {
             using var b = new Brain();
             using var w = new World();
             MicWav(w, (Lead, 0.002f), (1.2f, 0.3f));
             var c = Linked(w, b);
             var face = c.GetComponent<IxmeroFace>();
+            string heard = null;
             var chunks = new List<string>();
             var subtitles = new List<string>();
             AgentClient.Reply reply = null;
+            c.OnHeard += h => heard = h;
             c.OnReplyChunk += t => chunks.Add(t);
             c.OnReply += r => reply = r;
             Assert.True(Live(() =>
@@ -342,6 +327,9 @@ namespace Ixmero.Tests
                 if (s != "" && !subtitles.Contains(s)) subtitles.Add(s);
                 return reply != null && !c.Busy;
             }), string.Join("\n", w.Log));
+            Assert.True(w.Logged("договорил (p="));
+            Assert.StartsWith("[голос 1,", heard);
+            Assert.Contains("Слов не разберу", reply.text);
             Assert.True(chunks.Count > 1);
             Assert.Equal(reply.text, string.Join(" ", chunks));
             Assert.Equal(chunks, subtitles);
