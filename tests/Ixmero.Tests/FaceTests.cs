@@ -160,9 +160,7 @@ namespace Ixmero.Tests
         {
             using var art = new Art();
             using var w = new World();
-            w.Boot();
-            w.Step(0.2f);
-            var face = Face();
+            var face = Boot(w);
             Assert.Equal(IxmeroFace.Look.NeonGrid, face.CurrentLook);
             Assert.Equal("face_source(Clone)", face.BodyModel.name);
             var wire = face.BodyModel.GetComponentsInChildren<SkinnedMeshRenderer>().Single(s => s.name == "IxmeroWire");
@@ -192,11 +190,10 @@ namespace Ixmero.Tests
             // Started again: the saved avatar comes back, and the face's own look with it.
             face.SetAvatar(0);
             Host.Reset();
-            w.Boot();
-            w.Step(0.2f);
-            Assert.Equal(0, Face().AvatarIndex);
-            Assert.Equal(IxmeroFace.Look.White, Face().CurrentLook);
-            Assert.NotNull(Face().BodyModel);
+            face = Boot(w);
+            Assert.Equal(0, face.AvatarIndex);
+            Assert.Equal(IxmeroFace.Look.White, face.CurrentLook);
+            Assert.NotNull(face.BodyModel);
         }
 
         static IxmeroFace Boot(World w)
