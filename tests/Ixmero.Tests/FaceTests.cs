@@ -99,11 +99,10 @@ namespace Ixmero.Tests
             var prim = mesh.CreatePrimitive();
             prim.DrawPrimitiveType = SharpGLTF.Schema2.PrimitiveType.TRIANGLES;
             prim.SetVertexAccessor("POSITION", Vectors(model, pos.ToArray()));
-            prim.SetVertexAccessor("JOINTS_0", Vectors(model, pos.Select(_ => N.Vector4.Zero).ToArray(), EncodingType.UNSIGNED_SHORT));
+            // every vertex on joint 0: four ushort zeros in a ulong
+            prim.SetVertexAccessor("JOINTS_0", Vectors(model, new ulong[pos.Count], EncodingType.UNSIGNED_SHORT));
             prim.SetVertexAccessor("WEIGHTS_0", Vectors(model, pos.Select(_ => N.Vector4.UnitX).ToArray()));
-            var ia = model.CreateAccessor();
-            ia.SetIndexData(model.UseBufferView(MemoryMarshal.AsBytes(idx.ToArray().AsSpan()).ToArray()), 0, idx.Count, IndexEncodingType.UNSIGNED_INT);
-            prim.SetIndexAccessor(ia);
+            prim.SetIndexAccessor(Indices(model, idx.ToArray()));
             for (int m = 0; m < Morphs.Length; m++)
             {
                 var d = pos.Select((p, i) => new N.Vector3(0, 0.001f * (1 + i % 3), 0.0005f * (m % 5))).ToArray();
@@ -124,19 +123,19 @@ namespace Ixmero.Tests
             return model.WriteGLB(new WriteSettings { Validation = SharpGLTF.Validation.ValidationMode.Skip }).ToArray();
         }
 
-        static Accessor Vectors<T>(ModelRoot model, T[] items, EncodingType enc = EncodingType.FLOAT) where T : unmanaged
+        /// <summary>A vertex accessor: a 12-byte item (Vector3) is a VEC3, any other a VEC4 of the encoding.</summary>
+        public static Accessor Vectors<T>(ModelRoot model, T[] items, EncodingType enc = EncodingType.FLOAT) where T : unmanaged
         {
-            var bytes = MemoryMarshal.AsBytes(items.AsSpan()).ToArray();
             var a = model.CreateAccessor();
-            int size = Marshal.SizeOf<T>();
-            var dim = size / 4 == 3 || size == 12 ? DimensionType.VEC3 : DimensionType.VEC4;
-            if (enc == EncodingType.UNSIGNED_SHORT)
-            {
-                bytes = new byte[items.Length * 8];
-                a.SetVertexData(model.UseBufferView(bytes), 0, items.Length, new AttributeFormat(DimensionType.VEC4, enc, false));
-                return a;
-            }
-            a.SetVertexData(model.UseBufferView(bytes), 0, items.Length, new AttributeFormat(dim, enc, false));
+            var dim = Marshal.SizeOf<T>() == 12 ? DimensionType.VEC3 : DimensionType.VEC4;
+            a.SetVertexData(model.UseBufferView(MemoryMarshal.AsBytes(items.AsSpan()).ToArray()), 0, items.Length, new AttributeFormat(dim, enc, false));
+            return a;
+        }
+
+        public static Accessor Indices(ModelRoot model, int[] idx)
+        {
+            var a = model.CreateAccessor();
+            a.SetIndexData(model.UseBufferView(MemoryMarshal.AsBytes(idx.AsSpan()).ToArray()), 0, idx.Length, IndexEncodingType.UNSIGNED_INT);
             return a;
         }
     }

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Text;
 using Ixmero.Vrm;
 using Newtonsoft.Json.Linq;
@@ -295,13 +294,13 @@ namespace Ixmero.Tests
             var pos = new[] { V(-.25f, 0, 0), V(.25f, 0, 0), V(.25f, 1.6f, 0), V(-.25f, 1.6f, 0), V(0, 1.5f, .12f * f), V(-.05f, 1.45f, 0), V(.05f, 1.45f, 0) };
             var mesh = model.CreateMesh("Body");
             var prim = mesh.CreatePrimitive();
-            prim.SetVertexAccessor("POSITION", Vec3(model, pos));
-            prim.SetIndexAccessor(Indices(model, new[] { 0, 1, 2, 0, 2, 3, 5, 6, 4 }));
+            prim.SetVertexAccessor("POSITION", Art.Vectors(model, pos));
+            prim.SetIndexAccessor(Art.Indices(model, new[] { 0, 1, 2, 0, 2, 3, 5, 6, 4 }));
             for (int s = 0; s < Shapes.Length; s++)
             {
                 var d = new N.Vector3[pos.Length];
                 d[4] = V(0, -0.01f * (s + 1), 0);
-                prim.SetMorphTargetAccessors(s, new Dictionary<string, Accessor> { ["POSITION"] = Vec3(model, d) });
+                prim.SetMorphTargetAccessors(s, new Dictionary<string, Accessor> { ["POSITION"] = Art.Vectors(model, d) });
             }
             mesh.Extras = System.Text.Json.Nodes.JsonNode.Parse(new JObject { ["targetNames"] = new JArray(Shapes) }.ToString());
             var body = scene.CreateNode("Body");
@@ -357,20 +356,6 @@ namespace Ixmero.Tests
         }
 
         static N.Vector3 V(float x, float y, float z) => new N.Vector3(x, y, z);
-
-        static Accessor Vec3(ModelRoot m, N.Vector3[] v)
-        {
-            var a = m.CreateAccessor();
-            a.SetVertexData(m.UseBufferView(MemoryMarshal.AsBytes(v.AsSpan()).ToArray(), 0, null, 0, G.BufferMode.ARRAY_BUFFER), 0, v.Length, G.DimensionType.VEC3, G.EncodingType.FLOAT, false);
-            return a;
-        }
-
-        static Accessor Indices(ModelRoot m, int[] i)
-        {
-            var a = m.CreateAccessor();
-            a.SetIndexData(m.UseBufferView(MemoryMarshal.AsBytes(i.AsSpan()).ToArray(), 0, null, 0, G.BufferMode.ELEMENT_ARRAY_BUFFER), 0, i.Length, G.IndexEncodingType.UNSIGNED_INT);
-            return a;
-        }
 
         /// <summary>The .glb with its JSON chunk edited, the binary chunk kept.</summary>
         static byte[] WithJson(byte[] glb, Action<JObject> edit)
