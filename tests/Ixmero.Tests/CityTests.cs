@@ -84,6 +84,7 @@ namespace Ixmero.Tests
         public void ShowBuildsTheCityFromTheBrainRebuildsOnNewWorkAndEscapeGivesTheScreenBack()
         {
             using var c = new City();
+            Assert.Equal("экран: город агентов", c.Client.UiContext);   // the brain is told which screen is open
             Assert.False(c.Main.enabled);
             Assert.True(c.Cam.enabled);
             Assert.Equal(AmbientMode.Trilight, RenderSettings.ambientMode);
@@ -107,6 +108,10 @@ namespace Ixmero.Tests
             Assert.True(c.Main.enabled);
             Assert.False(c.Get("CityCanvas").GetComponent<Canvas>().enabled);
             Assert.Equal(c.Ambient, RenderSettings.ambientMode);
+            Assert.Equal("экран: разговор с Ixmero", c.Client.UiContext);
+            CityScreen.Show(c.Client);
+            Assert.True(CityScreen.IsOpen);
+            Assert.Equal("экран: город агентов", c.Client.UiContext);
         }
 
         [Fact]
@@ -229,18 +234,6 @@ namespace Ixmero.Tests
             c.Click((RectTransform)c.Get("CityCanvas/Back"));
             Assert.Null(c.Office);
             Assert.False(c.Get("CityCanvas/Floors").gameObject.activeSelf);
-        }
-
-        [Fact]
-        public void TellsTheBrainWhichScreenIsOpen()
-        {
-            using var c = new City();
-            Assert.Equal("экран: город агентов", c.Client.UiContext);
-            CityScreen.Hide();
-            Assert.Equal("экран: разговор с Ixmero", c.Client.UiContext);
-            CityScreen.Show(c.Client);
-            Assert.True(CityScreen.IsOpen);
-            Assert.Equal("экран: город агентов", c.Client.UiContext);
         }
 
         // --- rules the jobs rest on ---
