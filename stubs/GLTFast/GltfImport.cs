@@ -14,31 +14,27 @@ namespace GLTFast
 
     public class GltfImport
     {
-        byte[] _glb;
+        ModelRoot _model;
 
         public GltfImport(IDeferAgent deferAgent = null) { }
 
         /// <summary>False, with the reason logged, when the bytes are not a glTF binary SharpGLTF can read.</summary>
         public Task<bool> LoadGltfBinary(byte[] bytes, Uri uri = null)
         {
-            _glb = null;
-            try
-            {
-                ModelRoot.ParseGLB(new ArraySegment<byte>(bytes), new ReadSettings { Validation = SharpGLTF.Validation.ValidationMode.Skip });
-                _glb = bytes;
-            }
+            _model = null;
+            try { _model = UnityEngine.StandIn.Gltf.Parse(bytes); }
             catch (Exception e)
             {
                 Debug.LogError("[glTFast] " + uri + ": " + e.Message);
             }
-            return Task.FromResult(_glb != null);
+            return Task.FromResult(_model != null);
         }
 
         /// <summary>Builds the main scene's root nodes under parent; false before a successful load.</summary>
         public Task<bool> InstantiateMainSceneAsync(Transform parent)
         {
-            if (_glb == null) return Task.FromResult(false);
-            UnityEngine.StandIn.Gltf.Build(_glb, parent, false);
+            if (_model == null) return Task.FromResult(false);
+            UnityEngine.StandIn.Gltf.Build(_model, parent, false);
             return Task.FromResult(true);
         }
     }

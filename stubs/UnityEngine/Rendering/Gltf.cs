@@ -23,10 +23,8 @@ namespace UnityEngine.StandIn
     {
         static readonly ReadSettings s_read = new ReadSettings { Validation = SharpGLTF.Validation.ValidationMode.Skip };
 
-        /// <summary>Builds the default scene of .glb bytes under parent (may be null) and returns the scene's root-node objects.
-        /// With asset set they are assets (no messages, not in the world until Instantiate); otherwise live scene objects.</summary>
-        public static GameObject[] Build(byte[] glb, Transform parent, bool asset)
-            => Build(ModelRoot.ParseGLB(new ArraySegment<byte>(glb), s_read), parent, asset);
+        /// <summary>Reads .glb bytes (throws when SharpGLTF cannot read them).</summary>
+        public static ModelRoot Parse(byte[] glb) => ModelRoot.ParseGLB(new ArraySegment<byte>(glb), s_read);
 
         /// <summary>A model asset for Resources: a root named after the file holding the scene's root nodes.</summary>
         internal static GameObject Import(string file)
@@ -45,7 +43,9 @@ namespace UnityEngine.StandIn
             finally { Host.CreatingAssets = was; }
         }
 
-        static GameObject[] Build(ModelRoot model, Transform parent, bool asset)
+        /// <summary>Builds the default scene under parent (may be null) and returns the scene's root-node objects.
+        /// With asset set they are assets (no messages, not in the world until Instantiate); otherwise live scene objects.</summary>
+        public static GameObject[] Build(ModelRoot model, Transform parent, bool asset)
         {
             bool was = Host.CreatingAssets;
             Host.CreatingAssets = asset;
