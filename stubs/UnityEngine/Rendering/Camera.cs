@@ -1,5 +1,5 @@
-// Stand-in for Unity's Camera, Light and RenderSettings: state holders; the camera does real projection math
-// (perspective or orthographic, aspect from the screen or its target) and draws nothing.
+// Stand-in for Unity's Camera, Light and RenderSettings: state holders; the camera does real perspective projection
+// math (aspect from its rect on the screen) and draws nothing.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine.Rendering;
@@ -20,50 +20,36 @@ namespace UnityEngine
 
     public partial class Camera
     {
-        float? m_aspect;
-
         /// <summary>The first enabled camera tagged "MainCamera" in the world.</summary>
         public static Camera main => Host.Find<Camera>(false).FirstOrDefault(c => c.isActiveAndEnabled && c.CompareTag("MainCamera"));
         public static Camera[] allCameras => Host.Find<Camera>(false).Where(c => c.isActiveAndEnabled).ToArray();
-        public static int allCamerasCount => allCameras.Length;
 
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
-        public bool orthographic { get; set; }
-        public float orthographicSize { get; set; } = 5f;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
         public int cullingMask { get; set; } = -1;
         public float depth { get; set; }
-        public RenderTexture targetTexture { get; set; }
         public Rect rect { get; set; } = new Rect(0f, 0f, 1f, 1f);
         public bool allowHDR { get; set; } = true;
-        public bool allowMSAA { get; set; } = true;
 
         public Rect pixelRect
         {
             get
             {
-                float w = targetTexture != null ? targetTexture.width : Screen.width;
-                float h = targetTexture != null ? targetTexture.height : Screen.height;
+                float w = Screen.width, h = Screen.height;
                 var r = rect;
                 return new Rect(r.x * w, r.y * h, r.width * w, r.height * h);
             }
         }
         public int pixelWidth => Mathf.RoundToInt(pixelRect.width);
         public int pixelHeight => Mathf.RoundToInt(pixelRect.height);
-        /// <summary>Width over height of the pixel rect unless set; ResetAspect goes back to that.</summary>
-        public float aspect
-        {
-            get { if (m_aspect.HasValue) return m_aspect.Value; var r = pixelRect; return r.height > 0f ? r.width / r.height : 1f; }
-            set => m_aspect = value;
-        }
-        public void ResetAspect() => m_aspect = null;
-        public void Render() { }
+        /// <summary>Width over height of the pixel rect.</summary>
+        public float aspect { get { var r = pixelRect; return r.height > 0f ? r.width / r.height : 1f; } }
 
-        // Half sizes of the view at distance 1 (perspective) or of the box (orthographic).
-        float HalfH => orthographic ? orthographicSize : Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
+        // Half the height of the view at distance 1.
+        float HalfH => Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
 
         /// <summary>Viewport x, y (0..1 across the camera's rect) and z = depth in world units in front of the camera.</summary>
         public Vector3 WorldToViewportPoint(Vector3 position)
@@ -71,15 +57,15 @@ namespace UnityEngine
             var t = transform;
             var local = Quaternion.Inverse(t.rotation) * (position - t.position);
             float z = local.z;
-            float div = orthographic ? 1f : (Mathf.Abs(z) < 1e-12f ? 1e-12f : z);
+            float div = Mathf.Abs(z) < 1e-12f ? 1e-12f : z;
             float hh = HalfH, hw = hh * aspect;
             return new Vector3(local.x / (div * hw) * 0.5f + 0.5f, local.y / (div * hh) * 0.5f + 0.5f, z);
         }
         public Vector3 ViewportToWorldPoint(Vector3 position)
         {
             float z = position.z;
-            float hh = HalfH, hw = hh * aspect, k = orthographic ? 1f : z;
-            var local = new Vector3((position.x * 2f - 1f) * hw * k, (position.y * 2f - 1f) * hh * k, z);
+            float hh = HalfH, hw = hh * aspect;
+            var local = new Vector3((position.x * 2f - 1f) * hw * z, (position.y * 2f - 1f) * hh * z, z);
             var t = transform;
             return t.position + t.rotation * local;
         }
@@ -89,24 +75,17 @@ namespace UnityEngine
             var r = pixelRect;
             return new Vector3(r.x + v.x * r.width, r.y + v.y * r.height, v.z);
         }
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
         public Vector3 ScreenToViewportPoint(Vector3 position)
         {
             var r = pixelRect;
             return new Vector3(r.width > 0f ? (position.x - r.x) / r.width : 0f, r.height > 0f ? (position.y - r.y) / r.height : 0f, position.z);
-        }
-        public Vector3 ViewportToScreenPoint(Vector3 position)
-        {
-            var r = pixelRect;
-            return new Vector3(r.x + position.x * r.width, r.y + position.y * r.height, position.z);
         }
         /// <summary>A ray from the near plane through the point (screen pixels), as Unity gives it.</summary>
         public Ray ScreenPointToRay(Vector3 pos) => ViewportPointToRay(ScreenToViewportPoint(pos));
         public Ray ViewportPointToRay(Vector3 pos)
         {
             var near = ViewportToWorldPoint(new Vector3(pos.x, pos.y, nearClipPlane));
-            var dir = orthographic ? transform.forward : (near - transform.position).normalized;
-            return new Ray(near, dir);
+            return new Ray(near, (near - transform.position).normalized);
         }
     }
 
@@ -116,7 +95,6 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; } = LightShadows.None;
         public float shadowStrength { get; set; } = 1f;
         public float shadowBias { get; set; } = 0.05f;
@@ -135,10 +113,10 @@ namespace UnityEngine
             ambientSkyColor = new Color(0.212f, 0.227f, 0.259f, 1f);
             ambientEquatorColor = new Color(0.114f, 0.125f, 0.133f, 1f);
             ambientGroundColor = new Color(0.047f, 0.043f, 0.035f, 1f);
-            ambientIntensity = 1f; reflectionIntensity = 1f;
+            reflectionIntensity = 1f;
             defaultReflectionMode = DefaultReflectionMode.Skybox;
             customReflectionTexture = null; sun = null;
-            fog = false; fogColor = new Color(0.5f, 0.5f, 0.5f, 1f); fogDensity = 0.01f;
+            fog = false;
         }
         public static AmbientMode ambientMode { get; set; }
         public static Color ambientSkyColor { get; set; }
@@ -146,13 +124,10 @@ namespace UnityEngine
         public static Color ambientLight { get => ambientSkyColor; set => ambientSkyColor = value; }
         public static Color ambientEquatorColor { get; set; }
         public static Color ambientGroundColor { get; set; }
-        public static float ambientIntensity { get; set; }
         public static float reflectionIntensity { get; set; }
         public static DefaultReflectionMode defaultReflectionMode { get; set; }
         public static Texture customReflectionTexture { get; set; }
         public static Light sun { get; set; }
         public static bool fog { get; set; }
-        public static Color fogColor { get; set; }
-        public static float fogDensity { get; set; }
     }
 }
