@@ -15,7 +15,6 @@ namespace UnityEngine
     {
         static readonly Dictionary<string, Shader> s_shaders = new Dictionary<string, Shader>();
         static readonly Dictionary<string, int> s_ids = new Dictionary<string, int>();
-        static readonly List<string> s_names = new List<string>();
         static readonly Dictionary<int, object> s_globals = new Dictionary<int, object>();
         static Shader() { Host.Resetting += () => { s_shaders.Clear(); s_globals.Clear(); }; }
 
@@ -34,19 +33,15 @@ namespace UnityEngine
             lock (s_ids)
             {
                 if (s_ids.TryGetValue(name, out int id)) return id;
-                s_names.Add(name);
-                return s_ids[name] = s_names.Count - 1;
+                return s_ids[name] = s_ids.Count;
             }
         }
-        internal static string IdToName(int id) { lock (s_ids) return id >= 0 && id < s_names.Count ? s_names[id] : "#" + id; }
 
         public static void SetGlobalFloat(string name, float value) => s_globals[PropertyToID(name)] = value;
         public static void SetGlobalFloat(int nameID, float value) => s_globals[nameID] = value;
         public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
         public static float GetGlobalFloat(int nameID) => s_globals.TryGetValue(nameID, out var v) && v is float f ? f : 0f;
         public static void SetGlobalVector(string name, Vector4 value) => s_globals[PropertyToID(name)] = value;
-        public static void SetGlobalVector(int nameID, Vector4 value) => s_globals[nameID] = value;
-        public static Vector4 GetGlobalVector(string name) => s_globals.TryGetValue(PropertyToID(name), out var v) && v is Vector4 f ? f : default;
     }
 
     public partial class Material
@@ -78,41 +73,27 @@ namespace UnityEngine
         }
 
         public Shader shader { get => m_shader; set => m_shader = value; }
-        public int renderQueue { get; set; } = -1;
         bool Urp => m_shader != null && m_shader.name.StartsWith("Universal Render Pipeline");
-        public Color color { get => GetColor(Urp ? "_BaseColor" : "_Color"); set => SetColor(Urp ? "_BaseColor" : "_Color", value); }
         public Texture mainTexture { get => GetTexture(Urp ? "_BaseMap" : "_MainTex"); set => SetTexture(Urp ? "_BaseMap" : "_MainTex", value); }
 
         public bool HasProperty(string name) => m_props.ContainsKey(name);
-        public bool HasProperty(int nameID) => HasProperty(Shader.IdToName(nameID));
 
         public void SetFloat(string name, float value) => m_props[name] = value;
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.IdToName(nameID), value);
         public float GetFloat(string name) => m_props.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public float GetFloat(int nameID) => GetFloat(Shader.IdToName(nameID));
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetColor(string name, Color value) => m_props[name] = value;
-        public void SetColor(int nameID, Color value) => SetColor(Shader.IdToName(nameID), value);
         public Color GetColor(string name) => m_props.TryGetValue(name, out var v) && v is Color c ? c : default;
         public void SetVector(string name, Vector4 value) => m_props[name] = value;
-        public void SetVector(int nameID, Vector4 value) => SetVector(Shader.IdToName(nameID), value);
         public Vector4 GetVector(string name) => m_props.TryGetValue(name, out var v) && v is Vector4 c ? c : default;
         public void SetTexture(string name, Texture value) => m_props[name] = value;
-        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.IdToName(nameID), value);
         public Texture GetTexture(string name) => m_props.TryGetValue(name, out var v) ? v as Texture : null;
-        public Texture GetTexture(int nameID) => GetTexture(Shader.IdToName(nameID));
 
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
 
         public void CopyPropertiesFromMaterial(Material mat)
         {
             m_shader = mat.m_shader;
             m_props = new Dictionary<string, object>(mat.m_props);
             m_keywords = new HashSet<string>(mat.m_keywords);
-            renderQueue = mat.renderQueue;
         }
 
         internal override Object CloneObject()
@@ -124,22 +105,10 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Per-renderer overrides; a renderer keeps a copy of the block it was given.</summary>
+    /// <summary>Per-renderer overrides: a property bag (nothing is drawn, so no renderer reads it).</summary>
     public sealed class MaterialPropertyBlock
     {
-        internal readonly Dictionary<string, object> m_props = new Dictionary<string, object>();
-        public bool isEmpty => m_props.Count == 0;
-        public void Clear() => m_props.Clear();
+        readonly Dictionary<string, object> m_props = new Dictionary<string, object>();
         public void SetFloat(string name, float value) => m_props[name] = value;
-        public void SetFloat(int nameID, float value) => SetFloat(Shader.IdToName(nameID), value);
-        public float GetFloat(string name) => m_props.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public void SetColor(string name, Color value) => m_props[name] = value;
-        public void SetVector(string name, Vector4 value) => m_props[name] = value;
-        public void SetTexture(string name, Texture value) => m_props[name] = value;
-        internal void CopyFrom(MaterialPropertyBlock other)
-        {
-            m_props.Clear();
-            if (other != null) foreach (var kv in other.m_props) m_props[kv.Key] = kv.Value;
-        }
     }
 }

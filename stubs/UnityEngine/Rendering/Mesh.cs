@@ -40,13 +40,11 @@ namespace UnityEngine
         List<SubMesh> m_subMeshes = new List<SubMesh> { new SubMesh() };
         List<Shape> m_shapes = new List<Shape>();
         Bounds m_bounds;
-        /// <summary>The filter that made this copy through MeshFilter.mesh.</summary>
-        internal object m_owner;
 
         public Mesh() { }
 
         public IndexFormat indexFormat { get; set; }
-        public bool isReadable { get; private set; } = true;
+        public bool isReadable => true;
         public int vertexCount => m_vertices.Length;
         public Bounds bounds { get => m_bounds; set => m_bounds = value; }
 
@@ -54,22 +52,11 @@ namespace UnityEngine
         public Vector3[] normals { get => (Vector3[])m_normals.Clone(); set => m_normals = Copy(value); }
         public Vector4[] tangents { get => (Vector4[])m_tangents.Clone(); set => m_tangents = Copy(value); }
         public Color[] colors { get => (Color[])m_colors.Clone(); set => m_colors = Copy(value); }
-        public Color32[] colors32
-        {
-            get { var r = new Color32[m_colors.Length]; for (int i = 0; i < r.Length; i++) r[i] = m_colors[i]; return r; }
-            set { var c = new Color[value?.Length ?? 0]; for (int i = 0; i < c.Length; i++) c[i] = value[i]; m_colors = c; }
-        }
         public BoneWeight[] boneWeights { get => (BoneWeight[])m_boneWeights.Clone(); set => m_boneWeights = Copy(value); }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])m_bindposes.Clone(); set => m_bindposes = Copy(value); }
 
         public Vector2[] uv { get => Uv2(0); set => SetUVs(0, value); }
         public Vector2[] uv2 { get => Uv2(1); set => SetUVs(1, value); }
-        public Vector2[] uv3 { get => Uv2(2); set => SetUVs(2, value); }
-        public Vector2[] uv4 { get => Uv2(3); set => SetUVs(3, value); }
-        public Vector2[] uv5 { get => Uv2(4); set => SetUVs(4, value); }
-        public Vector2[] uv6 { get => Uv2(5); set => SetUVs(5, value); }
-        public Vector2[] uv7 { get => Uv2(6); set => SetUVs(6, value); }
-        public Vector2[] uv8 { get => Uv2(7); set => SetUVs(7, value); }
 
         static T[] Copy<T>(T[] a) => a == null ? new T[0] : (T[])a.Clone();
         Vector2[] Uv2(int ch)
@@ -81,19 +68,12 @@ namespace UnityEngine
         }
 
         public void SetVertices(List<Vector3> inVertices) => m_vertices = inVertices.ToArray();
-        public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
         public void SetNormals(List<Vector3> inNormals) => m_normals = inNormals.ToArray();
-        public void SetNormals(Vector3[] inNormals) => normals = inNormals;
 
         public void SetUVs(int channel, List<Vector2> uvs) => SetUVs(channel, uvs?.ToArray());
-        public void SetUVs(int channel, List<Vector3> uvs) => SetUVs(channel, uvs?.ToArray());
-        public void SetUVs(int channel, List<Vector4> uvs) => SetUVs(channel, uvs?.ToArray());
         public void SetUVs(int channel, Vector2[] uvs) => m_uv[channel] = Map(uvs, v => new Vector4(v.x, v.y, 0f, 0f));
         public void SetUVs(int channel, Vector3[] uvs) => m_uv[channel] = Map(uvs, v => new Vector4(v.x, v.y, v.z, 0f));
         public void SetUVs(int channel, Vector4[] uvs) => m_uv[channel] = Copy(uvs);
-        public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); foreach (var v in m_uv[channel] ?? new Vector4[0]) uvs.Add(new Vector2(v.x, v.y)); }
-        public void GetUVs(int channel, List<Vector3> uvs) { uvs.Clear(); foreach (var v in m_uv[channel] ?? new Vector4[0]) uvs.Add(new Vector3(v.x, v.y, v.z)); }
-        public void GetUVs(int channel, List<Vector4> uvs) { uvs.Clear(); uvs.AddRange(m_uv[channel] ?? new Vector4[0]); }
         static Vector4[] Map<T>(T[] a, Func<T, Vector4> f)
         {
             if (a == null) return null;
@@ -147,10 +127,6 @@ namespace UnityEngine
             m_subMeshes[submesh] = new SubMesh { indices = idx, topology = topology };
             if (calculateBounds) RecalculateBounds();
         }
-        public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0)
-            => SetIndices(indices?.ToArray(), topology, submesh, calculateBounds, baseVertex);
-        public int[] GetIndices(int submesh) => (int[])m_subMeshes[submesh].indices.Clone();
-        public MeshTopology GetTopology(int submesh) => m_subMeshes[submesh].topology;
 
         // --- recalculation ----------------------------------------------------------------------
 
@@ -212,18 +188,6 @@ namespace UnityEngine
                 if (s.topology == MeshTopology.Triangles)
                     for (int i = 0; i + 2 < s.indices.Length; i += 3) yield return (s.indices[i], s.indices[i + 1], s.indices[i + 2]);
         }
-
-        public void Clear(bool keepVertexLayout = true)
-        {
-            m_vertices = new Vector3[0]; m_normals = new Vector3[0]; m_tangents = new Vector4[0]; m_colors = new Color[0];
-            m_uv = new Vector4[8][]; m_boneWeights = new BoneWeight[0];
-            m_subMeshes = new List<SubMesh> { new SubMesh() };
-            m_shapes.Clear();
-            m_bounds = default;
-        }
-        public void MarkDynamic() { }
-        /// <summary>With markNoLongerReadable the arrays stay here but the mesh reports itself unreadable, as Unity does.</summary>
-        public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
 
         // --- blend shapes ----------------------------------------------------------------------
 
@@ -298,7 +262,7 @@ namespace UnityEngine
             for (int i = 0; i < 8; i++) m_uv[i] = src.m_uv[i] == null ? null : Copy(src.m_uv[i]);
             m_subMeshes = src.m_subMeshes.ConvertAll(s => new SubMesh { indices = Copy(s.indices), topology = s.topology });
             m_shapes = src.m_shapes.ConvertAll(s => new Shape { name = s.name, frames = new List<Frame>(s.frames) });
-            m_bounds = src.m_bounds; indexFormat = src.indexFormat; isReadable = true; m_owner = null;
+            m_bounds = src.m_bounds; indexFormat = src.indexFormat;
         }
     }
 }

@@ -13,14 +13,12 @@ namespace UnityEngine
     public partial class Renderer
     {
         internal Material[] m_materials = new Material[0];
-        MaterialPropertyBlock m_block;
 
         public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
 
         public Material sharedMaterial
         {
@@ -34,7 +32,6 @@ namespace UnityEngine
         public Material[] materials
         {
             get { for (int i = 0; i < m_materials.Length; i++) Own(i); return (Material[])m_materials.Clone(); }
-            set => sharedMaterials = value;
         }
         Material Own(int i)
         {
@@ -50,14 +47,8 @@ namespace UnityEngine
             return m;
         }
 
-        public void SetPropertyBlock(MaterialPropertyBlock properties)
-        {
-            if (properties == null) { m_block = null; return; }
-            m_block = new MaterialPropertyBlock();
-            m_block.CopyFrom(properties);
-        }
-        public void GetPropertyBlock(MaterialPropertyBlock dest) => dest.CopyFrom(m_block);
-        public bool HasPropertyBlock() => m_block != null && !m_block.isEmpty;
+        /// <summary>Nothing is drawn, so the overrides are not kept.</summary>
+        public void SetPropertyBlock(MaterialPropertyBlock properties) { }
 
         /// <summary>The world-space box around what this renderer would draw.</summary>
         public Bounds bounds => WorldBounds();
@@ -78,37 +69,13 @@ namespace UnityEngine
                                 Mathf.Abs(m.m20) * e.x + Mathf.Abs(m.m21) * e.y + Mathf.Abs(m.m22) * e.z);
             return new Bounds(c, x * 2f);
         }
-
-        internal override void OnCloned()
-        {
-            base.OnCloned();
-            if (m_block != null) { var b = new MaterialPropertyBlock(); b.CopyFrom(m_block); m_block = b; }
-        }
     }
 
     public class MeshRenderer : Renderer { }
 
     public sealed class MeshFilter : Component
     {
-        Mesh m_mesh;
-        public Mesh sharedMesh { get => m_mesh; set => m_mesh = value; }
-        /// <summary>This filter's own copy of its mesh, made on first access as in Unity.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (m_mesh == null) m_mesh = new Mesh { m_owner = this };
-                else if (!ReferenceEquals(m_mesh.m_owner, this))
-                {
-                    var copy = (Mesh)m_mesh.CloneObject();
-                    copy.name = m_mesh.name + " Instance";
-                    copy.m_owner = this;
-                    m_mesh = copy;
-                }
-                return m_mesh;
-            }
-            set => m_mesh = value;
-        }
+        public Mesh sharedMesh { get; set; }
     }
 
     public class SkinnedMeshRenderer : Renderer
