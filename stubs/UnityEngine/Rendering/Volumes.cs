@@ -38,7 +38,6 @@ namespace UnityEngine.Rendering
         public virtual T value { get => m_Value; set => m_Value = value; }
         public void Override(T x) { overrideState = true; value = x; }
         internal override VolumeParameter Copy() => (VolumeParameter)MemberwiseClone();
-        public static implicit operator T(VolumeParameter<T> prop) => prop.m_Value;
     }
 
     public class FloatParameter : VolumeParameter<float>
@@ -59,7 +58,6 @@ namespace UnityEngine.Rendering
     }
     public class ColorParameter : VolumeParameter<Color>
     {
-        public ColorParameter(Color value, bool overrideState = false) : base(value, overrideState) { }
         public ColorParameter(Color value, bool hdr, bool showAlpha, bool showEyeDropper, bool overrideState = false) : base(value, overrideState) { }
     }
 
@@ -83,7 +81,6 @@ namespace UnityEngine.Rendering
     public sealed class VolumeProfile : ScriptableObject
     {
         public List<VolumeComponent> components = new List<VolumeComponent>();
-        public bool isDirty = true;
 
         public T Add<T>(bool overrides = false) where T : VolumeComponent => (T)Add(typeof(T), overrides);
         public VolumeComponent Add(Type type, bool overrides = false)
@@ -93,17 +90,9 @@ namespace UnityEngine.Rendering
             c.name = type.Name;
             c.SetAllOverridesTo(overrides);
             components.Add(c);
-            isDirty = true;
             return c;
         }
-        public bool Has<T>() where T : VolumeComponent => Has(typeof(T));
         public bool Has(Type type) => components.Any(c => c.GetType() == type);
-        public bool TryGet<T>(out T component) where T : VolumeComponent
-        {
-            component = components.OfType<T>().FirstOrDefault(c => c.GetType() == typeof(T));
-            return component != null;
-        }
-        public void Remove<T>() where T : VolumeComponent { components.RemoveAll(c => c.GetType() == typeof(T)); isDirty = true; }
 
         internal override Object CloneObject()
         {
@@ -118,8 +107,6 @@ namespace UnityEngine.Rendering
         VolumeProfile m_profile;
         public bool isGlobal = true;
         public float priority;
-        public float weight = 1f;
-        public float blendDistance;
         public VolumeProfile sharedProfile;
 
         /// <summary>This volume's own profile: a copy of sharedProfile (or a new empty one) made on first access.</summary>
@@ -136,7 +123,6 @@ namespace UnityEngine.Rendering
             }
             set => m_profile = value;
         }
-        public bool HasInstantiatedProfile() => m_profile != null;
     }
 }
 
@@ -157,7 +143,6 @@ namespace UnityEngine.Rendering.Universal
         public MinFloatParameter intensity = new MinFloatParameter(0f, 0f);
         public ClampedFloatParameter scatter = new ClampedFloatParameter(0.7f, 0f, 1f);
         public ColorParameter tint = new ColorParameter(Color.white, false, false, true);
-        public bool IsActive() => active && intensity.value > 0f;
     }
     public sealed class Tonemapping : VolumeComponent
     {
