@@ -1,6 +1,6 @@
-// Stand-in for Unity's ParticleSystem: a plain real simulation (emission by rate and bursts from the
-// shape, start lifetime/speed/size/colour, gravity, speed limit; particles age and die). Nothing is drawn;
-// the modules are structs whose setters write to their system, as in Unity.
+// Stand-in for Unity's ParticleSystem: emission by rate and bursts (up to maxParticles); each particle ages over
+// its start lifetime and dies, and a finished one-shot system stops. Nothing is drawn and nothing reads where the
+// particles are, so they do not move. The modules are structs whose setters write to their system, as in Unity.
 using System;
 using System.Collections.Generic;
 using UnityEngine.StandIn;
@@ -12,7 +12,6 @@ namespace UnityEngine
     public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
     enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
 
     public class ParticleSystemRenderer : Renderer
     {
@@ -48,27 +47,14 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>Particles have no colour here (nothing is drawn), so the colours are not kept.</summary>
         public struct MinMaxGradient
         {
-            internal ParticleSystemGradientMode m_mode;
-            internal Color m_min, m_max;
-            internal Gradient m_gradient;
-
-            public MinMaxGradient(Color color) : this() { m_mode = ParticleSystemGradientMode.Color; m_min = m_max = color; }
-            public MinMaxGradient(Color min, Color max) : this() { m_mode = ParticleSystemGradientMode.TwoColors; m_min = min; m_max = max; }
-            public MinMaxGradient(Gradient gradient) : this() { m_mode = ParticleSystemGradientMode.Gradient; m_gradient = gradient; }
+            public MinMaxGradient(Color color) { }
+            public MinMaxGradient(Color min, Color max) { }
+            public MinMaxGradient(Gradient gradient) { }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
-
-            internal Color Eval(float t, float lerp)
-            {
-                switch (m_mode)
-                {
-                    case ParticleSystemGradientMode.TwoColors: return Color.Lerp(m_min, m_max, lerp);
-                    case ParticleSystemGradientMode.Gradient: return m_gradient != null ? m_gradient.Evaluate(t) : Color.white;
-                    default: return m_min;
-                }
-            }
         }
 
         public struct Burst
@@ -80,15 +66,13 @@ namespace UnityEngine
 
         public struct EmitParams
         {
-            internal bool m_pos, m_vel, m_life, m_size, m_color;
-            internal Vector3 m_position, m_velocity;
-            internal float m_startLifetime, m_startSize;
-            internal Color32 m_startColor;
-            public Vector3 position { get => m_position; set { m_position = value; m_pos = true; } }
-            public Vector3 velocity { get => m_velocity; set { m_velocity = value; m_vel = true; } }
+            internal bool m_life;
+            internal float m_startLifetime;
+            public Vector3 position { get; set; }
+            public Vector3 velocity { get; set; }
             public float startLifetime { get => m_startLifetime; set { m_startLifetime = value; m_life = true; } }
-            public float startSize { get => m_startSize; set { m_startSize = value; m_size = true; } }
-            public Color32 startColor { get => m_startColor; set { m_startColor = value; m_color = true; } }
+            public float startSize { get; set; }
+            public Color32 startColor { get; set; }
             public bool applyShapeToPosition { get; set; }
         }
 
@@ -116,7 +100,6 @@ namespace UnityEngine
         public struct EmissionModule
         {
             internal ParticleSystem s;
-            public bool enabled { get => s.m_emissionOn; set => s.m_emissionOn = value; }
             public MinMaxCurve rateOverTime { get => s.m_rate; set => s.m_rate = value; }
             public void SetBursts(Burst[] bursts) => s.m_bursts = (Burst[])(bursts ?? new Burst[0]).Clone();
         }
@@ -195,7 +178,6 @@ namespace UnityEngine
         MinMaxCurve m_rotX = 0f, m_rotY = 0f, m_rotZ = 0f;
         MinMaxGradient m_startColor = Color.white;
         int m_maxParticles = 1000;
-        bool m_emissionOn = true;
         MinMaxCurve m_rate = 10f;
         Burst[] m_bursts = new Burst[0];
         bool m_shapeOn = true;
@@ -208,14 +190,7 @@ namespace UnityEngine
         float m_dampen = 1f, m_noiseFrequency = 0.5f;
 
         // --- state ---------------------------------------------------------------------------------
-        struct Particle
-        {
-            public Vector3 position, velocity, rotation;
-            public float age, lifetime, size;
-            public Color32 color;
-        }
-
-        List<Particle> m_particles = new List<Particle>();
+        List<(float age, float lifetime)> m_particles = new List<(float, float)>();
         bool m_playing, m_emitting;
         float m_time, m_rateCarry;
         static readonly System.Random s_rng = new System.Random(12345);
@@ -234,7 +209,7 @@ namespace UnityEngine
         }
         internal override void OnCloned()
         {
-            m_particles = new List<Particle>(m_particles);
+            m_particles = new List<(float, float)>(m_particles);
             m_bursts = (Burst[])m_bursts.Clone();
             if (m_playOnAwake) { m_playing = m_emitting = true; m_time = 0f; }
             s_live.Add(this);
@@ -242,9 +217,6 @@ namespace UnityEngine
         internal override void OnRemoved() => s_live.Remove(this);
 
         public bool isPlaying => m_playing;
-        public bool isEmitting => m_playing && m_emitting;
-        public int particleCount => m_particles.Count;
-        public float time => m_time;
 
         public void Play(bool withChildren = true)
         {
@@ -280,66 +252,7 @@ namespace UnityEngine
         void Spawn(EmitParams e)
         {
             if (m_particles.Count >= m_maxParticles) return;
-            float t = m_time / m_duration;
-            // the shape gives the start point and the direction, in the system's local space
-            Vector3 pos = Vector3.zero, dir = Vector3.forward;
-            if (m_shapeOn) ShapePoint(out pos, out dir);
-            var p = new Particle
-            {
-                lifetime = e.m_life ? e.m_startLifetime : m_startLifetime.Eval(t, Rnd()),
-                size = e.m_size ? e.m_startSize : m_startSize.Eval(t, Rnd()),
-                color = e.m_color ? e.m_startColor : (Color32)m_startColor.Eval(t, Rnd()),
-                rotation = new Vector3(m_rotation3D ? m_rotX.Eval(t, Rnd()) : 0f, m_rotation3D ? m_rotY.Eval(t, Rnd()) : 0f, m_rotZ.Eval(t, Rnd())),
-            };
-            Vector3 vel = dir * m_startSpeed.Eval(t, Rnd());
-            if (m_space == ParticleSystemSimulationSpace.World && transform != null)
-            {
-                pos = transform.TransformPoint(pos);
-                vel = transform.TransformDirection(vel);
-            }
-            if (e.m_pos) pos = e.applyShapeToPosition ? pos + e.m_position : e.m_position;
-            p.position = pos;
-            p.velocity = e.m_vel ? e.m_velocity : vel;
-            m_particles.Add(p);
-        }
-
-        void ShapePoint(out Vector3 pos, out Vector3 dir)
-        {
-            switch (m_shape)
-            {
-                case ParticleSystemShapeType.Box:
-                    pos = new Vector3(Rnd() - 0.5f, Rnd() - 0.5f, Rnd() - 0.5f);
-                    dir = Vector3.forward;
-                    break;
-                case ParticleSystemShapeType.Sphere:
-                case ParticleSystemShapeType.Hemisphere:
-                {
-                    Vector3 d;
-                    do d = new Vector3(Rnd() * 2f - 1f, Rnd() * 2f - 1f, Rnd() * 2f - 1f); while (d.sqrMagnitude > 1f || d.sqrMagnitude < 1e-6f);
-                    d = d.normalized;
-                    if (m_shape == ParticleSystemShapeType.Hemisphere && d.z < 0f) d.z = -d.z;
-                    // thickness 0 emits on the surface, 1 through the whole volume
-                    float r = m_radius * Mathf.Lerp(1f, Mathf.Pow(Rnd(), 1f / 3f), m_thickness);
-                    pos = d * r; dir = d;
-                    break;
-                }
-                case ParticleSystemShapeType.Cone:
-                case ParticleSystemShapeType.Circle:
-                {
-                    float a = Rnd() * Mathf.PI * 2f, k = Mathf.Lerp(1f, Mathf.Sqrt(Rnd()), m_thickness);
-                    var c = new Vector3(Mathf.Cos(a) * k, Mathf.Sin(a) * k, 0f);
-                    pos = c * m_radius;
-                    // the cone opens by its angle from the centre to the rim; a circle emits outward
-                    float tilt = Mathf.Sin(m_angle * Mathf.Deg2Rad);
-                    dir = m_shape == ParticleSystemShapeType.Circle ? c.normalized
-                        : (c * tilt + Vector3.forward * Mathf.Cos(m_angle * Mathf.Deg2Rad * k)).normalized;
-                    break;
-                }
-                default: pos = Vector3.zero; dir = Vector3.forward; break;
-            }
-            var rot = Quaternion.Euler(m_shapeRot);
-            pos = m_shapePos + rot * Vector3.Scale(m_shapeScale, pos);
-            dir = rot * dir;
+            m_particles.Add((0f, e.m_life ? e.m_startLifetime : m_startLifetime.Eval(m_time / m_duration, Rnd())));
         }
 
         void Simulate(float dt)
@@ -350,21 +263,15 @@ namespace UnityEngine
                 float t0 = m_time, t1 = m_time + dt;
                 bool wrap = t1 >= m_duration;
                 float end = wrap ? m_duration : t1;
-                if (m_emissionOn)
-                {
-                    m_rateCarry += Mathf.Max(0f, m_rate.Eval(t0 / m_duration, Rnd())) * (end - t0);
-                    foreach (var b in m_bursts)
-                        if (b.time >= t0 && b.time < end) Emit(b.count);
-                }
+                m_rateCarry += Mathf.Max(0f, m_rate.Eval(t0 / m_duration, Rnd())) * (end - t0);
+                foreach (var b in m_bursts)
+                    if (b.time >= t0 && b.time < end) Emit(b.count);
                 if (wrap && m_loop)
                 {
                     m_time = t1 - m_duration;
-                    if (m_emissionOn)
-                    {
-                        m_rateCarry += Mathf.Max(0f, m_rate.Eval(0f, Rnd())) * m_time;
-                        foreach (var b in m_bursts)
-                            if (b.time < m_time) Emit(b.count);
-                    }
+                    m_rateCarry += Mathf.Max(0f, m_rate.Eval(0f, Rnd())) * m_time;
+                    foreach (var b in m_bursts)
+                        if (b.time < m_time) Emit(b.count);
                 }
                 else if (wrap) { m_time = m_duration; m_emitting = false; }
                 else m_time = t1;
@@ -373,23 +280,11 @@ namespace UnityEngine
                 Emit(n);
             }
 
-            var g = new Vector3(0f, -9.81f, 0f);
-            if (m_space == ParticleSystemSimulationSpace.Local && transform != null) g = transform.InverseTransformDirection(g);
             for (int i = m_particles.Count - 1; i >= 0; i--)
             {
-                var p = m_particles[i];
-                p.age += dt;
-                if (p.age >= p.lifetime) { m_particles.RemoveAt(i); continue; }
-                float life = p.age / p.lifetime;
-                p.velocity += g * (m_gravity.Eval(life, 0.5f) * dt);
-                if (m_limitOn)
-                {
-                    // the speed above the limit is cut by the dampen share each frame
-                    float cap = m_limit.Eval(life, 0.5f), sp = p.velocity.magnitude;
-                    if (sp > cap && sp > 0f) p.velocity *= (sp - (sp - cap) * m_dampen) / sp;
-                }
-                p.position += p.velocity * dt;
-                m_particles[i] = p;
+                var (age, lifetime) = m_particles[i];
+                if (age + dt >= lifetime) m_particles.RemoveAt(i);
+                else m_particles[i] = (age + dt, lifetime);
             }
             // a finished one-shot system stops once its last particle died
             if (m_playing && !m_emitting && !m_loop && m_particles.Count == 0) m_playing = false;

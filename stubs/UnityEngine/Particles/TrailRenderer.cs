@@ -30,7 +30,6 @@ namespace UnityEngine
         public LineAlignment alignment { get; set; }
         public int numCapVertices { get; set; }
         public Gradient colorGradient { get; set; } = new Gradient();
-        public int positionCount => m_points.Count;
 
         public void Clear() => m_points.Clear();
 
