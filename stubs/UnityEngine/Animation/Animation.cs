@@ -11,13 +11,11 @@ namespace UnityEngine
         internal AnimationClip m_clip;
         internal float m_target, m_fadeSpeed;
         public string name { get; internal set; }
-        public AnimationClip clip => m_clip;
         public bool enabled { get; set; }
         public float weight { get; set; }
         public float speed { get; set; } = 1f;
         public float time { get; set; }
         public float length => m_clip != null ? m_clip.length : 0f;
-        public float normalizedTime { get => length > 0f ? time / length : 0f; set => time = value * length; }
         public WrapMode wrapMode { get; set; }
 
         internal AnimationState Copy() => (AnimationState)MemberwiseClone();
@@ -49,7 +47,6 @@ namespace UnityEngine
         }
         public IEnumerator GetEnumerator() => new List<AnimationState>(m_states).GetEnumerator();
 
-        public bool isPlaying { get { foreach (var s in m_states) if (s.enabled) return true; return false; } }
         public bool IsPlaying(string name) { var s = this[name]; return s != null && s.enabled; }
 
         public void AddClip(AnimationClip clip, string newName)
@@ -58,18 +55,6 @@ namespace UnityEngine
             if (s == null) m_states.Add(s = new AnimationState { name = newName });
             s.m_clip = clip;
             s.wrapMode = clip != null && clip.isLooping ? WrapMode.Loop : WrapMode.Default;
-        }
-
-        /// <summary>Plays one state at full weight and stops all others.</summary>
-        public bool Play(string name)
-        {
-            var st = this[name];
-            if (st == null) return false;
-            foreach (var s in m_states)
-                if (s != st) Halt(s);
-            if (!st.enabled) st.time = 0f;
-            st.enabled = true; st.weight = 1f; st.m_target = 1f; st.m_fadeSpeed = 0f;
-            return true;
         }
 
         /// <summary>Fades the state in over fadeLength seconds and the other states out.</summary>
@@ -86,8 +71,6 @@ namespace UnityEngine
             if (!st.enabled) { st.enabled = true; st.time = 0f; st.weight = 0f; }
             st.m_target = 1f; st.m_fadeSpeed = rate;
         }
-
-        public void Stop() { foreach (var s in m_states) Halt(s); }
 
         static void Halt(AnimationState s) { s.enabled = false; s.time = 0f; s.weight = 0f; s.m_target = 0f; s.m_fadeSpeed = 0f; }
 

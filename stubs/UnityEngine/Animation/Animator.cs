@@ -45,8 +45,6 @@ namespace UnityEngine
     public struct HumanLimit
     {
         public bool useDefaultValues;
-        public Vector3 min, max, center;
-        public float axisLength;
     }
 
     public struct HumanBone
@@ -67,7 +65,6 @@ namespace UnityEngine
         public HumanBone[] human;
         public SkeletonBone[] skeleton;
         public float upperArmTwist, lowerArmTwist, upperLegTwist, lowerLegTwist, armStretch, legStretch, feetSpacing;
-        public bool hasTranslationDoF;
     }
 
     public class Avatar : Object

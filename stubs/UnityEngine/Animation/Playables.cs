@@ -22,7 +22,6 @@ namespace UnityEngine.Playables
             Host.Resetting += () => s_live.Clear();
         }
 
-        internal string name;
         internal bool playing, destroyed;
         internal DirectorUpdateMode mode = DirectorUpdateMode.GameTime;
         internal readonly List<Node> nodes = new List<Node>();
@@ -40,9 +39,8 @@ namespace UnityEngine.Playables
     {
         internal GraphData graph;
         internal bool destroyed;
-        internal double time, speed = 1, duration = double.MaxValue;
+        internal double time, speed = 1;
         internal AnimationClip clip;
-        internal bool footIK;
         internal readonly List<Node> inputs = new List<Node>();
         internal readonly List<float> weights = new List<float>();
 
@@ -65,9 +63,7 @@ namespace UnityEngine.Playables
     internal sealed class OutputData
     {
         internal GraphData graph;
-        internal string name;
         internal Node source;
-        internal Animator target;
     }
 
     public struct PlayableHandle { internal Node m_node; }
@@ -77,21 +73,13 @@ namespace UnityEngine.Playables
     public interface IPlayable { PlayableHandle GetHandle(); }
     public interface IPlayableOutput { PlayableOutputHandle GetHandle(); }
 
-    public struct Playable : IPlayable
-    {
-        internal Node m_node;
-        internal Playable(Node node) { m_node = node; }
-        public static Playable Null => default;
-        public PlayableHandle GetHandle() => new PlayableHandle { m_node = m_node };
-    }
-
     public struct PlayableGraph
     {
         internal GraphData m_data;
 
         public static PlayableGraph Create(string name)
         {
-            var g = new GraphData { name = name };
+            var g = new GraphData();
             GraphData.s_live.Add(g);
             return new PlayableGraph { m_data = g };
         }
@@ -99,7 +87,6 @@ namespace UnityEngine.Playables
         public bool IsValid() => m_data != null && !m_data.destroyed;
         public void SetTimeUpdateMode(DirectorUpdateMode value) { if (IsValid()) m_data.mode = value; }
         public void Play() { if (IsValid()) m_data.playing = true; }
-        public void Stop() { if (IsValid()) m_data.playing = false; }
         public void Evaluate(float deltaTime) { if (IsValid()) m_data.Advance(deltaTime); }
 
         public void Destroy()
@@ -126,16 +113,11 @@ namespace UnityEngine.Playables
             where U : struct, IPlayable where V : struct, IPlayable
             => PlayableExtensions.Link(source.GetHandle().m_node, destination.GetHandle().m_node, destinationInputPort);
 
-        public void Disconnect<U>(U input, int inputPort) where U : struct, IPlayable
-        {
-            var n = input.GetHandle().m_node;
-            if (n != null && n.Valid && inputPort >= 0 && inputPort < n.inputs.Count) n.inputs[inputPort] = null;
-        }
+        public void Disconnect<U>(U input, int inputPort) where U : struct, IPlayable => input.DisconnectInput(inputPort);
 
         internal Node NewNode(int inputCount, AnimationClip clip)
         {
             var n = new Node { graph = m_data, clip = clip };
-            if (clip != null) n.duration = clip.length;
             n.SetInputCount(inputCount);
             m_data.nodes.Add(n);
             return n;
@@ -160,23 +142,12 @@ namespace UnityEngine.Playables
         }
 
         public static bool IsValid<U>(this U playable) where U : struct, IPlayable => N(playable) != null;
-        public static void Destroy<U>(this U playable) where U : struct, IPlayable
-        {
-            var n = N(playable);
-            if (n != null) new PlayableGraph { m_data = n.graph }.DestroyPlayable(playable);
-        }
 
         public static double GetTime<U>(this U playable) where U : struct, IPlayable => N(playable)?.time ?? 0;
         public static void SetTime<U>(this U playable, double value) where U : struct, IPlayable { var n = N(playable); if (n != null) n.time = value; }
         public static void SetSpeed<U>(this U playable, double value) where U : struct, IPlayable { var n = N(playable); if (n != null) n.speed = value; }
-        public static void SetDuration<U>(this U playable, double value) where U : struct, IPlayable { var n = N(playable); if (n != null) n.duration = value; }
-
-        public static int GetInputCount<U>(this U playable) where U : struct, IPlayable => N(playable)?.inputs.Count ?? 0;
-        public static Playable GetInput<U>(this U playable, int inputPort) where U : struct, IPlayable
-        {
-            var n = N(playable);
-            return n != null && inputPort >= 0 && inputPort < n.inputs.Count ? new Playable(n.inputs[inputPort]) : Playable.Null;
-        }
+        /// <summary>Clips carry no curves and time runs on, so a duration changes nothing here.</summary>
+        public static void SetDuration<U>(this U playable, double value) where U : struct, IPlayable { }
         public static float GetInputWeight<U>(this U playable, int inputIndex) where U : struct, IPlayable
         {
             var n = N(playable);
@@ -193,13 +164,6 @@ namespace UnityEngine.Playables
         public static int ConnectInput<U, V>(this U playable, int inputIndex, V sourcePlayable, int sourceOutputIndex)
             where U : struct, IPlayable where V : struct, IPlayable
             => Link(N(sourcePlayable), N(playable), inputIndex) ? inputIndex : -1;
-        public static int ConnectInput<U, V>(this U playable, int inputIndex, V sourcePlayable, int sourceOutputIndex, float weight)
-            where U : struct, IPlayable where V : struct, IPlayable
-        {
-            int r = playable.ConnectInput(inputIndex, sourcePlayable, sourceOutputIndex);
-            if (r >= 0) playable.SetInputWeight(inputIndex, weight);
-            return r;
-        }
         public static void DisconnectInput<U>(this U playable, int inputPort) where U : struct, IPlayable
         {
             var n = N(playable);
@@ -227,7 +191,6 @@ namespace UnityEngine.Animations
         public static AnimationMixerPlayable Create(PlayableGraph graph, int inputCount = 0)
             => new AnimationMixerPlayable { m_node = graph.IsValid() ? graph.NewNode(inputCount, null) : null };
         public PlayableHandle GetHandle() => new PlayableHandle { m_node = m_node };
-        public static implicit operator Playable(AnimationMixerPlayable p) => new Playable(p.m_node);
     }
 
     public struct AnimationClipPlayable : IPlayable
@@ -236,10 +199,10 @@ namespace UnityEngine.Animations
         public static AnimationClipPlayable Create(PlayableGraph graph, AnimationClip clip)
             => new AnimationClipPlayable { m_node = graph.IsValid() ? graph.NewNode(0, clip) : null };
         public PlayableHandle GetHandle() => new PlayableHandle { m_node = m_node };
-        public static implicit operator Playable(AnimationClipPlayable p) => new Playable(p.m_node);
 
         public AnimationClip GetAnimationClip() => m_node?.clip;
-        public void SetApplyFootIK(bool value) { if (m_node != null) m_node.footIK = value; }
+        /// <summary>Nothing is posed, so there are no feet to hold.</summary>
+        public void SetApplyFootIK(bool value) { }
     }
 
     public struct AnimationPlayableOutput : IPlayableOutput
@@ -248,7 +211,7 @@ namespace UnityEngine.Animations
         public static AnimationPlayableOutput Create(PlayableGraph graph, string name, Animator target)
         {
             if (!graph.IsValid()) return default;
-            var o = new OutputData { graph = graph.m_data, name = name, target = target };
+            var o = new OutputData { graph = graph.m_data };
             graph.m_data.outputs.Add(o);
             return new AnimationPlayableOutput { m_output = o };
         }
