@@ -28,9 +28,8 @@ namespace UnityEngine.AI
 
     public struct NavMeshHit
     {
-        public Vector3 position, normal;
+        public Vector3 position;
         public float distance;
-        public int mask;
         public bool hit;
     }
 
@@ -148,8 +147,7 @@ namespace UnityEngine.AI
                     float dist = Vector3.Distance(p, sourcePosition);
                     if (dist > best) continue;
                     best = dist;
-                    hit = new NavMeshHit { position = p, normal = Vector3.Cross(b - a, c - a).normalized, distance = dist, mask = 1 << area, hit = true };
-                    if (hit.normal.y < 0f) hit.normal = -hit.normal;
+                    hit = new NavMeshHit { position = p, distance = dist, hit = true };
                 }
             return hit.hit;
         }
@@ -218,7 +216,6 @@ namespace UnityEngine.AI
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
         public bool autoBraking { get; set; } = true;
-        public bool updateRotation { get; set; } = true;
         public ObstacleAvoidanceType obstacleAvoidanceType { get; set; } = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
 
         Vector3 m_dest;
@@ -277,12 +274,9 @@ namespace UnityEngine.AI
             var dir = to / left;
             if (NavMesh.SamplePosition(pos + dir * step, out var h, step + height, NavMesh.AllAreas)) transform.position = h.position;
             velocity = (transform.position - pos) / dt;
-            if (updateRotation)
-            {
-                // turn about the vertical toward the way ahead at angularSpeed degrees a second
-                float yaw = transform.eulerAngles.y, turn = Mathf.DeltaAngle(yaw, Mathf.Atan2(dir.x, dir.z) * Mathf.Rad2Deg);
-                transform.rotation = Quaternion.Euler(0f, yaw + Mathf.Clamp(turn, -angularSpeed * dt, angularSpeed * dt), 0f);
-            }
+            // turn about the vertical toward the way ahead at angularSpeed degrees a second
+            float yaw = transform.eulerAngles.y, turn = Mathf.DeltaAngle(yaw, Mathf.Atan2(dir.x, dir.z) * Mathf.Rad2Deg);
+            transform.rotation = Quaternion.Euler(0f, yaw + Mathf.Clamp(turn, -angularSpeed * dt, angularSpeed * dt), 0f);
         }
     }
 }
