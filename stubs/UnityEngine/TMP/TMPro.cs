@@ -25,11 +25,10 @@ namespace TMPro
 
     public abstract class TMP_Asset : ScriptableObject { }
 
-    /// <summary>A font asset by name (and source file when made from one); no atlas.</summary>
+    /// <summary>A font asset by name; no atlas.</summary>
     public class TMP_FontAsset : TMP_Asset
     {
         public List<TMP_FontAsset> fallbackFontAssetTable { get; set; } = new List<TMP_FontAsset>();
-        internal string m_file;
 
         public static TMP_FontAsset CreateFontAsset(Font font, int samplingPointSize, int atlasPadding, GlyphRenderMode renderMode,
             int atlasWidth, int atlasHeight, AtlasPopulationMode atlasPopulationMode = AtlasPopulationMode.Dynamic, bool enableMultiAtlasSupport = true)
@@ -53,7 +52,7 @@ namespace TMPro
                     if (!stem.StartsWith(want)) continue;
                     var rest = stem.Substring(want.Length);
                     if (rest == style || (style == "regular" && rest.Length == 0))
-                        return new TMP_FontAsset { name = familyName + " " + styleName, m_file = f };
+                        return new TMP_FontAsset { name = familyName + " " + styleName };
                 }
             }
             return null;
@@ -64,7 +63,7 @@ namespace TMPro
             int atlasWidth, int atlasHeight, AtlasPopulationMode atlasPopulationMode = AtlasPopulationMode.Dynamic, bool enableMultiAtlasSupport = true)
         {
             try { using (File.OpenRead(fontFilePath)) { } } catch (Exception) { return null; }
-            return new TMP_FontAsset { name = Path.GetFileNameWithoutExtension(fontFilePath), m_file = fontFilePath };
+            return new TMP_FontAsset { name = Path.GetFileNameWithoutExtension(fontFilePath) };
         }
 
         static IEnumerable<string> FontDirs()

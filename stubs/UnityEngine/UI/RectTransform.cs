@@ -24,11 +24,6 @@ namespace UnityEngine
         public Vector2 pivot { get { Sync(); return m_pivot; } set { Sync(); m_pivot = value; Apply(); } }
         public Vector2 anchoredPosition { get { Sync(); return m_pos; } set { Sync(); m_pos = value; Apply(); } }
         public Vector2 sizeDelta { get { Sync(); return m_size; } set { Sync(); m_size = value; ApplyChildren(); } }
-        public Vector3 anchoredPosition3D
-        {
-            get { Sync(); return new Vector3(m_pos.x, m_pos.y, localPosition.z); }
-            set { var lp = localPosition; lp.z = value.z; m_written.z = value.z; Write(lp); anchoredPosition = value; }
-        }
         public Vector2 offsetMin
         {
             get { Sync(); return m_pos - m_size * m_pivot; }
