@@ -31,11 +31,8 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Host.Log(LogType.Log, message?.ToString() ?? "Null");
-        public static void Log(object message, Object context) => Log(message);
         public static void LogWarning(object message) => Host.Log(LogType.Warning, message?.ToString() ?? "Null");
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Host.Log(LogType.Error, message?.ToString() ?? "Null");
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) => Host.Log(LogType.Exception, exception.ToString());
     }
 
@@ -68,9 +65,6 @@ namespace UnityEngine
         public static int GetInt(string key, int defaultValue = 0)
             => Data.TryGetValue(key, out var v) && (v is long || v is int) ? Convert.ToInt32(v) : defaultValue;
         public static void SetInt(string key, int value) => Data[key] = (long)value;
-        public static float GetFloat(string key, float defaultValue = 0f)
-            => Data.TryGetValue(key, out var v) && v is double d ? (float)d : defaultValue;
-        public static void SetFloat(string key, float value) => Data[key] = (double)value;
         public static string GetString(string key, string defaultValue = "")
             => Data.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
         public static void SetString(string key, string value) => Data[key] = value ?? "";
@@ -90,7 +84,6 @@ namespace UnityEngine
     public class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
         public RuntimeInitializeLoadType loadType { get; }
-        public RuntimeInitializeOnLoadMethodAttribute() : this(RuntimeInitializeLoadType.AfterSceneLoad) { }
         public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { this.loadType = loadType; }
     }
 

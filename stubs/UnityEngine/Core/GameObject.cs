@@ -17,13 +17,12 @@ namespace UnityEngine
         public int layer;
         public string tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, new Type[0]) { }
         public GameObject(string name, params Type[] components)
         {
             base.name = name;
             m_asset = Host.CreatingAssets;
-            AddComponentInternal(typeof(Transform), null);
+            AddComponentInternal(typeof(Transform));
             Host.Register(this);
             foreach (var t in components) AddComponent(t);
         }
@@ -35,10 +34,8 @@ namespace UnityEngine
         }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy => m_activeSelf && (m_transform?.parent == null || m_transform.parent.gameObject.activeInHierarchy);
-        public bool CompareTag(string t) => tag == t;
 
         public void SetActive(bool value)
         {
@@ -65,16 +62,15 @@ namespace UnityEngine
         {
             if (typeof(Transform).IsAssignableFrom(type) && m_transform != null && type.IsInstanceOfType(m_transform)) return m_transform;
             foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var need in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
-                    if (need != null && GetComponent(need) == null) AddComponent(need);
-            var c = AddComponentInternal(type, null);
+                if (rc.m_Type0 != null && GetComponent(rc.m_Type0) == null) AddComponent(rc.m_Type0);
+            var c = AddComponentInternal(type);
             Host.Added(c);
             return c;
         }
 
-        internal Component AddComponentInternal(Type type, Component instance)
+        internal Component AddComponentInternal(Type type)
         {
-            var c = instance ?? (Component)Activator.CreateInstance(type, true);
+            var c = (Component)Activator.CreateInstance(type, true);
             c.m_go = this;
             if (c is Transform nt)
             {
@@ -93,11 +89,6 @@ namespace UnityEngine
         {
             foreach (var c in m_components) if (!c.m_destroyed && type.IsInstanceOfType(c)) return c;
             return null;
-        }
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
         }
         public T[] GetComponents<T>()
         {
@@ -143,12 +134,9 @@ namespace UnityEngine
         public GameObject gameObject => m_go;
         public Transform transform => m_go?.m_transform;
         public override string name { get => m_go != null ? m_go.name : base.name; set { if (m_go != null) m_go.name = value; } }
-        public string tag { get => m_go.tag; set => m_go.tag = value; }
         public bool CompareTag(string t) => m_go.tag == t;
 
         public T GetComponent<T>() => m_go.GetComponent<T>();
-        public Component GetComponent(Type type) => m_go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_go.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_go.GetComponentsInChildren<T>(includeInactive);
@@ -183,8 +171,7 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0, m_Type1, m_Type2;
+        public Type m_Type0;
         public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) { m_Type0 = requiredComponent; m_Type1 = requiredComponent2; }
     }
 }

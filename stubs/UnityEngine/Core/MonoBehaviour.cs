@@ -31,10 +31,6 @@ namespace UnityEngine
             routine.Stop();
             m_coroutines.Remove(routine);
         }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var c in m_coroutines.ToArray()) if (c.Root == routine) StopCoroutine(c);
-        }
         public void StopAllCoroutines()
         {
             foreach (var c in m_coroutines.ToArray()) c.Stop();
@@ -99,7 +95,6 @@ namespace UnityEngine
     {
         internal readonly MonoBehaviour m_owner;
         internal readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
-        internal readonly IEnumerator Root;
         internal object m_wait;
         internal float m_until;
         internal int m_lastFrame = -1;
@@ -107,7 +102,7 @@ namespace UnityEngine
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
-            m_owner = owner; Root = routine; m_stack.Push(routine);
+            m_owner = owner; m_stack.Push(routine);
         }
 
         internal void Stop() { m_done = true; m_stack.Clear(); }

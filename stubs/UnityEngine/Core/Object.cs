@@ -23,7 +23,6 @@ namespace UnityEngine
 
         public virtual string name { get => m_name; set => m_name = value ?? ""; }
         public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => m_id;
         public override string ToString() => name + " (" + GetType().FullName + ")";
         public override int GetHashCode() => m_id;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !Alive(this);
@@ -53,16 +52,12 @@ namespace UnityEngine
             return c;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Clone(original, null, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, false, null, null);
+        public static T Instantiate<T>(T original) where T : Object => Clone(original, null, false);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-            => Clone(original, parent, worldPositionStays, null, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-            => Clone(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-            => Clone(original, parent, true, position, rotation);
+            => Clone(original, parent, worldPositionStays);
 
-        static T Clone<T>(T original, Transform parent, bool stays, Vector3? pos, Quaternion? rot) where T : Object
+        static T Clone<T>(T original, Transform parent, bool stays) where T : Object
         {
             if (!Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject srcGo = original as GameObject ?? (original as Component)?.gameObject;
@@ -76,9 +71,7 @@ namespace UnityEngine
             GameObject copy = CopyTree(srcGo, map);
             copy.name = srcGo.name + "(Clone)";
             foreach (var kv in map) if (kv.Value is Component comp) Remap(comp, map);
-            var t = copy.transform;
-            if (pos.HasValue) { t.SetParent(parent, false); t.position = pos.Value; t.rotation = rot.Value; }
-            else t.SetParent(parent, stays);
+            copy.transform.SetParent(parent, stays);
             Host.Enter(copy);
             if (original is GameObject) return (T)(Object)copy;
             return (T)map[original];
@@ -90,7 +83,7 @@ namespace UnityEngine
             map[src] = go;
             go.layer = src.layer; go.tag = src.tag; go.m_activeSelf = src.m_activeSelf;
             var st = src.transform;
-            go.AddComponentInternal(st.GetType(), null);
+            go.AddComponentInternal(st.GetType());
             var gt = go.transform;
             gt.localPosition = st.localPosition; gt.localRotation = st.localRotation; gt.localScale = st.localScale;
             st.CopyTo(gt);

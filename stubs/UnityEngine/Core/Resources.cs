@@ -9,15 +9,6 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public class TextAsset : Object
-    {
-        readonly byte[] m_bytes;
-        public TextAsset(string text) { m_bytes = System.Text.Encoding.UTF8.GetBytes(text ?? ""); }
-        internal TextAsset(byte[] bytes) { m_bytes = bytes; }
-        public string text => System.Text.Encoding.UTF8.GetString(m_bytes);
-        public byte[] bytes => m_bytes;
-    }
-
     public class ResourceRequest : AsyncOperation
     {
         internal Object m_asset;
@@ -30,7 +21,6 @@ namespace UnityEngine
         static Resources() { Host.Resetting += () => s_cache.Clear(); }
 
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
-        public static Object Load(string path) => Load(path, typeof(Object));
         public static Object Load(string path, Type type)
         {
             foreach (var file in Files(path))
@@ -97,7 +87,6 @@ namespace UnityEngine.StandIn
             string name = Path.GetFileNameWithoutExtension(file);
             Object o = null;
             if (type.IsAssignableFrom(typeof(GameObject)) && ext == ".prefab") o = Prefab(file, name);
-            else if (type == typeof(TextAsset) && ext != ".prefab" && ext != ".meta") o = new TextAsset(File.ReadAllBytes(file));
             else if ((type == typeof(AudioClip) || type == typeof(Object)) && (ext == ".wav" || ext == ".mp3" || ext == ".ogg")) o = AudioClip.Import(file);
             else if ((type == typeof(Texture2D) || type == typeof(Texture) || type == typeof(Object)) && (ext == ".png" || ext == ".jpg" || ext == ".jpeg")) o = Texture2D.Import(file);
             else if (type.IsAssignableFrom(typeof(GameObject)) && (ext == ".glb" || ext == ".gltf")) o = Gltf.Import(file);

@@ -36,16 +36,8 @@ namespace UnityEngine
             m_pixels = new Color32[Math.Max(0, width * height)];
             return true;
         }
-        public bool Reinitialize(int width, int height) => Reinitialize(width, height, format, false);
 
-        public Color32[] GetPixels32() => (Color32[])m_pixels.Clone();
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, m_pixels, Math.Min(colors.Length, m_pixels.Length));
-        public Color[] GetPixels()
-        {
-            var r = new Color[m_pixels.Length];
-            for (int i = 0; i < r.Length; i++) r[i] = m_pixels[i];
-            return r;
-        }
         public void SetPixels(Color[] colors)
         {
             for (int i = 0; i < m_pixels.Length && i < colors.Length; i++) m_pixels[i] = colors[i];
