@@ -74,20 +74,12 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         internal volatile bool m_done;
-        internal float m_progress;
-        Action<AsyncOperation> m_completed;
         public bool isDone => m_done;
-        public float progress => m_done ? 1f : m_progress;
-        public event Action<AsyncOperation> completed
-        {
-            add { if (m_done) value(this); else m_completed += value; }
-            remove { m_completed -= value; }
-        }
-        /// <summary>Marks the operation done; the completed event runs on the main thread.</summary>
+        /// <summary>Marks the operation done, on the main thread.</summary>
         internal void Finish()
         {
             if (m_done) return;
-            Host.Post(() => { m_done = true; m_completed?.Invoke(this); m_completed = null; });
+            Host.Post(() => m_done = true);
         }
     }
 

@@ -349,8 +349,6 @@ namespace UnityEngine.Networking
             {
                 await dst.WriteAsync(buf, 0, n, ct);
                 Interlocked.Add(ref m_received, n);
-                long len = Interlocked.Read(ref m_length);
-                if (len > 0) m_op.m_progress = Math.Min(1f, Interlocked.Read(ref m_received) / (float)len);
             }
         }
 
