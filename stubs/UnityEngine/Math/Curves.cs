@@ -31,8 +31,6 @@ namespace UnityEngine
             }
         }
 
-        public int length => m_Keys.Length;
-
         public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
             => timeStart == timeEnd
                 ? new AnimationCurve(new Keyframe(timeStart, valueStart))
