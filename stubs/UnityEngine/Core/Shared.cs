@@ -22,19 +22,17 @@ namespace UnityEngine
     public partial class Texture2D : Texture
     {
         internal Color32[] m_pixels;
-        public TextureFormat format { get; private set; }
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            Reinitialize(width, height, textureFormat, mipChain);
+            Reinitialize(width, height);
         }
 
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
+        internal void Reinitialize(int width, int height)
         {
-            base.width = width; base.height = height; this.format = format;
+            base.width = width; base.height = height;
             m_pixels = new Color32[Math.Max(0, width * height)];
-            return true;
         }
 
         public void SetPixels32(Color32[] colors) => Array.Copy(colors, m_pixels, Math.Min(colors.Length, m_pixels.Length));

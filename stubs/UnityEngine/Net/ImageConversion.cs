@@ -45,12 +45,11 @@ namespace UnityEngine
 
     public partial class Texture2D
     {
-        /// <summary>Takes a decoded image: size and format follow it (RGB24 without alpha, as Unity loads JPEGs), rows flipped.</summary>
+        /// <summary>Takes a decoded image: its size, rows flipped.</summary>
         internal void LoadDecoded(ImageResult img)
         {
-            bool alpha = img.SourceComp == StbImageSharp.ColorComponents.RedGreenBlueAlpha || img.SourceComp == StbImageSharp.ColorComponents.GreyAlpha;
             int w = img.Width, h = img.Height;
-            Reinitialize(w, h, alpha ? TextureFormat.RGBA32 : TextureFormat.RGB24, false);
+            Reinitialize(w, h);
             var d = img.Data;
             for (int y = 0; y < h; y++)
                 for (int x = 0; x < w; x++)
