@@ -112,7 +112,6 @@ namespace UnityEngine.Networking
         AudioClip.Pcm m_pcm;
         AudioClip m_clip;
         public DownloadHandlerAudioClip(string url, AudioType audioType) { }
-        public DownloadHandlerAudioClip(Uri uri, AudioType audioType) { }
         public bool streamAudio { get; set; }
         public bool compressed { get; set; }
         internal override string Received(bool ok)
@@ -143,7 +142,6 @@ namespace UnityEngine.Networking
     {
         StbImageSharp.ImageResult m_image;
         Texture2D m_texture;
-        public DownloadHandlerTexture() { }
         public DownloadHandlerTexture(bool readable) { }
         internal override string Received(bool ok)
         {
@@ -185,9 +183,8 @@ namespace UnityEngine.Networking
         volatile bool m_aborted;
         Result m_result = Result.InProgress;
         string m_error;
-        long m_responseCode, m_received, m_length = -1;
+        long m_received, m_length = -1;
 
-        public UnityWebRequest() { }
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
         public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
             : this(url, method) { this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler; }
@@ -202,7 +199,6 @@ namespace UnityEngine.Networking
         public bool isDone => m_op != null && m_op.isDone;
         public Result result => isDone ? m_result : Result.InProgress;
         public string error => isDone ? m_error : null;
-        public long responseCode => Interlocked.Read(ref m_responseCode);
         public float downloadProgress
         {
             get
@@ -264,7 +260,6 @@ namespace UnityEngine.Networking
                         Interlocked.Exchange(ref m_length, src.Length);
                         await Copy(src, handler, ct);
                     }
-                    Interlocked.Exchange(ref m_responseCode, 200);
                 }
                 else
                 {
@@ -291,12 +286,12 @@ namespace UnityEngine.Networking
                     {
                         await Copy(src, handler, ct);
                     }
-                    Interlocked.Exchange(ref m_responseCode, (long)resp.StatusCode);
-                    if (m_responseCode >= 400)
+                    int code = (int)resp.StatusCode;
+                    if (code >= 400)
                     {
                         handler?.Received(false);
                         string phrase = new HttpResponseMessage(resp.StatusCode).ReasonPhrase ?? resp.ReasonPhrase;   // the standard phrase, as Unity gives
-                        Fail(Result.ProtocolError, "HTTP/1.1 " + m_responseCode + " " + phrase);
+                        Fail(Result.ProtocolError, "HTTP/1.1 " + code + " " + phrase);
                         return;
                     }
                 }
@@ -429,6 +424,5 @@ namespace UnityEngine.Networking
     public static class UnityWebRequestTexture
     {
         public static UnityWebRequest GetTexture(string uri) => new UnityWebRequest(uri, "GET", new DownloadHandlerTexture(true), null);
-        public static UnityWebRequest GetTexture(string uri, bool nonReadable) => new UnityWebRequest(uri, "GET", new DownloadHandlerTexture(!nonReadable), null);
     }
 }
