@@ -66,15 +66,20 @@ namespace UnityEngine.Networking
         public UploadHandlerRaw(byte[] data) { m_data = data ?? new byte[0]; }
     }
 
-    /// <summary>Receives the body on the request's background task: Open gives the sink, Received finishes it
-    /// (a handler that decodes does it there and returns an error text when it cannot).</summary>
+    /// <summary>Receives the body on the request's background task: Open gives the sink, Received finishes a
+    /// successful one (a handler that decodes does it there and returns an error text when it cannot).</summary>
     public class DownloadHandler : IDisposable
     {
         internal MemoryStream m_buffer;
         internal string m_charset;
         internal virtual Stream Open() => m_buffer = new MemoryStream();
-        internal virtual string Received(bool ok) => null;
+        internal virtual string Received() => null;
         internal virtual void Failed() { }
+        internal static T Handler<T>(UnityWebRequest www) where T : DownloadHandler
+        {
+            if (www?.downloadHandler is T h) return h;
+            throw new InvalidOperationException("The UnityWebRequest has no " + typeof(T).Name);
+        }
         public byte[] data => m_buffer?.ToArray();
         public string text
         {
@@ -114,9 +119,8 @@ namespace UnityEngine.Networking
         public DownloadHandlerAudioClip(string url, AudioType audioType) { }
         public bool streamAudio { get; set; }
         public bool compressed { get; set; }
-        internal override string Received(bool ok)
+        internal override string Received()
         {
-            if (!ok) return null;
             m_pcm = AudioClip.Decode(m_buffer.ToArray());
             return m_pcm == null ? "Failed to decode audio data" : null;
         }
@@ -129,12 +133,6 @@ namespace UnityEngine.Networking
             }
         }
         public static AudioClip GetContent(UnityWebRequest www) => Handler<DownloadHandlerAudioClip>(www).audioClip;
-
-        internal static T Handler<T>(UnityWebRequest www) where T : DownloadHandler
-        {
-            if (www?.downloadHandler is T h) return h;
-            throw new InvalidOperationException("The UnityWebRequest has no " + typeof(T).Name);
-        }
     }
 
     /// <summary>Decodes PNG/JPEG through StbImageSharp on the background task; the texture is made on first use.</summary>
@@ -143,9 +141,8 @@ namespace UnityEngine.Networking
         StbImageSharp.ImageResult m_image;
         Texture2D m_texture;
         public DownloadHandlerTexture(bool readable) { }
-        internal override string Received(bool ok)
+        internal override string Received()
         {
-            if (!ok) return null;
             m_image = ImageConversion.Decode(m_buffer.ToArray());
             return m_image == null ? "Failed to decode the image" : null;
         }
@@ -161,7 +158,7 @@ namespace UnityEngine.Networking
                 return m_texture;
             }
         }
-        public static Texture2D GetContent(UnityWebRequest www) => DownloadHandlerAudioClip.Handler<DownloadHandlerTexture>(www).texture;
+        public static Texture2D GetContent(UnityWebRequest www) => Handler<DownloadHandlerTexture>(www).texture;
     }
 
     public class UnityWebRequestAsyncOperation : AsyncOperation { }
@@ -289,13 +286,12 @@ namespace UnityEngine.Networking
                     int code = (int)resp.StatusCode;
                     if (code >= 400)
                     {
-                        handler?.Received(false);
                         string phrase = new HttpResponseMessage(resp.StatusCode).ReasonPhrase ?? resp.ReasonPhrase;   // the standard phrase, as Unity gives
                         Fail(Result.ProtocolError, "HTTP/1.1 " + code + " " + phrase);
                         return;
                     }
                 }
-                string bad = handler?.Received(true);
+                string bad = handler?.Received();
                 if (bad != null) { m_result = Result.DataProcessingError; m_error = bad; }
                 else m_result = Result.Success;
             }
