@@ -9,7 +9,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool m_awoken, m_started, m_onEnableCalled;
-        internal readonly List<Coroutine> m_coroutines = new List<Coroutine>();
+        internal List<Coroutine> m_coroutines = new List<Coroutine>();
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -40,8 +40,7 @@ namespace UnityEngine
         internal override void ResetLifecycle()
         {
             m_awoken = m_started = m_onEnableCalled = false;
-            typeof(MonoBehaviour).GetField(nameof(m_coroutines), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .SetValue(this, new List<Coroutine>());
+            m_coroutines = new List<Coroutine>();
         }
     }
 

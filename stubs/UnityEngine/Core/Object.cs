@@ -17,7 +17,7 @@ namespace UnityEngine
     public class Object
     {
         static int s_nextId;
-        internal readonly int m_id = System.Threading.Interlocked.Increment(ref s_nextId);
+        int m_id = System.Threading.Interlocked.Increment(ref s_nextId);
         internal bool m_destroyed;
         string m_name = "";
 
@@ -47,8 +47,7 @@ namespace UnityEngine
         internal virtual Object CloneObject()
         {
             var c = (Object)MemberwiseClone();
-            typeof(Object).GetField(nameof(m_id), BindingFlags.Instance | BindingFlags.NonPublic)
-                .SetValue(c, System.Threading.Interlocked.Increment(ref s_nextId));
+            c.m_id = System.Threading.Interlocked.Increment(ref s_nextId);
             return c;
         }
 
