@@ -40,21 +40,9 @@ namespace UnityEngine
         public void SetActive(bool value)
         {
             if (m_activeSelf == value) return;
-            var before = new List<(GameObject go, bool was)>();
-            Collect(this, before);
+            var before = Host.ActiveStates(this);
             m_activeSelf = value;
-            foreach (var (go, was) in before)
-            {
-                bool now = go.activeInHierarchy;
-                if (was == now || go.m_asset) continue;
-                if (now) Host.Activated(go); else Host.Deactivated(go);
-            }
-        }
-        static void Collect(GameObject go, List<(GameObject, bool)> list)
-        {
-            list.Add((go, go.activeInHierarchy));
-            var t = go.m_transform;
-            for (int i = 0; i < t.childCount; i++) Collect(t.GetChild(i).gameObject, list);
+            Host.ActiveChanged(before);
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));

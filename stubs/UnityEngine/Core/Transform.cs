@@ -89,8 +89,7 @@ namespace UnityEngine
             Vector3 wp = default, ls = default; Quaternion wr = default;
             if (worldPositionStays) { wp = position; wr = rotation; ls = lossyScale; }
             var go = gameObject;
-            var before = new List<(GameObject, bool)>();
-            Collect(go, before);
+            var before = Host.ActiveStates(go);
             m_parent?.m_children.Remove(this);
             m_parent = p;
             p?.m_children.Add(this);
@@ -103,19 +102,9 @@ namespace UnityEngine
             Changed();
             OnParentChanged();
             if (go.m_asset && p != null && !p.gameObject.m_asset) { Host.Enter(go); return; }
-            foreach (var (g, was) in before)
-            {
-                bool now = g.activeInHierarchy;
-                if (was == now || g.m_asset) continue;
-                if (now) Host.Activated(g); else Host.Deactivated(g);
-            }
+            Host.ActiveChanged(before);
         }
         static float Div(float a, float b) => Mathf.Abs(b) < 1e-12f ? a : a / b;
-        static void Collect(GameObject go, List<(GameObject, bool)> list)
-        {
-            list.Add((go, go.activeInHierarchy));
-            foreach (var c in go.transform.m_children) Collect(c.gameObject, list);
-        }
         internal virtual void OnParentChanged() { }
 
         public Transform Find(string n)

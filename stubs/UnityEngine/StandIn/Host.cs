@@ -170,7 +170,27 @@ namespace UnityEngine.StandIn
             if (b.m_enabled && !b.m_destroyed && b.m_go.activeInHierarchy) { b.m_onEnableCalled = true; Send(b, "OnEnable"); }
         }
 
-        internal static void Activated(GameObject go)
+        /// <summary>Each object of a hierarchy, with whether it is active now (taken before a change of activity or parent).</summary>
+        internal static List<(GameObject go, bool was)> ActiveStates(GameObject root)
+        {
+            var list = new List<(GameObject, bool)>();
+            void Walk(GameObject g) { list.Add((g, g.activeInHierarchy)); foreach (var c in g.m_transform.m_children) Walk(c.gameObject); }
+            Walk(root);
+            return list;
+        }
+
+        /// <summary>After the change: Awake/OnEnable or OnDisable to each object of the world whose activity changed.</summary>
+        internal static void ActiveChanged(List<(GameObject go, bool was)> before)
+        {
+            foreach (var (g, was) in before)
+            {
+                bool now = g.activeInHierarchy;
+                if (was == now || g.m_asset) continue;
+                if (now) Activated(g); else Deactivated(g);
+            }
+        }
+
+        static void Activated(GameObject go)
         {
             foreach (var c in go.m_components.ToArray())
             {
@@ -180,7 +200,7 @@ namespace UnityEngine.StandIn
             }
         }
 
-        internal static void Deactivated(GameObject go)
+        static void Deactivated(GameObject go)
         {
             foreach (var c in go.m_components.ToArray())
             {
