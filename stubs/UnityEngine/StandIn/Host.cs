@@ -164,10 +164,19 @@ namespace UnityEngine.StandIn
         {
             if (c.m_go.m_asset || !(c is MonoBehaviour b)) return;
             s_behaviours.Add(b);
-            if (!c.m_go.activeInHierarchy) return;
-            b.m_awoken = true;
-            Send(b, "Awake");
-            if (b.m_enabled && !b.m_destroyed && b.m_go.activeInHierarchy) { b.m_onEnableCalled = true; Send(b, "OnEnable"); }
+            if (c.m_go.activeInHierarchy) Wake(b);
+        }
+
+        /// <summary>Awake once; then OnEnable, if the script is enabled on an active object and not enabled yet.</summary>
+        static void Wake(MonoBehaviour b)
+        {
+            if (!b.m_awoken) { b.m_awoken = true; Send(b, "Awake"); }
+            if (b.m_enabled && !b.m_onEnableCalled && !b.m_destroyed && b.m_go.activeInHierarchy) { b.m_onEnableCalled = true; Send(b, "OnEnable"); }
+        }
+
+        static void Disable(MonoBehaviour b)
+        {
+            if (b.m_onEnableCalled) { b.m_onEnableCalled = false; Send(b, "OnDisable"); }
         }
 
         /// <summary>Each object of a hierarchy, with whether it is active now (taken before a change of activity or parent).</summary>
@@ -193,11 +202,7 @@ namespace UnityEngine.StandIn
         static void Activated(GameObject go)
         {
             foreach (var c in go.m_components.ToArray())
-            {
-                if (!(c is MonoBehaviour b) || b.m_destroyed) continue;
-                if (!b.m_awoken) { b.m_awoken = true; Send(b, "Awake"); }
-                if (b.m_enabled && !b.m_onEnableCalled && go.activeInHierarchy) { b.m_onEnableCalled = true; Send(b, "OnEnable"); }
-            }
+                if (c is MonoBehaviour b && !b.m_destroyed) Wake(b);
         }
 
         static void Deactivated(GameObject go)
@@ -205,7 +210,7 @@ namespace UnityEngine.StandIn
             foreach (var c in go.m_components.ToArray())
             {
                 if (!(c is MonoBehaviour b)) continue;
-                if (b.m_onEnableCalled) { b.m_onEnableCalled = false; Send(b, "OnDisable"); }
+                Disable(b);
                 b.StopAllCoroutines();
             }
         }
@@ -213,12 +218,7 @@ namespace UnityEngine.StandIn
         internal static void EnabledChanged(Behaviour be)
         {
             if (!(be is MonoBehaviour b)) return;
-            if (b.m_enabled && !b.m_onEnableCalled)
-            {
-                if (!b.m_awoken) { b.m_awoken = true; Send(b, "Awake"); }
-                b.m_onEnableCalled = true; Send(b, "OnEnable");
-            }
-            else if (!b.m_enabled && b.m_onEnableCalled) { b.m_onEnableCalled = false; Send(b, "OnDisable"); }
+            if (b.m_enabled) Wake(b); else Disable(b);
         }
 
         internal static void Destroy(Object obj, float t)
@@ -258,7 +258,7 @@ namespace UnityEngine.StandIn
             if (c.m_destroyed) return;
             if (c is MonoBehaviour b)
             {
-                if (b.m_onEnableCalled) { b.m_onEnableCalled = false; Send(b, "OnDisable"); }
+                Disable(b);
                 b.StopAllCoroutines();
                 if (b.m_awoken) Send(b, "OnDestroy");
                 s_behaviours.Remove(b);
