@@ -103,7 +103,7 @@ namespace UnityEngine.StandIn
         /// </summary>
         static GameObject Prefab(string file, string name)
         {
-            CreatingAssets = true;
+            Host.CreatingAssets = true;
             try
             {
                 var go = new GameObject(name);
@@ -111,7 +111,7 @@ namespace UnityEngine.StandIn
                 if (text.StartsWith("{")) Fill(go, Newtonsoft.Json.Linq.JObject.Parse(text));
                 return go;
             }
-            finally { CreatingAssets = false; }
+            finally { Host.CreatingAssets = false; }
         }
 
         static void Fill(GameObject go, Newtonsoft.Json.Linq.JObject j)
@@ -121,7 +121,8 @@ namespace UnityEngine.StandIn
                 {
                     var type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(p.Name)).FirstOrDefault(t => t != null);
                     if (type == null) { Debug.LogWarning("[Resources] prefab " + go.name + ": no component type " + p.Name); continue; }
-                    JsonUtility.FromJsonOverwrite(p.Value.ToString(), go.GetComponent(type) ?? go.AddComponent(type));
+                    var c = go.GetComponent(type) ?? go.AddComponent(type);
+                    if (p.Value is Newtonsoft.Json.Linq.JObject fields) JsonUtility.FromJsonOverwrite(fields, c);
                 }
             if (j["children"] is Newtonsoft.Json.Linq.JArray kids)
                 foreach (var k in kids.OfType<Newtonsoft.Json.Linq.JObject>())
@@ -131,7 +132,5 @@ namespace UnityEngine.StandIn
                     Fill(child, k);
                 }
         }
-
-        static bool CreatingAssets { set => Host.CreatingAssets = value; }
     }
 }

@@ -36,13 +36,8 @@ namespace UnityEngine
             return target;
         }
 
-        /// <summary>Fills an existing object (a component too) from JSON by the same rules; keys not given keep their values.</summary>
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (string.IsNullOrEmpty(json) || objectToOverwrite == null) return;
-            if (!(JToken.Parse(json) is JObject obj)) throw new ArgumentException("JSON must represent an object type.");
-            Read(obj, objectToOverwrite, 0);
-        }
+        /// <summary>Fills an existing object (a prefab's component) from parsed JSON by the same rules; keys not given keep their values.</summary>
+        internal static void FromJsonOverwrite(JObject obj, object objectToOverwrite) => Read(obj, objectToOverwrite, 0);
 
         public static string ToJson(object obj) => ToJson(obj, false);
 
