@@ -57,8 +57,7 @@ namespace UnityEngine
             return c;
         }
 
-        internal static AudioClip FromPcm(string name, Pcm p)
-            => new AudioClip { name = name ?? "", m_data = p.data, m_channels = p.channels, m_frequency = p.frequency };
+        internal static AudioClip FromPcm(Pcm p) => new AudioClip { m_data = p.data, m_channels = p.channels, m_frequency = p.frequency };
 
         /// <summary>
         /// A Resources file as a clip; null when it cannot be decoded. A blank placeholder (an empty file, or
@@ -76,7 +75,7 @@ namespace UnityEngine
                 p = new Pcm { data = new float[Mathf.Max(1, (int)(len * rate))], channels = 1, frequency = rate };
             }
             if (p == null) { Debug.LogError("Could not decode audio file " + file); return null; }
-            return FromPcm(Path.GetFileNameWithoutExtension(file), p);
+            return FromPcm(p);
         }
 
         /// <summary>Decodes WAV, MP3 or OGG by the bytes' own signature; null when they are none of these or broken.</summary>

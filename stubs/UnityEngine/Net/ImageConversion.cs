@@ -59,17 +59,13 @@ namespace UnityEngine
                 }
         }
 
-        /// <summary>A Resources image file as a texture; null when it cannot be decoded.</summary>
-        /// <summary>A Resources image; a blank placeholder (an empty file) is one white pixel.</summary>
+        /// <summary>A Resources image file as a texture; a blank placeholder (an empty file) is one white pixel; null when it cannot be decoded.</summary>
         internal static Texture2D Import(string file)
         {
             var bytes = File.ReadAllBytes(file);
-            if (bytes.Length == 0) { var blank = new Texture2D(1, 1); blank.SetPixel(0, 0, Color.white); blank.name = Path.GetFileNameWithoutExtension(file); return blank; }
-            var img = ImageConversion.Decode(bytes);
-            if (img == null) { Debug.LogError("Could not decode image file " + file); return null; }
-            var t = new Texture2D(2, 2);
-            t.LoadDecoded(img);
-            t.name = Path.GetFileNameWithoutExtension(file);
+            var t = new Texture2D(1, 1);
+            if (bytes.Length == 0) t.SetPixel(0, 0, Color.white);
+            else if (!t.LoadImage(bytes)) { Debug.LogError("Could not decode image file " + file); return null; }
             return t;
         }
     }

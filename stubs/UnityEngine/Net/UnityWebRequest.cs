@@ -128,7 +128,7 @@ namespace UnityEngine.Networking
         {
             get
             {
-                if (m_clip == null && m_pcm != null) m_clip = AudioClip.FromPcm("", m_pcm);
+                if (m_clip == null && m_pcm != null) m_clip = AudioClip.FromPcm(m_pcm);
                 return m_clip;
             }
         }
