@@ -107,18 +107,12 @@ namespace UnityEngine.Video
             if (why != null)
             {
                 s_live.Remove(this);
-                Raise(() => errorReceived?.Invoke(this, why));
+                Host.Call(() => errorReceived?.Invoke(this, why));
                 return;
             }
             m_prepared = true;
-            Raise(() => prepareCompleted?.Invoke(this));
+            Host.Call(() => prepareCompleted?.Invoke(this));
             if (m_playWanted && m_prepared) { m_playWanted = false; Play(); }
-        }
-
-        static void Raise(Action a)
-        {
-            try { a(); }
-            catch (Exception e) { Debug.LogException(e); }
         }
 
         /// <summary>Reads the movie's facts from its moov box; returns why it cannot, or null.</summary>
@@ -160,13 +154,7 @@ namespace UnityEngine.Video
             double trackSec = 0;
             foreach (var (type, s, e) in Boxes(moov, 0, moov.Length))
             {
-                if (type == "mvhd")
-                {
-                    bool v1 = moov[s] == 1;
-                    uint scale = U32(moov, s + (v1 ? 20 : 12));
-                    ulong dur = v1 ? (ulong)U32(moov, s + 24) << 32 | U32(moov, s + 28) : U32(moov, s + 16);
-                    m_length = scale > 0 ? dur / (double)scale : 0;
-                }
+                if (type == "mvhd") m_length = Seconds(moov, s);
                 if (type != "trak") continue;
                 var trak = Flatten(moov, s, e);
                 if (!trak.TryGetValue("hdlr", out int h) || Encoding.ASCII.GetString(moov, h + 8, 4) != "vide") continue;
@@ -175,13 +163,7 @@ namespace UnityEngine.Video
                     int at = t + (moov[t] == 1 ? 88 : 76);
                     m_width = U32(moov, at) >> 16; m_height = U32(moov, at + 4) >> 16;
                 }
-                if (trak.TryGetValue("mdhd", out int m))
-                {
-                    bool v1 = moov[m] == 1;
-                    uint scale = U32(moov, m + (v1 ? 20 : 12));
-                    ulong dur = v1 ? (ulong)U32(moov, m + 24) << 32 | U32(moov, m + 28) : U32(moov, m + 16);
-                    if (scale > 0) trackSec = dur / (double)scale;
-                }
+                if (trak.TryGetValue("mdhd", out int m)) trackSec = Seconds(moov, m);
                 if (trak.TryGetValue("stts", out int st))
                     for (uint i = 0, n = U32(moov, st + 4); i < n; i++) frames += U32(moov, st + 8 + (int)i * 8);
             }
@@ -192,6 +174,15 @@ namespace UnityEngine.Video
         }
 
         static uint U32(byte[] b, int at) => (uint)(b[at] << 24 | b[at + 1] << 16 | b[at + 2] << 8 | b[at + 3]);
+
+        /// <summary>The duration of an mvhd or mdhd box (version 0 or 1) whose body starts at <paramref name="at"/>; 0 without a time scale.</summary>
+        static double Seconds(byte[] b, int at)
+        {
+            bool v1 = b[at] == 1;
+            uint scale = U32(b, at + (v1 ? 20 : 12));
+            ulong dur = v1 ? (ulong)U32(b, at + 24) << 32 | U32(b, at + 28) : U32(b, at + 16);
+            return scale > 0 ? dur / (double)scale : 0;
+        }
 
         /// <summary>The boxes directly inside [start, end): type and body range.</summary>
         static IEnumerable<(string type, int start, int end)> Boxes(byte[] b, int start, int end)

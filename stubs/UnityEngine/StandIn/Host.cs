@@ -324,7 +324,8 @@ namespace UnityEngine.StandIn
             }
         }
 
-        static void Call(Action a)
+        /// <summary>Runs a script callback; an exception is logged, as Unity does.</summary>
+        internal static void Call(Action a)
         {
             try { a(); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
