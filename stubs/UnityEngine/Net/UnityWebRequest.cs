@@ -375,24 +375,24 @@ namespace UnityEngine.Networking
             void Put(string s) { var b = Encoding.UTF8.GetBytes(s); body.Write(b, 0, b.Length); }
             foreach (var s in multipartFormSections ?? new List<IMultipartFormSection>())
             {
-                Put("\r\n--" + Encoding.ASCII.GetString(boundary) + "\r\n");
+                Put("\r\n--" + boundary + "\r\n");
                 Put("Content-Disposition: form-data; name=\"" + s.sectionName + "\""
                     + (s.fileName != null ? "; filename=\"" + s.fileName + "\"" : "") + "\r\n");
                 Put("Content-Type: " + s.contentType + "\r\n\r\n");
                 var d = s.sectionData ?? new byte[0];
                 body.Write(d, 0, d.Length);
             }
-            Put("\r\n--" + Encoding.ASCII.GetString(boundary) + "--");
-            var up = new UploadHandlerRaw(body.ToArray()) { m_contentType = "multipart/form-data; boundary=" + Encoding.ASCII.GetString(boundary) };
+            Put("\r\n--" + boundary + "--");
+            var up = new UploadHandlerRaw(body.ToArray()) { m_contentType = "multipart/form-data; boundary=" + boundary };
             return new UnityWebRequest(uri, "POST", new DownloadHandlerBuffer(), up);
         }
 
-        static byte[] GenerateBoundary()
+        static string GenerateBoundary()
         {
             const string chars = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz";
-            var b = new byte[40];
-            for (int i = 0; i < b.Length; i++) b[i] = (byte)chars[System.Random.Shared.Next(chars.Length)];
-            return b;
+            var b = new char[40];
+            for (int i = 0; i < b.Length; i++) b[i] = chars[System.Random.Shared.Next(chars.Length)];
+            return new string(b);
         }
 
         /// <summary>Unity's escaping: space becomes '+', letters, digits and harmless marks stay, the rest is %xx of UTF-8.</summary>
