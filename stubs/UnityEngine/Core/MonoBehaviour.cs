@@ -9,7 +9,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool m_awoken, m_started, m_onEnableCalled;
-        internal readonly List<Coroutine> m_coroutines = new List<Coroutine>();
+        internal List<Coroutine> m_coroutines = new List<Coroutine>();
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -31,10 +31,6 @@ namespace UnityEngine
             routine.Stop();
             m_coroutines.Remove(routine);
         }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var c in m_coroutines.ToArray()) if (c.Root == routine) StopCoroutine(c);
-        }
         public void StopAllCoroutines()
         {
             foreach (var c in m_coroutines.ToArray()) c.Stop();
@@ -44,8 +40,7 @@ namespace UnityEngine
         internal override void ResetLifecycle()
         {
             m_awoken = m_started = m_onEnableCalled = false;
-            typeof(MonoBehaviour).GetField(nameof(m_coroutines), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .SetValue(this, new List<Coroutine>());
+            m_coroutines = new List<Coroutine>();
         }
     }
 
@@ -78,20 +73,12 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         internal volatile bool m_done;
-        internal float m_progress;
-        Action<AsyncOperation> m_completed;
         public bool isDone => m_done;
-        public float progress => m_done ? 1f : m_progress;
-        public event Action<AsyncOperation> completed
-        {
-            add { if (m_done) value(this); else m_completed += value; }
-            remove { m_completed -= value; }
-        }
-        /// <summary>Marks the operation done; the completed event runs on the main thread.</summary>
+        /// <summary>Marks the operation done, on the main thread.</summary>
         internal void Finish()
         {
             if (m_done) return;
-            Host.Post(() => { m_done = true; m_completed?.Invoke(this); m_completed = null; });
+            Host.Post(() => m_done = true);
         }
     }
 
@@ -99,7 +86,6 @@ namespace UnityEngine
     {
         internal readonly MonoBehaviour m_owner;
         internal readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
-        internal readonly IEnumerator Root;
         internal object m_wait;
         internal float m_until;
         internal int m_lastFrame = -1;
@@ -107,7 +93,7 @@ namespace UnityEngine
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
-            m_owner = owner; Root = routine; m_stack.Push(routine);
+            m_owner = owner; m_stack.Push(routine);
         }
 
         internal void Stop() { m_done = true; m_stack.Clear(); }

@@ -9,15 +9,6 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public class TextAsset : Object
-    {
-        readonly byte[] m_bytes;
-        public TextAsset(string text) { m_bytes = System.Text.Encoding.UTF8.GetBytes(text ?? ""); }
-        internal TextAsset(byte[] bytes) { m_bytes = bytes; }
-        public string text => System.Text.Encoding.UTF8.GetString(m_bytes);
-        public byte[] bytes => m_bytes;
-    }
-
     public class ResourceRequest : AsyncOperation
     {
         internal Object m_asset;
@@ -30,7 +21,6 @@ namespace UnityEngine
         static Resources() { Host.Resetting += () => s_cache.Clear(); }
 
         public static T Load<T>(string path) where T : Object => (T)Load(path, typeof(T));
-        public static Object Load(string path) => Load(path, typeof(Object));
         public static Object Load(string path, Type type)
         {
             foreach (var file in Files(path))
@@ -97,7 +87,6 @@ namespace UnityEngine.StandIn
             string name = Path.GetFileNameWithoutExtension(file);
             Object o = null;
             if (type.IsAssignableFrom(typeof(GameObject)) && ext == ".prefab") o = Prefab(file, name);
-            else if (type == typeof(TextAsset) && ext != ".prefab" && ext != ".meta") o = new TextAsset(File.ReadAllBytes(file));
             else if ((type == typeof(AudioClip) || type == typeof(Object)) && (ext == ".wav" || ext == ".mp3" || ext == ".ogg")) o = AudioClip.Import(file);
             else if ((type == typeof(Texture2D) || type == typeof(Texture) || type == typeof(Object)) && (ext == ".png" || ext == ".jpg" || ext == ".jpeg")) o = Texture2D.Import(file);
             else if (type.IsAssignableFrom(typeof(GameObject)) && (ext == ".glb" || ext == ".gltf")) o = Gltf.Import(file);
@@ -114,7 +103,7 @@ namespace UnityEngine.StandIn
         /// </summary>
         static GameObject Prefab(string file, string name)
         {
-            CreatingAssets = true;
+            Host.CreatingAssets = true;
             try
             {
                 var go = new GameObject(name);
@@ -122,7 +111,7 @@ namespace UnityEngine.StandIn
                 if (text.StartsWith("{")) Fill(go, Newtonsoft.Json.Linq.JObject.Parse(text));
                 return go;
             }
-            finally { CreatingAssets = false; }
+            finally { Host.CreatingAssets = false; }
         }
 
         static void Fill(GameObject go, Newtonsoft.Json.Linq.JObject j)
@@ -132,7 +121,8 @@ namespace UnityEngine.StandIn
                 {
                     var type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(p.Name)).FirstOrDefault(t => t != null);
                     if (type == null) { Debug.LogWarning("[Resources] prefab " + go.name + ": no component type " + p.Name); continue; }
-                    JsonUtility.FromJsonOverwrite(p.Value.ToString(), go.GetComponent(type) ?? go.AddComponent(type));
+                    var c = go.GetComponent(type) ?? go.AddComponent(type);
+                    if (p.Value is Newtonsoft.Json.Linq.JObject fields) JsonUtility.FromJsonOverwrite(fields, c);
                 }
             if (j["children"] is Newtonsoft.Json.Linq.JArray kids)
                 foreach (var k in kids.OfType<Newtonsoft.Json.Linq.JObject>())
@@ -142,7 +132,5 @@ namespace UnityEngine.StandIn
                     Fill(child, k);
                 }
         }
-
-        static bool CreatingAssets { set => Host.CreatingAssets = value; }
     }
 }

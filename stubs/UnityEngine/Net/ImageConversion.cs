@@ -45,12 +45,11 @@ namespace UnityEngine
 
     public partial class Texture2D
     {
-        /// <summary>Takes a decoded image: size and format follow it (RGB24 without alpha, as Unity loads JPEGs), rows flipped.</summary>
+        /// <summary>Takes a decoded image: its size, rows flipped.</summary>
         internal void LoadDecoded(ImageResult img)
         {
-            bool alpha = img.SourceComp == StbImageSharp.ColorComponents.RedGreenBlueAlpha || img.SourceComp == StbImageSharp.ColorComponents.GreyAlpha;
             int w = img.Width, h = img.Height;
-            Reinitialize(w, h, alpha ? TextureFormat.RGBA32 : TextureFormat.RGB24, false);
+            Reinitialize(w, h);
             var d = img.Data;
             for (int y = 0; y < h; y++)
                 for (int x = 0; x < w; x++)
@@ -60,17 +59,13 @@ namespace UnityEngine
                 }
         }
 
-        /// <summary>A Resources image file as a texture; null when it cannot be decoded.</summary>
-        /// <summary>A Resources image; a blank placeholder (an empty file) is one white pixel.</summary>
+        /// <summary>A Resources image file as a texture; a blank placeholder (an empty file) is one white pixel; null when it cannot be decoded.</summary>
         internal static Texture2D Import(string file)
         {
             var bytes = File.ReadAllBytes(file);
-            if (bytes.Length == 0) { var blank = new Texture2D(1, 1); blank.SetPixel(0, 0, Color.white); blank.name = Path.GetFileNameWithoutExtension(file); return blank; }
-            var img = ImageConversion.Decode(bytes);
-            if (img == null) { Debug.LogError("Could not decode image file " + file); return null; }
-            var t = new Texture2D(2, 2);
-            t.LoadDecoded(img);
-            t.name = Path.GetFileNameWithoutExtension(file);
+            var t = new Texture2D(1, 1);
+            if (bytes.Length == 0) t.SetPixel(0, 0, Color.white);
+            else if (!t.LoadImage(bytes)) { Debug.LogError("Could not decode image file " + file); return null; }
             return t;
         }
     }

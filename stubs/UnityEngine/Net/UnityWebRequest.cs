@@ -66,15 +66,20 @@ namespace UnityEngine.Networking
         public UploadHandlerRaw(byte[] data) { m_data = data ?? new byte[0]; }
     }
 
-    /// <summary>Receives the body on the request's background task: Open gives the sink, Received finishes it
-    /// (a handler that decodes does it there and returns an error text when it cannot).</summary>
+    /// <summary>Receives the body on the request's background task: Open gives the sink, Received finishes a
+    /// successful one (a handler that decodes does it there and returns an error text when it cannot).</summary>
     public class DownloadHandler : IDisposable
     {
         internal MemoryStream m_buffer;
         internal string m_charset;
         internal virtual Stream Open() => m_buffer = new MemoryStream();
-        internal virtual string Received(bool ok) => null;
+        internal virtual string Received() => null;
         internal virtual void Failed() { }
+        internal static T Handler<T>(UnityWebRequest www) where T : DownloadHandler
+        {
+            if (www?.downloadHandler is T h) return h;
+            throw new InvalidOperationException("The UnityWebRequest has no " + typeof(T).Name);
+        }
         public byte[] data => m_buffer?.ToArray();
         public string text
         {
@@ -112,12 +117,10 @@ namespace UnityEngine.Networking
         AudioClip.Pcm m_pcm;
         AudioClip m_clip;
         public DownloadHandlerAudioClip(string url, AudioType audioType) { }
-        public DownloadHandlerAudioClip(Uri uri, AudioType audioType) { }
         public bool streamAudio { get; set; }
         public bool compressed { get; set; }
-        internal override string Received(bool ok)
+        internal override string Received()
         {
-            if (!ok) return null;
             m_pcm = AudioClip.Decode(m_buffer.ToArray());
             return m_pcm == null ? "Failed to decode audio data" : null;
         }
@@ -125,17 +128,11 @@ namespace UnityEngine.Networking
         {
             get
             {
-                if (m_clip == null && m_pcm != null) m_clip = AudioClip.FromPcm("", m_pcm);
+                if (m_clip == null && m_pcm != null) m_clip = AudioClip.FromPcm(m_pcm);
                 return m_clip;
             }
         }
         public static AudioClip GetContent(UnityWebRequest www) => Handler<DownloadHandlerAudioClip>(www).audioClip;
-
-        internal static T Handler<T>(UnityWebRequest www) where T : DownloadHandler
-        {
-            if (www?.downloadHandler is T h) return h;
-            throw new InvalidOperationException("The UnityWebRequest has no " + typeof(T).Name);
-        }
     }
 
     /// <summary>Decodes PNG/JPEG through StbImageSharp on the background task; the texture is made on first use.</summary>
@@ -143,11 +140,9 @@ namespace UnityEngine.Networking
     {
         StbImageSharp.ImageResult m_image;
         Texture2D m_texture;
-        public DownloadHandlerTexture() { }
         public DownloadHandlerTexture(bool readable) { }
-        internal override string Received(bool ok)
+        internal override string Received()
         {
-            if (!ok) return null;
             m_image = ImageConversion.Decode(m_buffer.ToArray());
             return m_image == null ? "Failed to decode the image" : null;
         }
@@ -163,7 +158,7 @@ namespace UnityEngine.Networking
                 return m_texture;
             }
         }
-        public static Texture2D GetContent(UnityWebRequest www) => DownloadHandlerAudioClip.Handler<DownloadHandlerTexture>(www).texture;
+        public static Texture2D GetContent(UnityWebRequest www) => Handler<DownloadHandlerTexture>(www).texture;
     }
 
     public class UnityWebRequestAsyncOperation : AsyncOperation { }
@@ -185,9 +180,8 @@ namespace UnityEngine.Networking
         volatile bool m_aborted;
         Result m_result = Result.InProgress;
         string m_error;
-        long m_responseCode, m_received, m_length = -1;
+        long m_received, m_length = -1;
 
-        public UnityWebRequest() { }
         public UnityWebRequest(string url, string method) { this.url = url; this.method = method; }
         public UnityWebRequest(string url, string method, DownloadHandler downloadHandler, UploadHandler uploadHandler)
             : this(url, method) { this.downloadHandler = downloadHandler; this.uploadHandler = uploadHandler; }
@@ -202,7 +196,6 @@ namespace UnityEngine.Networking
         public bool isDone => m_op != null && m_op.isDone;
         public Result result => isDone ? m_result : Result.InProgress;
         public string error => isDone ? m_error : null;
-        public long responseCode => Interlocked.Read(ref m_responseCode);
         public float downloadProgress
         {
             get
@@ -264,7 +257,6 @@ namespace UnityEngine.Networking
                         Interlocked.Exchange(ref m_length, src.Length);
                         await Copy(src, handler, ct);
                     }
-                    Interlocked.Exchange(ref m_responseCode, 200);
                 }
                 else
                 {
@@ -291,16 +283,15 @@ namespace UnityEngine.Networking
                     {
                         await Copy(src, handler, ct);
                     }
-                    Interlocked.Exchange(ref m_responseCode, (long)resp.StatusCode);
-                    if (m_responseCode >= 400)
+                    int code = (int)resp.StatusCode;
+                    if (code >= 400)
                     {
-                        handler?.Received(false);
                         string phrase = new HttpResponseMessage(resp.StatusCode).ReasonPhrase ?? resp.ReasonPhrase;   // the standard phrase, as Unity gives
-                        Fail(Result.ProtocolError, "HTTP/1.1 " + m_responseCode + " " + phrase);
+                        Fail(Result.ProtocolError, "HTTP/1.1 " + code + " " + phrase);
                         return;
                     }
                 }
-                string bad = handler?.Received(true);
+                string bad = handler?.Received();
                 if (bad != null) { m_result = Result.DataProcessingError; m_error = bad; }
                 else m_result = Result.Success;
             }
@@ -349,8 +340,6 @@ namespace UnityEngine.Networking
             {
                 await dst.WriteAsync(buf, 0, n, ct);
                 Interlocked.Add(ref m_received, n);
-                long len = Interlocked.Read(ref m_length);
-                if (len > 0) m_op.m_progress = Math.Min(1f, Interlocked.Read(ref m_received) / (float)len);
             }
         }
 
@@ -386,24 +375,24 @@ namespace UnityEngine.Networking
             void Put(string s) { var b = Encoding.UTF8.GetBytes(s); body.Write(b, 0, b.Length); }
             foreach (var s in multipartFormSections ?? new List<IMultipartFormSection>())
             {
-                Put("\r\n--" + Encoding.ASCII.GetString(boundary) + "\r\n");
+                Put("\r\n--" + boundary + "\r\n");
                 Put("Content-Disposition: form-data; name=\"" + s.sectionName + "\""
                     + (s.fileName != null ? "; filename=\"" + s.fileName + "\"" : "") + "\r\n");
                 Put("Content-Type: " + s.contentType + "\r\n\r\n");
                 var d = s.sectionData ?? new byte[0];
                 body.Write(d, 0, d.Length);
             }
-            Put("\r\n--" + Encoding.ASCII.GetString(boundary) + "--");
-            var up = new UploadHandlerRaw(body.ToArray()) { m_contentType = "multipart/form-data; boundary=" + Encoding.ASCII.GetString(boundary) };
+            Put("\r\n--" + boundary + "--");
+            var up = new UploadHandlerRaw(body.ToArray()) { m_contentType = "multipart/form-data; boundary=" + boundary };
             return new UnityWebRequest(uri, "POST", new DownloadHandlerBuffer(), up);
         }
 
-        static byte[] GenerateBoundary()
+        static string GenerateBoundary()
         {
             const string chars = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz";
-            var b = new byte[40];
-            for (int i = 0; i < b.Length; i++) b[i] = (byte)chars[System.Random.Shared.Next(chars.Length)];
-            return b;
+            var b = new char[40];
+            for (int i = 0; i < b.Length; i++) b[i] = chars[System.Random.Shared.Next(chars.Length)];
+            return new string(b);
         }
 
         /// <summary>Unity's escaping: space becomes '+', letters, digits and harmless marks stay, the rest is %xx of UTF-8.</summary>
@@ -431,6 +420,5 @@ namespace UnityEngine.Networking
     public static class UnityWebRequestTexture
     {
         public static UnityWebRequest GetTexture(string uri) => new UnityWebRequest(uri, "GET", new DownloadHandlerTexture(true), null);
-        public static UnityWebRequest GetTexture(string uri, bool nonReadable) => new UnityWebRequest(uri, "GET", new DownloadHandlerTexture(!nonReadable), null);
     }
 }

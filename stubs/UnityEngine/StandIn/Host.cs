@@ -164,28 +164,53 @@ namespace UnityEngine.StandIn
         {
             if (c.m_go.m_asset || !(c is MonoBehaviour b)) return;
             s_behaviours.Add(b);
-            if (!c.m_go.activeInHierarchy) return;
-            b.m_awoken = true;
-            Send(b, "Awake");
-            if (b.m_enabled && !b.m_destroyed && b.m_go.activeInHierarchy) { b.m_onEnableCalled = true; Send(b, "OnEnable"); }
+            if (c.m_go.activeInHierarchy) Wake(b);
         }
 
-        internal static void Activated(GameObject go)
+        /// <summary>Awake once; then OnEnable, if the script is enabled on an active object and not enabled yet.</summary>
+        static void Wake(MonoBehaviour b)
         {
-            foreach (var c in go.m_components.ToArray())
+            if (!b.m_awoken) { b.m_awoken = true; Send(b, "Awake"); }
+            if (b.m_enabled && !b.m_onEnableCalled && !b.m_destroyed && b.m_go.activeInHierarchy) { b.m_onEnableCalled = true; Send(b, "OnEnable"); }
+        }
+
+        static void Disable(MonoBehaviour b)
+        {
+            if (b.m_onEnableCalled) { b.m_onEnableCalled = false; Send(b, "OnDisable"); }
+        }
+
+        /// <summary>Each object of a hierarchy, with whether it is active now (taken before a change of activity or parent).</summary>
+        internal static List<(GameObject go, bool was)> ActiveStates(GameObject root)
+        {
+            var list = new List<(GameObject, bool)>();
+            void Walk(GameObject g) { list.Add((g, g.activeInHierarchy)); foreach (var c in g.m_transform.m_children) Walk(c.gameObject); }
+            Walk(root);
+            return list;
+        }
+
+        /// <summary>After the change: Awake/OnEnable or OnDisable to each object of the world whose activity changed.</summary>
+        internal static void ActiveChanged(List<(GameObject go, bool was)> before)
+        {
+            foreach (var (g, was) in before)
             {
-                if (!(c is MonoBehaviour b) || b.m_destroyed) continue;
-                if (!b.m_awoken) { b.m_awoken = true; Send(b, "Awake"); }
-                if (b.m_enabled && !b.m_onEnableCalled && go.activeInHierarchy) { b.m_onEnableCalled = true; Send(b, "OnEnable"); }
+                bool now = g.activeInHierarchy;
+                if (was == now || g.m_asset) continue;
+                if (now) Activated(g); else Deactivated(g);
             }
         }
 
-        internal static void Deactivated(GameObject go)
+        static void Activated(GameObject go)
+        {
+            foreach (var c in go.m_components.ToArray())
+                if (c is MonoBehaviour b && !b.m_destroyed) Wake(b);
+        }
+
+        static void Deactivated(GameObject go)
         {
             foreach (var c in go.m_components.ToArray())
             {
                 if (!(c is MonoBehaviour b)) continue;
-                if (b.m_onEnableCalled) { b.m_onEnableCalled = false; Send(b, "OnDisable"); }
+                Disable(b);
                 b.StopAllCoroutines();
             }
         }
@@ -193,12 +218,7 @@ namespace UnityEngine.StandIn
         internal static void EnabledChanged(Behaviour be)
         {
             if (!(be is MonoBehaviour b)) return;
-            if (b.m_enabled && !b.m_onEnableCalled)
-            {
-                if (!b.m_awoken) { b.m_awoken = true; Send(b, "Awake"); }
-                b.m_onEnableCalled = true; Send(b, "OnEnable");
-            }
-            else if (!b.m_enabled && b.m_onEnableCalled) { b.m_onEnableCalled = false; Send(b, "OnDisable"); }
+            if (b.m_enabled) Wake(b); else Disable(b);
         }
 
         internal static void Destroy(Object obj, float t)
@@ -238,7 +258,7 @@ namespace UnityEngine.StandIn
             if (c.m_destroyed) return;
             if (c is MonoBehaviour b)
             {
-                if (b.m_onEnableCalled) { b.m_onEnableCalled = false; Send(b, "OnDisable"); }
+                Disable(b);
                 b.StopAllCoroutines();
                 if (b.m_awoken) Send(b, "OnDestroy");
                 s_behaviours.Remove(b);
@@ -304,7 +324,8 @@ namespace UnityEngine.StandIn
             }
         }
 
-        static void Call(Action a)
+        /// <summary>Runs a script callback; an exception is logged, as Unity does.</summary>
+        internal static void Call(Action a)
         {
             try { a(); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
