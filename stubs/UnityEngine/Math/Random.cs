@@ -7,6 +7,9 @@ namespace UnityEngine
     {
         static System.Random s_Rng = new System.Random();
 
+        /// <summary>A test's fresh world starts from the same numbers, so a run can be repeated.</summary>
+        internal static void Reseed() => s_Rng = new System.Random(0);
+
         // 0..1, both ends included.
         public static float value => (float)(s_Rng.Next(0, 16777217) / 16777216.0);
 

@@ -112,6 +112,7 @@ namespace UnityEngine.StandIn
             while (s_posted.TryDequeue(out _)) { }
             s_quitting = false; QuitRequested = false;
             Time.Reset();
+            Random.Reseed();
             PlayerPrefs.Reload();
             Resetting?.Invoke();
         }
