@@ -66,7 +66,7 @@ namespace UnityEngine.InputSystem
             while (m_typed.Count > 0)
             {
                 char c = m_typed.Dequeue();
-                try { onTextInput?.Invoke(c); } catch (Exception e) { Debug.LogException(e); }
+                Host.Call(() => onTextInput?.Invoke(c));
             }
         }
     }

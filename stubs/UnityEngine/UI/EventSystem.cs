@@ -142,7 +142,7 @@ namespace UnityEngine.EventSystems
             {
                 if (!(c is T h) || !Live(c)) continue;
                 any = true;
-                try { call(h, data); } catch (Exception e) { Debug.LogException(e); }
+                Host.Call(() => call(h, data));
             }
             return any;
         }
