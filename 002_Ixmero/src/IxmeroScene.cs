@@ -4,7 +4,7 @@ namespace Ixmero
 {
     /// <summary>
     /// Creates what the scene held: the main camera, the companion object (face, brain link, show
-    /// music, orb) and the show viewer handed that link.
+    /// music, orb), the show viewer handed that link and the EventSystem that uGUI clicks go through.
     /// </summary>
     public static class IxmeroScene
     {
@@ -23,6 +23,7 @@ namespace Ixmero
             go.AddComponent<OrbAvatar>();
 
             new GameObject("IxmeroShow").AddComponent<ShowViewer>().Init(client);
+            ChatUI.EnsureEventSystem();
         }
     }
 }

@@ -17,11 +17,10 @@ namespace Ixmero.Tests
     {
         // ---------------------------------------------------------------- helpers
 
-        /// <summary>Boots the program with an event system (the chat window's part) and returns its viewer.</summary>
+        /// <summary>Boots the program and returns its viewer.</summary>
         static ShowViewer Boot(World w)
         {
             w.Boot();
-            ChatUI.EnsureEventSystem();
             w.Step(0.1f);
             return Object.FindFirstObjectByType<ShowViewer>();
         }
