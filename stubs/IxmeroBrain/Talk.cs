@@ -477,7 +477,7 @@ namespace IxmeroBrain
             return new {
                 turn = fresh ? u.Foreign : 0, working = Working(u), doing = Doing(u),
                 live = u.Live, music = u.Live == "" ? "" : Values(u, "music").GetValueOrDefault("folder", "") is string f && f != "" ? f : "builtin",
-                dance_music = u.Live != "" ? "builtin" : "",
+                dance_music = u.Live == "" ? "" : Values(u, "music").GetValueOrDefault("dance", "") is string d && d != "" ? d : "builtin",
                 effects = fx, orb, show_card = card
             };
         }

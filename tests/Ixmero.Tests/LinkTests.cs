@@ -370,11 +370,14 @@ namespace Ixmero.Tests
         [Fact]
         public void ReplaysATurnStartedElsewhereAndGoesOnAirWithItsMusic()
         {
+            using var art = new Art();
             using var b = new Brain();
             using var w = new World();
             string songs = Path.Combine(w.Home, "songs");
             Directory.CreateDirectory(songs);
             Wav(Path.Combine(songs, "song.wav"), (3f, 0.3f));
+            string track = Path.Combine(w.Home, "track.wav");
+            Wav(track, (2.5f, 0.3f));
             var c = Linked(w, b);
             var face = c.GetComponent<IxmeroFace>();
             var music = c.GetComponent<ShowMusic>();
@@ -394,6 +397,14 @@ namespace Ixmero.Tests
             Assert.Equal(IxmeroFace.Stage.Show, face.stage);
             c.SendText("Ты тут?");
             Assert.Contains("идёт эфир @link — договорим после", status);
+
+            // The dance combo on air: the built-in music, then the dance track set in the music skill.
+            music.PlayDance("DanceCombo", 2.5f);
+            Assert.Equal("DanceCombo", music.Source.clip.name);
+            Assert.NotNull(Call<AgentClient.SkillInfo>(w, d => c.ConnectSkill("music", "dance", track, d)));
+            Assert.True(Call<bool>(w, d => c.SendCue("Станцуй для нас!", d)));
+            Assert.True(w.RunUntil(() => w.Logged("[ShowMusic] танец под свой файл track.wav")));
+            Assert.Equal(2.5f, music.Source.clip.length, 2);
             Assert.True(Call<bool>(w, d => c.SendCue("Заканчиваем эфир", d)));
             Assert.True(w.RunUntil(() => !c.OnAir && !music.BedPlaying));
             Assert.Equal(IxmeroFace.Stage.Voice, face.stage);
