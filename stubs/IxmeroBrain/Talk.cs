@@ -474,10 +474,11 @@ namespace IxmeroBrain
             var orb = u.Orb; u.Orb = null;
             var card = u.Card; u.Card = null;
             bool fresh = u.Foreign > 0 && Now - u.ForeignAt < 120;
+            // a music skill setting while on air: the path set, else the app's own music
+            string OnAir(string key) => u.Live == "" ? "" : Values(u, "music").GetValueOrDefault(key, "") is string f && f != "" ? f : "builtin";
             return new {
                 turn = fresh ? u.Foreign : 0, working = Working(u), doing = Doing(u),
-                live = u.Live, music = u.Live == "" ? "" : Values(u, "music").GetValueOrDefault("folder", "") is string f && f != "" ? f : "builtin",
-                dance_music = u.Live == "" ? "" : Values(u, "music").GetValueOrDefault("dance", "") is string d && d != "" ? d : "builtin",
+                live = u.Live, music = OnAir("folder"), dance_music = OnAir("dance"),
                 effects = fx, orb, show_card = card
             };
         }
