@@ -367,7 +367,8 @@ namespace Ixmero.Vrm
                 foreach (var kv in hb)    // 1.0: словарь имена→описания (не массив)
                 {
                     var t = Node(root, kv.Value?["node"]?.ToObject<int>() ?? -1);
-                    if (t != null) _bone[kv.Key] = t;
+                    // 1.0 names the thumb metacarpal/proximal/distal; Unity (and 0.0) proximal/intermediate/distal.
+                    if (t != null) _bone[kv.Key.Replace("ThumbProximal", "ThumbIntermediate").Replace("ThumbMetacarpal", "ThumbProximal")] = t;
                 }
             Head = Bone("head");
 
@@ -433,21 +434,24 @@ namespace Ixmero.Vrm
         int Target(int mesh, int idx, string morph)
         {
             SkinnedMeshRenderer r = null; int ri = -1;
+            string wantNode = mesh >= 0 && mesh < _meshNode.Length ? _meshNode[mesh] : null;
             // 1) по ИМЕНИ цели морфа: оно указывает на тот меш, где лежит
             //    форма ЗАДУМАННО. По номеру ставим только когда по имени не вышло.
             if (!string.IsNullOrEmpty(morph))
                 foreach (var rr in _skins)
                 {
-                    // A match by morph name wins over the file's mesh number. The first renderer
-                    // that has a shape of that name is taken.
+                    // A match by morph name wins over the file's mesh number. The renderer of the bind's
+                    // own mesh node is preferred; else the first renderer that has a shape of that name.
                     int i = rr.sharedMesh != null ? rr.sharedMesh.GetBlendShapeIndex(morph) : -1;
-                    if (i >= 0) { r = rr; ri = i; break; }
+                    if (i < 0) continue;
+                    bool own = wantNode != null && (rr.name == wantNode || rr.name.StartsWith(wantNode));
+                    if (r == null || own) { r = rr; ri = i; }
+                    if (own) break;
                 }
             // 2) не нашли — по номеру меша, но ТОЛЬКО если его рендерер тот же (по имени узла меша),
             //    а не просто такого же числа ручек.
             if (r == null)
             {
-                string wantNode = mesh >= 0 && mesh < _meshNode.Length ? _meshNode[mesh] : null;
                 foreach (var rr in _skins)
                 {
                     // The file's index is used directly only when the mesh actually has that many

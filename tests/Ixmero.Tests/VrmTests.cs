@@ -222,7 +222,7 @@ namespace Ixmero.Tests
         }
 
         [Fact]
-        public void BothVrmVersionsFaceTheCamera()
+        public void BothVrmVersionsFaceTheCameraAndMapTheirThumbsAlike()
         {
             using var w = new World();
             using var b = Cdn(w, ("girl_sunny.vrm", MakeVrm(false)), ("girl_luna.vrm", MakeVrm(true)));
@@ -234,6 +234,9 @@ namespace Ixmero.Tests
                 var nose = smr.transform.TransformPoint(smr.sharedMesh.vertices[4]);
                 var toCamera = Camera.main.transform.position - vrm.Head.position;
                 Assert.True(Vector3.Dot(nose - vrm.Head.position, toCamera) > 0, vrm.name + " turns its back to the camera");
+                var animator = vrm.GetComponent<Animator>();
+                Assert.Equal("Thumb1.L", animator.GetBoneTransform(HumanBodyBones.LeftThumbProximal)?.name);
+                Assert.Equal("Thumb2.L", animator.GetBoneTransform(HumanBodyBones.LeftThumbIntermediate)?.name);
             }
         }
 
@@ -321,7 +324,9 @@ namespace Ixmero.Tests
             {
                 string s = side == "left" ? ".L" : ".R";
                 float x = sx * f;   // a body facing +Z has its left hand at +X
-                Bone(Bone(Bone(chest, side + "UpperArm", "UpperArm" + s, 0.18f * x, 0.15f), side + "LowerArm", "LowerArm" + s, 0.25f * x, 0), side + "Hand", "Hand" + s, 0.22f * x, 0);
+                var hand = Bone(Bone(Bone(chest, side + "UpperArm", "UpperArm" + s, 0.18f * x, 0.15f), side + "LowerArm", "LowerArm" + s, 0.25f * x, 0), side + "Hand", "Hand" + s, 0.22f * x, 0);
+                string[] thumb = v1 ? new[] { "Metacarpal", "Proximal", "Distal" } : new[] { "Proximal", "Intermediate", "Distal" };
+                Bone(Bone(Bone(hand, side + "Thumb" + thumb[0], "Thumb1" + s, 0.03f * x, -0.02f), side + "Thumb" + thumb[1], "Thumb2" + s, 0.03f * x, 0), side + "Thumb" + thumb[2], "Thumb3" + s, 0.02f * x, 0);
                 Bone(Bone(Bone(hips, side + "UpperLeg", "UpperLeg" + s, 0.1f * x, -0.05f), side + "LowerLeg", "LowerLeg" + s, 0, -0.4f), side + "Foot", "Foot" + s, 0, -0.4f);
             }
 
