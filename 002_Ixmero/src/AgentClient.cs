@@ -1663,8 +1663,8 @@ namespace Ixmero
 
         /// <summary>
         /// Plays a streamed voice answer. It polls the turn for chunks after the last index seen
-        /// and speaks them one by one, until the server marks the turn done or a newer token
-        /// replaces this one.
+        /// and speaks them one by one, until the server marks the turn done, a newer token
+        /// replaces this one or 600 s pass.
         /// </summary>
         IEnumerator HandleStreamingVoice(Reply ack)
         {
@@ -1678,8 +1678,20 @@ namespace Ixmero
             int after = 0;
             bool started = false;
             var wait = new WaitForSeconds(0.18f);
+            float deadline = Time.unscaledTime + 600f;
             while (token == _talkToken)
             {
+                // A turn the server lost or never finishes is given up after 600 s, as a foreign one is.
+                if (Time.unscaledTime > deadline)
+                {
+                    _sayTurn = 0;
+                    _said = _saying = "";
+                    _face.SetAction("error", "completed", "Мозг не ответил", 0f);
+                    OnError?.Invoke(Loc.T("мозг не ответил"));
+                    Busy = false;
+                    SendPendingText("предыдущий запрос не прошёл · отправляю следующий…");
+                    break;
+                }
                 using (var req = UnityWebRequest.Get(string.Format("{0}/talk/poll/{1}?turn={2}&after={3}",
                     _backend, UserId, turn, after)))
                 {

@@ -27,8 +27,8 @@ namespace Ixmero
         static readonly Regex Italic = new Regex(@"(?<![\w*])\*([^\s*](?:.*?[^\s*])?)\*(?![\w*])");
         static readonly Regex Code = new Regex(@"`([^`\n]+)`");
         static readonly Regex Link = new Regex(@"\[([^\]\n]+)\]\([^)\s]+\)");
-        // голая или в скобках — в шаг чтобы "(https://…)" не унёс ")" в URL
-        static readonly Regex Url = new Regex(@"\[([^\]\n]+)\]\((https?://[^)\s]+)\)|(https?://[^\s<>()\[\]""'`]+?)(?=[.,;:!?»]*(?:\s|$|[<)\]`]))");
+        // голая или в скобках — в шаг чтобы "(https://…)" не унёс ")" в URL, а "**https://…**" — звёзды
+        static readonly Regex Url = new Regex(@"\[([^\]\n]+)\]\((https?://[^)\s]+)\)|(https?://[^\s<>()\[\]""'`]+?)(?=[.,;:!?»*]*(?:\s|$|[<)\]`]))");
         /// <summary>
         /// Matches anything from '&lt;' to the next '&gt;', noparse wrappers included.
         /// </summary>

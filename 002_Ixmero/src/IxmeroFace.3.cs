@@ -139,7 +139,7 @@ public partial class IxmeroFace : MonoBehaviour
                 SearchGlobe.PalmUp(armHand,
                     handIsRight ? _rMid : _lMid,
                     handIsRight ? _rIndex : _lIndex,
-                    handIsRight ? _rPinky : _lPinky, _globeW);
+                    handIsRight ? _rPinky : _lPinky, _faceFwd, gSide, _globeW);
                 // Вторая рука к другой стороне глобуса
                 Transform m3Upper = handIsRight ? _lUpperArm : _rUpperArm;
                 Transform m3Fore = handIsRight ? _lForearm : _rForearm;

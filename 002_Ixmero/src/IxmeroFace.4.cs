@@ -694,7 +694,7 @@ namespace Ixmero
             // Each axis keeps 21 bits, so floors from -1048576 to 1048575 stay distinct. A
             // negative floor such as -1 becomes 0x1FFFFF through two's complement instead of
             // spilling into the next field, and the z field starts at bit 42.
-            return x | (y << ClosurePose) | (z << 42);
+            return x | (y << 21) | (z << 42);
         }
     }
 }

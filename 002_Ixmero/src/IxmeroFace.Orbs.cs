@@ -103,12 +103,17 @@ public static class Orbs
         // Works on a copy, so later edits to the caller's object don't change the stored one.
         p = p.Copy();
         if (string.IsNullOrWhiteSpace(p.name)) p.name = "Мой вид";
-        if (fresh) { var baseName = p.name; var k = 2; while (Mine.Exists(m => Same(m.name, p.name))) { p.name = baseName + " " + k; k++; } }
+        // A fresh name differs from every stored one, not only by containment: "Огонь 2" still contains "Огонь".
+        // Equal lengths turn Same's containment into equality.
+        if (fresh) { var baseName = p.name; var k = 2; while (Mine.Exists(m => Same(m.name, p.name) && m.name.Trim().Length == p.name.Trim().Length)) { p.name = baseName + " " + k; k++; } }
         // Names match through Same, so case, ё/е, or one name containing the other all count as
-        // the same orb.
-        var same = Mine.Find(m => Same(m.name, p.name));
-        // Replacing keeps the existing id, so a worn choice that points at it still resolves.
-        p.id = same != null ? same.id : "m" + DateTime.Now.ToString("yyMMddHHmmss");
+        // the same orb; a fresh one is always added.
+        var same = fresh ? null : Mine.Find(m => Same(m.name, p.name));
+        // Replacing keeps the existing id, so a worn choice that points at it still resolves. A new id
+        // made in the same second as a stored one gets a number.
+        string stamp = "m" + DateTime.Now.ToString("yyMMddHHmmss"), id = stamp;
+        for (int n = 2; Mine.Exists(m => m.id == id); n++) id = stamp + "_" + n;
+        p.id = same != null ? same.id : id;
         if (same != null) Mine[Mine.IndexOf(same)] = p; else Mine.Add(p);
         SaveMine();
         return p.id;

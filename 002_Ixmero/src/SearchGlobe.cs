@@ -353,8 +353,9 @@ namespace Ixmero
 
         /// <summary>Поворачивает кисть ладонью вверх с весом w: нормаль ладони — векторное
         /// произведение направления к среднему пальцу и направления от указательного к мизинцу,
-        /// развёрнутое вверх.</summary>
-        public static void PalmUp(Transform hand, Transform mid, Transform index, Transform pinky, float w)
+        /// у правой руки обращённое (side — в сторону этой руки).</summary>
+        public static void PalmUp(Transform hand, Transform mid, Transform index, Transform pinky,
+                                  Vector3 faceFwd, Vector3 side, float w)
         {
             if (hand == null || mid == null || index == null || pinky == null)
             {
@@ -366,15 +367,16 @@ namespace Ixmero
             }
             Vector3 normal = mid.position - hand.position;
             Vector3 tangent = pinky.position - index.position;
-            // The cross product's sign depends on finger order and on which hand it is. Flipping
-            // it upward gives the same result for either hand.
+            // The cross product points out of the palm of a left hand and out of the back of a
+            // right one, whichever way the hand faces now. A hand on the side of Cross(faceFwd, up)
+            // is the left one.
             Vector3 cross = Vector3.Cross(normal, tangent);
             if (cross.sqrMagnitude < 1e-8f)
             {
                 return;
             }
             cross.Normalize();
-            if (cross.y < 0f)
+            if (Vector3.Dot(side, Vector3.Cross(faceFwd, Vector3.up)) < 0f)
             {
                 cross = -cross;
             }

@@ -61,6 +61,7 @@ namespace Ixmero
         private AudioSource _bed;      // фон шоу — отдельный источник, чтобы не мешать
         private IxmeroFace _face;
         private string[] _bedList;     // папка фона: песни по кругу
+        private string _bedDir;        // та папка, чьи песни в _bedList
         /// <summary>
         /// Index of the next folder song to load, always wrapped to the list length.
         /// </summary>
@@ -145,9 +146,9 @@ namespace Ixmero
         /// <summary>Фон из папки: песни идут по кругу, новую добавили — подхватится при перезаходе.</summary>
         private void UseBedFolder(string dir)
         {
-            // While a folder list and a clip exist, a new folder request keeps the running
-            // rotation.
-            if (_bedList != null && _bed != null && _bed.clip != null) return;   // уже играет эту папку — не перебиваем
+            // While a list of this folder and a clip exist, the request keeps the running
+            // rotation; another folder takes over when the current song ends.
+            if (_bedList != null && _bedDir == dir && _bed != null && _bed.clip != null) return;   // уже играет эту папку — не перебиваем
             List<string> list = new List<string>();
             foreach (string pattern in new[] { "*.mp3", "*.wav", "*.ogg" })
                 list.AddRange(Directory.GetFiles(dir, pattern));
@@ -156,6 +157,7 @@ namespace Ixmero
             list.Sort(StringComparer.OrdinalIgnoreCase);
             if (list.Count == 0) { Debug.LogWarning($"[ShowMusic] в папке {dir} нет музыки — фона не будет"); StopBed(); return; }
             _bedList = list.ToArray();
+            _bedDir = dir;
             _bedAt = 0;
             // With looping off, isPlaying turns false at the end of each song. That is the signal
             // Update uses to load the next one.
@@ -169,8 +171,8 @@ namespace Ixmero
         {
             _bedBusy = true;
             // Each file is tried at most once per call, so a folder of unreadable files ends the
-            // loop with nothing playing.
-            for (int tries = 0; tries < _bedList.Length; tries++)
+            // loop with nothing playing; so does a bed stopped while a song was loading.
+            for (int tries = 0; _bedList != null && tries < _bedList.Length; tries++)
             {
                 string path = _bedList[_bedAt];
                 // The index advances before the load, so an unreadable file is skipped on the next
@@ -195,7 +197,8 @@ namespace Ixmero
                     AudioClip previous = _bed.clip;
                     _bed.clip = clip; _bed.volume = 0f; _bed.loop = false;
                     _bed.Play();
-                    if (previous != null && previous != clip) Destroy(previous);   // уход волны — из памяти
+                    // Only a folder song is freed: a single file's clip stays cached and a built-in one stays loaded.
+                    if (previous != null && previous != clip && !_files.ContainsValue(previous) && !_dance.ContainsValue(previous)) Destroy(previous);   // уход волны — из памяти
                     Debug.Log($"[ShowMusic] фон: {Path.GetFileName(path)}, {clip.length:0.0} с");
                     break;
                 }

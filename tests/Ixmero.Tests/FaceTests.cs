@@ -336,6 +336,36 @@ namespace Ixmero.Tests
         }
 
         [Fact]
+        public void TheShowBedPlaysAFileOrAFoldersSongsAndSwitches()
+        {
+            using var w = new World();
+            var music = Boot(w).GetComponent<ShowMusic>();
+            string Song(string path, float sec) { Directory.CreateDirectory(Path.GetDirectoryName(path)); return World.Wav(path, new short[(int)(16000 * sec)].Select((_, i) => (short)(8000 * Math.Sin(i * 0.07))).ToArray(), 16000); }
+            string single = Song(Path.Combine(w.Home, "single.wav"), 1f), a = Path.Combine(w.Home, "a"), b = Path.Combine(w.Home, "b"), bad = Path.Combine(w.Home, "bad");
+            Song(Path.Combine(a, "a.wav"), 1f); Song(Path.Combine(b, "b.wav"), 1f);
+            Directory.CreateDirectory(bad); File.WriteAllText(Path.Combine(bad, "bad.wav"), "not a song");
+            int Said(string line) { lock (w.Log) return w.Log.Count(l => l.Contains(line)); }
+
+            music.UseBed(single);
+            Assert.True(w.RunUntil(() => music.BedPlaying && Said("фон — свой файл single.wav") == 1));
+            music.UseBed(a);                                        // the file plays out, then the folder
+            Assert.True(w.RunUntil(() => Said("фон: a.wav") == 1));
+            music.UseBed(b);                                        // another folder takes over
+            Assert.True(w.RunUntil(() => Said("фон: b.wav") == 1));
+            music.UseBed(single);                                   // the cached file is still there
+            w.Step(0.1f);
+            Assert.True(music.BedPlaying && Said("фон — свой файл single.wav") == 2);
+
+            music.UseBed("");
+            music.UseBed(bad);
+            w.Step(1f / 30f);                                       // its song is loading…
+            music.UseBed("");                                       // …when the bed is stopped
+            Assert.True(w.RunUntil(() => Said("не прочиталась bad.wav") == 1));
+            music.UseBed(a);
+            Assert.True(w.RunUntil(() => Said("фон: a.wav") == 2));
+        }
+
+        [Fact]
         public void WardrobeDressesUnclashesTintsAndComesBackOnRestart()
         {
             using var kevin = new Art("kevin/kevin");
@@ -423,6 +453,10 @@ namespace Ixmero.Tests
 
             string id = Orbs.Add(new OrbPreset { name = "Мой огонь", form = 11 });
             Assert.Equal(id, Orbs.Find("мой огонь").id);
+            string fresh = null;
+            Assert.True(System.Threading.Tasks.Task.Run(() => fresh = Orbs.Add(new OrbPreset { name = "мой огонь", form = 2 }, true)).Wait(5000));
+            Assert.Equal("мой огонь 2", Orbs.ById(fresh).name);
+            Assert.Equal("Мой огонь", Orbs.ById(id).name);
             face.SetOrb(id);
             Orbs.Reload();
             Assert.Equal("Мой огонь", Orbs.Worn.name);
@@ -482,9 +516,9 @@ namespace Ixmero.Tests
             var at = SearchGlobe.PoseHand(B("CC_Base_L_Upperarm"), B("CC_Base_L_Forearm"), hand, B("CC_Base_R_Upperarm"), Vector3.forward, side, 1f);
             Assert.Equal(at, hand.position);
             Assert.True(hand.position.z > before + 0.1f);          // held out in front
-            SearchGlobe.PalmUp(hand, B("CC_Base_L_Mid1"), B("CC_Base_L_Index1"), B("CC_Base_L_Pinky1"), 1f);
+            SearchGlobe.PalmUp(hand, B("CC_Base_L_Mid1"), B("CC_Base_L_Index1"), B("CC_Base_L_Pinky1"), Vector3.forward, side, 1f);
             var palm = Vector3.Cross(B("CC_Base_L_Mid1").position - hand.position, B("CC_Base_L_Pinky1").position - B("CC_Base_L_Index1").position);
-            Assert.True(Mathf.Abs(palm.normalized.y) > 0.99f);
+            Assert.True(palm.normalized.y > 0.99f);                 // the left palm, down at rest, turned up
             var rest = B("CC_Base_R_Hand");
             SearchGlobe.RestHand(B("CC_Base_R_Upperarm"), B("CC_Base_R_Forearm"), rest, B("CC_Base_L_Upperarm"), Vector3.forward, -side, 1f);
             Assert.True(rest.position.y < B("CC_Base_R_Upperarm").position.y - 0.3f);

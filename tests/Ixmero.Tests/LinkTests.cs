@@ -365,6 +365,23 @@ namespace Ixmero.Tests
             Assert.True(said.Length > 5 && before.StartsWith(said), said + " | " + before);
         }
 
+        [Fact]
+        public void AStreamedTurnTheBrainLosesIsGivenUp()
+        {
+            var b = new Brain();
+            using var w = new World();
+            MicWav(w, (Lead, 0.002f), (1.2f, 0.3f));
+            var c = Linked(w, b);
+            string heard = null, error = null;
+            c.OnHeard += h => heard = h;
+            c.OnError += e => error = e;
+            Assert.True(Live(() => heard != null), string.Join("\n", w.Log));
+            b.Dispose();                       // the brain goes away with the turn
+            w.Step(610f, 1f);
+            Assert.True(w.RunUntil(() => !c.Busy), string.Join("\n", w.Log));
+            Assert.Contains("мозг не ответил", error);
+        }
+
         // --- turns started elsewhere, on air ---
 
         [Fact]

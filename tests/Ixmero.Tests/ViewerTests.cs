@@ -425,6 +425,7 @@ namespace Ixmero.Tests
         [InlineData("**bold** and ** spaced ** and *it* but a*b*c", "<b>bold</b> and ** spaced ** and <i>it</i> but a*b*c")]
         [InlineData("run `a<b`", "run <color=#8FEFFF>a<noparse><</noparse>b</color>")]
         [InlineData("see https://a.org/x.", "see <link=\"https://a.org/x\"><color=#8FEFFF><u>https://a.org/x</u></color></link>.")]
+        [InlineData("**https://a.org** *https://b.org*", "<b><link=\"https://a.org\"><color=#8FEFFF><u>https://a.org</u></color></link></b> <i><link=\"https://b.org\"><color=#8FEFFF><u>https://b.org</u></color></link></i>")]
         [InlineData("(https://a.org) [doc](notes.txt)", "(<link=\"https://a.org\"><color=#8FEFFF><u>https://a.org</u></color></link>) doc")]
         [InlineData("==note==", "<mark=#1FB4FF55>note</mark>")]
         [InlineData("[[banner: News]][[icon: ☀]][[dance: hiphop]]", "<b>News</b>☀")]
