@@ -973,17 +973,16 @@ namespace Ixmero
                 _queuedText = null;
                 StartCoroutine(SendVoice(null, queued));
             }
-            // Without a capture path nothing below runs, including resuming a voice paused for a
-            // barge-in.
-            if (_winMic == null && _mic == null) return;
             // A barge-in paused her voice. Once no phrase is being captured and no /hear check is
-            // pending, nobody actually interrupted, so playback resumes.
+            // pending, nobody actually interrupted, so playback resumes, also with the mic switched off.
             if (_bargePaused && !_capturing && !_hearing)
             {
                 _bargePaused = false;
                 _face.ResumeVoice();
                 Debug.Log("[AgentClient] перебивания не было — договариваю");
             }
+            // Without a capture path nothing below runs.
+            if (_winMic == null && _mic == null) return;
             // A voice paused for a barge-in does not count as speaking, so normal capture can run
             // during the pause.
             bool speaking = _face.IsSpeaking && !_bargePaused;

@@ -66,6 +66,8 @@ namespace Ixmero
         // из манифеста; общий свайп красил ночь 2026-07-28
         public void Play(GameObject model, AudioSource music, float seconds, bool lasers = true)
         {
+            // Lasers an earlier call showed are put away before a call without them takes the flag.
+            if (_ownLasers && !lasers) _lasers?.Hide();
             _ownLasers = lasers;
             // _ownLasers is already stored, so a later Stop still honours it.
             if (model == null) return;

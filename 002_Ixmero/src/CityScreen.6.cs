@@ -206,12 +206,13 @@ public partial class CityScreen : MonoBehaviour {
     // The old instance is removed first so rebuilds don't stack meshes. If the build returns null,
     // no nav mesh remains.
     if(_navInst.valid)_navInst.Remove();
+    Kill(_navData);
     var s=NavMesh.GetSettingsByID(0);
     s.agentRadius=0.35f;s.agentHeight=1.8f;s.agentClimb=0.35f;s.agentSlope=30;s.overrideVoxelSize=true;s.voxelSize=0.15f;
     // The bake volume pads the view diameter by 20 and is 30 tall.
     var bounds=new Bounds(_viewC,new Vector3(_viewR*2+20f,30,_viewR*2+20f));
     var data=NavMeshBuilder.BuildNavMeshData(s,_nav,bounds,Vector3.zero,Quaternion.identity);
-    if(data!=null)_navInst=NavMesh.AddNavMeshData(data);
+    if(data!=null)_navInst=NavMesh.AddNavMeshData(_navData=data);
   }
   void NavBlock(Transform t,Vector3 localPos,Vector3 size,float yawDeg = 0) {
     var m=WorldMatrix(t)*Matrix4x4.TRS(localPos,Quaternion.Euler(0,yawDeg,0),Vector3.one);

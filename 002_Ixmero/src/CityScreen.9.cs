@@ -157,7 +157,7 @@ namespace Ixmero
                 var lamp = new Vector3(lx, 0, -2.6f);
                 Mk(CityGeo.Cyl(0.02f, 0.02f, 2, 6), Mat(Dark, 0.4f), _in, lamp + new Vector3(0, 1, 0));
                 Box(new Vector3(0.8f, 0.6f, 0.3f), Glow(H(0xFFF4E0), 1.8f), _in,
-                    lamp + new Vector3(0, 2.1f, 0), new Vector3(10, lx < -4f ? 30 : -30, 0), false);
+                    lamp + new Vector3(0, 2.1f, 0), new Vector3(10, lx < -4f ? -30 : 30, 0), false);
                 Block(lamp + new Vector3(0, 0.5f, 0), new Vector3(0.6f, 1, 0.6f));
             }
             // --- рельсы и тележка с камерой, катается туда-обратно ---

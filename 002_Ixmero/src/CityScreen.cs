@@ -45,6 +45,7 @@ namespace Ixmero
         Vector3 _viewC;
         bool _hadData;
         NavMeshDataInstance _navInst;
+        NavMeshData _navData;        // its data, destroyed when the city's nav is rebuilt
         System.Random _rng;
         static Texture2D _pave;
         static Texture2D _grass, _paveN, _grassN, _rock, _rockN;
@@ -93,6 +94,7 @@ namespace Ixmero
         int _floor;
         Transform _in;               // геометрия внутри
         NavMeshDataInstance _navIn;
+        NavMeshData _navInData;      // its data, destroyed with the room
         Spot _shown;
         RectTransform _inLabelRoot;
         AgentClient.OfficeView _ov;
@@ -255,6 +257,7 @@ namespace Ixmero
             // Nav data goes with the geometry so a stale office mesh never stays loaded after
             // leaving or rebuilding.
             if (_navIn.valid) _navIn.Remove();
+            Kill(_navInData);
         }
 
         void BuildInside()
@@ -296,7 +299,7 @@ namespace Ixmero
             init.overrideVoxelSize = true; init.voxelSize = 0.12f;
             var ind = NavMeshBuilder.BuildNavMeshData(init, _navInSrc,
                       new Bounds(InAt, new Vector3(InW + 6, 10f, InD + 6)), Vector3.zero, Quaternion.identity);
-            if (ind != null) _navIn = NavMesh.AddNavMeshData(ind);
+            if (ind != null) _navIn = NavMesh.AddNavMeshData(_navInData = ind);
             // Если игрок оказался вне новой навигации — ставим его на ближайшую точку.
             if (_agent != null && !_agent.isOnNavMesh && NavMesh.SamplePosition(_player.position, out var hit, 30f, -1))
                 _agent.Warp(hit.position);

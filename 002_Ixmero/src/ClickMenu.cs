@@ -59,6 +59,8 @@ namespace Ixmero
             var ol = edge.gameObject.AddComponent<Outline>();
             ol.effectColor = ChatUI.Hair;
             ol.effectDistance = new Vector2(1, 1);
+            // The edge's own graphic is clear; the hairline keeps its own alpha.
+            ol.useGraphicAlpha = false;
 
             var font = ChatUI.UiFont();
             foreach (var it in items)

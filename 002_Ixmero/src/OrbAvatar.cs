@@ -104,6 +104,10 @@ namespace Ixmero
                 Destroy(_rt);
             }
             _cmd?.Release();
+            // The quad under the camera outlives this component unless it goes with it.
+            if (_rend != null) { Destroy(_rend.GetComponent<MeshFilter>().sharedMesh); Destroy(_rend.gameObject); }
+            if (_mat != null) Destroy(_mat);
+            if (_show != null) Destroy(_show);
         }
 
         /// <summary>

@@ -184,6 +184,9 @@ namespace Ixmero
         {
             if (_root != null)
             {
+                // The spheres and materials were made by Build and go with it.
+                foreach (var r in _root.GetComponentsInChildren<Renderer>(true)) Object.Destroy(r.sharedMaterial);
+                foreach (var f in _root.GetComponentsInChildren<MeshFilter>(true)) Object.Destroy(f.sharedMesh);
                 Object.Destroy(_root.gameObject);
             }
             // Ready turns false, so Tick stops and Build can run again.

@@ -270,6 +270,8 @@ namespace Ixmero
             var emission = l.ps.emission;
             var shape = l.ps.shape;
             shape.enabled = true;
+            // Only the popper turns its cone; a lane it used before must not keep the turn.
+            shape.rotation = Vector3.zero;
             // amount applies only to streams. Firework and popper always use their fixed bursts.
             if (amount > 0 && !r.burst && !r.popper)
             {
@@ -313,6 +315,8 @@ namespace Ixmero
                 shape.shapeType = ParticleSystemShapeType.Sphere;
                 shape.radius = 0.12f;
                 shape.position = new Vector3(0f, halfH * 0.25f, 0f);
+                // The system must still run at the last volley's 1.5 s.
+                m.duration = Mathf.Max(1.6f, seconds);
             }
             else if (r.popper)
             {
@@ -412,7 +416,7 @@ namespace Ixmero
 
             // диагностика: какой шейдер реально горит и какой размер на экране
             float pxPerUnit = r.size / (halfH * 2f) * Screen.height;
-            Material used = l.rend.material;
+            Material used = l.rend.sharedMaterial;
             Debug.Log(string.Format("[Эффект] {0}: шейдер «{1}», ", r.shape, used.shader.name) +
                       string.Format("поддержан={0}, ", used.shader.isSupported) +
                       (tumble ? "объёмный меш" : "форма №" + r.shape) + ", " +

@@ -215,8 +215,11 @@ namespace Ixmero
                 // On failure nothing changes on screen; any picture already shown stays.
                 if (req.result != UnityWebRequest.Result.Success)
                 { Debug.LogWarning($"[Картинка] не скачалась: {url} — {req.error}"); yield break; }
-                // Show is reached only if the caller runs ShowUrl with StartCoroutine.
+                // Show is reached only if the caller runs ShowUrl with StartCoroutine. The picture it
+                // replaces was downloaded here too, and nothing else holds it.
+                var old = _img.texture;
                 Show(DownloadHandlerTexture.GetContent(req), hold, timer);
+                if (old != null && old != _img.texture) Destroy(old);
             }
         }
     }

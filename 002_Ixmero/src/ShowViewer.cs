@@ -663,7 +663,7 @@ namespace Ixmero
             var knobGo = new GameObject("Knob");
             knobGo.transform.SetParent(_fill, false);
             var knob = knobGo.AddComponent<Image>();
-            knob.sprite = Dot();
+            knob.sprite = _dot != null ? _dot : (_dot = Dot());
             knob.color = new Color(0.86f, 0.97f, 1f);
             knob.raycastTarget = false;
             var kt = knobGo.GetComponent<RectTransform>();
@@ -672,6 +672,9 @@ namespace Ixmero
             kt.sizeDelta = small ? new Vector2(20f, 20f) : new Vector2(24f, 24f);
             kt.anchoredPosition = Vector2.zero;
         }
+
+        /// <summary>Made once: every seek bar shares the knob's sprite and texture.</summary>
+        static Sprite _dot;
 
         static Sprite Dot()
         {
@@ -793,11 +796,20 @@ namespace Ixmero
                     Application.OpenURL(FileUri(path));
                     yield break;
                 }
-                // On success the audio source is created, and playback waits for her voice.
+                // On success the audio source is created. A saved position restores the place and
+                // the play or pause state; without one, playback waits for her voice.
                 _audio = gameObject.AddComponent<AudioSource>();
                 _audio.playOnAwake = false;
                 _audio.spatialBlend = 0f;
                 _audio.clip = DownloadHandlerAudioClip.GetContent(req);
+                if (_resumeTime >= 0)
+                {
+                    _audio.Play();
+                    _audio.time = (float)_resumeTime;
+                    _resumeTime = -1;
+                    if (!_resumePlay) _audio.Pause();
+                    yield break;
+                }
                 yield return WaitForHerVoice();
                 _audio.Play();
             }
@@ -926,7 +938,7 @@ namespace Ixmero
             name.horizontalOverflow = HorizontalWrapMode.Wrap;
             name.verticalOverflow = VerticalWrapMode.Truncate;
             name.text = item.Name;
-            var when = ChatUI.Text(row, "When", ChatUI.UiFont(), 28, TextAnchor.MiddleLeft, Muted);
+            var when = ChatUI.Text(row, "When", ChatUI.UiFont(), 28, TextAnchor.MiddleRight, Muted);
             when.rectTransform.anchorMin = Vector2.zero;
             when.rectTransform.anchorMax = Vector2.one;
             when.rectTransform.offsetMin = Vector2.zero;

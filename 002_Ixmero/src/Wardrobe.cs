@@ -50,6 +50,8 @@ namespace Ixmero
             public int[] mask;
             public readonly List<GameObject> worn = new List<GameObject>();
             public readonly List<Renderer> hidden = new List<Renderer>();
+            // Copies .materials made for the tint; they go with the garment.
+            public readonly List<Material> tinted = new List<Material>();
         }
         readonly Dictionary<string, Slot> _on = new Dictionary<string, Slot>();
 
@@ -98,9 +100,9 @@ namespace Ixmero
             {
                 var garment = prefab.GetComponent<Garment>();
                 // Prefabs without a Garment, or without any GarmentPart (inactive ones included),
-                // are not offered.
+                // are not offered, nor a shared one under the name of a room one already listed.
                 if (garment != null && garment.GetComponentInChildren<GarmentPart>(true) != null
-                    && Fits(garment, model))
+                    && Fits(garment, model) && !list.Exists(g => g.name == garment.name))
                     list.Add(garment);
             }
             // Ordinal order does not depend on the current culture.
@@ -307,7 +309,7 @@ namespace Ixmero
                 smr.updateWhenOffscreen = true;
 
                 if (proto.tintable)
-                    foreach (var mat in smr.materials) if (mat.HasProperty("_BaseColor")) mat.SetColor("_BaseColor", tint);
+                    foreach (var mat in smr.materials) { slot.tinted.Add(mat); if (mat.HasProperty("_BaseColor")) mat.SetColor("_BaseColor", tint); }
                 slot.worn.Add(smr.gameObject);
             }
             UnityEngine.Object.Destroy(instance);
@@ -494,6 +496,7 @@ namespace Ixmero
             if (kind == null || !_on.TryGetValue(kind, out var slot)) return;
             foreach (var go in slot.worn)
                 if (go != null) UnityEngine.Object.Destroy(go);
+            foreach (var m in slot.tinted) UnityEngine.Object.Destroy(m);
             if (slot.pose != null)
             {
                 // The pose is reverted first. It is also disabled because Destroy only takes

@@ -35,6 +35,8 @@ namespace Ixmero
 
         public bool Start(int sampleRate)
         {
+            // A loop that outlived Stop still uses _run and the buffers a new one would share: it ends first.
+            if (_thread != null && !_thread.Join(5000)) return false;
             SampleRate = sampleRate;
             var ready = new ManualResetEvent(false);
             var ok    = false;
@@ -59,9 +61,8 @@ namespace Ixmero
         {
             _run = false;
             // The loop sees _run within one pass, usually 10 ms plus the duration of one
-            // ProcessOutput call.
-            _thread?.Join(1000);
-            _thread = null;
+            // ProcessOutput call. One still running after a second is kept for Start to wait on.
+            if (_thread != null && _thread.Join(1000)) _thread = null;
             AecEnabled = false;
         }
 
@@ -270,6 +271,7 @@ namespace Ixmero
             catch (Exception e)
             {
                 Log("[WinAecMic] не завёлся: " + e.Message);
+                AecEnabled = false;
                 started(false);
             }
             finally

@@ -370,7 +370,10 @@ namespace Ixmero.Tests
         {
             using var kevin = new Art("kevin/kevin");
             using var w = new World();
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(kevin.Dir, "Wardrobe", "all")).FullName, "tee.prefab"),
+                "{\"components\": {\"Ixmero.Garment\": {\"label\": \"Общая\", \"kind\": \"top\"}}, \"children\": [{\"name\": \"tee\", \"components\": {\"Ixmero.GarmentPart\": {}}}]}");
             var face = Boot(w);
+            Assert.Equal("Футболка", Assert.Single(Wardrobe.Items(IxmeroFace.Avatars[9].resource), g => g.name == "tee").label);   // the room's tee over the shared one
             Assert.True(face.SetAvatar(9));                        // Ася: the female room
             Assert.Equal("dress", face.Outfit("cloth"));           // the starter of an empty slot
             Assert.True(face.SetOutfit("bottom", "skirt"));

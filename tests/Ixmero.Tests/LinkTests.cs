@@ -514,6 +514,11 @@ namespace Ixmero.Tests
             Say(w, c, "Убери картинку");
             Assert.True(Live(() => !face.PictureUp));
             Assert.True(Live(() => ShowPicture.Instance.GetComponent<CanvasGroup>().alpha == 0f));
+            var first = ShowPicture.Instance.GetComponentInChildren<UnityEngine.UI.RawImage>().texture;
+            Say(w, c, "Покажи картинку cat.png");
+            Assert.True(Live(() => ShowPicture.Instance.GetComponentInChildren<UnityEngine.UI.RawImage>().texture != first));
+            w.Step(0.1f);
+            Assert.True(first == null);                              // the picture it replaced is freed
             // anchored to a word: in a turn from her phone the coins fly at «монеты» of "Лови монеты!"
             string coins = null;
             Application.LogCallback on = (t, st, ty) => { if (t.StartsWith("[Эффект] 4:")) coins = Subtitle() + "|" + face.SpeechProgress01; };

@@ -193,6 +193,7 @@ namespace Ixmero.Tests
             Assert.True(v.IsOpen);
             Assert.Equal(new[] { "b", "a", "new.txt", "old.txt" }, Texts(v, "Name"));
             Assert.Equal(now.AddDays(-2).ToString("dd.MM.yyyy"), Texts(v, "When")[0]);
+            Assert.All(v.GetComponentsInChildren<Text>().Where(t => t.name == "When"), t => Assert.Equal(TextAnchor.MiddleRight, t.alignment));   // in the right area, not over the name
 
             Click(w, Centre(v.GetComponentsInChildren<Text>().First(t => t.text == "a").rectTransform));
             Assert.Equal(new[] { "a" }, Texts(v, "Caption"));
@@ -301,6 +302,13 @@ namespace Ixmero.Tests
             w.Step(0.2f);
             Assert.Equal(new Vector2(1032f, 580.5f), stage.sizeDelta);
             Assert.InRange(v.GetComponent<UnityEngine.Video.VideoPlayer>().time, 2.2, 2.9);
+
+            v.OpenPip(Wav(Path.Combine(Dir(w, "media"), "song.wav"), 4f));   // a sound keeps its place too
+            Assert.True(w.RunUntil(() => v.GetComponent<AudioSource>() is AudioSource a && a.isPlaying));
+            w.Step(1f);
+            Click(w, Centre(Find(v, "Expand")));
+            Assert.True(w.RunUntil(() => v.GetComponent<AudioSource>() is AudioSource a && a.isPlaying));
+            Assert.InRange(v.GetComponent<AudioSource>().time, 0.9, 1.5);
         }
 
         [Fact]
