@@ -663,7 +663,7 @@ namespace Ixmero
             var knobGo = new GameObject("Knob");
             knobGo.transform.SetParent(_fill, false);
             var knob = knobGo.AddComponent<Image>();
-            knob.sprite = _dot != null ? _dot : (_dot = Dot());
+            knob.sprite = Dot();
             knob.color = new Color(0.86f, 0.97f, 1f);
             knob.raycastTarget = false;
             var kt = knobGo.GetComponent<RectTransform>();
@@ -678,6 +678,7 @@ namespace Ixmero
 
         static Sprite Dot()
         {
+            if (_dot != null) return _dot;
             var tex = new Texture2D(32, 32, TextureFormat.RGBA32, false);
             var px = new Color32[32 * 32];
             var c = 16f;
@@ -692,7 +693,7 @@ namespace Ixmero
             }
             tex.SetPixels32(px);
             tex.Apply();
-            return Sprite.Create(tex, new Rect(0, 0, 32, 32), new Vector2(0.5f, 0.5f));
+            return _dot = Sprite.Create(tex, new Rect(0, 0, 32, 32), new Vector2(0.5f, 0.5f));
         }
 
         public static string FormatTime(double seconds)
