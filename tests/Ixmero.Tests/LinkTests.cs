@@ -368,7 +368,7 @@ namespace Ixmero.Tests
         [Fact]
         public void AStreamedTurnTheBrainLosesIsGivenUp()
         {
-            var b = new Brain();
+            using var b = new Brain();
             using var w = new World();
             MicWav(w, (Lead, 0.002f), (1.2f, 0.3f));
             var c = Linked(w, b);
