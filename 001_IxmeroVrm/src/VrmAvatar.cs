@@ -43,7 +43,7 @@ namespace Ixmero.Vrm
 
         /// <summary>Цели морфов по порядку объявления в файле: (renderer, индекс blendShape, полная сила формы).</summary>
         private readonly List<(SkinnedMeshRenderer r, int idx, float full)> _target = new();
-        private float[] _acc = System.Array.Empty<float>();
+        private float[] _acc = Array.Empty<float>();
         private readonly Dictionary<string, (int, float)[]> _bind = new();
         private readonly Dictionary<string, float> _now = new();
         private SkinnedMeshRenderer[] _skins = Array.Empty<SkinnedMeshRenderer>();
@@ -169,11 +169,11 @@ namespace Ixmero.Vrm
         float Lift()
         {
             if (!_bone.TryGetValue("leftUpperArm", out var ua) || !_bone.TryGetValue("leftHand", out var hand) ||
-                !_bone.TryGetValue("hips", out var src) || !_bone.TryGetValue("head", out var dst) ||
-                ua == null || hand == null || src == null || dst == null) return 0f;
+                !_bone.TryGetValue("hips", out var hips) || !_bone.TryGetValue("head", out var head) ||
+                ua == null || hand == null || hips == null || head == null) return 0f;
             var pose = Snapshot();
             Apply(_rest);
-            Vector3 spine = (dst.position - src.position).normalized;
+            Vector3 spine = (head.position - hips.position).normalized;
             Vector3 arm = (hand.position - ua.position).normalized;
             Apply(pose);
             // The arm's component along the spine gives its lift. An arm perpendicular to the
@@ -216,22 +216,23 @@ namespace Ixmero.Vrm
             // правило VRM: модель смотрит в сторону +Z. VRM 0.0 лежит в файле лицом к -Z — её корни разворачиваем
             // на 180° вокруг Y; VRM 1.0 уже смотрит в +Z.
             var json = GlbJson(bytes);
-            var ext = json != null ? JObject.Parse(json)["extensions"] : null;
+            var root = json != null ? JObject.Parse(json) : null;
+            var ext = root?["extensions"];
             if (ext?["VRM"] != null || ext?["VRMC_vrm"] == null)
-            foreach (Transform c in transform)
-            {
-                var p = c.localPosition;
-                // Negating x and z is the same 180° turn about Y applied to the position, so the
-                // root keeps its place relative to the turned model.
-                c.localPosition = new Vector3(-p.x, p.y, -p.z);
-                c.localRotation = Quaternion.Euler(0, 180, 0) * c.localRotation;
-            }
+                foreach (Transform c in transform)
+                {
+                    var p = c.localPosition;
+                    // Negating x and z is the same 180° turn about Y applied to the position, so the
+                    // root keeps its place relative to the turned model.
+                    c.localPosition = new Vector3(-p.x, p.y, -p.z);
+                    c.localRotation = Quaternion.Euler(0, 180, 0) * c.localRotation;
+                }
             // The rest pose is captured after the 180° turn, so BuildHumanoid and Lift both work
             // from the turned roots.
             Rest();
 
             var skins = GetComponentsInChildren<SkinnedMeshRenderer>(true);
-            if (json != null) ReadVrm(JObject.Parse(json), skins);
+            if (root != null) ReadVrm(root, skins);
             // This must come after ReadVrm, because Target grows _target while the bindings are
             // read and LateUpdate indexes _acc by target slot.
             _acc = new float[_target.Count];
@@ -324,10 +325,10 @@ namespace Ixmero.Vrm
 
         void ReadVrm0(JToken vrm, JObject root, List<string[]> names)
         {
-            Title = (vrm["meta"]?["title"])?.ToString();
+            Title = vrm["meta"]?["title"]?.ToString();
             foreach (var b in vrm["humanoid"]?["humanBones"] ?? new JArray())
             {
-                string bone = ((b["bone"]))?.ToString();
+                string bone = b["bone"]?.ToString();
                 int node = b["node"]?.ToObject<int>() ?? -1;
                 var t = Node(root, node);
                 if (!string.IsNullOrEmpty(bone) && t != null) _bone[bone] = t;
@@ -336,9 +337,9 @@ namespace Ixmero.Vrm
 
             foreach (var g in vrm["blendShapeMaster"]?["blendShapeGroups"] ?? new JArray())
             {
-                string label = ((g["presetName"]))?.ToString();
+                string label = g["presetName"]?.ToString();
                 // When presetName is missing the group name is used, and NormPreset lowercases it.
-                if (label == null) label = ((g["name"]))?.ToString();    // presetName есть не у всех
+                if (label == null) label = g["name"]?.ToString();    // presetName есть не у всех
                 string gpreset = NormPreset(label);
                 var list = new List<(int, float)>();
                 foreach (var bind in g["binds"] ?? new JArray())
@@ -361,7 +362,7 @@ namespace Ixmero.Vrm
 
         void ReadVrm1(JToken vrm, JObject root, List<string[]> names)
         {
-            Title = (vrm["meta"]?["name"])?.ToString();
+            Title = vrm["meta"]?["name"]?.ToString();
             var hb = vrm["humanoid"]?["humanBones"] as JObject;
             if (hb != null)
                 foreach (var kv in hb)    // 1.0: словарь имена→описания (не массив)
@@ -482,7 +483,7 @@ namespace Ixmero.Vrm
         {
             var nodes = root["nodes"] as JArray;
             if (node < 0 || nodes == null || node >= nodes.Count) return null;
-            string name = (nodes[node]["name"])?.ToString();
+            string name = nodes[node]["name"]?.ToString();
             if (string.IsNullOrEmpty(name)) return null;
             // The file's node name is matched against Transform names in the hierarchy. The first
             // match wins, and an unnamed node gives null.

@@ -338,7 +338,7 @@ namespace Ixmero.Vrm
                 if (File.Exists(local)) File.Delete(local);
                 File.Move(part, local);
                 // 1048576 bytes make one MB; the integer division shows files under 1 MB as 0.
-                Debug.Log("[VRM] " + file + " скачан: " + $"{new FileInfo(local).Length / 1048576L} МБ в {local}");
+                Debug.Log($"[VRM] {file} скачан: {new FileInfo(local).Length / 1048576L} МБ в {local}");
             }
         }
 
@@ -578,7 +578,7 @@ namespace Ixmero.Vrm
             foreach (var r in rs) b.Encapsulate(r.bounds);
             float h = Mathf.Max(b.size.y, 0.01f);
 
-            // d here only sizes the clip planes; the camera distance is worked out in Place.
+            // d here only sizes the clip planes; the camera distance is worked out in PlaceCamera.
             float d = h * 0.62f / Mathf.Tan(_cam.fieldOfView * 0.5f * Mathf.Deg2Rad);
 
             _camAt = b.center; _camH = h;   // центр роста
@@ -586,14 +586,14 @@ namespace Ixmero.Vrm
             _camDir = Quaternion.AngleAxis(-10, Vector3.right) * Vector3.forward;
             _cam.nearClipPlane = Mathf.Max(0.01f, d * 0.02f);
             _cam.farClipPlane = Mathf.Max(100f, d * 20f);
-            Place(_pic);
+            PlaceCamera(_pic);
         }
 
         /// <summary>
         /// Ставит камеру по высоте кадра <paramref name="pic"/> (0 — обычный кадр, 1 — картинка поднята)
         /// и по доле <c>_top</c> (кадр, прижатый к верху экрана).
         /// </summary>
-        void Place(float pic)
+        void PlaceCamera(float pic)
         {
             if (_cam == null || _camH <= 0f) return;
 
@@ -632,7 +632,7 @@ namespace Ixmero.Vrm
             _top = Mathf.Lerp(_top, keep, 1f - Mathf.Exp(-dt * 5f));
             if (Mathf.Abs(keep - _top) < 0.002f) _top = keep;
 
-            Place(_pic);
+            PlaceCamera(_pic);
         }
 
         // ---------------- мимика: рот + глаза + эмоция ----------------
@@ -643,12 +643,12 @@ namespace Ixmero.Vrm
 
         void Drive(float dt)
         {
-            bool speak = _face.MouthNow(out int sample, out float amp01);
+            bool speak = _face.MouthNow(out int pose, out float amp01);
 
             string v = null;
             float w = 0f;
             // Viseme weight is scaled by the speech amplitude, clamped to 0..1.
-            if (speak) { var (vowel, level) = VrmAvatar.Vowel(sample); v = vowel; w = level; w *= Mathf.Clamp01(amp01); }
+            if (speak) { (v, w) = VrmAvatar.Vowel(pose); w *= Mathf.Clamp01(amp01); }
 
             foreach (var name in VrmAvatar.Vowels)
             {
