@@ -687,7 +687,7 @@ namespace Ixmero
 
             int foundA = -1; IxmeroFace.Look? foundL = null;
             int pass = 0;
-            bool ms(string label)
+            bool Matches(string label)
             {
                 foreach (string c in new[] { label, Loc.Latin(label) })
                 {
@@ -703,14 +703,14 @@ namespace Ixmero
             {
                 for (int i = 0; i < defs.Length && foundA < 0; i++)
                 {
-                    if (ms(defs[i].label)) foundA = i;
+                    if (Matches(defs[i].label)) foundA = i;
                 }
                 for (int i = 0; i < defs.Length && foundA < 0; i++)
                 {
                     int idx = (_face.AvatarIndex + i) % defs.Length;
                     if (defs[idx].looks.Length < 2) continue;
                     foreach (var l in defs[idx].looks)
-                        if (ms(MenuUI.LookLabel(l))) { foundA = idx; foundL = l; break; }
+                        if (Matches(MenuUI.LookLabel(l))) { foundA = idx; foundL = l; break; }
                 }
             }
             if (foundA < 0) return false;
