@@ -54,9 +54,9 @@ namespace Ixmero
         // --- микрофон ---------------------------------------------
         const int Rate = 16000;     // 16 кГц достаточно для речи
         const int BufferSeconds = 10; // кольцевой буфер микрофона
-        int _micRate = 16000;
+        int _micRate = Rate;
         float[] _read = new float[2048];
-        readonly float[] _chunk = new float[2048];
+        readonly float[] _chunk = new float[MicChunk];
         readonly List<float> _phrase = new List<float>();
 
         const float StartFloor = 0.006f, StartCeiling = 0.024f;
@@ -91,7 +91,7 @@ namespace Ixmero
         float _askedAt = -99f;
         float _micWarmup;
 
-        float _noiseFloor = 0.003f;
+        float _noiseFloor = StopFloor;
         float _spokeEndedAt = -99f;
 
         /// <summary>Запись собственного голоса, с которой сверяем звук с микрофона.</summary>
