@@ -73,12 +73,12 @@ namespace Ixmero
             index = Mathf.Clamp(index, 0, visible);
             int line = LineOf(gen, index);
             // This is the line's top edge. Place pins the rect's top-left pivot to this y.
-            float bottom = gen.lines[line].topY / ppu;
+            float top = gen.lines[line].topY / ppu;
             float height = gen.lines[line].height / ppu;
             float x;
             if (index < visible) x = gen.characters[index].cursorPos.x / ppu;
             else { var last = gen.characters[visible - 1]; x = (last.cursorPos.x + last.charWidth) / ppu; }
-            return new Rect(x, bottom, 2, height);
+            return new Rect(x, top, 2, height);
         }
 
         // Auswahlflächen je Zeile, lokal (x links, y Oberkante der Zeile, height Zeilenhöhe)
@@ -305,21 +305,21 @@ namespace Ixmero
             if (e.button == PointerEventData.InputButton.Right) { ShowMenu(e); return; }
             if (e.button != PointerEventData.InputButton.Left) return;
             // ein Klick auf einen Link im nicht editierbaren Text öffnet dessen Seite
-            if (!Editable && View is TMP_Text link && link.textInfo != null && link.textInfo.linkCount > 0)
+            if (!Editable && View is TMP_Text tmp && tmp.textInfo != null && tmp.textInfo.linkCount > 0)
             {
-                int li = TMP_TextUtilities.FindIntersectingLink(link, e.position, e.pressEventCamera);
+                int li = TMP_TextUtilities.FindIntersectingLink(tmp, e.position, e.pressEventCamera);
                 // A link hit opens the page and returns before focus or caret change.
-                if (li >= 0 && li < link.textInfo.linkCount)
+                if (li >= 0 && li < tmp.textInfo.linkCount)
                 {
-                    ShowViewer.OpenPage(link.textInfo.linkInfo[li].GetLinkID());
+                    ShowViewer.OpenPage(tmp.textInfo.linkInfo[li].GetLinkID());
                     return;
                 }
             }
             Focus();
             int idx = TextGeom.IndexAt(View, e.position, e.pressEventCamera);
-            // Clicks count up while each follows the previous within RepeatDelay (0.45 s),
+            // Clicks count up while each follows the previous within 0.45 s,
             // wherever they land. A fourth quick click stays select-all.
-            _clicks = Time.unscaledTime - _lastClickAt < RepeatDelay ? _clicks + 1 : 1;
+            _clicks = Time.unscaledTime - _lastClickAt < 0.45f ? _clicks + 1 : 1;
             _lastClickAt = Time.unscaledTime;
             // Doppelklick wählt das Wort, Dreifachklick alles
             string s = Editable ? _value : ViewText;
