@@ -164,7 +164,7 @@ namespace Ixmero
                 AgentClient.StopBrain();
                 // вне Windows скачанный файл не исполняемый, пока его так не пометить
                 if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(_setup, File.GetUnixFileMode(_setup) | UnixFileMode.UserExecute);
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(_setup)
+                Process.Start(new ProcessStartInfo(_setup)
                 {
                     Arguments = "/SILENT /NOCANCEL /NORESTART /SP-",
                     UseShellExecute = true,

@@ -201,9 +201,9 @@ namespace Ixmero
                 Check(Method<QiFn>(dmo, 0).Invoke(dmo, ref storeIid, out dmoStore), "свойства");
 
                 // Source mode: the DMO opens the capture and render devices itself.
-                SetProp(dmoStore, PidSourceMode,   (short)11, -1);  // VARIANT_TRUE
-                SetProp(dmoStore, PidSystemMode,   (short)3,  SingleChannelAec);
-                SetProp(dmoStore, PidDeviceIndexes,(short)3,  -1);  // default devices
+                SetProp(dmoStore, PidSourceMode,   11, -1);  // VARIANT_TRUE
+                SetProp(dmoStore, PidSystemMode,   3,  SingleChannelAec);
+                SetProp(dmoStore, PidDeviceIndexes,3,  -1);  // default devices
 
                 // Mono 16-bit, so 16000 Hz gives 32000 bytes/s, which is one BufBytes.
                 var wfx = new WaveFormatEx { wFormatTag = 1, nChannels = 1,
@@ -235,7 +235,7 @@ namespace Ixmero
 
                 // 16000 shorts equal BufBytes / 2, so n fits as long as _length never exceeds
                 // BufBytes.
-                var tmp = new short[16000];                 // 1 s
+                var samples = new short[16000];                 // 1 s
 
                 while (_run)
                 {
@@ -252,11 +252,11 @@ namespace Ixmero
                     {
                         // Converts bytes to 16-bit samples, so 3200 bytes give 1600 samples.
                         int n = _length / 2;
-                        Marshal.Copy(_data, tmp, 0, n);
+                        Marshal.Copy(_data, samples, 0, n);
                         lock (_lock)
                         {
                             // Dividing by 32768 maps -32768..32767 onto [-1, 1).
-                            for (int i = 0; i < n; i++) _got.Add(tmp[i] / 32768f);
+                            for (int i = 0; i < n; i++) _got.Add(samples[i] / 32768f);
                             // Drops the oldest samples. For example, 160500 queued samples lose
                             // their first 500.
                             if (_got.Count > MaxQueued)
