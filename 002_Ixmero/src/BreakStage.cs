@@ -13,10 +13,6 @@ namespace Ixmero
         /// </summary>
         private bool _ownLasers = true;
         const float Radius = 1.1f;
-        /// <summary>
-        /// Also added as ring brightness in TopTex, so changing it changes the ring stripes as
-        /// well.
-        /// </summary>
         const float Wall = 0.1f;
         static readonly Color[] Paint = {
             new Color(0.10f, 0.85f, 1.00f), new Color(1.00f, 0.12f, 0.62f),
@@ -268,7 +264,7 @@ namespace Ixmero
                 float ang = Mathf.Atan2(ny, nx) / (Mathf.PI * 2f) + 0.5f;
                 float v = 0.025f;
                 // кольца
-                if (Mathf.Abs(Mathf.Repeat(r * 6f, 1f) - 0.5f) > 0.47f && r < 0.86f) v += Wall;
+                if (Mathf.Abs(Mathf.Repeat(r * 6f, 1f) - 0.5f) > 0.47f && r < 0.86f) v += 0.1f;
                 // лучи от центра
                 if (Mathf.Abs(Mathf.Repeat(ang * 16f, 1f) - 0.5f) * r > 0.49f * r && r < 0.86f && r > 0.18f) v += 0.05f;
                 // кайма, тёмно-светлым через два
