@@ -133,15 +133,15 @@ namespace Ixmero
                 var msr = soleGo.AddComponent<MeshRenderer>();
                 msr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 msr.receiveShadows = false;
-                var m2 = new Material(shader) { name = "IxmeroSoleMat" };
-                m2.SetColor("_Color", colour);
-                m2.SetFloat("_Shape", 1f);
-                m2.SetFloat("_Intensity", 0f);
-                m2.SetFloat("_Core", 1.1f);
-                msr.sharedMaterial = m2;
+                var soleMat = new Material(shader) { name = "IxmeroSoleMat" };
+                soleMat.SetColor("_Color", colour);
+                soleMat.SetFloat("_Shape", 1f);
+                soleMat.SetFloat("_Intensity", 0f);
+                soleMat.SetFloat("_Core", 1.1f);
+                msr.sharedMaterial = soleMat;
                 soleGo.SetActive(false);
 
-                _feet.Add(new Foot { bone = bone, trail = tr, sole = soleGo.transform, trailMat = mat, soleMat = m2, dim = dim });
+                _feet.Add(new Foot { bone = bone, trail = tr, sole = soleGo.transform, trailMat = mat, soleMat = soleMat, dim = dim });
                 feet++;
             }
             Debug.Log($"[Ноги] неон на «{model.name}»: ног {feet}, след "
@@ -152,9 +152,9 @@ namespace Ixmero
         // Плоский квадрат подошвы, лицом вверх
         static Mesh SoleMesh()
         {
-            // Half-size equals TrailWidth, so the square is 2 × 0.085 = 0.17 m wide, the same as
+            // Half-size 0.085, so the square is 2 × 0.085 = 0.17 m wide, the same as
             // SoleSize.
-            float r = TrailWidth;
+            float r = 0.085f;
             var m = new Mesh { name = "Подошва" };
             m.vertices = new[] { new Vector3(-r, 0, -r), new Vector3(r, 0, -r), new Vector3(-r, 0, r), new Vector3(r, 0, r) };
             m.uv = new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(0, 1), new Vector2(1, 1) };
