@@ -111,7 +111,7 @@ namespace Ixmero
             // И полкадра от неё, а не фиксированный расход.
             Vector3 side = t.right;
             Vector3 toward = -t.forward;            // Т.е. к зрителю
-            float off = 1f;
+            float off = SideFallback;
             if (cam != null)
             {
                 side = cam.transform.right;
