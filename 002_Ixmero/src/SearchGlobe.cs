@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;
 
@@ -49,16 +50,16 @@ namespace Ixmero
             BuildCore(radius);
 
             root.AddComponent<MeshFilter>().sharedMesh = BuildSphere(radius);
-            var filter = root.AddComponent<MeshRenderer>();
+            var rend = root.AddComponent<MeshRenderer>();
             _wire = new Material(wire) { name = "IxmeroGlobeWire" };
             _wire.SetColor("_Color", GlobeColor);
             _wire.SetFloat("_Intensity", GlobeGlow);
             _wire.SetFloat("_LineWidthPx", 1.1f);
             _wire.SetFloat("_Bias", radius * 0.012f);
             _wire.SetFloat("_ClipMinY", -100000f);
-            filter.sharedMaterial = _wire;
-            filter.shadowCastingMode = ShadowCastingMode.Off;
-            filter.receiveShadows = false;
+            rend.sharedMaterial = _wire;
+            rend.shadowCastingMode = ShadowCastingMode.Off;
+            rend.receiveShadows = false;
 
             BuildSparks(radius);
         }
@@ -75,14 +76,14 @@ namespace Ixmero
             // Slightly smaller than the wire sphere, so the dark core sits inside the lines.
             go.transform.localScale = Vector3.one * 0.97f;
             go.AddComponent<MeshFilter>().sharedMesh = BuildSphere(radius);
-            var filter = go.AddComponent<MeshRenderer>();
+            var rend = go.AddComponent<MeshRenderer>();
             var mat = new Material(unlit) { name = "IxmeroGlobeCore" };
             mat.SetColor("_BaseColor", new Color(0.015f, 0.05f, 0.09f, 1f));
             // Culling off draws both sides of the core.
             mat.SetFloat("_Cull", (float)CullMode.Off);
-            filter.sharedMaterial = mat;
-            filter.shadowCastingMode = ShadowCastingMode.Off;
-            filter.receiveShadows = false;
+            rend.sharedMaterial = mat;
+            rend.shadowCastingMode = ShadowCastingMode.Off;
+            rend.receiveShadows = false;
         }
 
         void BuildSparks(float radius)
@@ -123,12 +124,12 @@ namespace Ixmero
             // a 0.75 s life.
             grad.SetKeys(
                 new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) },
-                new[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(1f, FadeSeconds), new GradientAlphaKey(0f, 1f) });
+                new[] { new GradientAlphaKey(0f, 0f), new GradientAlphaKey(1f, 0.35f), new GradientAlphaKey(0f, 1f) });
             color.color = grad;
-            var filter = go.GetComponent<ParticleSystemRenderer>();
-            filter.sharedMaterial = new Material(dust) { name = "IxmeroGlobeSpark" };
-            filter.renderMode = ParticleSystemRenderMode.Billboard;
-            filter.shadowCastingMode = ShadowCastingMode.Off;
+            var rend = go.GetComponent<ParticleSystemRenderer>();
+            rend.sharedMaterial = new Material(dust) { name = "IxmeroGlobeSpark" };
+            rend.renderMode = ParticleSystemRenderMode.Billboard;
+            rend.shadowCastingMode = ShadowCastingMode.Off;
         }
 
         /// want: глобус нужен; bodyVisible: тело в кадре. Глобус висит над точкой palm
@@ -199,9 +200,9 @@ namespace Ixmero
         {
             // Vertices are not shared, so each triangle carries its own barycentrics. 12 meridians
             // × 8 parallels give 168 triangles and 504 vertices.
-            var pos = new System.Collections.Generic.List<Vector3>();
-            var bary = new System.Collections.Generic.List<Vector2>();
-            var tri = new System.Collections.Generic.List<int>();
+            var pos = new List<Vector3>();
+            var bary = new List<Vector2>();
+            var tri = new List<int>();
             Vector3 P(int lat, int lon)
             {
                 // lat 0 is the north pole (y = radius) and lat = Parallels is the south pole.
@@ -368,12 +369,12 @@ namespace Ixmero
             {
                 return;
             }
-            Vector3 normal = mid.position - hand.position;
-            Vector3 tangent = pinky.position - index.position;
+            Vector3 toMiddle = mid.position - hand.position;
+            Vector3 indexToPinky = pinky.position - index.position;
             // The cross product points out of the palm of a left hand and out of the back of a
             // right one, whichever way the hand faces now. A hand on the side of Cross(faceFwd, up)
             // is the left one.
-            Vector3 cross = Vector3.Cross(normal, tangent);
+            Vector3 cross = Vector3.Cross(toMiddle, indexToPinky);
             if (cross.sqrMagnitude < 1e-8f)
             {
                 return;
