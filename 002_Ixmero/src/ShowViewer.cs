@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -9,7 +8,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
-using Debug = UnityEngine.Debug;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
@@ -67,7 +65,7 @@ namespace Ixmero
         Texture2D _picture;
         RectTransform _fill;
         bool _micWas;
-        bool _player;
+        bool _playerStarted;
         bool _pip;
         Kind _kind;
         Image _backImg;
@@ -154,7 +152,7 @@ namespace Ixmero
             if (kind == Kind.Program) { Application.OpenURL(FileUri(Path.GetDirectoryName(target))); return; }
             // The current item is remembered only when something is showing, so Close can step
             // back to it.
-            if (IsOpen && !string.IsNullOrEmpty(_current)) _back.Push(_current);
+            if (IsOpen && !string.IsNullOrEmpty(_current)) _history.Push(_current);
             Stage(target, kind);
         }
 
@@ -210,9 +208,9 @@ namespace Ixmero
         {
             // Close walks back through history first and hides the viewer only when history is
             // empty. Escape and a click on the backdrop both come here.
-            if (_back.Count > 0)
+            if (_history.Count > 0)
             {
-                var previous = _back.Pop();
+                var previous = _history.Pop();
                 var folder = previous == Computer || Directory.Exists(previous);
                 // Only paths are stored, so the kind is worked out again from the path.
                 Stage(previous, folder ? Kind.Folder : KindOfExtension(Path.GetExtension(previous)));
@@ -227,7 +225,7 @@ namespace Ixmero
         {
             if (!IsOpen) return;
             // Unlike Close, this drops the whole history at once.
-            _back.Clear();
+            _history.Clear();
             Clear();
             Hide();
         }
@@ -240,7 +238,7 @@ namespace Ixmero
             _grp.blocksRaycasts = false;
         }
 
-        readonly Stack<string> _back = new Stack<string>();
+        readonly Stack<string> _history = new Stack<string>();
         string _current = "";
 
         void Stage(string target, Kind kind)
@@ -405,8 +403,8 @@ namespace Ixmero
         {
             StopAllCoroutines();
             // The mic state saved in StartPlayer is restored only if a player was started.
-            if (_player && _client != null) _client.MicMuted = _micWas;
-            _player = false;
+            if (_playerStarted && _client != null) _client.MicMuted = _micWas;
+            _playerStarted = false;
             if (_video != null)
             {
                 _video.Stop();
@@ -487,7 +485,7 @@ namespace Ixmero
 
             // The mic is muted while media plays. It returns to its earlier state when playback
             // stops, and a user mute is kept throughout.
-            if (_player && _client != null) _client.MicMuted = _micWas || playing;
+            if (_playerStarted && _client != null) _client.MicMuted = _micWas || playing;
         }
 
         /// <summary>Сторож: ролик играет, а кадр не меняется 0.8 с и до конца ещё далеко —
@@ -574,7 +572,7 @@ namespace Ixmero
         void StartPlayer()
         {
             _micWas = _client != null && _client.MicMuted;
-            _player = true;
+            _playerStarted = true;
         }
 
         IEnumerator WaitForHerVoice()
@@ -1054,8 +1052,7 @@ namespace Ixmero
                         var h = pair.Key;
                         if (IsIconic(h)) ShowWindow(h, 9); // SW_RESTORE — если там свёрнуто
                         var me = GetCurrentThreadId();
-                        uint front, pid;
-                        front = GetWindowThreadProcessId(GetForegroundWindow(), out pid);
+                        var front = GetWindowThreadProcessId(GetForegroundWindow(), out _);
                         // Attaching to the foreground thread's input lets SetForegroundWindow take
                         // effect from this thread. The attachment is undone right after, and only
                         // if it succeeded.
