@@ -168,17 +168,17 @@ namespace Ixmero
         }
 
         private const int Lanes = 4;               // столько независимых потоков
-        private const float _CoinWaveGap = 0.22f;
+        private const float CoinWaveGap = 0.22f;
         private Lane[] _lane;
 
         private void Build()
         {
-            Shader sdef = Shader.Find("Ixmero/Sprite");
+            Shader spriteShader = Shader.Find("Ixmero/Sprite");
             // Without this shader _lane stays null and every Run returns quietly. _me is already
             // set, so Ensure never rebuilds.
-            if (sdef == null) { Debug.LogError("[Эффект] нет шейдера Ixmero/Sprite"); return; }
-            Shader scoin = Shader.Find("Ixmero/Coin");
-            if (scoin == null) Debug.LogWarning("[Эффект] нет шейдера Ixmero/Coin — монеты будут плоскими");
+            if (spriteShader == null) { Debug.LogError("[Эффект] нет шейдера Ixmero/Sprite"); return; }
+            Shader coinShader = Shader.Find("Ixmero/Coin");
+            if (coinShader == null) Debug.LogWarning("[Эффект] нет шейдера Ixmero/Coin — монеты будут плоскими");
             _lane = new Lane[Lanes];
 
             for (int i = 0; i < Lanes; i++)
@@ -188,8 +188,8 @@ namespace Ixmero
                 ParticleSystem ps = go.AddComponent<ParticleSystem>();
                 ps.Stop();
                 ParticleSystemRenderer ren = go.GetComponent<ParticleSystemRenderer>();
-                Material mat = new Material(sdef);
-                Material cmat = scoin != null ? new Material(scoin) : null;
+                Material mat = new Material(spriteShader);
+                Material cmat = coinShader != null ? new Material(coinShader) : null;
                 ren.material = mat;
                 ren.sortingOrder = 6;
                 var main = ps.main;
@@ -289,7 +289,7 @@ namespace Ixmero
                     // s.
                     int at = Mathf.CeilToInt((float)left / (waves - i));
                     left -= at;
-                    bursts[i] = new ParticleSystem.Burst(i * _CoinWaveGap, (short)at);
+                    bursts[i] = new ParticleSystem.Burst(i * CoinWaveGap, (short)at);
                 }
                 emission.rateOverTime = 0f;
                 emission.SetBursts(bursts);
@@ -300,7 +300,7 @@ namespace Ixmero
                 shape.position = new Vector3(0f, halfH * 1.05f, 0f);
                 // Emission ends 0.3 s after the last wave, and the lane is busy until the last
                 // particles die. Example: 3 waves give 0.74 s, and coins stay busy for 12.74 s.
-                float arrive = (waves - 1) * _CoinWaveGap + 0.3f;
+                float arrive = (waves - 1) * CoinWaveGap + 0.3f;
                 m.duration = arrive;
                 l.freeAt = Time.time + r.life + arrive;
             }
