@@ -296,11 +296,11 @@ namespace Ixmero
             // The twist turns the elbow direction, projected across the shoulder–target line, onto
             // the pole's direction.
             Vector3 t = (target - a).normalized;
-            Vector3 fwd = Vector3.ProjectOnPlane(fore.position - a, t);
-            Vector3 up = Vector3.ProjectOnPlane(pole - a, t);
-            if (fwd.sqrMagnitude > 1e-8f && up.sqrMagnitude > 1e-8f)
+            Vector3 elbowDir = Vector3.ProjectOnPlane(fore.position - a, t);
+            Vector3 poleDir = Vector3.ProjectOnPlane(pole - a, t);
+            if (elbowDir.sqrMagnitude > 1e-8f && poleDir.sqrMagnitude > 1e-8f)
             {
-                upper.rotation = Quaternion.FromToRotation(fwd, up) * upper.rotation;
+                upper.rotation = Quaternion.FromToRotation(elbowDir, poleDir) * upper.rotation;
             }
         }
 
