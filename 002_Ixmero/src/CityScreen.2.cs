@@ -83,8 +83,8 @@ namespace Ixmero
             for (int i = 0; i < who.Count; i++)
             {
                 var m = who[i];
-                // Benches are spaced TRx apart along z, with no cap on how many.
-                Vector3 b = new Vector3(-7.2f, 0, -6.2f + i * TRx);
+                // Benches are spaced 3.6 apart along z, with no cap on how many.
+                Vector3 b = new Vector3(-7.2f, 0, -6.2f + i * 3.6f);
                 // тело
                 Box(new Vector3(1f, 0.82f, 2.8f), Mat(H(0xD9CDB8), 0.2f), _in, b + new Vector3(0, 0.41f, 0), null, true);
                 Box(new Vector3(1.1f, 0.06f, 2.9f), Mat(H(0x8A6A4A), 0.3f), _in, b + new Vector3(0, 0.85f, 0), null, true);
@@ -196,7 +196,7 @@ namespace Ixmero
                 // Desks step 2.5 from z = -7, giving z = -7, -4.5, -2, 0.5, 3, 5.5. A seventh desk
                 // would sit at z = 8, so at most six roles get a desk and the rest are not drawn.
                 if (p.z > 6f) break;   // дальше места нет
-                Box(new Vector3(1f, 0.06f, TRz), Mat(H(0xF7F4EE), 0.5f), _in, p + new Vector3(0, 0.78f, 0), null, true);
+                Box(new Vector3(1f, 0.06f, 1.7f), Mat(H(0xF7F4EE), 0.5f), _in, p + new Vector3(0, 0.78f, 0), null, true);
                 Box(new Vector3(0.9f, 0.75f, 0.08f), Mat(H(0x2F3A4C), 0.3f), _in, p + new Vector3(0, 0.38f, 0.78f), null, true);
                 Box(new Vector3(0.9f, 0.75f, 0.08f), Mat(H(0x2F3A4C), 0.3f), _in, p + new Vector3(0, 0.38f, -0.78f), null, true);
                 bool missing = r.state == "missing";

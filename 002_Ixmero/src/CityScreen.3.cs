@@ -71,7 +71,7 @@ namespace Ixmero
         /// <summary>
         /// Returns at least one island even for zero or negative n.
         /// </summary>
-        private static int IslesFor(int n) { return Mathf.Max(1, Mathf.CeilToInt(n / (float)InD)); }
+        private static int IslesFor(int n) { return Mathf.Max(1, Mathf.CeilToInt(n / (float)Cap)); }
 
         // число колец j-го острова по занятым местам, не меньше 1
         private static int RingsOn(int j, int n)
@@ -289,7 +289,7 @@ namespace Ixmero
             canvasGo.transform.SetParent(transform, false);
             _canvas = canvasGo.AddComponent<Canvas>();
             _canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            _canvas.sortingOrder = Layer;
+            _canvas.sortingOrder = 30;
             CanvasScaler scaler = canvasGo.AddComponent<CanvasScaler>();
             scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
             scaler.referenceResolution = new Vector2(1080, 1920);
@@ -365,12 +365,12 @@ namespace Ixmero
             card.pivot = new Vector2(0.5f, 0);
             Image strip = ChatUI.Panel(card, "Strip", new Vector2(0, 1), new Vector2(1, 1), new Vector2(0, 6), new Vector2(0, -3), acc).GetComponent<Image>();
             strip.raycastTarget = false;
-            Text name = ChatUI.Text(card, "Name", _font, Layer, TextAnchor.UpperCenter, H(0x1D2430));
+            Text name = ChatUI.Text(card, "Name", _font, 30, TextAnchor.UpperCenter, H(0x1D2430));
             name.fontStyle = FontStyle.Bold;
             Place(name.rectTransform, 0, 10, 300, 40);
             RectTransform dots = new GameObject("Dots", typeof(RectTransform)).GetComponent<RectTransform>();
             dots.SetParent(card, false);
-            Place(dots, 0, 54, 300, InD);
+            Place(dots, 0, 54, 300, 18f);
             // The lambda captures idx as it stands when the label is created.
             card.gameObject.AddComponent<Button>().onClick.AddListener(() => GoTo(idx));
             Label L = new Label { rt = card, o = o, pos = pos, dots = dots, text = name };
@@ -391,7 +391,7 @@ namespace Ixmero
             // до 12 точек, занятые первыми: молчащие позиции не съедают все
             List<AgentClient.CityRoom> show = o.rooms.OrderBy(r => StateOrder.TryGetValue(r.state ?? "", out int rk) ? rk : 3).Take(12).ToList();
             // The dots are centred on the label. For 3 dots they sit at -dx, 0 and +dx.
-            float dx = InD, x0 = -(show.Count - 1) * dx / 2f;
+            float dx = 18f, x0 = -(show.Count - 1) * dx / 2f;
             for (int ri = 0; ri < show.Count; ri++)
             {
                 Color c = show[ri].state switch
@@ -407,7 +407,7 @@ namespace Ixmero
             // With no rooms, the label shrinks to its title height.
             L.rt.sizeDelta = new Vector2(w, empty ? 62 : 84);
             Place(L.text.rectTransform, 0, 10, w, 40);
-            Place(L.dots, 0, 54, w, InD);
+            Place(L.dots, 0, 54, w, 18f);
         }
 
         // карточка офиса: участники, сгруппированные по состоянию

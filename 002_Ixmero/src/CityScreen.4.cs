@@ -162,7 +162,7 @@ namespace Ixmero
             Mk(CityGeo.Torus(6.6f, 0.18f, 64, 6), Mat(Curb, 0.1f), parent: g, pos: new Vector3(0, 0.24f, 0));
             // Grass fills the band from the plaza rim to just inside the first path ring. Bands
             // under 0.8 wide are skipped.
-            Lawn(9.6f, PathR(1) - TRz);
+            Lawn(9.6f, PathR(1) - 1.7f);
 
             // фонари вдоль колец дорог
             for (int r = 1; r <= L.rings; r++)
@@ -293,21 +293,21 @@ namespace Ixmero
             float span = r * 2 + 0.6f * 3, sag = 0.85f * Mathf.PI / span;
             for (int i = 0; i < 14; i++)
             {
-                float u2 = (i + 0.5f) / Step;
+                float u2 = (i + 0.5f) / 14f;
                 float x = -span / 2 + u2 * span;
                 float rot = Mathf.Atan(sag * Mathf.Cos(u2 * Mathf.PI)) * Deg;
-                Box(new Vector3(span / Step + 0.03f, 0.1f, 1.5f), plankP, pondG.transform,
+                Box(new Vector3(span / 14f + 0.03f, 0.1f, 1.5f), plankP, pondG.transform,
                     new Vector3(x, Yat(u2), 0), new Vector3(0, 0, rot));
             }
             foreach (float side in new[] { -0.72f, 0.72f })
             {
                 for (int i = 0; i <= 14; i += 2)
                 {
-                    float u3 = i / Step, x = -span / 2 + u3 * span;
+                    float u3 = i / 14f, x = -span / 2 + u3 * span;
                     Box(new Vector3(0.09f, 0.62f, 0.09f), railP, pondG.transform, new Vector3(x, Yat(u3) + 0.31f, side));
                     // The last post has no next post to link a rail to.
                     if (i + 2 > 14) continue;
-                    float u4 = (i + 2) / Step, x4 = -span / 2 + u4 * span;
+                    float u4 = (i + 2) / 14f, x4 = -span / 2 + u4 * span;
                     Vector3 pA = new Vector3(x, Yat(u3) + 0.62f, side), pB = new Vector3(x4, Yat(u4) + 0.62f, side);
                     Box(new Vector3((pB - pA).magnitude, 0.07f, 0.07f), railP, pondG.transform,
                         (pA + pB) / 2, new Vector3(0, 0, Mathf.Atan2(pB.y - pA.y, pB.x - pA.x) * Deg));

@@ -77,8 +77,8 @@ namespace Ixmero
                 float dist = vr * (1.5f + Rnd() * 0.6f);
                 float rad = 2f + Rnd() * 2.5f;
                 var islet = G(_content, "Islet");
-                // Islets sit below ground level, 6 to 6 + Step down.
-                islet.localPosition = new Vector3(_viewC.x + Mathf.Cos(ang) * dist, -6f - Rnd() * Step, _viewC.z + Mathf.Sin(ang) * dist);
+                // Islets sit below ground level, 6 to 20 down.
+                islet.localPosition = new Vector3(_viewC.x + Mathf.Cos(ang) * dist, -6f - Rnd() * 14f, _viewC.z + Mathf.Sin(ang) * dist);
                 Mk(CityGeo.Cyl(rad, rad, 0.6f, 9, false, false), Mat(H(0x69BD4Cu), 0.05f, 0f), islet, Vector3.zero, null, null, true);
                 Mk(CityGeo.RockyCone(rad, rad * 1.6f, 9, 40 + k), RockMat(), islet, new Vector3(0f, -0.3f, 0f), null, null, true);
                 Plant(Trees[_rng.Next(0, 5)], rad * 1.6f, 0f, 0f, Rnd() * 6f, islet);
@@ -100,7 +100,7 @@ namespace Ixmero
                 // Clouds lie at 0.8–2.2 times the view radius and 0.45 radius below ground.
                 float dist = vr * (0.8f + Rnd() * 1.4f);
                 var cloud = G(_content, "Cloud");
-                cloud.localPosition = new Vector3(_viewC.x + Mathf.Cos(ang) * dist, -vr * 0.45f - Rnd() * InD, _viewC.z + Mathf.Sin(ang) * dist);
+                cloud.localPosition = new Vector3(_viewC.x + Mathf.Cos(ang) * dist, -vr * 0.45f - Rnd() * 18f, _viewC.z + Mathf.Sin(ang) * dist);
                 for (int m = 0; m < 5; m++)
                 {
                     float s = 2.5f + Rnd() * 3.5f;
@@ -190,7 +190,7 @@ namespace Ixmero
             origin.localPosition = new Vector3(slot.x, 0, slot.z);
             // A yaw of -(ang + π/2) turns local +Z to point along -dir, so the door side of the
             // lot faces the hub at (slot.cx, slot.cz). The walker lanes below end on that side.
-            origin.localRotation = Quaternion.Euler(0f, (-slot.ang - 1.5707964f) * Deg, 0f);
+            origin.localRotation = Quaternion.Euler(0f, (-slot.ang - Mathf.PI / 2) * Deg, 0f);
             Box(new Vector3(side, 0.18f, side), Mat(Stone, 0.1f, 0f), origin, new Vector3(0, 0.09f, 0), null, false); // plinth
             Box(new Vector3(side + 0.5f, 0.12f, side + 0.5f), Glow(col, 0.9f), origin, new Vector3(0, 0.06f, 0), null, false); // status ring
             var rise = G(origin, "Rise");
@@ -307,7 +307,7 @@ namespace Ixmero
                     a = (dir * 7.4f) + lane + hq,
                     b = (dir * (slot.r - side / 2f - 1.2f)) + lane + hq,
                     t = Rnd(), dir = Rnd() > 0.5f ? 1 : -1,
-                    speed = rig.an != null ? TRz + Rnd() * 0.3f : 2.2f + Rnd() * 0.8f, ph = Rnd() * 6
+                    speed = rig.an != null ? 1.7f + Rnd() * 0.3f : 2.2f + Rnd() * 0.8f, ph = Rnd() * 6
                 });
             }
             o.door = origin.localPosition + origin.localRotation * door;

@@ -317,8 +317,8 @@ namespace Ixmero
 
         void Shell(bool door)
         {
-            // w reuses WalkDist, which equals half of InW (13 m); walls sit at x = ±w and z = ±dz.
-            float w = WalkDist, dz = 9f;
+            // w is half of InW (13 m); walls sit at x = ±w and z = ±dz.
+            float w = 13f, dz = 9f;
             Box(new Vector3(InW + 1.2f, 0.6f, InD + 1.2f), Mat(H(0xCFC4B4), .05f), _in, new Vector3(0, -0.32f, 0));
             Mk(CityGeo.Slab(InW, InD, 0.04f, 0f), Mat(H(0xE2CFAE), .35f), _in, Vector3.zero);
             // Lines at x = −13 + 2i for i = 1..12, i.e. every 2 m from −11 to 11.
