@@ -159,7 +159,7 @@ namespace Ixmero
             SetOverview(false);
             _camTarget = _viewC;
             // Distance scales with the view radius but never drops below 60.
-            _dist = Mathf.Max((_viewR) * 2.35f, 60f);
+            _dist = Mathf.Max(_viewR * 2.35f, 60f);
             if (_player != null)
             {
                 Vector3 f = _player.forward;

@@ -21,15 +21,15 @@ namespace Ixmero
             int n = _offices.Count;
             for (int j = 0; j < IslesFor(n); j++)
             {
-                var is_ = IsleAt(j); int rings = RingsOn(j, n);
-                var root = G(_content, "Isle" + j); root.localPosition = new Vector3(is_.x, 0, is_.z);
+                var isle = IsleAt(j); int rings = RingsOn(j, n);
+                var root = G(_content, "Isle" + j); root.localPosition = new Vector3(isle.x, 0, isle.z);
                 _layout.Add(new Layout
                 {
-                    x = is_.x,
-                    z = is_.z,
+                    x = isle.x,
+                    z = isle.z,
                     R = IsleR(rings),
                     rings = rings,
-                    parent = is_.parent,
+                    parent = isle.parent,
                     g = root
                 });
             }
@@ -254,7 +254,7 @@ namespace Ixmero
         {
             // The arch height runs from 0.28 at both ends (u = 0 and 1) to 1.13 at mid-span (u =
             // 0.5).
-            float Yat(float j) => 0.28f + Mathf.Sin(j * Mathf.PI) * 0.85f;
+            float Yat(float u) => 0.28f + Mathf.Sin(u * Mathf.PI) * 0.85f;
             // Other placement is kept 1.6 clear of the pond edge.
             _keepOut.Add((g, c, r + 1.6f));
             Shore(Mk(CityGeo.Disc(r, 48, tile: 3), WaterMat(), pos: c + new Vector3(0, 0.17f, 0), parent: g), 0, r);

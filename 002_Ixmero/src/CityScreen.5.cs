@@ -109,11 +109,10 @@ namespace Ixmero
                 }
                 // Orbit speed is 0.01–0.03 rad/s, so one lap takes roughly 210–630 s.
                 float sp = 0.01f + Rnd() * 0.02f;
-                float a0 = ang;
                 float y = cloud.localPosition.y;
                 _anim.Add((t, dt) =>
                 {
-                    float w = a0 + t * sp;
+                    float w = ang + t * sp;
                     // _viewC is read every frame, so the orbit follows the current view centre.
                     cloud.localPosition = new Vector3(_viewC.x + Mathf.Cos(w) * dist, y, _viewC.z + Mathf.Sin(w) * dist);
                 });
@@ -260,10 +259,10 @@ namespace Ixmero
                     beamMat.SetColor("_BaseColor", new Color(1, 0.54f, 0.16f, 0.35f + Mathf.Sin(t * 4f) * 0.2f));
                 });
             }
-            var col_ = origin.gameObject.AddComponent<BoxCollider>(); // tap box
-            col_.center = new Vector3(0, roofY / 2f, 0);
-            col_.size = new Vector3(side, Mathf.Max(roofY, 2f), side);
-            _pick[col_] = i;
+            var tap = origin.gameObject.AddComponent<BoxCollider>(); // tap box
+            tap.center = new Vector3(0, roofY / 2f, 0);
+            tap.size = new Vector3(side, Mathf.Max(roofY, 2f), side);
+            _pick[tap] = i;
             // The block covers the building bounds with 0.1 to spare on each side, from height 0
             // to 4.
             NavBlock(origin, new Vector3(local.center.x, 2f, local.center.z), new Vector3(local.size.x + 0.2f, 4f, local.size.z + 0.2f), 0f);
@@ -322,12 +321,12 @@ namespace Ixmero
             // The scale is 1.3 + 0.1 per size class, e.g. W 5 at class 1 gives 7.
             var shell = Place("buildings/post-office", W * (1.3f + cls * 0.1f), 0f, 0f, 0f, parent, 1f);
             // the satellite dishes sway slowly
-            foreach (var i in new[] { "Dish1", "Dish2" })
+            foreach (var key in new[] { "Dish1", "Dish2" })
             {
-                var d = Find(shell.transform, i);
+                var d = Find(shell.transform, key);
                 if (d == null) continue;
                 var rest = d.localRotation;
-                float ph = i == "Dish1" ? 0f : 2.1f;
+                float ph = key == "Dish1" ? 0f : 2.1f;
                 _anim.Add((t, dt) => { if (d != null) d.localRotation = rest * Quaternion.Euler(0f, Mathf.Sin(t * 0.4f + ph) * 35f, 0f); });
             }
             return shell;
@@ -365,18 +364,18 @@ namespace Ixmero
             var shell = Place("buildings/hospital", W * (1.3f + cls * 0.1f), 0f, 0f, 0f, parent, 1f);
             var b = Find(shell.transform, "Beacons");
             // the emergency beacons blink
-            if (b != null) _anim.Add((t, dt) => { if (b != null) b.gameObject.SetActive((Mathf.Repeat(t, 1.2f) < 0.8f)); });
+            if (b != null) _anim.Add((t, dt) => { if (b != null) b.gameObject.SetActive(Mathf.Repeat(t, 1.2f) < 0.8f); });
             return shell;
         }
         GameObject TvStudio(float W, int cls, Transform parent)
         {
             var shell = Place("buildings/tv-studio", W * (1.3f + cls * 0.1f), 0f, 0f, 0f, parent, 1f);
-            foreach (var i in new[] { "Dish1", "Dish2" })
+            foreach (var key in new[] { "Dish1", "Dish2" })
             {
-                var d = Find(shell.transform, i);
+                var d = Find(shell.transform, key);
                 if (d == null) continue;
                 var rest = d.localRotation;
-                float ph = i == "Dish1" ? 0f : 1.7f;
+                float ph = key == "Dish1" ? 0f : 1.7f;
                 _anim.Add((t, dt) => { if (d != null) d.localRotation = rest * Quaternion.Euler(0f, Mathf.Sin(t * 0.3f + ph) * 30f, 0f); });
             }
             return shell;

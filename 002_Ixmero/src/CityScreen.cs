@@ -195,7 +195,7 @@ namespace Ixmero
                 var spot = door + outw * 1.6f;
                 // Sampling within 4 m lands the player on the city navmesh; if nothing is found,
                 // the position is set directly.
-                if (_agent != null && NavMesh.SamplePosition(spot, out var th, 4f, -1)) _agent.Warp(th.position);
+                if (_agent != null && NavMesh.SamplePosition(spot, out var hit, 4f, NavMesh.AllAreas)) _agent.Warp(hit.position);
                 else _player.position = spot;
                 _player.rotation = Quaternion.LookRotation(outw);
                 // Example: outw = (0, 0, 1) gives atan2(0, −1) = 180°.
@@ -294,14 +294,14 @@ namespace Ixmero
             SetLayer(_in);
             // A copy of the default agent settings sized for the player, with finer voxels than
             // default so narrow gaps between furniture are resolved.
-            var init = NavMesh.GetSettingsByID(0);
-            init.agentRadius = 0.35f; init.agentHeight = 1.8f; init.agentClimb = 0.35f; init.agentSlope = 30f;
-            init.overrideVoxelSize = true; init.voxelSize = 0.12f;
-            var ind = NavMeshBuilder.BuildNavMeshData(init, _navInSrc,
+            var settings = NavMesh.GetSettingsByID(0);
+            settings.agentRadius = 0.35f; settings.agentHeight = 1.8f; settings.agentClimb = 0.35f; settings.agentSlope = 30f;
+            settings.overrideVoxelSize = true; settings.voxelSize = 0.12f;
+            var data = NavMeshBuilder.BuildNavMeshData(settings, _navInSrc,
                       new Bounds(InAt, new Vector3(InW + 6, 10f, InD + 6)), Vector3.zero, Quaternion.identity);
-            if (ind != null) _navIn = NavMesh.AddNavMeshData(_navInData = ind);
+            if (data != null) _navIn = NavMesh.AddNavMeshData(_navInData = data);
             // Если игрок оказался вне новой навигации — ставим его на ближайшую точку.
-            if (_agent != null && !_agent.isOnNavMesh && NavMesh.SamplePosition(_player.position, out var hit, 30f, -1))
+            if (_agent != null && !_agent.isOnNavMesh && NavMesh.SamplePosition(_player.position, out var hit, 30f, NavMesh.AllAreas))
                 _agent.Warp(hit.position);
         }
 
@@ -335,26 +335,26 @@ namespace Ixmero
             var trim = Mat(H(0x2F3A4C), .3f);
             var glass = Glass(H(0xDFF3FF), .16f);
             // Wall segment: a pillar-style base, with glass band and trim when tall, plus its nav block.
-            void kr(Vector3 c, Vector3 s, bool tall) => Pillar(c, s, wall, glass, trim, tall);
+            void Segment(Vector3 c, Vector3 s, bool tall) => Pillar(c, s, wall, glass, trim, tall);
             const float tH = 4.8f;
             Box(new Vector3(InW + 0.4f, tH, 0.4f), wall, _in, new Vector3(0, tH / 2, -dz), null, true);
             Box(new Vector3(InW + 0.4f, 0.18f, 0.5f), trim, _in, new Vector3(0, tH + 0.05f, -dz), null, true);
             Block(new Vector3(0, 1f, -dz), new Vector3(InW, 2f, 0.6f), 0f, 1);
-            kr(new Vector3(-w, 0f, 0f), new Vector3(0.3f, 0f, InD), true);
-            kr(new Vector3(w, 0f, 0f), new Vector3(0.3f, 0f, InD), true);
+            Segment(new Vector3(-w, 0f, 0f), new Vector3(0.3f, 0f, InD), true);
+            Segment(new Vector3(w, 0f, 0f), new Vector3(0.3f, 0f, InD), true);
             float side = 11.4f;
             // Each front segment spans 1.6..13 m from the centre, leaving a 3.2 m door gap that
             // matches DoorCheck's |x| < 1.6.
-            kr(new Vector3(-(1.6f + side / 2f), 0f, dz), new Vector3(side, 0f, 0.3f), false);
-            kr(new Vector3(1.6f + side / 2f, 0f, dz), new Vector3(side, 0f, 0.3f), false);
+            Segment(new Vector3(-(1.6f + side / 2f), 0f, dz), new Vector3(side, 0f, 0.3f), false);
+            Segment(new Vector3(1.6f + side / 2f, 0f, dz), new Vector3(side, 0f, 0.3f), false);
             // Without a door the gap is closed, so DoorCheck's exit zone cannot be reached.
-            if (!door) kr(new Vector3(0f, 0f, dz), new Vector3(3.4f, 0f, 0.3f), false);
-            var city = Glow(KindColor[_devOffice?.kind ?? "code"], 1.6f);
+            if (!door) Segment(new Vector3(0f, 0f, dz), new Vector3(3.4f, 0f, 0.3f), false);
+            var doorGlow = Glow(KindColor[_devOffice?.kind ?? "code"], 1.6f);
             if (door)
             {
-                Box(new Vector3(0.22f, 1.3f, 0.4f), city, _in, new Vector3(-1.6f, 0.65f, dz));
-                Box(new Vector3(0.22f, 1.3f, 0.4f), city, _in, new Vector3(1.6f, 0.65f, dz));
-                Box(new Vector3(3.2f, 0.02f, 0.3f), city, _in, new Vector3(0, .05f, dz));
+                Box(new Vector3(0.22f, 1.3f, 0.4f), doorGlow, _in, new Vector3(-1.6f, 0.65f, dz));
+                Box(new Vector3(0.22f, 1.3f, 0.4f), doorGlow, _in, new Vector3(1.6f, 0.65f, dz));
+                Box(new Vector3(3.2f, 0.02f, 0.3f), doorGlow, _in, new Vector3(0, .05f, dz));
                 Box(new Vector3(2.6f, 0.03f, 1.2f), Mat(H(0x34404F), .05f), _in, new Vector3(0, .03f, dz - .9f));
             }
             Plant("nature/Bush_Common_Flowers", 1.1f, -w + 1f, dz - 1f, 0.5f, _in);
