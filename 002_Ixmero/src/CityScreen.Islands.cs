@@ -21,15 +21,15 @@ namespace Ixmero
             int n = _offices.Count;
             for (int j = 0; j < IslesFor(n); j++)
             {
-                var is_ = IsleAt(j); int rings = RingsOn(j, n);
-                var root = G(_content, "Isle" + j); root.localPosition = new Vector3(is_.x, 0, is_.z);
+                var isle = IsleAt(j); int rings = RingsOn(j, n);
+                var root = G(_content, "Isle" + j); root.localPosition = new Vector3(isle.x, 0, isle.z);
                 _layout.Add(new Layout
                 {
-                    x = is_.x,
-                    z = is_.z,
+                    x = isle.x,
+                    z = isle.z,
                     R = IsleR(rings),
                     rings = rings,
-                    parent = is_.parent,
+                    parent = isle.parent,
                     g = root
                 });
             }
@@ -162,7 +162,7 @@ namespace Ixmero
             Mk(CityGeo.Torus(6.6f, 0.18f, 64, 6), Mat(Curb, 0.1f), parent: g, pos: new Vector3(0, 0.24f, 0));
             // Grass fills the band from the plaza rim to just inside the first path ring. Bands
             // under 0.8 wide are skipped.
-            Lawn(9.6f, PathR(1) - TRz);
+            Lawn(9.6f, PathR(1) - 1.7f);
 
             // фонари вдоль колец дорог
             for (int r = 1; r <= L.rings; r++)
@@ -254,7 +254,7 @@ namespace Ixmero
         {
             // The arch height runs from 0.28 at both ends (u = 0 and 1) to 1.13 at mid-span (u =
             // 0.5).
-            float Yat(float j) => 0.28f + Mathf.Sin(j * Mathf.PI) * 0.85f;
+            float Yat(float u) => 0.28f + Mathf.Sin(u * Mathf.PI) * 0.85f;
             // Other placement is kept 1.6 clear of the pond edge.
             _keepOut.Add((g, c, r + 1.6f));
             Shore(Mk(CityGeo.Disc(r, 48, tile: 3), WaterMat(), pos: c + new Vector3(0, 0.17f, 0), parent: g), 0, r);
@@ -293,21 +293,21 @@ namespace Ixmero
             float span = r * 2 + 0.6f * 3, sag = 0.85f * Mathf.PI / span;
             for (int i = 0; i < 14; i++)
             {
-                float u2 = (i + 0.5f) / Step;
+                float u2 = (i + 0.5f) / 14f;
                 float x = -span / 2 + u2 * span;
                 float rot = Mathf.Atan(sag * Mathf.Cos(u2 * Mathf.PI)) * Deg;
-                Box(new Vector3(span / Step + 0.03f, 0.1f, 1.5f), plankP, pondG.transform,
+                Box(new Vector3(span / 14f + 0.03f, 0.1f, 1.5f), plankP, pondG.transform,
                     new Vector3(x, Yat(u2), 0), new Vector3(0, 0, rot));
             }
             foreach (float side in new[] { -0.72f, 0.72f })
             {
                 for (int i = 0; i <= 14; i += 2)
                 {
-                    float u3 = i / Step, x = -span / 2 + u3 * span;
+                    float u3 = i / 14f, x = -span / 2 + u3 * span;
                     Box(new Vector3(0.09f, 0.62f, 0.09f), railP, pondG.transform, new Vector3(x, Yat(u3) + 0.31f, side));
                     // The last post has no next post to link a rail to.
                     if (i + 2 > 14) continue;
-                    float u4 = (i + 2) / Step, x4 = -span / 2 + u4 * span;
+                    float u4 = (i + 2) / 14f, x4 = -span / 2 + u4 * span;
                     Vector3 pA = new Vector3(x, Yat(u3) + 0.62f, side), pB = new Vector3(x4, Yat(u4) + 0.62f, side);
                     Box(new Vector3((pB - pA).magnitude, 0.07f, 0.07f), railP, pondG.transform,
                         (pA + pB) / 2, new Vector3(0, 0, Mathf.Atan2(pB.y - pA.y, pB.x - pA.x) * Deg));

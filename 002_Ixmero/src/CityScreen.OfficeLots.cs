@@ -77,8 +77,8 @@ namespace Ixmero
                 float dist = vr * (1.5f + Rnd() * 0.6f);
                 float rad = 2f + Rnd() * 2.5f;
                 var islet = G(_content, "Islet");
-                // Islets sit below ground level, 6 to 6 + Step down.
-                islet.localPosition = new Vector3(_viewC.x + Mathf.Cos(ang) * dist, -6f - Rnd() * Step, _viewC.z + Mathf.Sin(ang) * dist);
+                // Islets sit below ground level, 6 to 20 down.
+                islet.localPosition = new Vector3(_viewC.x + Mathf.Cos(ang) * dist, -6f - Rnd() * 14f, _viewC.z + Mathf.Sin(ang) * dist);
                 Mk(CityGeo.Cyl(rad, rad, 0.6f, 9, false, false), Mat(H(0x69BD4Cu), 0.05f, 0f), islet, Vector3.zero, null, null, true);
                 Mk(CityGeo.RockyCone(rad, rad * 1.6f, 9, 40 + k), RockMat(), islet, new Vector3(0f, -0.3f, 0f), null, null, true);
                 Plant(Trees[_rng.Next(0, 5)], rad * 1.6f, 0f, 0f, Rnd() * 6f, islet);
@@ -100,7 +100,7 @@ namespace Ixmero
                 // Clouds lie at 0.8–2.2 times the view radius and 0.45 radius below ground.
                 float dist = vr * (0.8f + Rnd() * 1.4f);
                 var cloud = G(_content, "Cloud");
-                cloud.localPosition = new Vector3(_viewC.x + Mathf.Cos(ang) * dist, -vr * 0.45f - Rnd() * InD, _viewC.z + Mathf.Sin(ang) * dist);
+                cloud.localPosition = new Vector3(_viewC.x + Mathf.Cos(ang) * dist, -vr * 0.45f - Rnd() * 18f, _viewC.z + Mathf.Sin(ang) * dist);
                 for (int m = 0; m < 5; m++)
                 {
                     float s = 2.5f + Rnd() * 3.5f;
@@ -109,11 +109,10 @@ namespace Ixmero
                 }
                 // Orbit speed is 0.01–0.03 rad/s, so one lap takes roughly 210–630 s.
                 float sp = 0.01f + Rnd() * 0.02f;
-                float a0 = ang;
                 float y = cloud.localPosition.y;
                 _anim.Add((t, dt) =>
                 {
-                    float w = a0 + t * sp;
+                    float w = ang + t * sp;
                     // _viewC is read every frame, so the orbit follows the current view centre.
                     cloud.localPosition = new Vector3(_viewC.x + Mathf.Cos(w) * dist, y, _viewC.z + Mathf.Sin(w) * dist);
                 });
@@ -190,7 +189,7 @@ namespace Ixmero
             origin.localPosition = new Vector3(slot.x, 0, slot.z);
             // A yaw of -(ang + π/2) turns local +Z to point along -dir, so the door side of the
             // lot faces the hub at (slot.cx, slot.cz). The walker lanes below end on that side.
-            origin.localRotation = Quaternion.Euler(0f, (-slot.ang - 1.5707964f) * Deg, 0f);
+            origin.localRotation = Quaternion.Euler(0f, (-slot.ang - Mathf.PI / 2) * Deg, 0f);
             Box(new Vector3(side, 0.18f, side), Mat(Stone, 0.1f, 0f), origin, new Vector3(0, 0.09f, 0), null, false); // plinth
             Box(new Vector3(side + 0.5f, 0.12f, side + 0.5f), Glow(col, 0.9f), origin, new Vector3(0, 0.06f, 0), null, false); // status ring
             var rise = G(origin, "Rise");
@@ -260,10 +259,10 @@ namespace Ixmero
                     beamMat.SetColor("_BaseColor", new Color(1, 0.54f, 0.16f, 0.35f + Mathf.Sin(t * 4f) * 0.2f));
                 });
             }
-            var col_ = origin.gameObject.AddComponent<BoxCollider>(); // tap box
-            col_.center = new Vector3(0, roofY / 2f, 0);
-            col_.size = new Vector3(side, Mathf.Max(roofY, 2f), side);
-            _pick[col_] = i;
+            var tap = origin.gameObject.AddComponent<BoxCollider>(); // tap box
+            tap.center = new Vector3(0, roofY / 2f, 0);
+            tap.size = new Vector3(side, Mathf.Max(roofY, 2f), side);
+            _pick[tap] = i;
             // The block covers the building bounds with 0.1 to spare on each side, from height 0
             // to 4.
             NavBlock(origin, new Vector3(local.center.x, 2f, local.center.z), new Vector3(local.size.x + 0.2f, 4f, local.size.z + 0.2f), 0f);
@@ -307,7 +306,7 @@ namespace Ixmero
                     a = (dir * 7.4f) + lane + hq,
                     b = (dir * (slot.r - side / 2f - 1.2f)) + lane + hq,
                     t = Rnd(), dir = Rnd() > 0.5f ? 1 : -1,
-                    speed = rig.an != null ? TRz + Rnd() * 0.3f : 2.2f + Rnd() * 0.8f, ph = Rnd() * 6
+                    speed = rig.an != null ? 1.7f + Rnd() * 0.3f : 2.2f + Rnd() * 0.8f, ph = Rnd() * 6
                 });
             }
             o.door = origin.localPosition + origin.localRotation * door;
@@ -322,12 +321,12 @@ namespace Ixmero
             // The scale is 1.3 + 0.1 per size class, e.g. W 5 at class 1 gives 7.
             var shell = Place("buildings/post-office", W * (1.3f + cls * 0.1f), 0f, 0f, 0f, parent, 1f);
             // the satellite dishes sway slowly
-            foreach (var i in new[] { "Dish1", "Dish2" })
+            foreach (var key in new[] { "Dish1", "Dish2" })
             {
-                var d = Find(shell.transform, i);
+                var d = Find(shell.transform, key);
                 if (d == null) continue;
                 var rest = d.localRotation;
-                float ph = i == "Dish1" ? 0f : 2.1f;
+                float ph = key == "Dish1" ? 0f : 2.1f;
                 _anim.Add((t, dt) => { if (d != null) d.localRotation = rest * Quaternion.Euler(0f, Mathf.Sin(t * 0.4f + ph) * 35f, 0f); });
             }
             return shell;
@@ -365,18 +364,18 @@ namespace Ixmero
             var shell = Place("buildings/hospital", W * (1.3f + cls * 0.1f), 0f, 0f, 0f, parent, 1f);
             var b = Find(shell.transform, "Beacons");
             // the emergency beacons blink
-            if (b != null) _anim.Add((t, dt) => { if (b != null) b.gameObject.SetActive((Mathf.Repeat(t, 1.2f) < 0.8f)); });
+            if (b != null) _anim.Add((t, dt) => { if (b != null) b.gameObject.SetActive(Mathf.Repeat(t, 1.2f) < 0.8f); });
             return shell;
         }
         GameObject TvStudio(float W, int cls, Transform parent)
         {
             var shell = Place("buildings/tv-studio", W * (1.3f + cls * 0.1f), 0f, 0f, 0f, parent, 1f);
-            foreach (var i in new[] { "Dish1", "Dish2" })
+            foreach (var key in new[] { "Dish1", "Dish2" })
             {
-                var d = Find(shell.transform, i);
+                var d = Find(shell.transform, key);
                 if (d == null) continue;
                 var rest = d.localRotation;
-                float ph = i == "Dish1" ? 0f : 1.7f;
+                float ph = key == "Dish1" ? 0f : 1.7f;
                 _anim.Add((t, dt) => { if (d != null) d.localRotation = rest * Quaternion.Euler(0f, Mathf.Sin(t * 0.3f + ph) * 30f, 0f); });
             }
             return shell;
