@@ -64,7 +64,7 @@ namespace Ixmero
             view.anchorMin = Vector2.zero; view.anchorMax = Vector2.one;
             // The top 128 units stay free for the title (down to 76) and the state line (down to
             // 114).
-            view.offsetMin = new Vector2(InD, InD); view.offsetMax = new Vector2(-InD, -128);
+            view.offsetMin = new Vector2(18f, 18f); view.offsetMax = new Vector2(-18f, -128);
             var content = new GameObject("Content",
                 typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup), typeof(UnityEngine.UI.ContentSizeFitter)).GetComponent<RectTransform>();
             content.SetParent(view, false);
@@ -74,7 +74,7 @@ namespace Ixmero
             content.pivot = new Vector2(0.5f, 1);
             content.offsetMin = content.offsetMax = Vector2.zero;
             var lay = content.GetComponent<UnityEngine.UI.VerticalLayoutGroup>();
-            lay.spacing = Step; lay.padding = new RectOffset(4, 4, 4, 12);
+            lay.spacing = 14f; lay.padding = new RectOffset(4, 4, 4, 12);
             // Bubbles take the full width but only their own preferred height.
             lay.childControlWidth = lay.childControlHeight = true; lay.childForceExpandWidth = true; lay.childForceExpandHeight = false;
             content.GetComponent<UnityEngine.UI.ContentSizeFitter>().verticalFit = UnityEngine.UI.ContentSizeFitter.FitMode.PreferredSize;

@@ -238,7 +238,7 @@ namespace Ixmero {
         }
 
         // k<1 — ближе, k>1 — дальше. В обзоре даль шире: глянуть на весь квартал целиком
-        void Zoom(float k) { _wantDist = Mathf.Clamp(_wantDist * k, _overview ? Layer : 7f, _overview ? MaxDist : 32f); }
+        void Zoom(float k) { _wantDist = Mathf.Clamp(_wantDist * k, _overview ? 30f : 7f, _overview ? MaxDist : 32f); }
 
         float PitchMin { get { return _overview ? -15f : 6f; } }
         float PitchMax { get { return _overview ? 80f : 62f; } }
@@ -278,7 +278,7 @@ namespace Ixmero {
         void Click(Vector2 screen) {
             var ray = _cam.ScreenPointToRay(screen);
             // Only colliders on layer 30 are picked, up to 3000 units away.
-            if (Physics.Raycast(ray, out var hit, 3000, 1 << 30)) {
+            if (Physics.Raycast(ray, out var hit, 3000, 1 << Layer)) {
                 if (_inside && ClickInside(hit)) return;
                 if (!_inside && _pick.TryGetValue(hit.collider, out int idx)) { GoTo(idx); return; }
             }

@@ -132,7 +132,7 @@ namespace Ixmero
             Mk(CityGeo.Torus(0.3f, 0.035f, 32, 6), Glow(Color.white, 2.5f), _in, ed + new Vector3(0, 1.5f, 0f), null, null, false);
             Block(ed + new Vector3(0, 0.5f, 0), new Vector3(0.6f, 1, 0.6f));
             // диван и низкий столик перед ним
-            var chair = new Vector3(0f, 0f, TRx);
+            var chair = new Vector3(0f, 0f, 3.6f);
             Box(new Vector3(3.2f, 0.45f, 0.9f), Mat(H(0x8C5A9E), 0.2f), _in, chair + new Vector3(0, 0.25f, 0.5f));
             Box(new Vector3(3.2f, 0.7f, 0.25f), Mat(H(0x8C5A9E), 0.2f), _in, chair + new Vector3(0, 0.6f, 0.9f));
             Box(new Vector3(1.4f, 0.4f, 0.7f), Mat(H(0xF3EEF7), 0.5f), _in, chair + new Vector3(0, 0.2f, -0.6f)); // столик

@@ -198,7 +198,7 @@ namespace Ixmero
             if (desk)   // a desk sized for a person
             {
                 var dc = p + f * 1.0f;
-                Box(new Vector3(TRz, 0.06f, 0.9f), Mat(H(0xF7F4EE), 0.5f), _in, dc + new Vector3(0, 0.78f, 0), new Vector3(0, yaw, 0));
+                Box(new Vector3(1.7f, 0.06f, 0.9f), Mat(H(0xF7F4EE), 0.5f), _in, dc + new Vector3(0, 0.78f, 0), new Vector3(0, yaw, 0));
                 Box(new Vector3(1.6f, 0.74f, 0.06f), Mat(H(0x2F3A4C), 0.3f), _in, dc + f * 0.4f + new Vector3(0, 0.38f, 0), new Vector3(0, yaw, 0));
                 Box(new Vector3(0.9f, 0.5f, 0.04f),
                     missing ? Mat(H(0x3A4352), 0.4f) : Glow(busy ? blue : H(0xC9B6D8), busy ? 1.8f : 0.45f),
@@ -225,7 +225,7 @@ namespace Ixmero
                     float k = 1f / t.localScale.x;     // keep props a constant size under the parent scale
                     Ball(0.14f * k, Glow(Warm, 3.5f), t, new Vector3(0f, 2.05f * k, 0), false);
                 }
-                if (busy) Packet(src, p + Vector3.up * 1.6f, Layer + i);   // pushed out to the team
+                if (busy) Packet(src, p + Vector3.up * 1.6f, 30 + i);   // pushed out to the team
             }
             var (state, sc) = RoleState(r.state);
             // An empty chair has no head to clear, so its label sits lower. While working, the
@@ -415,8 +415,8 @@ namespace Ixmero
                     Box(new Vector3(.55f, .55f, .07f), Mat(H(0x8C5A9E), 0.3f), _in, s + new Vector3(0, 0.75f, 0.25f));
                 }
             // the seat rows block the way
-            Block(new Vector3(-3.3f, 0f, 4.7f) + new Vector3(0, 0.5f, 0), new Vector3(TRx, 1, 2.4f), 0f, 1);
-            Block(new Vector3(3.3f, 0f, 4.7f) + new Vector3(0, 0.5f, 0), new Vector3(TRx, 1, 2.4f), 0f, 1);
+            Block(new Vector3(-3.3f, 0f, 4.7f) + new Vector3(0, 0.5f, 0), new Vector3(3.6f, 1, 2.4f), 0f, 1);
+            Block(new Vector3(3.3f, 0f, 4.7f) + new Vector3(0, 0.5f, 0), new Vector3(3.6f, 1, 2.4f), 0f, 1);
             var sig = Box(new Vector3(3.2f, .7f, .12f), Mat(H(0x5A2A33), 0.3f), _in, new Vector3(0, 4.95f, -8.7f), null, false);
             _liveSign = sig.GetComponent<Renderer>();
             // The sign's front is at -8.64, so the text stands 2 cm in front of it.
