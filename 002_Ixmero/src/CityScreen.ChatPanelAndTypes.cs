@@ -59,25 +59,25 @@ namespace Ixmero
 
             // The nearly transparent image gives the viewport a raycast target. Drags and wheel
             // scrolling over empty space then still reach the ScrollRect.
-            var view = new GameObject("View", typeof(RectTransform), typeof(RectMask2D), typeof(UnityEngine.UI.Image)).GetComponent<RectTransform>();
-            view.SetParent(page, false); view.GetComponent<UnityEngine.UI.Image>().color = new Color(0, 0, 0, .01f);
+            var view = new GameObject("View", typeof(RectTransform), typeof(RectMask2D), typeof(Image)).GetComponent<RectTransform>();
+            view.SetParent(page, false); view.GetComponent<Image>().color = new Color(0, 0, 0, .01f);
             view.anchorMin = Vector2.zero; view.anchorMax = Vector2.one;
             // The top 128 units stay free for the title (down to 76) and the state line (down to
             // 114).
             view.offsetMin = new Vector2(18f, 18f); view.offsetMax = new Vector2(-18f, -128);
             var content = new GameObject("Content",
-                typeof(RectTransform), typeof(UnityEngine.UI.VerticalLayoutGroup), typeof(UnityEngine.UI.ContentSizeFitter)).GetComponent<RectTransform>();
+                typeof(RectTransform), typeof(VerticalLayoutGroup), typeof(ContentSizeFitter)).GetComponent<RectTransform>();
             content.SetParent(view, false);
             // With top anchors and a top pivot, the content grows downward as the
             // ContentSizeFitter sets its height to the bubbles' preferred total.
             content.anchorMin = new Vector2(0, 1); content.anchorMax = new Vector2(1, 1);
             content.pivot = new Vector2(0.5f, 1);
             content.offsetMin = content.offsetMax = Vector2.zero;
-            var lay = content.GetComponent<UnityEngine.UI.VerticalLayoutGroup>();
+            var lay = content.GetComponent<VerticalLayoutGroup>();
             lay.spacing = 14f; lay.padding = new RectOffset(4, 4, 4, 12);
             // Bubbles take the full width but only their own preferred height.
             lay.childControlWidth = lay.childControlHeight = true; lay.childForceExpandWidth = true; lay.childForceExpandHeight = false;
-            content.GetComponent<UnityEngine.UI.ContentSizeFitter>().verticalFit = UnityEngine.UI.ContentSizeFitter.FitMode.PreferredSize;
+            content.GetComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
 
             // ЧАТ — это только разговор: без кодов, заголовков и служебных записей.
             if (chat.Length == 0) Bubble(content, null, "Пока тихо: команда ещё не получала задачу.");
@@ -100,11 +100,11 @@ namespace Ixmero
             // silent colour.
             bool left = m != null && (m.who ?? "").StartsWith("Ixmero");
             bool refuse = m != null && m.kind == "silent";
-            var bg = new GameObject("Msg", typeof(RectTransform), typeof(UnityEngine.UI.Image), typeof(UnityEngine.UI.VerticalLayoutGroup)).GetComponent<RectTransform>();
+            var bg = new GameObject("Msg", typeof(RectTransform), typeof(Image), typeof(VerticalLayoutGroup)).GetComponent<RectTransform>();
             bg.SetParent(parent, false);
-            bg.GetComponent<UnityEngine.UI.Image>().color = left ? new Color(0.09f, 0.27f, 0.34f, 1f)
+            bg.GetComponent<Image>().color = left ? new Color(0.09f, 0.27f, 0.34f, 1f)
                 : refuse ? new Color(0.25f, 0.12f, 0.12f, 1f) : new Color(0.13f, 0.16f, 0.21f, 1f);
-            var v = bg.GetComponent<UnityEngine.UI.VerticalLayoutGroup>();
+            var v = bg.GetComponent<VerticalLayoutGroup>();
             v.padding = new RectOffset(22, 22, 14, 16); v.spacing = 6;
             v.childControlWidth = v.childControlHeight = true; v.childForceExpandWidth = true; v.childForceExpandHeight = false;
             // Placeholder bubbles (m null) get no header line.
@@ -125,7 +125,7 @@ namespace Ixmero
             {
                 // This strips a leading verdict word and the colons, dots and spaces after it:
                 // "REJECT: too broad" becomes "too broad". The \b leaves "ACCEPTED ..." intact.
-                txt = System.Text.RegularExpressions.Regex.Replace(txt, @"^\s*(ACCEPT|REJECT)\b[:.\s]*", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                txt = Regex.Replace(txt, @"^\s*(ACCEPT|REJECT)\b[:.\s]*", "", RegexOptions.IgnoreCase);
             }
             // A review consisting only of "ACCEPT." ends up empty and gets a stock line. Any
             // verdict other than "accept" reads as against.
@@ -148,7 +148,7 @@ namespace Ixmero
         bool _doorArmed = true;
         string _inKind = "office";
         readonly List<NavMeshBuildSource> _navInSrc = new List<NavMeshBuildSource>();
-        readonly List<System.Action<float, float>> _inAnim = new List<System.Action<float, float>>();
+        readonly List<Action<float, float>> _inAnim = new List<Action<float, float>>();
         readonly List<(RectTransform rt, Vector3 pos)> _inLabels = new List<(RectTransform, Vector3)>();
         readonly List<Spot> _spots = new List<Spot>();
         readonly Dictionary<Collider, Vector3> _inPick = new Dictionary<Collider, Vector3>();
@@ -165,7 +165,7 @@ namespace Ixmero
         float _viewR = 42f;
         readonly List<Label> _labels = new List<Label>();
         int _justBuilt = -1;
-        readonly List<System.Action<float, float>> _anim = new List<System.Action<float, float>>();
+        readonly List<Action<float, float>> _anim = new List<Action<float, float>>();
         readonly List<Walker> _walkers = new List<Walker>();
         readonly List<Idler> _idlers = new List<Idler>();
         readonly Dictionary<Collider, int> _pick = new Dictionary<Collider, int>();
@@ -281,7 +281,7 @@ namespace Ixmero
         {
             public Vector3 pos;
             public float r;
-            public System.Func<(string who, List<string> drop)> card;
+            public Func<(string who, List<string> drop)> card;
             public bool chat;
         }
 
@@ -307,19 +307,19 @@ namespace Ixmero
             public Office o;
             public Vector3 pos;
             public RectTransform dots;
-            public UnityEngine.UI.Text text;
+            public Text text;
         }
         class Walker
         {
             public Transform r;
-            public UnityEngine.Animation an;
+            public Animation an;
             public Vector3 a, b;
             public float t, dir, speed, pause, ph;
         }
         class Idler
         {
             public Transform r;
-            public UnityEngine.Animation an;
+            public Animation an;
             public float ph;
             public bool wait;
         }

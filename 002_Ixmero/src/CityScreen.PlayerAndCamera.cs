@@ -145,8 +145,7 @@ namespace Ixmero {
                 _lookId = None; // второй палец — уже не обзор, а щипок
             } else _pinch = 0;
 
-            foreach (var p0 in _ptrs) {
-                var p = p0;
+            foreach (var p in _ptrs) {
                 if (p.began && !OverUi(p.pos)) {
                     // Нажатие в зоне джойстика — джойстик, иначе — взгляд
                     if (!_overview && _stickId == None && p.id != -2 && InStickZone(p.pos, p.mouse)) {

@@ -92,7 +92,7 @@ public partial class CityScreen : MonoBehaviour {
     _anim.Add((t,dt)=>{if(t0<0)t0=t;
       // Ease-out cubic over 2.6 s from 0.02 to full height. At u=0.5 the scale is
       // 0.02+0.98*0.875≈0.878.
-      float u=Mathf.Min(1,(t-t0)/2.6f);rise.localScale=new Vector3(1,0.02f+(0.98f)*(1-Mathf.Pow(1-u,3)),1);
+      float u=Mathf.Min(1,(t-t0)/2.6f);rise.localScale=new Vector3(1,0.02f+0.98f*(1-Mathf.Pow(1-u,3)),1);
       // Hides the worker 5 s after the rise starts. The null check covers a worker destroyed
       // earlier.
       if(t-t0>5&&w.t!=null)w.t.gameObject.SetActive(false);});
@@ -131,7 +131,7 @@ public partial class CityScreen : MonoBehaviour {
       }
       if(bad)continue;
       string trunk=Trees[_rng.Next(0,Trees.Length)];
-      Plant(trunk,((trunk.Contains("Pine")?6.5f:5.6f))*(0.75f+Rnd()*0.5f),x,z,Rnd()*6f,g);
+      Plant(trunk,(trunk.Contains("Pine")?6.5f:5.6f)*(0.75f+Rnd()*0.5f),x,z,Rnd()*6f,g);
       Bed(g,x+0.4f,z,2.1f+Rnd()*0.5f,count);
       // Marks the trunk footprint so agents path around the tree.
       NavBlock(g,new Vector3(x,1.5f,z),new Vector3(0.9f,3f,0.9f),0);

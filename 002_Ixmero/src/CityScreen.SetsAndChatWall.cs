@@ -12,7 +12,7 @@ namespace Ixmero
     /// Процедурный интерьер студии: помещения с мебелью и оборудованием,
     /// точки, где встают герои, и щиток с живым чатом команды.
     /// </summary>
-    public partial class CityScreen : UnityEngine.MonoBehaviour
+    public partial class CityScreen : MonoBehaviour
     {
         // ------------------------------------------------------------------
         // Библиотека: стеллажи с книгами, стойка с огоньками,
@@ -258,10 +258,10 @@ namespace Ixmero
             // planning takes precedence over plan_state. Any plan_state other than the three
             // listed reads as no plan yet.
             string s = v.planning ? "идёт обсуждение"
-                : v.plan_state == "accepted" ? $"план принят всеми"
-                : v.plan_state == "rejected" ? $"согласия нет — решать тебе"
-                : v.plan_state == "unchecked" ? $"план не проверен"
-                : $"плана ещё нет";
+                : v.plan_state == "accepted" ? "план принят всеми"
+                : v.plan_state == "rejected" ? "согласия нет — решать тебе"
+                : v.plan_state == "unchecked" ? "план не проверен"
+                : "плана ещё нет";
             // The brief form drops the round count, and the wall uses it.
             return rounds > 0 && !brief ? $"{s} · кругов проверки: {rounds}" : s;
         }

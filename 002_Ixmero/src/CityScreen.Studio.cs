@@ -287,7 +287,7 @@ namespace Ixmero
                 var l = new List<string> { "<b>сейчас:</b> " + (string.IsNullOrEmpty(b?.now) ? "тихо" : b.now) };
                 // The card lists the whole log, while the board shows only five lines.
                 foreach (var m in b?.log ?? new string[0]) l.Add(Short(m, 86));
-                if ((b?.log == null || b.log.Length == 0)) l.Add("Журнал пуст");
+                if (b?.log == null || b.log.Length == 0) l.Add("Журнал пуст");
                 return ("Журнал студии", l);
             });
         }
