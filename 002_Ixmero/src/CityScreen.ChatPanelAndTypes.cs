@@ -281,7 +281,7 @@ namespace Ixmero
         {
             public Vector3 pos;
             public float r;
-            public Func<(string who, List<string> drop)> card;
+            public Func<(string title, List<string> lines)> card;
             public bool chat;
         }
 

@@ -18,7 +18,7 @@ namespace Ixmero
         // Библиотека: стеллажи с книгами, стойка с огоньками,
         // будка озвучки (голос), пульт (музыка)
         // ------------------------------------------------------------------
-        void LibrarySet(Dictionary<string, (Vector3 at, float yaw, bool seats)> spots)
+        void LibrarySet(Dictionary<string, (Vector3 p, float yaw, bool desk)> spots)
         {
             var shelf = Mat(H(0x6B5A7A), 0.3f);
             var wood = Mat(H(0x2B2F38), 0.6f, 0.4f);
@@ -106,7 +106,7 @@ namespace Ixmero
         // ------------------------------------------------------------------
         // Видео: экраны шортсов и монтажа, кольцевая лампа с телефоном, диван
         // ------------------------------------------------------------------
-        void VideoSet(Dictionary<string, (Vector3 at, float yaw, bool seats)> spots)
+        void VideoSet(Dictionary<string, (Vector3 p, float yaw, bool desk)> spots)
         {
             var video = KindColor["media"];
             // вертикальный экран шортсов
@@ -143,7 +143,7 @@ namespace Ixmero
         // Кино: хромакей с прожекторами, рельсы с тележкой-камерой,
         // режиссёрский стул, доска раскадровки, приставной столик
         // ------------------------------------------------------------------
-        void FilmSet(Dictionary<string, (Vector3 at, float yaw, bool seats)> spots)
+        void FilmSet(Dictionary<string, (Vector3 p, float yaw, bool desk)> spots)
         {
             var Floor = Mat(H(0x35C46A), 0.15f);                 // хромакей: задник и пол
             var room = new Vector3(-4.4f, 0, -5.6f);
