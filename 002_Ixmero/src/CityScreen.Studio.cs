@@ -194,14 +194,14 @@ namespace Ixmero
         {
             Vector3 f = Quaternion.Euler(0, yaw, 0) * Vector3.forward;
             bool missing = r.state == "missing", busy = r.state == "working", failed = r.state == "failed";
-            Color blue = KindColor["media"];
+            Color pink = KindColor["media"];
             if (desk)   // a desk sized for a person
             {
                 var dc = p + f * 1.0f;
                 Box(new Vector3(1.7f, 0.06f, 0.9f), Mat(H(0xF7F4EE), 0.5f), _in, dc + new Vector3(0, 0.78f, 0), new Vector3(0, yaw, 0));
                 Box(new Vector3(1.6f, 0.74f, 0.06f), Mat(H(0x2F3A4C), 0.3f), _in, dc + f * 0.4f + new Vector3(0, 0.38f, 0), new Vector3(0, yaw, 0));
                 Box(new Vector3(0.9f, 0.5f, 0.04f),
-                    missing ? Mat(H(0x3A4352), 0.4f) : Glow(busy ? blue : H(0xC9B6D8), busy ? 1.8f : 0.45f),
+                    missing ? Mat(H(0x3A4352), 0.4f) : Glow(busy ? pink : H(0xC9B6D8), busy ? 1.8f : 0.45f),
                     _in, dc + f * 0.25f + new Vector3(0, 1.12f, 0), new Vector3(-10, yaw + 180, 0), false);
                 Block(dc + new Vector3(0f, 0.5f, 0), new Vector3(1.8f, 1f, 1f), yaw, 1);
             }
@@ -229,8 +229,8 @@ namespace Ixmero
             }
             var (state, sc) = RoleState(r.state);
             // An empty chair has no head to clear, so its label sits lower. While working, the
-            // label turns blue instead of the server colour.
-            InLabel(p + Vector3.up * (missing ? 1.5f : 2.4f), r.title, state, busy ? blue : sc);
+            // label turns pink instead of the server colour.
+            InLabel(p + Vector3.up * (missing ? 1.5f : 2.4f), r.title, state, busy ? pink : sc);
             AddPick(p, 0.8f);
             AddSpot(p, 1.4f, () =>
             {
@@ -247,9 +247,9 @@ namespace Ixmero
         void StudioBoard(AgentClient.CityFloor f)
         {
             float zz = -8.75f;
-            Color blue = KindColor["media"];
+            Color pink = KindColor["media"];
             // the glowing rim, and behind it a dark face the colour can actually read against
-            Box(new Vector3(11.4f, 3.7f, 0.14f), Glow(blue, 1.3f), _in, new Vector3(0, 2.65f, zz), null, false);
+            Box(new Vector3(11.4f, 3.7f, 0.14f), Glow(pink, 1.3f), _in, new Vector3(0, 2.65f, zz), null, false);
             // The face is 0.4 narrower and 0.3 lower than the rim, leaving a 0.2 and 0.15 glowing
             // margin. Its front surface is at zz+0.10.
             Box(new Vector3(11f, 3.4f, 0.16f), Mat(H(0x1D1626), 0.6f), _in, new Vector3(0, 2.65f, zz + 0.02f), null, false);
@@ -341,13 +341,13 @@ namespace Ixmero
         void Elevator()
         {
             var lp = Lift + new Vector3(0, 0, 0.25f);
-            Color blue = KindColor["media"];
+            Color pink = KindColor["media"];
             // the frame and its two door leaves
             Box(new Vector3(2.4f, 3.2f, 0.2f), Mat(H(0x2F3A4C), 0.4f), _in, lp + new Vector3(0, 1.6f, 0), null);
             // Each leaf is 0.95 wide, centred at ±0.49, leaving a 2 cm gap between them.
             Box(new Vector3(0.95f, 2.6f, 0.06f), Mat(H(0xC9CFD8), 0.8f, 0.6f), _in, lp + new Vector3(-0.49f, 1.3f, 0.12f), null);
             Box(new Vector3(0.95f, 2.6f, 0.06f), Mat(H(0xC9CFD8), 0.8f, 0.6f), _in, lp + new Vector3(0.49f, 1.3f, 0.12f), null);
-            Box(new Vector3(2.4f, 0.08f, 0.22f), Glow(blue, 2f), _in, lp + new Vector3(0, 3, 0.04f), null, false);  // door up-light
+            Box(new Vector3(2.4f, 0.08f, 0.22f), Glow(pink, 2f), _in, lp + new Vector3(0, 3, 0.04f), null, false);  // door up-light
             // the floor it is on, above the door
             var lno = WorldCanvas("LiftNo", lp + new Vector3(0, 2.8f, 0.14f), new Vector2(120, 40));
             var no = ChatUI.Text(lno, "N", _font, 32, TextAnchor.MiddleCenter);
@@ -365,14 +365,14 @@ namespace Ixmero
         /// </summary>
         void LiveSet(Dictionary<string, (Vector3 p, float yaw, bool desk)> spots, List<AgentClient.CityRoom> rooms)
         {
-            Color blue = KindColor["media"];
+            Color pink = KindColor["media"];
             // a round dais with a glowing rim
             var podium = new Vector3(0f, 0f, -3.6f);
             Mk(CityGeo.Cyl(3.0f, 3.1f, 0.3f, 48, false, false), Mat(H(0x2A2333), 0.5f), _in, podium + new Vector3(0, 0.15f, 0));
-            Mk(CityGeo.Torus(3.05f, 0.05f, 64, 8, true), Glow(blue, 2.2f), _in, podium + new Vector3(0, 0.3f, 0), null, null, false);
+            Mk(CityGeo.Torus(3.05f, 0.05f, 64, 8, true), Glow(pink, 2.2f), _in, podium + new Vector3(0, 0.3f, 0), null, null, false);
             // the host's desk, with a laptop on it
             Box(new Vector3(2.6f, 0.9f, 0.7f), Mat(H(0xF3EEF7), 0.5f), _in, podium + new Vector3(0f, 0.75f, 0.8f));
-            Box(new Vector3(2.64f, 0.06f, 0.74f), Glow(blue, 1.4f), _in, podium + new Vector3(0f, 1.2f, 0.8f), null, false);
+            Box(new Vector3(2.64f, 0.06f, 0.74f), Glow(pink, 1.4f), _in, podium + new Vector3(0f, 1.2f, 0.8f), null, false);
             Box(new Vector3(0.05f, 0.04f, 0.3f), Mat(Dark, 0.4f), _in, podium + new Vector3(0.4f, 1.25f, 0.8f)); // a laptop
             Block(podium + new Vector3(0f, 0.5f, 0f), new Vector3(5.6f, 1f, 5.2f), 0f, 1);
             // The dais has its own desk, so desk is false and Station adds no second one.
