@@ -48,25 +48,25 @@ namespace Ixmero
                 Block(origin + new Vector3(0, 1, 0), new Vector3(5.8f, 2, 0.9f));
             }
             // --- стойка с огоньками
-            var plant = new Vector3(-4.2f, 0, 3.2f);
-            Box(new Vector3(1.4f, 2.2f, 0.9f), Mat(H(0x1F2430), 0.5f), _in, plant + new Vector3(0, 1.1f, 0));
+            var rack = new Vector3(-4.2f, 0, 3.2f);
+            Box(new Vector3(1.4f, 2.2f, 0.9f), Mat(H(0x1F2430), 0.5f), _in, rack + new Vector3(0, 1.1f, 0));
             for (int i = 0; i < 8; ++i)
             {
                 // Eight strips run from y 0.35 to 2.03 at z 0.46, just past the rack's front face
                 // at 0.45.
-                var leaf = Box(new Vector3(1.1f, 0.04f, 0.02f), Glow(H(0x46E0FF), 2), _in,
-                    plant + new Vector3(0, 0.35f + i * 0.24f, 0.46f), null, false).GetComponent<Renderer>();
+                var strip = Box(new Vector3(1.1f, 0.04f, 0.02f), Glow(H(0x46E0FF), 2), _in,
+                    rack + new Vector3(0, 0.35f + i * 0.24f, 0.46f), null, false).GetComponent<Renderer>();
                 // The lit material is cached before any swap, because after the first off frame
                 // sharedMaterial no longer holds it.
-                var on = leaf.sharedMaterial;                    // огоньки мигают вразнобой
+                var on = strip.sharedMaterial;                   // огоньки мигают вразнобой
                 var off = Mat(H(0x2A3340), 0.3f);
                 float ph = i * 0.37f;
                 // Each strip is lit for 70% of a cycle of about 1.11 s (1/0.9), offset by 0.37 per
                 // index. The null check relies on Unity's == treating a destroyed renderer as
                 // null.
-                _inAnim.Add((t, dt) => { if (leaf != null) leaf.sharedMaterial = Mathf.Repeat(t * 0.9f + ph, 1f) < 0.7f ? on : off; });
+                _inAnim.Add((t, dt) => { if (strip != null) strip.sharedMaterial = Mathf.Repeat(t * 0.9f + ph, 1f) < 0.7f ? on : off; });
             }
-            Block(plant + new Vector3(0, 1, 0), new Vector3(1.5f, 2, 1));
+            Block(rack + new Vector3(0, 1, 0), new Vector3(1.5f, 2, 1));
             // --- будка озвучки: стеклянные стены, панели на задней стене, микрофон на стойке
             var booth = new Vector3(4.6f, 0, -3.8f);
             Box(new Vector3(3.6f, 0.08f, 2.8f), Mat(H(0x2A2333), 0.3f), _in, booth + new Vector3(0, 0.04f, 0));     // пол
@@ -125,18 +125,18 @@ namespace Ixmero
             spots["shorts"] = (shorts + new Vector3(0, 0, 3.2f), 180f, true);
             spots["editor"] = (edit + new Vector3(0, 0, 3.2f), 180f, true);
             // --- кольцевая лампа на стойке, в центре — телефон ---
-            var ed = shorts + new Vector3(1.6f, 0, 1.4f);
-            Mk(CityGeo.Cyl(0.02f, 0.02f, 1.4f, 6), Mat(Dark, 0.4f), _in, ed + new Vector3(0, 0.7f, 0f));
+            var ring = shorts + new Vector3(1.6f, 0, 1.4f);
+            Mk(CityGeo.Cyl(0.02f, 0.02f, 1.4f, 6), Mat(Dark, 0.4f), _in, ring + new Vector3(0, 0.7f, 0f));
             // The phone shares the ring's 1.5 height, so it sits in its center.
-            Box(new Vector3(0.1f, 0.2f, 0.02f), Mat(H(0x22262E), 0.6f), _in, ed + new Vector3(0, 1.5f, 0f));
-            Mk(CityGeo.Torus(0.3f, 0.035f, 32, 6), Glow(Color.white, 2.5f), _in, ed + new Vector3(0, 1.5f, 0f), null, null, false);
-            Block(ed + new Vector3(0, 0.5f, 0), new Vector3(0.6f, 1, 0.6f));
+            Box(new Vector3(0.1f, 0.2f, 0.02f), Mat(H(0x22262E), 0.6f), _in, ring + new Vector3(0, 1.5f, 0f));
+            Mk(CityGeo.Torus(0.3f, 0.035f, 32, 6), Glow(Color.white, 2.5f), _in, ring + new Vector3(0, 1.5f, 0f), null, null, false);
+            Block(ring + new Vector3(0, 0.5f, 0), new Vector3(0.6f, 1, 0.6f));
             // диван и низкий столик перед ним
-            var chair = new Vector3(0f, 0f, 3.6f);
-            Box(new Vector3(3.2f, 0.45f, 0.9f), Mat(H(0x8C5A9E), 0.2f), _in, chair + new Vector3(0, 0.25f, 0.5f));
-            Box(new Vector3(3.2f, 0.7f, 0.25f), Mat(H(0x8C5A9E), 0.2f), _in, chair + new Vector3(0, 0.6f, 0.9f));
-            Box(new Vector3(1.4f, 0.4f, 0.7f), Mat(H(0xF3EEF7), 0.5f), _in, chair + new Vector3(0, 0.2f, -0.6f)); // столик
-            Block(chair + new Vector3(0, 0.5f, 0.2f), new Vector3(3.3f, 1, 2.2f));
+            var sofa = new Vector3(0f, 0f, 3.6f);
+            Box(new Vector3(3.2f, 0.45f, 0.9f), Mat(H(0x8C5A9E), 0.2f), _in, sofa + new Vector3(0, 0.25f, 0.5f));
+            Box(new Vector3(3.2f, 0.7f, 0.25f), Mat(H(0x8C5A9E), 0.2f), _in, sofa + new Vector3(0, 0.6f, 0.9f));
+            Box(new Vector3(1.4f, 0.4f, 0.7f), Mat(H(0xF3EEF7), 0.5f), _in, sofa + new Vector3(0, 0.2f, -0.6f)); // столик
+            Block(sofa + new Vector3(0, 0.5f, 0.2f), new Vector3(3.3f, 1, 2.2f));
         }
 
         // ------------------------------------------------------------------
@@ -145,11 +145,11 @@ namespace Ixmero
         // ------------------------------------------------------------------
         void FilmSet(Dictionary<string, (Vector3 p, float yaw, bool desk)> spots)
         {
-            var Floor = Mat(H(0x35C46A), 0.15f);                 // хромакей: задник и пол
+            var chroma = Mat(H(0x35C46A), 0.15f);                // хромакей: задник и пол
             var room = new Vector3(-4.4f, 0, -5.6f);
-            Box(new Vector3(5.4f, 3.2f, 0.12f), Floor, _in, room + new Vector3(0, 1.6f, 0));
+            Box(new Vector3(5.4f, 3.2f, 0.12f), chroma, _in, room + new Vector3(0, 1.6f, 0));
             // The green floor runs 2.6 forward from the backdrop, centered at +1.3.
-            Box(new Vector3(5.4f, 0.02f, 2.6f), Floor, _in, room + new Vector3(0, 0.04f, 1.3f), null, false);
+            Box(new Vector3(5.4f, 0.02f, 2.6f), chroma, _in, room + new Vector3(0, 0.04f, 1.3f), null, false);
             Block(room + new Vector3(0, 1, 0), new Vector3(5.5f, 2, 0.4f));
             // --- два прожектора, развёрнуты к заднику ---
             foreach (float lx in new float[] { -7.4f, -1.4f })
@@ -181,12 +181,12 @@ namespace Ixmero
             // spot.
             Block(rail + new Vector3(0, 0.5f, 0), new Vector3(6.4f, 1, 1.1f));
             // --- режиссёрский стул ---
-            var desk2 = new Vector3(-1.2f, 0, 2.2f);
-            Box(new Vector3(0.6f, 0.06f, 0.5f), Mat(H(0x2B2B2B), 0.3f), _in, desk2 + new Vector3(0, 0.75f, 0));
-            Box(new Vector3(0.6f, 0.45f, 0.04f), Mat(H(0x2B2B2B), 0.3f), _in, desk2 + new Vector3(0, 1.05f, 0.25f));
+            var chair = new Vector3(-1.2f, 0, 2.2f);
+            Box(new Vector3(0.6f, 0.06f, 0.5f), Mat(H(0x2B2B2B), 0.3f), _in, chair + new Vector3(0, 0.75f, 0));
+            Box(new Vector3(0.6f, 0.45f, 0.04f), Mat(H(0x2B2B2B), 0.3f), _in, chair + new Vector3(0, 1.05f, 0.25f));
             foreach (float ex in new float[] { -0.28f, 0.28f })
-                Box(new Vector3(0.04f, 0.75f, 0.5f), Mat(H(0xC29468), 0.3f), _in, desk2 + new Vector3(ex, 0.38f, 0));
-            Block(desk2 + new Vector3(0, 0.5f, 0), new Vector3(0.8f, 1, 0.8f));
+                Box(new Vector3(0.04f, 0.75f, 0.5f), Mat(H(0xC29468), 0.3f), _in, chair + new Vector3(ex, 0.38f, 0));
+            Block(chair + new Vector3(0, 0.5f, 0), new Vector3(0.8f, 1, 0.8f));
             // --- доска раскадровки с цветными карточками ---
             var board = new Vector3(4.4f, 0, -5.6f);
             Box(new Vector3(4.6f, 2.4f, 0.1f), Mat(H(0xF7F4EE), 0.3f), _in, board + new Vector3(0, 1.7f, 0));
@@ -202,7 +202,7 @@ namespace Ixmero
             Box(new Vector3(1.2f, 0.75f, 0.8f), Mat(H(0xF3EEF7), 0.4f), _in, side + new Vector3(0, 0.38f, 0));
             Box(new Vector3(0.34f, 0.26f, 0.03f), Mat(H(0x1B1B1B), 0.3f), _in, side + new Vector3(0, 0.9f, 0), euler: new Vector3(-60, 20, 0));
             Block(side + new Vector3(0, 0.5f, 0), new Vector3(1.3f, 1, 0.9f));
-            spots["film_director"] = (desk2 + new Vector3(0.9f, 0, 0), 200f, false); // рядом с режиссёрским стулом
+            spots["film_director"] = (chair + new Vector3(0.9f, 0, 0), 200f, false); // рядом с режиссёрским стулом
         }
 
         // ------------------------------------------------------------------
@@ -233,11 +233,11 @@ namespace Ixmero
         {
             // The card count is 0 when _ov or its cards are null, which drops the count from the
             // answer tag.
-            int max = _ov?.cards?.Length ?? 0;
+            int cards = _ov?.cards?.Length ?? 0;
             switch (m.kind)
             {
                 case "start": return "задача команде";
-                case "answer": return max > 0 ? $"прочёл склад ({max}) · свой план" : "свой план";
+                case "answer": return cards > 0 ? $"прочёл склад ({cards}) · свой план" : "свой план";
                 case "merge": return "свёл общий план";
                 // Any verdict other than "accept", null included, reads as against. The wall lines
                 // follow the same rule.
