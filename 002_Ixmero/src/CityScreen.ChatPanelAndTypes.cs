@@ -49,13 +49,13 @@ namespace Ixmero
             var state = ChatUI.Text(page, "State", _font, 26, TextAnchor.UpperLeft, H(0x9FD8FF));
             Place(state.rectTransform, 30, 80, 740, 34);
             state.text = ChatStatus(false);
-            var x = ChatUI.Panel(page, "Close", new Vector2(1, 1), new Vector2(1, 1), new Vector2(84, 84), new Vector2(-56, -56), new Color(1, 1, 1, .08f));
+            var close = ChatUI.Panel(page, "Close", new Vector2(1, 1), new Vector2(1, 1), new Vector2(84, 84), new Vector2(-56, -56), new Color(1, 1, 1, .08f));
             // _chatHidden is set first and keepHidden is passed, so CloseChat does not undo the
             // close.
-            x.gameObject.AddComponent<Button>().onClick.AddListener(() => { _chatHidden = true; CloseChat(true); });
-            var xx = ChatUI.Text(x, "X", _font, 44, TextAnchor.MiddleCenter, Color.white);
-            Stretch(xx.rectTransform);
-            xx.text = "×";
+            close.gameObject.AddComponent<Button>().onClick.AddListener(() => { _chatHidden = true; CloseChat(true); });
+            var cross = ChatUI.Text(close, "X", _font, 44, TextAnchor.MiddleCenter, Color.white);
+            Stretch(cross.rectTransform);
+            cross.text = "×";
 
             // The nearly transparent image gives the viewport a raycast target. Drags and wheel
             // scrolling over empty space then still reach the ScrollRect.
@@ -98,11 +98,11 @@ namespace Ixmero
         {
             // Senders starting with "Ixmero" get the teal colour, which takes priority over the
             // silent colour.
-            bool left = m != null && (m.who ?? "").StartsWith("Ixmero");
+            bool own = m != null && (m.who ?? "").StartsWith("Ixmero");
             bool refuse = m != null && m.kind == "silent";
             var bg = new GameObject("Msg", typeof(RectTransform), typeof(Image), typeof(VerticalLayoutGroup)).GetComponent<RectTransform>();
             bg.SetParent(parent, false);
-            bg.GetComponent<Image>().color = left ? new Color(0.09f, 0.27f, 0.34f, 1f)
+            bg.GetComponent<Image>().color = own ? new Color(0.09f, 0.27f, 0.34f, 1f)
                 : refuse ? new Color(0.25f, 0.12f, 0.12f, 1f) : new Color(0.13f, 0.16f, 0.21f, 1f);
             var v = bg.GetComponent<VerticalLayoutGroup>();
             v.padding = new RectOffset(22, 22, 14, 16); v.spacing = 6;

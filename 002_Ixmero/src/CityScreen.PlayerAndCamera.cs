@@ -285,9 +285,9 @@ namespace Ixmero {
             if (_agent == null || Mathf.Abs(ray.direction.y) < 0.0001f) return;
             // Ray parameter where it meets the ground plane y = 0.12. A value of 0 or less means
             // the plane is behind the camera.
-            var g = (0.12f - ray.origin.y) / ray.direction.y;
-            if (g <= 0) return;
-            if (NavMesh.SamplePosition(ray.origin + ray.direction * g, out var p, 3f, ~0)) {
+            var along = (0.12f - ray.origin.y) / ray.direction.y;
+            if (along <= 0) return;
+            if (NavMesh.SamplePosition(ray.origin + ray.direction * along, out var p, 3f, ~0)) {
                 if (_overview) SetOverview(false);
                 HideCard();
                 _agent.SetDestination(p.position);

@@ -45,8 +45,8 @@ public partial class CityScreen : MonoBehaviour {
         Ball(0.13f,Glow(color,3),dish,new Vector3(0,0.45f,0.55f));
         // Only the first 0.7 s of every 3.8 s cycle adds one full sine wobble of amplitude 0.18.
         // It is zero otherwise.
-        _anim.Add((t,dt)=>{float hatch=(t%3.8f)<0.7f?Mathf.Sin(t%3.8f/0.7f*Mathf.PI*2)*0.18f:0;
-          dish.localRotation=Quaternion.Euler(-62+Mathf.Sin(t*0.35f)*26,hatch*Deg,0);});
+        _anim.Add((t,dt)=>{float wobble=(t%3.8f)<0.7f?Mathf.Sin(t%3.8f/0.7f*Mathf.PI*2)*0.18f:0;
+          dish.localRotation=Quaternion.Euler(-62+Mathf.Sin(t*0.35f)*26,wobble*Deg,0);});
         break;
       case "finance": {
         var gold=Mat(H(0xFFC23Du),0.7f,0.7f,H(0xB07000u)*0.25f);
