@@ -51,7 +51,7 @@ namespace Ixmero
         {
             return Keep($"cyl{rt}:{rb}:{h}:{seg}:{open}:{both}", () =>
             {
-                var b = new B();
+                var b = new MeshBuilder();
                 float y0 = -h / 2, y1 = h / 2;
                 for (int i = 0; i < seg; i++)
                 {
@@ -93,7 +93,7 @@ namespace Ixmero
         {
             return Keep($"ring{r0}:{r1}:{seg}:{tile}", () =>
             {
-                var b = new B { Planar = tile };
+                var b = new MeshBuilder { Planar = tile };
                 for (int i = 0; i < seg; i++)
                 {
                     float a0 = i * Mathf.PI * 2 / seg, a1 = (i + 1) * Mathf.PI * 2 / seg;
@@ -108,7 +108,7 @@ namespace Ixmero
         {
             return Keep($"disc{r}:{seg}:{tile}", () =>
             {
-                var b = new B { Planar = tile };
+                var b = new MeshBuilder { Planar = tile };
                 for (int i = 0; i < seg; i++)
                 {
                     float a0 = i * Mathf.PI * 2 / seg, a1 = (i + 1) * Mathf.PI * 2 / seg;
@@ -123,7 +123,7 @@ namespace Ixmero
         {
             return Keep($"slab{w}:{d}:{h}:{tile}", () =>
             {
-                var b = new B { Planar = tile };
+                var b = new MeshBuilder { Planar = tile };
                 var hw = w / 2; var hh = h / 2; var hd = d / 2;
                 Vector3 v(int sx, int sy, int sz) => new Vector3(sx * hw, sy * hh, sz * hd);
                 b.Quad(v(-1, 1, -1), v(1, 1, -1), v(1, 1, 1), v(-1, 1, 1), Vector3.up);
@@ -141,7 +141,7 @@ namespace Ixmero
         {
             return Keep($"torus{R}:{r}:{seg}:{tube}:{flat}", () =>
             {
-                var b = new B();
+                var b = new MeshBuilder();
                 Vector3 P(float u, float v)
                 {
                     float cv = R + r * Mathf.Cos(v);
@@ -171,7 +171,7 @@ namespace Ixmero
         {
             return Keep($"sph{r}:{seg}:{rings}:{phi0}:{phiLen}:{th0}:{thLen}:{both}", () =>
             {
-                var b = new B();
+                var b = new MeshBuilder();
                 // th is measured from +Y, so th=0 is the top pole. phi turns from +Z toward +X.
                 Vector3 P(float phi, float th) => new Vector3(
                     r * Mathf.Sin(th) * Mathf.Sin(phi), r * Mathf.Cos(th), r * Mathf.Sin(th) * Mathf.Cos(phi));
@@ -227,7 +227,7 @@ namespace Ixmero
         static Mesh Extrude(List<Vector2> pts, Vector2 mid, float d, float z0, string name)
         {
             Vector3 F(Vector2 p, float z) => new Vector3(p.x, p.y, z);
-            var b = new B();
+            var b = new MeshBuilder();
             float z1 = z0 + d;
             for (int i = 0; i < pts.Count; i++)
             {
@@ -273,7 +273,7 @@ namespace Ixmero
                         ring[rr, i] = P(rad, a, dep);
                     }
                 }
-                var b = new B { Box = 3f };
+                var b = new MeshBuilder { Box = 3f };
                 for (int rr = 0; rr < rings; rr++)
                 {
                     for (int i = 0; i < seg; i++)
@@ -292,7 +292,7 @@ namespace Ixmero
         {
             return Keep($"card{w}:{h}", () =>
             {
-                var b = new B();
+                var b = new MeshBuilder();
                 b.Card(w, h);
                 return b.Mesh("card");
             });
@@ -302,7 +302,7 @@ namespace Ixmero
         /// Triangle builder: every triangle gets its own three vertices sharing its face
         /// normal, wound to face the given outward direction.
         /// </summary>
-        class B
+        class MeshBuilder
         {
             readonly List<Vector3> _v = new List<Vector3>();
             /// <summary>World units per u/v unit, projected on XZ (0 = off).</summary>
