@@ -172,7 +172,7 @@ namespace Ixmero
         readonly List<NavMeshBuildSource> _nav = new List<NavMeshBuildSource>();
         readonly List<(Transform, Vector3, float)> _keepOut = new List<(Transform, Vector3, float)>();
         readonly List<(Transform, float, float, float)> _beds = new List<(Transform, float, float, float)>();
-        int _goal = int.MinValue;
+        int _goal = None;
         float _yaw = 45f, _pitch = 35f;
         float _dist = 100f, _wantDist = 100f;
         float _lookAtT = -9f;
@@ -181,7 +181,7 @@ namespace Ixmero
         /// int.MinValue is the unset value. IsStick and IsLook compare pointer ids against these
         /// fields.
         /// </summary>
-        int _stickId = int.MinValue, _lookId = int.MinValue;
+        int _stickId = None, _lookId = None;
 
         static readonly Vector3 InAt = new Vector3(0f, 0f, -3000f);
 
