@@ -417,8 +417,8 @@ namespace Ixmero
             // the seat rows block the way
             Block(new Vector3(-3.3f, 0f, 4.7f) + new Vector3(0, 0.5f, 0), new Vector3(3.6f, 1, 2.4f), 0f, 1);
             Block(new Vector3(3.3f, 0f, 4.7f) + new Vector3(0, 0.5f, 0), new Vector3(3.6f, 1, 2.4f), 0f, 1);
-            var sig = Box(new Vector3(3.2f, .7f, .12f), Mat(H(0x5A2A33), 0.3f), _in, new Vector3(0, 4.95f, -8.7f), null, false);
-            _liveSign = sig.GetComponent<Renderer>();
+            var sign = Box(new Vector3(3.2f, .7f, .12f), Mat(H(0x5A2A33), 0.3f), _in, new Vector3(0, 4.95f, -8.7f), null, false);
+            _liveSign = sign.GetComponent<Renderer>();
             // The sign's front is at -8.64, so the text stands 2 cm in front of it.
             var stext = WorldCanvas("LiveText", new Vector3(0f, 4.95f, -8.62f), new Vector2(320, 70));
             var ltext = ChatUI.Text(stext, "T", _font, 44, TextAnchor.MiddleCenter);
