@@ -145,8 +145,7 @@ namespace Ixmero {
                 _lookId = None; // второй палец — уже не обзор, а щипок
             } else _pinch = 0;
 
-            foreach (var p0 in _ptrs) {
-                var p = p0;
+            foreach (var p in _ptrs) {
                 if (p.began && !OverUi(p.pos)) {
                     // Нажатие в зоне джойстика — джойстик, иначе — взгляд
                     if (!_overview && _stickId == None && p.id != -2 && InStickZone(p.pos, p.mouse)) {
@@ -238,7 +237,7 @@ namespace Ixmero {
         }
 
         // k<1 — ближе, k>1 — дальше. В обзоре даль шире: глянуть на весь квартал целиком
-        void Zoom(float k) { _wantDist = Mathf.Clamp(_wantDist * k, _overview ? Layer : 7f, _overview ? MaxDist : 32f); }
+        void Zoom(float k) { _wantDist = Mathf.Clamp(_wantDist * k, _overview ? 30f : 7f, _overview ? MaxDist : 32f); }
 
         float PitchMin { get { return _overview ? -15f : 6f; } }
         float PitchMax { get { return _overview ? 80f : 62f; } }
@@ -278,7 +277,7 @@ namespace Ixmero {
         void Click(Vector2 screen) {
             var ray = _cam.ScreenPointToRay(screen);
             // Only colliders on layer 30 are picked, up to 3000 units away.
-            if (Physics.Raycast(ray, out var hit, 3000, 1 << 30)) {
+            if (Physics.Raycast(ray, out var hit, 3000, 1 << Layer)) {
                 if (_inside && ClickInside(hit)) return;
                 if (!_inside && _pick.TryGetValue(hit.collider, out int idx)) { GoTo(idx); return; }
             }
@@ -286,9 +285,9 @@ namespace Ixmero {
             if (_agent == null || Mathf.Abs(ray.direction.y) < 0.0001f) return;
             // Ray parameter where it meets the ground plane y = 0.12. A value of 0 or less means
             // the plane is behind the camera.
-            var g = (0.12f - ray.origin.y) / ray.direction.y;
-            if (g <= 0) return;
-            if (NavMesh.SamplePosition(ray.origin + ray.direction * g, out var p, 3f, ~0)) {
+            var along = (0.12f - ray.origin.y) / ray.direction.y;
+            if (along <= 0) return;
+            if (NavMesh.SamplePosition(ray.origin + ray.direction * along, out var p, 3f, ~0)) {
                 if (_overview) SetOverview(false);
                 HideCard();
                 _agent.SetDestination(p.position);
