@@ -38,7 +38,7 @@ namespace Ixmero
         public bool idleMotion = true;
         [Header("Рот")]
         public float jawOpenDegrees = 18f;
-        [Header("Речь от бэкенда (Этап 1)")]
+        [Header("Речь от бэкенда")]
         [Tooltip("Пока играет ответ мозга — губы идут ПО ЗВУКУ (спектр), а демо-рандом молчит.")]
         [Range(0.5f,4f)] public float lipGain = 1.8f;
         [Header("Тело/руки (демо-оживление)")]
@@ -122,11 +122,11 @@ namespace Ixmero
                 _rain.sharedMaterial=_rainMat;
             }
             if(!_rain.enabled)_rain.enabled=true;
-            // Cell size never goes below WireSliceMs. Otherwise it is one 44th of the screen
+            // Cell size never goes below 12 px. Otherwise it is one 44th of the screen
             // height, e.g. 1080 / 44 ≈ 24.5 px.
-            _rainMat.SetFloat("_CellPx",Mathf.Max(WireSliceMs,Screen.height/44f));
+            _rainMat.SetFloat("_CellPx",Mathf.Max(12f,Screen.height/44f));
             // far blends between the two glow levels, and text mode cuts the result to 35%.
-            float intensity=Mathf.Lerp(SearchBlend,WireGlowHead,far)*(InTextMode?0.35f:1f);
+            float intensity=Mathf.Lerp(0.42f,0.6f,far)*(InTextMode?0.35f:1f);
             _rainMat.SetFloat("_Intensity",intensity*StageGlow);
         }
 
@@ -201,10 +201,10 @@ namespace Ixmero
             Bounds b=_boundsRef.bounds;
             _dust.transform.position=new Vector3(b.center.x,clipY,b.center.z);
             // The band widens from 20% of body width as the morph blend goes from 0 to 1.
-            float width=Mathf.Lerp(b.size.x*0.2f,b.size.x*SmileUnderSpeech,Mathf.SmoothStep(0f,1f,_blend));
+            float width=Mathf.Lerp(b.size.x*0.2f,b.size.x*0.7f,Mathf.SmoothStep(0f,1f,_blend));
             var shape=_dust.shape;
             // Depth matches the width but never exceeds the body's depth times the same factor.
-            shape.scale=new Vector3(width,b.size.y*0.012f,Mathf.Min(width,b.size.z*SmileUnderSpeech));
+            shape.scale=new Vector3(width,b.size.y*0.012f,Mathf.Min(width,b.size.z*0.7f));
         }
 
         void DriveSteps()
@@ -240,7 +240,7 @@ namespace Ixmero
                 {
                     position=origin+new Vector3(spread.x,0f,spread.y),
                     velocity=new Vector3(spread.x,height*0.1f,spread.y)*Random.Range(0.5f,1.4f),
-                    startLifetime=Random.Range(WireGlowHead,1.1f),
+                    startLifetime=Random.Range(0.6f,1.1f),
                     startSize=height*Random.Range(0.04f,0.08f),
                     startColor=wireColor,
                     applyShapeToPosition=false
@@ -276,9 +276,9 @@ namespace Ixmero
                     // 1 - exp(-dt*3) keeps smoothing independent of frame rate. At 60 fps about
                     // 4.9% of the gap closes each frame.
                     _follow=Vector3.Lerp(_follow,target,1f-Mathf.Exp(-Time.deltaTime*3f));
-                    // The frame widens toward FarLipGain at 1 unit per second, and eases back to 1
+                    // The frame widens toward 1.25 at 1 unit per second, and eases back to 1
                     // once still.
-                    _wide=Mathf.MoveTowards(_wide,FarLipGain,Time.deltaTime);
+                    _wide=Mathf.MoveTowards(_wide,1.25f,Time.deltaTime);
                 }
                 return new Bounds(_follow,_stand.size*_wide);
             }
@@ -370,7 +370,7 @@ namespace Ixmero
                 float bodyHalfH=dist*Mathf.Tan(cam.fieldOfView*0.5f*Mathf.Deg2Rad);
                 ct.position-=ct.up*(bodyHalfH*Cur.frameLift);
                 // Outside shows, the full body sits 16% of a half-frame lower on screen.
-                if(!showing)ct.position+=ct.up*(bodyHalfH*0.16f);
+                if(!showing)ct.position+=ct.up*(bodyHalfH*BodyDrop);
             }
             // Forces the camera back to the full viewport if anything narrowed it.
             if(cam.rect.width<0.999f||cam.rect.height<0.999f)cam.rect=new Rect(0f,0f,1f,1f);
