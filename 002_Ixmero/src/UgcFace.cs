@@ -142,10 +142,10 @@ namespace Ixmero
             float raise = browRaise * 0.085f;
             float knit = browKnit * 22f; // к переносице
             float ex = eyeSpacing * 0.5f;
-            float bx = 0.26f + raise;
-            float bz = -0.04f + Sink(ex, bx);
-            _browL.localPosition = new Vector3(-ex, bx, bz);
-            _browR.localPosition = new Vector3(ex, bx, bz);
+            float by = 0.26f + raise;
+            float bz = -0.04f + Sink(ex, by);
+            _browL.localPosition = new Vector3(-ex, by, bz);
+            _browR.localPosition = new Vector3(ex, by, bz);
             _browL.localRotation = Quaternion.Euler(0, 0, -knit);
             _browR.localRotation = Quaternion.Euler(0, 0, knit);
 

@@ -89,12 +89,12 @@ namespace Ixmero
 
         public static Garment[] Items(string modelResource)
         {
-            string room = FolderOf(modelResource);
-            if (string.IsNullOrEmpty(room)) return Array.Empty<Garment>();
+            string roomFolder = FolderOf(modelResource);
+            if (string.IsNullOrEmpty(roomFolder)) return Array.Empty<Garment>();
             string model = ModelOf(modelResource);
             var list = new List<Garment>();
             // Комнатная папка первой: вещь комнаты перекрывает общую с тем же именем.
-            var folders = new[] { room, "Wardrobe/" + Shared };
+            var folders = new[] { roomFolder, "Wardrobe/" + Shared };
             foreach (string folder in folders)
             foreach (var prefab in Resources.LoadAll<GameObject>(folder))
             {
@@ -257,11 +257,11 @@ namespace Ixmero
             var parts = instance.GetComponentsInChildren<GarmentPart>(true);
             // Every bone is resolved before anything is taken off, so a garment rigged for another
             // skeleton fails and leaves the current slot as it was.
-            var subs = new Transform[parts.Length][];
+            var partBones = new Transform[parts.Length][];
             for (int i = 0; i < parts.Length; i++)
             {
                 var names = parts[i].bones ?? Array.Empty<string>();
-                subs[i] = new Transform[names.Length];
+                partBones[i] = new Transform[names.Length];
                 int missing = 0;
                 string first = null;
                 for (int b = 0; b < names.Length; b++)
@@ -272,7 +272,7 @@ namespace Ixmero
                         if (first == null) first = names[b];
                         continue;
                     }
-                    subs[i][b] = bone;
+                    partBones[i][b] = bone;
                 }
                 if (missing > 0)
                 {
@@ -303,7 +303,7 @@ namespace Ixmero
                 // Parts move onto the model before the instance is destroyed, so they survive it.
                 // Parts without a skinned renderer are destroyed along with the instance.
                 smr.transform.SetParent(model, false);
-                smr.bones = subs[i];
+                smr.bones = partBones[i];
                 if (bones.TryGetValue(parts[i].root, out var root)) smr.rootBone = root;
                 // Bounds are recomputed from the model's bones; CutBelow reads them.
                 smr.updateWhenOffscreen = true;
