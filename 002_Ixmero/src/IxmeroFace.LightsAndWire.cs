@@ -290,7 +290,7 @@ namespace Ixmero
             {
                 Beam("Key", 22f, 52f, 1.35f, Hex(0xFF2F7F), true);
                 Beam("Fill", 6f, -70f, 0.22f, Hex(0x3A2F7A), false);
-                Beam("Rim", -10f, -150f, DotGlowHead, Hex(0x6A4DFF), false);
+                Beam("Rim", -10f, -150f, 1.6f, Hex(0x6A4DFF), false);
                 // вторая контровая — голубая кромка сверху-сзади
                 Beam("Edge", -34f, 120f, 0.9f, Hex(0x33D0FF), false);
             }
@@ -299,7 +299,7 @@ namespace Ixmero
                 bool fp = Foreign;
                 Beam("Key", 28f, 35f, fp ? 0.85f : 1.1f, Hex(0xFFF6EE), true);
                 Beam("Fill", 8f, -55f, fp ? 0.20f : 0.50f, Hex(0xFFFFFF), false);
-                Beam("Rim", -12f, 155f, fp ? RimDimBody : 0.85f, Hex(0xFFFFFF), false);
+                Beam("Rim", -12f, 155f, fp ? 0.3f : 0.85f, Hex(0xFFFFFF), false);
             }
             Debug.Log(NeonLight
                 ? "[IxmeroFace] неоновый свет: малиновый сбоку, сине-фиолетовый контровой, голубая кромка сверху-сзади, заполняющий почти снят."
@@ -482,7 +482,7 @@ namespace Ixmero
                     wire.AddBlendShapeFrame(bsName, weight, dVOut, null, null);
                 }
                 // по кадрам: не дольше 12 мс подряд, чтобы не гасить танец
-                if (slice && lap.Elapsed.TotalMilliseconds > 12)
+                if (slice && lap.Elapsed.TotalMilliseconds > WireSliceMs)
                 {
                     // Time is checked only between blend shapes, so one shape with many frames can
                     // still run past 12 ms. After resuming, a swapped face discards the unfinished

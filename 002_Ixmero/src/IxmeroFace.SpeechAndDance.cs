@@ -82,7 +82,7 @@ namespace Ixmero
                     _emoteMomentary = false; _momentaryHold = 0f;
                     // If the name appears twice in MomentaryExprs, the last hold wins.
                     foreach (var (n, h) in MomentaryExprs) if (n == name) { _emoteMomentary = true; _momentaryHold = h; }
-                    _emoteLeft = _emoteMomentary ? _momentaryHold : 2f;
+                    _emoteLeft = _emoteMomentary ? _momentaryHold : EmoteTail;
                     _exprHeld = 0f; autoEmote = false; return;
                 }
             Debug.LogWarning("[IxmeroFace] нет такого выражения: " + name);

@@ -76,8 +76,8 @@ public partial class IxmeroFace : MonoBehaviour
             // 2 s held.
             float heldSec = IsSpeaking && _voice != null ? _voice.time
                 : ActionProgress01 * 4f;
-            // Full gesture only for the first DotGlowHead seconds, then it eases down to 0.4.
-            presentTarget = heldSec < DotGlowHead ? 1f : 0.4f;
+            // Full gesture only for the first 1.6 seconds, then it eases down to 0.4.
+            presentTarget = heldSec < 1.6f ? 1f : 0.4f;
         }
         // At 1.8 per second, a full rise from 0 to 1 takes about 0.56 s.
         _presentW = Mathf.MoveTowards(_presentW, presentTarget, dt * 1.8f);
@@ -100,7 +100,7 @@ public partial class IxmeroFace : MonoBehaviour
             // Negated so both arms mirror each other about the same world axis.
             if (_rUpperArm != null) { _rUpperArm.localRotation = _rArmBase; _rUpperArm.Rotate(axis, -mirDeg, Space.World); }
             // Говорит — предплечья жестикулируют
-            float gT = handGestures && IsSpeaking && _blend > RimDimBody ? 1f : 0f;
+            float gT = handGestures && IsSpeaking && _blend > 0.3f ? 1f : 0f;
             _gestureW = Mathf.MoveTowards(_gestureW, gT, dt * 2f);
             // Below these weights the forearms are left at their last written rotation, which is
             // then within a hair of the base.
@@ -155,7 +155,7 @@ public partial class IxmeroFace : MonoBehaviour
         // ── Голова: плавный дрейф; при показе — к зрителю, при поиске — в глобус ──
         if (idleMotion && _head != null)
         {
-            float slowTurn = Mathf.Sin(t * WireGlowHead) * 4f + Mathf.Sin(t * 0.23f) * 2f;
+            float slowTurn = Mathf.Sin(t * 0.6f) * 4f + Mathf.Sin(t * 0.23f) * 2f;
             // Клип тела рулит головой целиком
             bool clipHead = _body != null && _body.ClipRunning && _body.FullBodyNow;
             float nod = Mathf.Sin(t * 0.5f) * 2.5f;
@@ -220,14 +220,14 @@ public partial class IxmeroFace : MonoBehaviour
         {
             // While she speaks, a lasting event expression is held at 2 s, so it fades 2 s after
             // speech stops.
-            if (IsSpeaking && !_emoteMomentary) _emoteLeft = 2f;
+            if (IsSpeaking && !_emoteMomentary) _emoteLeft = EmoteTail;
             else _emoteLeft -= dt;
             if (_emoteLeft <= 0f) { _exprIdx = 0; _emoteMomentary = false; }
         }
         _exprHeld += dt;  // сколько непрерывно держит нынешнее выражение
         float lidK = _emoteMomentary ? 1f
-            : Mathf.Lerp(1f, 0.25f, Mathf.Clamp01((_exprHeld - LidHoldS) / 0.8f));
-        _mouthDuck = Mathf.MoveTowards(_mouthDuck, IsSpeaking ? 1f : 0f, dt / 0.15f);  // на речи рот выражения смягчён
+            : Mathf.Lerp(1f, LidCapLong, Mathf.Clamp01((_exprHeld - LidHoldS) / LidEaseS));
+        _mouthDuck = Mathf.MoveTowards(_mouthDuck, IsSpeaking ? 1f : 0f, dt / MouthDuckS);  // на речи рот выражения смягчён
         for (int e = 0; e < Exprs.Length; e++)
         {
             // Only the current index aims at 1, so a change crossfades the old and new expressions
@@ -251,13 +251,13 @@ public partial class IxmeroFace : MonoBehaviour
             if (_lookTimer > _nextLook)
             {
                 _lookTimer = 0f;
-                _nextLook = Random.Range(LidHoldS, 3.5f);
+                _nextLook = Random.Range(1.2f, 3.5f);
                 // 35% of the time the gaze returns to centre.
                 _lookT = Random.value < 0.35f ? Vector2.zero
-                    : new Vector2(Random.Range(-0.7f, SmileUnderSpeech), Random.Range(-0.45f, 0.5f));
+                    : new Vector2(Random.Range(-0.7f, 0.7f), Random.Range(-0.45f, 0.5f));
             }
             // Overrides the random target every frame while presenting.
-            if (_presentW > RimDimBody) _lookT = new Vector2(bodyFacesCam ? WireGlowHead : -0.6f, 0.05f);   // презентует — к зрителю
+            if (_presentW > 0.3f) _lookT = new Vector2(bodyFacesCam ? 0.6f : -0.6f, 0.05f);   // презентует — к зрителю
             _look = Vector2.MoveTowards(_look, _lookT, dt * 6f);
             // Only one of each pair is pushed; the other stays at the 0 set by the clear.
             Push(_look.x < 0f ? LookLeft : LookRight, Mathf.Abs(_look.x));
@@ -265,10 +265,10 @@ public partial class IxmeroFace : MonoBehaviour
 
             // ── Дыхание: грудь поднимается и опускается ──
             float breath = Mathf.Sin(t * 0.8f);
-            // _breathIn is set to 1 when speech starts (341) and decays to 0 over WireGlowHead
+            // _breathIn is set to 1 when speech starts (341) and decays to 0 over 0.6
             // seconds.
-            _breathIn = Mathf.MoveTowards(_breathIn, 0f, dt / WireGlowHead);
-            Push(BreathKeys, 0.12f + 0.1f * breath + RimDimBody * _breathIn);
+            _breathIn = Mathf.MoveTowards(_breathIn, 0f, dt / 0.6f);
+            Push(BreathKeys, 0.12f + 0.1f * breath + 0.3f * _breathIn);
             // Throat-in follows the inhale half of the cycle and throat-out the exhale half, each
             // up to 0.25.
             Push(ThroatIn, Mathf.Max(0f, breath)*0.25f);
@@ -287,7 +287,7 @@ public partial class IxmeroFace : MonoBehaviour
                     // neighbours linearly. With 4 keys, tt runs 0..3, and at sT 0.5 (tt 1.5) keys
                     // 1 and 2 are each at 0.5.
                     for (int si = 0; si < SwallowKeys.Length; si++) Push(SwallowKeys[si], Mathf.Clamp01(1f - Mathf.Abs(tt - si)));
-                    Push(SwallowLift, Mathf.Sin(sT*Mathf.PI)*WireGlowHead);
+                    Push(SwallowLift, Mathf.Sin(sT*Mathf.PI)*0.6f);
                 }
                 else { _swTimer = 0f; _nextSwallow = Random.Range(8f, 18f); }
             }
@@ -304,7 +304,7 @@ public partial class IxmeroFace : MonoBehaviour
             int frame = _track.At(_voice.time);
             _poseCur = _track.pose[frame];
             // The look-ahead pose is 6 frames on, clamped to the last frame.
-            _poseNext = _track.pose[Mathf.Min(frame + 6, _track.pose.Length - 1)];
+            _poseNext = _track.pose[Mathf.Min(frame + OverlapFrames, _track.pose.Length - 1)];
             _poseBlend = OverlapMax;
             level = _track.loud[frame];
             speaking = _poseCur > 0;
@@ -324,7 +324,7 @@ public partial class IxmeroFace : MonoBehaviour
             if (_talkUntil < 0f && _yawnUntil < 0f && _talkTimer > _nextTalk)
             {
                 if (Random.value < 0.25f) _yawnUntil = t + 2.2f;
-                else _talkUntil = t + Random.Range(LidHoldS, 2.5f);
+                else _talkUntil = t + Random.Range(1.2f, 2.5f);
             }
             if (_talkUntil > 0f)
             {
@@ -354,7 +354,7 @@ public partial class IxmeroFace : MonoBehaviour
         if (showSpeaking || demoTalk || _jawW > 0.001f)
         {
             float webT = speaking || yawn ? 0.92f + 0.08f * level : 0f;
-            float jTarget = speaking || yawn ? 0.55f + OverlapMax*level : 0f;
+            float jTarget = speaking || yawn ? 0.55f + 0.45f*level : 0f;
             if (FullBodyAvatar && !yawn)
             {
                 jTarget *= FarJawGain;
@@ -385,8 +385,8 @@ public partial class IxmeroFace : MonoBehaviour
             _speechAvg = Mathf.Lerp(_speechAvg, loudT, 1f - Mathf.Exp(-0.7f * dt));
             // Accent is how far loudness rises above the scaled running average. An excess of 0.25
             // already saturates it.
-            float accent = Mathf.Clamp01((loudT - _speechAvg * LidHoldS) * 4f);
-            _browAccent = Mathf.MoveTowards(_browAccent, accent, dt * (accent > _browAccent ? 5f : DotGlowHead));
+            float accent = Mathf.Clamp01((loudT - _speechAvg * 1.2f) * 4f);
+            _browAccent = Mathf.MoveTowards(_browAccent, accent, dt * (accent > _browAccent ? 5f : 1.6f));
             float browT = speaking ? 0.1f + 0.55f * _browAccent : 0f;
             _browW = Mathf.MoveTowards(_browW, browT, dt * 3f);
             Push(BrowRaiseKeys, _browW);
@@ -395,10 +395,10 @@ public partial class IxmeroFace : MonoBehaviour
         {
             if (!_wasTalking)   // заговорила — первый звук вдохом
             {
-                // The inhale plays only after more than OverlapMax seconds of silence.
-                if (_silenceFor > OverlapMax) _breathIn = 1f;
+                // The inhale plays only after more than 0.45 seconds of silence.
+                if (_silenceFor > 0.45f) _breathIn = 1f;
                 // и моргнуть в начале фразы
-                if (_blinkTimer > LidHoldS) _nextBlink = _blinkTimer;
+                if (_blinkTimer > 1.2f) _nextBlink = _blinkTimer;
             }
             _silenceFor = 0f;
         }
@@ -432,21 +432,21 @@ public partial class IxmeroFace : MonoBehaviour
 
         if (_wireMat != null)
         {
-            _wireMat.SetFloat("_Intensity", (CodeLook ? Mathf.Lerp(DotGlowHead, 0.8f, blend) : Mathf.Lerp(WireGlowHead, 0.16f, blend)) * StageGlow);
+            _wireMat.SetFloat("_Intensity", (CodeLook ? Mathf.Lerp(DotGlowHead, DotGlowBody, blend) : Mathf.Lerp(WireGlowHead, WireGlowBody, blend)) * StageGlow);
             _wireMat.SetColor("_Color", CodeLook ? CodeDot : wireColor);
             if (CodeLook) _wireMat.SetColor("_HaloColor", CodeGlow);
         }
         DriveRain(blend);
 
         // Кожа: в 3D ярче, ободок слабее
-        float bright = Mathf.Lerp(1f, SmileUnderSpeech, blend) * StageGlow;
-        float rim = Mathf.Lerp(1f, RimDimBody, blend);
+        float bright = Mathf.Lerp(1f, 0.7f, blend) * StageGlow;
+        float rim = Mathf.Lerp(RimDimHead, RimDimBody, blend);
         foreach (var m in _skinMats)
         {
             if (m == null) continue;
             m.SetFloat("_Brightness", skinBrightness * bright);
             m.SetFloat("_RimStrength", rimStrength * rim * (WhiteGlowLook ? 0.35f : 1f));
-            m.SetFloat("_Amb", WhiteGlowLook ? 0.28f : futuristic ? OverlapMax : FullBodyAvatar ? 0.62f : 0.35f);
+            m.SetFloat("_Amb", WhiteGlowLook ? 0.28f : futuristic ? 0.45f : FullBodyAvatar ? 0.62f : 0.35f);
             m.SetFloat("_RimPower", rimPower);
             m.SetFloat("_TexInfluence", WhiteGlowLook ? 0f : texDetail);
             m.SetFloat("_Natural", futuristic ? 0f : 1f);
@@ -458,8 +458,8 @@ public partial class IxmeroFace : MonoBehaviour
         foreach (var m in _teethMats)
         {
             if (m == null) continue;
-            m.SetColor("_Tint", WhiteGlowLook ? new Color(SmileUnderSpeech,0.72f,0.75f) : CodeLook ? CodeTeeth : TeethTint);
-            m.SetFloat("_TexInfluence", CodeLook || WhiteGlowLook ? 0f : WireGlowHead);   // под кодом — гладкая
+            m.SetColor("_Tint", WhiteGlowLook ? new Color(0.7f,0.72f,0.75f) : CodeLook ? CodeTeeth : TeethTint);
+            m.SetFloat("_TexInfluence", CodeLook || WhiteGlowLook ? 0f : 0.6f);   // под кодом — гладкая
             m.SetColor("_RimColor", WhiteGlowLook ? Color.white : CodeLook ? CodeRim : RimCol);
         }
         // Assigns only on change.
@@ -521,8 +521,8 @@ public partial class IxmeroFace : MonoBehaviour
             _bloom.tint.value = WhiteGlowLook ? Color.white : CodeLook ? CodeGlow : RimCol;
             // Intensity scales with blend only, so bloom stays at zero in the hologram view
             // whatever the aspect-based threshold does.
-            _bloom.intensity.value = bloomIntensity * Mathf.Lerp(0f, SmileUnderSpeech, blend);
-            _bloom.threshold.value = WhiteGlowLook ? BloomThreshBody : Mathf.Lerp(0.5f, BloomThreshBody, glowT);
+            _bloom.intensity.value = bloomIntensity * Mathf.Lerp(0f, 0.7f, blend);
+            _bloom.threshold.value = WhiteGlowLook ? BloomThreshBody : Mathf.Lerp(BloomThreshHead, BloomThreshBody, glowT);
         }
     }
 
@@ -578,7 +578,7 @@ public partial class IxmeroFace : MonoBehaviour
         renderer.sharedMaterial = new Material(shader) { name = "IxmeroMedicalCrossMat" };
         // Scale never drops below 0.035.
         float scale = Mathf.Max(0.035f, _eyesB.size.magnitude * 0.38f);
-        Vector3 foreheadCenter = ForeheadSurface(_eyesB.center + Vector3.up * scale * FarLipGain, scale, out Vector3 surfaceForward);
+        Vector3 foreheadCenter = ForeheadSurface(_eyesB.center + Vector3.up * scale * 1.25f, scale, out Vector3 surfaceForward);
         // Position and rotation are stored in the head's local space.
         _medicalCrossHeadPosition = _head.InverseTransformPoint(foreheadCenter);
         _medicalCrossHeadRotation = Quaternion.Inverse(_head.rotation) * Quaternion.LookRotation(surfaceForward, Vector3.up);
@@ -593,7 +593,7 @@ public partial class IxmeroFace : MonoBehaviour
             eye.AddComponent<MeshFilter>().sharedMesh = ThirdEyeMesh();
             var eyeRenderer = eye.AddComponent<MeshRenderer>();
             eyeRenderer.sharedMaterial = new Material(eyeShader) { name = "IxmeroThirdEyeMat" };
-            eye.transform.localScale = new Vector3(scale * WireGlowHead, scale * 1.1f, scale * 0.9f);
+            eye.transform.localScale = new Vector3(scale * 0.6f, scale * 1.1f, scale * 0.9f);
             _thirdEye = eye;
         }
         else Debug.LogError("[IxmeroFace] шейдер Ixmero/ThirdEye не найден");
