@@ -452,7 +452,7 @@ namespace Ixmero
             var wire = new Mesh { name = "IxmeroWireMesh" };
             // There is one vertex per triangle corner, so the vertex count equals the index count.
             // It passes 65535 once the face has more than 21845 triangles.
-            wire.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+            wire.indexFormat = IndexFormat.UInt32;
             wire.vertices = w.v;
             wire.normals = w.nrm;
             wire.boneWeights = w.w;
@@ -688,9 +688,9 @@ namespace Ixmero
 
         static long Cell(Vector3 p, float h)
         {
-            long x = (Mathf.FloorToInt(p.x / h)) & 0x1FFFFF;
-            long y = (Mathf.FloorToInt(p.y / h)) & 0x1FFFFF;
-            long z = (Mathf.FloorToInt(p.z / h)) & 0x1FFFFF;
+            long x = Mathf.FloorToInt(p.x / h) & 0x1FFFFF;
+            long y = Mathf.FloorToInt(p.y / h) & 0x1FFFFF;
+            long z = Mathf.FloorToInt(p.z / h) & 0x1FFFFF;
             // Each axis keeps 21 bits, so floors from -1048576 to 1048575 stay distinct. A
             // negative floor such as -1 becomes 0x1FFFFF through two's complement instead of
             // spilling into the next field, and the z field starts at bit 42.

@@ -184,9 +184,8 @@ namespace Ixmero
             if (name.StartsWith("dance"))
             {
                 // Any dance action ends request mode: no loop, no plain dance, no tour.
-                bool dm = false;
-                DanceLoop = dm;
-                DancePlain = dm;
+                DanceLoop = false;
+                DancePlain = false;
                 _tour = false;
             }
             // Only a change to a new dance name restarts dancing. Repeating the current one just

@@ -129,8 +129,7 @@ public partial class IxmeroFace : MonoBehaviour
             _globeW = Mathf.MoveTowards(_globeW, gt, dt / 0.5f);   // за 0,5 с
             if (_globeW > 1e-3f)
             {
-                Vector3 gSideN = Vector3.Cross(Vector3.up, _faceFwd);
-                Vector3 gSide = gSideN.normalized;
+                Vector3 gSide = Vector3.Cross(Vector3.up, _faceFwd).normalized;
                 // Flip the side vector so it points toward the holding hand; the other hand gets
                 // the opposite side.
                 if (Vector3.Dot(armHand.position - transform.position, gSide) < 0f) gSide = -gSide;
@@ -174,8 +173,7 @@ public partial class IxmeroFace : MonoBehaviour
                 // undefined.
                 if (flat.sqrMagnitude > 1e-6f)
                 {
-                    Vector3 sideN = Vector3.Cross(Vector3.up, _faceFwd);
-                    Vector3 side = sideN.normalized;
+                    Vector3 side = Vector3.Cross(Vector3.up, _faceFwd).normalized;
                     float inSideway = Vector3.SignedAngle(_faceFwd, flat, Vector3.up);
                     float drop = Vector3.SignedAngle(flat, toGlobe, side);
                     // Clamp then scale: at full weight the head turns at most about 23.6° sideways
@@ -516,7 +514,7 @@ public partial class IxmeroFace : MonoBehaviour
             _bloom.active = bloom && !bloomOff;
             // Aspect ratio 0.5625 is 9:16 portrait and maps to 0, while square or wider maps to 1.
             // So 1080×1920 gives 0 and any landscape screen gives 1.
-            float viz = Screen.height > 0 ? Mathf.InverseLerp(0.5625f, 1f, (float)Screen.width / (float)Screen.height) : 0f;
+            float viz = Screen.height > 0 ? Mathf.InverseLerp(0.5625f, 1f, (float)Screen.width / Screen.height) : 0f;
             float glowT = Mathf.Max(blend, viz);
             _bloom.tint.value = WhiteGlowLook ? Color.white : CodeLook ? CodeGlow : RimCol;
             // Intensity scales with blend only, so bloom stays at zero in the hologram view

@@ -217,7 +217,7 @@ public partial class IxmeroFace : MonoBehaviour
         var look = (Look) PlayerPrefs.GetInt(LookKey(avatar), (int) def.look);
         // A saved look the avatar no longer offers, e.g. after a catalog change, falls back to the
         // avatar's default look.
-        return System.Array.IndexOf(def.looks, look) < 0 ? def.look : look;
+        return Array.IndexOf(def.looks, look) < 0 ? def.look : look;
     }
 
     public void SetLook(Look look)
@@ -461,7 +461,7 @@ public partial class IxmeroFace : MonoBehaviour
 
         foreach (var kind in Wardrobe.Kinds)
         {
-            var key = UnityEngine.PlayerPrefs.GetString(OutfitKey(AvatarIndex, kind), "");
+            var key = PlayerPrefs.GetString(OutfitKey(AvatarIndex, kind), "");
             if (string.IsNullOrEmpty(key)) continue;
             // A saved item this model lacks is deleted, so it is not looked up again.
             if (Wardrobe.Find(Cur.resource, key) == null)
@@ -557,14 +557,14 @@ public partial class IxmeroFace : MonoBehaviour
     /// Переключатель аватаров: модель подгружается асинхронно, затем
     /// пересобирается; done — только при успехе.
     /// </summary>
-    public void SwitchAvatar(int index, System.Action done = null)
+    public void SwitchAvatar(int index, Action done = null)
     {
         // Only the latest request survives. A stopped switch never reaches its done callback.
         if (_switchCo != null) StopCoroutine(_switchCo);
         _switchCo = StartCoroutine(SwitchRoutine(index, done));
     }
 
-    IEnumerator SwitchRoutine(int index, System.Action done)
+    IEnumerator SwitchRoutine(int index, Action done)
     {
         // Same wrap as SetAvatar, so the async load and SetAvatar resolve the same slot.
         index = (index % Avatars.Length + Avatars.Length) % Avatars.Length;
@@ -618,7 +618,7 @@ public partial class IxmeroFace : MonoBehaviour
     const float FarLipGain = 1.25f;
     [Tooltip("Состояние экрана. Ставит ChatUI, здесь видно для отладки.")]
     public Stage stage;
-    [Tooltip("Жестикуляция руками и указание на текст. Выключено Олегу 2026-07-31: руки просто опущены, вернём клипами Mixamo на Этапе 3.")]
+    [Tooltip("Жестикуляция руками и указание на текст. Выключено Олегу 2026-07-31: руки просто опущены, вернём клипами Mixamo.")]
     public bool handGestures;
     [Tooltip("Поворот камеры вокруг головы: тащи 0→360, лицо само выедет")]
     [Range(0f, 360f)]
