@@ -609,8 +609,8 @@ namespace Ixmero
             int c = pos.Count;
 
             // 2) кратчайшее ребро у каждой вершины
-            var rim = new float[c];
-            for (int i = 0; i < c; i++) rim[i] = float.MaxValue;
+            var shortest = new float[c];
+            for (int i = 0; i < c; i++) shortest[i] = float.MaxValue;
             for (int t = 0; t + 2 < tris.Length; t += 3)
                 for (int e = 0; e < 3; e++)
                 {
@@ -619,8 +619,8 @@ namespace Ixmero
                     // edge to zero.
                     if (p == q) continue;
                     float len = Vector3.Distance(pos[p], pos[q]);
-                    if (len < rim[p]) rim[p] = len;
-                    if (len < rim[q]) rim[q] = len;
+                    if (len < shortest[p]) shortest[p] = len;
+                    if (len < shortest[q]) shortest[q] = len;
                 }
 
             // 3) порядок обхода — перемешан с постоянным семенем
@@ -664,25 +664,25 @@ namespace Ixmero
             }
 
             // 5) радиус выбора точки; вершина без рёбер получает ноль
-            var bottom = new float[c];
+            var pickR = new float[c];
             for (int i = 0; i < c; i++)
             {
                 // After the loop, cell is one halving below the finest level used, so a vertex
                 // that never won a cell takes that smaller size. Multiplying by 1 plus a number in
                 // [0,1) puts the pick radius in [r, 2r): r = 0.004 gives 0.004 to just under
                 // 0.008.
-                bottom[i] = (radius[i] > 0f ? radius[i] : cell)
+                pickR[i] = (radius[i] > 0f ? radius[i] : cell)
                           * (1f + (float)rng.NextDouble());
                 // A vertex used by no triangle still holds float.MaxValue and is written as zero.
-                if (rim[i] == float.MaxValue) rim[i] = 0f;
+                if (shortest[i] == float.MaxValue) shortest[i] = 0f;
             }
 
             pickV = new float[v.Length];
             nearV = new float[v.Length];
             for (int i = 0; i < v.Length; i++)
             {
-                pickV[i] = bottom[map[i]];
-                nearV[i] = rim[map[i]];
+                pickV[i] = pickR[map[i]];
+                nearV[i] = shortest[map[i]];
             }
         }
 

@@ -288,7 +288,7 @@ namespace Ixmero
             .Replace("-", "").Replace(" ", "").Replace("ё", "е");
         private void PlainDance(string stem)
         {
-            string br = Break(stem);
+            string br = BreakName(stem);
             var clip = br != null ? Resources.Load<AnimationClip>("Anim/Break/" + br) : null;
             _grooveStem = stem;
             bool loop = clip == null || clip.isLooping;
@@ -320,7 +320,7 @@ namespace Ixmero
 
         private bool PlayBreak(string stem)
         {
-            string br = Break(stem);
+            string br = BreakName(stem);
             if (br == null) return false;                              // попросили не брейк — дальше
             var clip = Resources.Load<AnimationClip>("Anim/Break/" + br);
             float len = clip != null ? BodyShow(clip, clip.length) : 0f;

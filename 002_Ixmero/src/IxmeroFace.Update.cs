@@ -51,11 +51,11 @@ public partial class IxmeroFace : MonoBehaviour
             // Floor of 0.2 s avoids dividing by zero. Example: transitionSeconds 2 and dt 0.02
             // give a step of 0.01, so a full transition takes 2 s.
             float maxStep = dt / Mathf.Max(0.2f, transitionSeconds);   // за transitionSeconds — целиком
-            float bb = _blend;
+            float wasBlend = _blend;
             _blend = Mathf.MoveTowards(_blend, bt, maxStep);
             // True only on frames where the blend actually moved. This drives the edge glow at
             // 425.
-            _morphing = Mathf.Abs(_blend - bb) > 1e-6f;   // идёт переход голограмма ⇄ персонаж
+            _morphing = Mathf.Abs(_blend - wasBlend) > 1e-6f;   // идёт переход голограмма ⇄ персонаж
             if (_blend < 0.05f) _body?.Unfreeze();
         }
 
@@ -140,11 +140,11 @@ public partial class IxmeroFace : MonoBehaviour
                     handIsRight ? _rIndex : _lIndex,
                     handIsRight ? _rPinky : _lPinky, _faceFwd, gSide, _globeW);
                 // Вторая рука к другой стороне глобуса
-                Transform m3Upper = handIsRight ? _lUpperArm : _rUpperArm;
-                Transform m3Fore = handIsRight ? _lForearm : _rForearm;
-                Transform m3Hand = handIsRight ? _lHand : _rHand;
-                if (m3Hand != null)
-                    SearchGlobe.RestHand(m3Upper, m3Fore, m3Hand, armUpper, _faceFwd, -gSide, _globeW);
+                Transform restUpper = handIsRight ? _lUpperArm : _rUpperArm;
+                Transform restFore = handIsRight ? _lForearm : _rForearm;
+                Transform restHand = handIsRight ? _lHand : _rHand;
+                if (restHand != null)
+                    SearchGlobe.RestHand(restUpper, restFore, restHand, armUpper, _faceFwd, -gSide, _globeW);
             }
             // Written before the head block, so the head aims at this frame's globe position.
             _globeAt = (armHand != null ? armHand.position : transform.position) + Vector3.up * _globeRadius * 0.85f;
@@ -160,9 +160,9 @@ public partial class IxmeroFace : MonoBehaviour
             float nod = Mathf.Sin(t * 0.5f) * 2.5f;
             // When a body clip drives the head, start from the animator's rotation and zero the
             // drift. Otherwise start from the stored base so nod and turn do not build up.
-            Quaternion headBase2 = clipHead ? _head.localRotation : _headBaseRot;
-            float craft = clipHead ? 0f : 1f;
-            _head.localRotation = headBase2 * Quaternion.Euler(nod * craft, slowTurn * craft, 0f);
+            Quaternion headBase = clipHead ? _head.localRotation : _headBaseRot;
+            float drift = clipHead ? 0f : 1f;
+            _head.localRotation = headBase * Quaternion.Euler(nod * drift, slowTurn * drift, 0f);
             if (_presentW > 1e-3f) _head.Rotate(Vector3.up, (bodyFacesCam ? 1f : -1f) * 13f * _presentW, Space.World);
             // Поиск — смотрит в голограмму, что висит перед ней
             if (_globeW > 1e-3f)
@@ -351,18 +351,18 @@ public partial class IxmeroFace : MonoBehaviour
         // Also runs after speech while the jaw is still open, so the mouth can close.
         if (showSpeaking || demoTalk || _jawW > 0.001f)
         {
-            float webT = speaking || yawn ? 0.92f + 0.08f * level : 0f;
+            float lipT = speaking || yawn ? 0.92f + 0.08f * level : 0f;
             float jTarget = speaking || yawn ? 0.55f + 0.45f*level : 0f;
             if (FullBodyAvatar && !yawn)
             {
                 jTarget *= FarJawGain;
-                webT = Mathf.Min(FarLipGain, webT * FarLipGain);
+                lipT = Mathf.Min(FarLipGain, lipT * FarLipGain);
             }
             // Blending only happens when the current and next poses differ.
             float poseMix = _poseNext != _poseCur ? Mathf.Clamp01(_poseBlend) : 0f;
             System.Array.Clear(_mouthT, 0, _mouthT.Length);
-            AimPose(_poseCur, Amp(_poseCur, webT) * (1f - poseMix));
-            AimPose(_poseNext, Amp(_poseNext, webT) * poseMix);
+            AimPose(_poseCur, Amp(_poseCur, lipT) * (1f - poseMix));
+            AimPose(_poseNext, Amp(_poseNext, lipT) * poseMix);
             float jTargetW = (Poses[_poseCur].jaw*(1f-poseMix) + Poses[_poseNext].jaw*poseMix) * jTarget;
             _jawW = Mathf.MoveTowards(_jawW, jTargetW,
                 dt * (showSpeaking || demoTalk ? 20f : 6f));   // вне речи рот закрывается медленнее

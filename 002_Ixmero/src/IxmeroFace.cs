@@ -147,7 +147,7 @@ public partial class IxmeroFace : MonoBehaviour
     }
 
     /// <summary>Имя брейк-танца по стэму, либо null.</summary>
-    public static string Break(string stem) => stem switch
+    public static string BreakName(string stem) => stem switch
     {
         "bboy1" => "Bboy 1",
         "bboy2" => "Bboy 2",
