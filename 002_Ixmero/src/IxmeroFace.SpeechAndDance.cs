@@ -82,7 +82,7 @@ namespace Ixmero
                     _emoteMomentary = false; _momentaryHold = 0f;
                     // If the name appears twice in MomentaryExprs, the last hold wins.
                     foreach (var (n, h) in MomentaryExprs) if (n == name) { _emoteMomentary = true; _momentaryHold = h; }
-                    _emoteLeft = _emoteMomentary ? _momentaryHold : 2f;
+                    _emoteLeft = _emoteMomentary ? _momentaryHold : EmoteTail;
                     _exprHeld = 0f; autoEmote = false; return;
                 }
             Debug.LogWarning("[IxmeroFace] нет такого выражения: " + name);
@@ -184,9 +184,8 @@ namespace Ixmero
             if (name.StartsWith("dance"))
             {
                 // Any dance action ends request mode: no loop, no plain dance, no tour.
-                bool dm = false;
-                DanceLoop = dm;
-                DancePlain = dm;
+                DanceLoop = false;
+                DancePlain = false;
                 _tour = false;
             }
             // Only a change to a new dance name restarts dancing. Repeating the current one just
@@ -289,7 +288,7 @@ namespace Ixmero
             .Replace("-", "").Replace(" ", "").Replace("ё", "е");
         private void PlainDance(string stem)
         {
-            string br = Break(stem);
+            string br = BreakName(stem);
             var clip = br != null ? Resources.Load<AnimationClip>("Anim/Break/" + br) : null;
             _grooveStem = stem;
             bool loop = clip == null || clip.isLooping;
@@ -321,7 +320,7 @@ namespace Ixmero
 
         private bool PlayBreak(string stem)
         {
-            string br = Break(stem);
+            string br = BreakName(stem);
             if (br == null) return false;                              // попросили не брейк — дальше
             var clip = Resources.Load<AnimationClip>("Anim/Break/" + br);
             float len = clip != null ? BodyShow(clip, clip.length) : 0f;

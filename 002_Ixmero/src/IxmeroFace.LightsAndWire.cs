@@ -290,7 +290,7 @@ namespace Ixmero
             {
                 Beam("Key", 22f, 52f, 1.35f, Hex(0xFF2F7F), true);
                 Beam("Fill", 6f, -70f, 0.22f, Hex(0x3A2F7A), false);
-                Beam("Rim", -10f, -150f, DotGlowHead, Hex(0x6A4DFF), false);
+                Beam("Rim", -10f, -150f, 1.6f, Hex(0x6A4DFF), false);
                 // вторая контровая — голубая кромка сверху-сзади
                 Beam("Edge", -34f, 120f, 0.9f, Hex(0x33D0FF), false);
             }
@@ -299,7 +299,7 @@ namespace Ixmero
                 bool fp = Foreign;
                 Beam("Key", 28f, 35f, fp ? 0.85f : 1.1f, Hex(0xFFF6EE), true);
                 Beam("Fill", 8f, -55f, fp ? 0.20f : 0.50f, Hex(0xFFFFFF), false);
-                Beam("Rim", -12f, 155f, fp ? RimDimBody : 0.85f, Hex(0xFFFFFF), false);
+                Beam("Rim", -12f, 155f, fp ? 0.3f : 0.85f, Hex(0xFFFFFF), false);
             }
             Debug.Log(NeonLight
                 ? "[IxmeroFace] неоновый свет: малиновый сбоку, сине-фиолетовый контровой, голубая кромка сверху-сзади, заполняющий почти снят."
@@ -452,7 +452,7 @@ namespace Ixmero
             var wire = new Mesh { name = "IxmeroWireMesh" };
             // There is one vertex per triangle corner, so the vertex count equals the index count.
             // It passes 65535 once the face has more than 21845 triangles.
-            wire.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+            wire.indexFormat = IndexFormat.UInt32;
             wire.vertices = w.v;
             wire.normals = w.nrm;
             wire.boneWeights = w.w;
@@ -482,7 +482,7 @@ namespace Ixmero
                     wire.AddBlendShapeFrame(bsName, weight, dVOut, null, null);
                 }
                 // по кадрам: не дольше 12 мс подряд, чтобы не гасить танец
-                if (slice && lap.Elapsed.TotalMilliseconds > 12)
+                if (slice && lap.Elapsed.TotalMilliseconds > WireSliceMs)
                 {
                     // Time is checked only between blend shapes, so one shape with many frames can
                     // still run past 12 ms. After resuming, a swapped face discards the unfinished
@@ -609,8 +609,8 @@ namespace Ixmero
             int c = pos.Count;
 
             // 2) кратчайшее ребро у каждой вершины
-            var rim = new float[c];
-            for (int i = 0; i < c; i++) rim[i] = float.MaxValue;
+            var shortest = new float[c];
+            for (int i = 0; i < c; i++) shortest[i] = float.MaxValue;
             for (int t = 0; t + 2 < tris.Length; t += 3)
                 for (int e = 0; e < 3; e++)
                 {
@@ -619,8 +619,8 @@ namespace Ixmero
                     // edge to zero.
                     if (p == q) continue;
                     float len = Vector3.Distance(pos[p], pos[q]);
-                    if (len < rim[p]) rim[p] = len;
-                    if (len < rim[q]) rim[q] = len;
+                    if (len < shortest[p]) shortest[p] = len;
+                    if (len < shortest[q]) shortest[q] = len;
                 }
 
             // 3) порядок обхода — перемешан с постоянным семенем
@@ -664,33 +664,33 @@ namespace Ixmero
             }
 
             // 5) радиус выбора точки; вершина без рёбер получает ноль
-            var bottom = new float[c];
+            var pickR = new float[c];
             for (int i = 0; i < c; i++)
             {
                 // After the loop, cell is one halving below the finest level used, so a vertex
                 // that never won a cell takes that smaller size. Multiplying by 1 plus a number in
                 // [0,1) puts the pick radius in [r, 2r): r = 0.004 gives 0.004 to just under
                 // 0.008.
-                bottom[i] = (radius[i] > 0f ? radius[i] : cell)
+                pickR[i] = (radius[i] > 0f ? radius[i] : cell)
                           * (1f + (float)rng.NextDouble());
                 // A vertex used by no triangle still holds float.MaxValue and is written as zero.
-                if (rim[i] == float.MaxValue) rim[i] = 0f;
+                if (shortest[i] == float.MaxValue) shortest[i] = 0f;
             }
 
             pickV = new float[v.Length];
             nearV = new float[v.Length];
             for (int i = 0; i < v.Length; i++)
             {
-                pickV[i] = bottom[map[i]];
-                nearV[i] = rim[map[i]];
+                pickV[i] = pickR[map[i]];
+                nearV[i] = shortest[map[i]];
             }
         }
 
         static long Cell(Vector3 p, float h)
         {
-            long x = (Mathf.FloorToInt(p.x / h)) & 0x1FFFFF;
-            long y = (Mathf.FloorToInt(p.y / h)) & 0x1FFFFF;
-            long z = (Mathf.FloorToInt(p.z / h)) & 0x1FFFFF;
+            long x = Mathf.FloorToInt(p.x / h) & 0x1FFFFF;
+            long y = Mathf.FloorToInt(p.y / h) & 0x1FFFFF;
+            long z = Mathf.FloorToInt(p.z / h) & 0x1FFFFF;
             // Each axis keeps 21 bits, so floors from -1048576 to 1048575 stay distinct. A
             // negative floor such as -1 becomes 0x1FFFFF through two's complement instead of
             // spilling into the next field, and the z field starts at bit 42.
